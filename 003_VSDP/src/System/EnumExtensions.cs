@@ -1,0 +1,76 @@
+using System;
+using System.Collections.Generic;
+
+namespace System
+{
+	public static class EnumExtensions
+	{
+		static Dictionary<Type, int> CachedSizes = new Dictionary<Type, int>();
+		public static bool ContainsFlag(this Enum Enum, Enum Value)
+		{
+			// Casting the boxed enum to long only works when its underlying type is long. For
+			// int-based enums the unbox throws InvalidCastException.
+			var Num = (long)(object)Value;
+			// A zero Value always counts as contained.
+			return ((long)(object)Enum & Num) == Num;
+		}
+		public static T RemoveFlag<T>(this T Enum, T Value)
+			where T : struct,IConvertible, IFormattable, IComparable
+		{
+			return (T)(object)((long)(object)Enum & ~(long)(object)Value);
+		}
+		public static string ToReadableLowercaseString(this Enum Enum)
+		{
+			// Flag names are joined by ", ", so Read | Write becomes "read write". A value named
+			// None becomes empty.
+			var EnumString = Enum.ToString().ToLower().Replace(" | ", " ").Replace(", ", " ");
+			return EnumString == "none" ? "" : EnumString;
+		}
+
+		public static ArraySegment<T> GetSetFlags<T>(this Enum Enum)
+			where T:struct,IConvertible, IFormattable, IComparable
+		{
+			var Type = typeof(T);
+			int Size;
+			// The value count of T caps the buffer, which assumes each set bit maps to a distinct
+			// member. The cache dictionary is not locked.
+			if (!CachedSizes.TryGetValue(Type, out Size))
+			{
+				Size = System.Enum.GetValues(Type).Length;
+				CachedSizes.Add(Type, Size);
+			}
+			int ArraySize = 0;
+			var Num = (long)(object)Enum;
+			//if the highest bit set is bit k, there are k + 1 bits to look through (bits 0 to k, inclusive).
+			int Length;
+			if (Num == 0)
+				Length = 0;
+			else
+			{
+				// For example, Num = 8 gives log 3, so it returns 2L << 2 = 8 alone. Num = 1 gives
+				// log 0, skips that path, and falls to the bit-0 check.
+				var dlength = Math.Log((double)Num, 2);
+				//if a power of two is passed in, log gives an integer,
+				//and only that one bit in the number is needed.
+				if (dlength != 0 && dlength == Math.Truncate(dlength))
+					return new ArraySegment<T>(new[] { (T)(object)(2L << (int)(dlength - 1)) }, 0, 1);
+
+				// For example, Num = 6 gives log about 2.58, so Length = 3 and the loop tests 2, 4
+				// and 8.
+				Length = (int)dlength + 1;
+			}
+			var Buffer = new T[Size];
+			if ((Num & 1L) == 1L)
+				Buffer[ArraySize++] = (T)(object)1L;
+			for (int i = 0; i < Length; i++)
+			{
+				// 2L << i starts at bit 1. Bit 0 is handled by the check above the loop.
+				long NewLong = 2L << i;
+				if ((Num & NewLong) == NewLong)
+					Buffer[ArraySize++] = (T)(object)NewLong;
+			}
+			return new ArraySegment<T>(Buffer, 0, ArraySize);
+		}
+
+	}
+}

@@ -1,0 +1,38 @@
+using Microsoft.VisualStudio.Text.Tagging;
+using Calvenex.VSDP.Parser;
+
+namespace Calvenex.VSDP.EditorExtensions
+{
+    /// <summary>
+    /// Tag attached to parsed text; a statement tag has no scope, a scope tag carries the scope
+    /// that begins there.
+    /// </summary>
+    public class ParsedTokenTag : ITag
+    {
+        public IStatement RelatedToken { get; set; }
+        public bool IsStatement { get; set; }
+
+        public ParsedTokenTag(IStatement Statement, IScope BeginScope, bool IsStatement)
+        {
+            this.RelatedToken = Statement;
+            this.IsStatement = IsStatement;
+            this.BeginScope = BeginScope;
+        }
+        /// <summary>
+        /// True whenever no scope was given, which is the case for every statement tag.
+        /// </summary>
+        public bool IsEndScope
+        {
+            get
+            {
+                return BeginScope == null;
+            }
+        }
+
+        public IScope BeginScope
+        {
+            get;
+            set;
+        }
+    }
+}

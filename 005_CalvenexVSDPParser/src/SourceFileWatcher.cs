@@ -1,0 +1,67 @@
+using System;
+using System.IO;
+using Microsoft.VisualStudio.Shell;
+using Microsoft.VisualStudio.Shell.Interop;
+using EnvDTE;
+using PackageUtils;
+
+namespace Calvenex.VSDP.Parser
+{
+	using System;
+
+	public static class SourceFileWatcher
+	{
+		public static event FileChangedEventArgs FileChanged;
+
+		/// <summary>
+		/// Does nothing when no solution is open, since there is then no directory to watch.
+		/// </summary>
+		public static void Initialize()
+		{
+			DTE dte = (DTE)Package.GetGlobalService(typeof(SDTE));
+
+			if (string.IsNullOrWhiteSpace(dte.Solution.FullName))
+				return;
+
+			Watcher = new FileSystemWatcher(Path.GetDirectoryName(dte.Solution.FullName), "*.cs");
+
+			// 1 MiB is used so that bursts of changes are less likely to overflow the buffer.
+			Watcher.InternalBufferSize = 1048576;
+			
+			Watcher.Changed += Watcher_Changed;
+		}
+
+		private static void Watcher_Changed(object sender, FileSystemEventArgs e)
+		{
+			if (!File.Exists(e.FullPath))
+				return;
+
+			// Serializes reloads, because watcher events arrive on thread-pool threads.
+			lock (SyncLock)
+			{
+				if (e.ChangeType == WatcherChangeTypes.Changed)
+				{
+					string text = File.ReadAllText(e.FullPath);
+
+					Module scope = FileScopeManager.GetScope(e.FullPath, ParseStyle.None);
+
+					ScopeStringBuffer initialText = scope.Span.GetFullText();
+
+					// An unchanged file neither rewrites the buffer nor raises FileChanged.
+					if (string.Equals(text, initialText.ToString(), StringComparison.InvariantCulture))
+						return;	// NOTE: No changed.
+
+					initialText.Clear();
+
+					initialText.BulkInsert(0, text);
+
+					if (FileChanged != null)
+						FileChanged(e.FullPath);
+				}
+			}
+		}
+
+		private static FileSystemWatcher Watcher;
+		private static object SyncLock = new object();
+	}
+}

@@ -1,0 +1,51 @@
+using System;
+using System.Linq;
+
+namespace Calvenex.VSDP.Parser
+{
+	/// <summary>
+	/// Span helpers for token streams.
+	/// </summary>
+	public static class TokenCollectionExtensions
+	{
+		/// <summary>
+		/// Gets the full span of the given ITokenCollection, or the string contents represented by all the tokens.
+		/// </summary>
+		/// <returns>Absolute file offsets of the collection.</returns>
+		public static PackageUtils.ScopeSpan GetFullSpan(this ITokenStream Collection)
+		{
+			// Special positional check.
+			if (Collection.Count == 0)
+			{
+				TokenStreamSegment Segment = Collection as TokenStreamSegment;
+
+				// Return a copy of the empty span.
+				if (Segment == null || Segment.Stream.Count == 0)
+					return PackageUtils.ScopeSpan.Empty;
+
+				// Merge and return absolute tokens.
+				int t1 = Collection.Position;
+				// An empty segment gets a gap span that runs from the end of the token at Position
+				// to just before the next token, and is clamped when no next token exists.
+				int t2 = Collection.Position + 1;
+				if (t2 >= Segment.Stream.Count)
+					t2--;
+
+				// Get Spans
+				int start = Segment.Stream[t1].Location.End;
+				int last = Segment.Stream[t2].Location.Start - 1;
+				// When tokens are adjacent, the span is forced to a non-negative length.
+				if (last < start)
+					last = start;
+				return new PackageUtils.ScopeSpan(Segment.Stream[0].Location, start, last);
+			}
+
+			Token First = Collection[0];
+			Token Last = Collection[Collection.Count - 1];
+
+			// Merge and return absolute tokens.
+			return new PackageUtils.UntrackedScopeSpan(First.Location.GetFullText(), First.Location.Start, Last.Location.End);
+		}
+
+	}
+}

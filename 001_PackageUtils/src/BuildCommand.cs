@@ -69,9 +69,10 @@ namespace PackageUtils
             }
             catch (Exception e)
             {
-                ErrorHandler.AddError(new Error(Message : "Execution of BuildCommand " + Name + " failed. " + e.Message,
-                    Type : ErrorType.Build,
-                    Category : TaskErrorCategory.Warning));
+                ErrorHandler.AddError(new Error(Span: null, ModulePath: null,
+                    Description: "Execution of BuildCommand " + Name + " failed. " + e.Message,
+                    ErrorType: ErrorType.Build,
+                    Category: TaskErrorCategory.Warning));
             }
         }
 
@@ -133,9 +134,10 @@ namespace PackageUtils
             while ((Output = Process.StandardError.ReadLine()) != null)
             {
                 ErrorHandler.AddError(new Error(
+                    Span: null,
                     ModulePath: StartInfo.FileName,
-                    Message: Output,
-                    Type: ErrorType.Build,
+                    Description: Output,
+                    ErrorType: ErrorType.Build,
                     Category: TaskErrorCategory.Error));
             }
 

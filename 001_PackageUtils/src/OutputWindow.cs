@@ -46,11 +46,11 @@ namespace PackageUtils
                     paneGuid = Guid.NewGuid();
 
                 Guid guidBuildOutput = paneGuid;
-                ErrorHandler.ThrowOnFailure(outWindow.CreatePane(ref guidBuildOutput, WindowName, 1, 0));
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(outWindow.CreatePane(ref guidBuildOutput, WindowName, 1, 0));
 
                 Guid guidParserOutput = paneGuid;
-                ErrorHandler.ThrowOnFailure(outWindow.GetPane(ref guidParserOutput, out Window));
-                ErrorHandler.ThrowOnFailure(Window.Activate());
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(outWindow.GetPane(ref guidParserOutput, out Window));
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(Window.Activate());
 
                 CreatedWindows.Add(WindowName.ToLower(), Window);
             }
@@ -69,7 +69,7 @@ namespace PackageUtils
         public void WriteOutput(string Text)
         {
             if (Window != null)
-                ErrorHandler.ThrowOnFailure(Window.OutputString(Text));
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(Window.OutputString(Text));
 
             for (int c = 0; c < AdditionalStreams.Count; c++)
             {
@@ -114,19 +114,19 @@ namespace PackageUtils
         public void Clear()
         {
             if (Window != null)
-                ErrorHandler.ThrowOnFailure(Window.Clear());
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(Window.Clear());
         }
 
         public void Show()
         {
             if (Window != null)
-                ErrorHandler.ThrowOnFailure(Window.Activate());
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(Window.Activate());
         }
 
         public void Hide()
         {
             if (Window != null)
-                ErrorHandler.ThrowOnFailure(Window.Hide());
+                Microsoft.VisualStudio.ErrorHandler.ThrowOnFailure(Window.Hide());
         }
     }
     #endregion // OutputWindow

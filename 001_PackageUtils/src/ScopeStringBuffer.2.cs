@@ -27,6 +27,7 @@ namespace PackageUtils
         Parsing = 0x02,
         IntelliSense = 0x04,
         Build = 0x08,
-        All = Compiler | Parsing | IntelliSense | Build
+        Exception = 0x10,
+        All = Compiler | Parsing | IntelliSense | Build | Exception
     }
 }

@@ -380,10 +380,8 @@ namespace VSDP.Common
 					return;
 				SmartTaggerStyle OldValue = _SmartTagStyle;
 				_SmartTagStyle = value;
-				// Wrappers match on this exact string, so one created for "SmartTagStyle" never
-				// sees changes to this property.
 				if (OptionChanged != null)
-					OptionChanged("SmartTagStlye", OldValue, _SmartTagStyle);
+					OptionChanged("SmartTagStyle", OldValue, _SmartTagStyle);
 			}
 		}
 

@@ -1,0 +1,208 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.OLE.Interop;
+using Microsoft.VisualStudio.Project;
+using VSDP.Common;
+using Xunit;
+
+namespace VSDP.Tests
+{
+    [Collection(HostCollection.Name)]
+    public class CommonTests
+    {
+        private static readonly Guid Std97 = VSConstants.CMDSETID.StandardCommandSet97_guid;
+        private static readonly Guid Std2K = VSConstants.CMDSETID.StandardCommandSet2K_guid;
+
+        /// <summary>Handles Go To Definition for file nodes; counts what it handled.</summary>
+        private class GoToFilter : VSDPCommandTarget
+        {
+            public readonly FileNode Node;
+            public int Handled;
+
+            public GoToFilter(FileNode Node)
+            {
+                this.Node = Node;
+            }
+
+            protected override int HandleCommand(VSDPCommand Command, uint CommandOptions, IntPtr Input, IntPtr Output)
+            {
+                Handled++;
+                return VSConstants.S_OK;
+            }
+
+            protected override VSDPCommand[] AcceptedCommands()
+            {
+                return new VSDPCommand[] { VSConstants.VSStd97CmdID.GotoDefn };
+            }
+
+            protected override FilterTarget AllowedTargets
+            {
+                get { return FilterTarget.FileNode; }
+            }
+        }
+
+        /// <summary>The next target in a chain: records what reaches it.</summary>
+        private class NextTarget : IOleCommandTarget
+        {
+            public readonly List<uint> Reached = new List<uint>();
+
+            public int QueryStatus(ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
+            {
+                Reached.Add(prgCmds[0].cmdID);
+                return VSConstants.S_OK;
+            }
+
+            public int Exec(ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
+            {
+                Reached.Add(nCmdID);
+                return VSConstants.S_OK;
+            }
+        }
+
+        private class NoValidConstructorFilter : GoToFilter
+        {
+            public NoValidConstructorFilter(string Name) : base(null)
+            {
+            }
+        }
+
+        private class SourceFile : FileNode
+        {
+        }
+
+        // Options
+
+        [Fact]
+        public void EachOptionSetterRaisesOptionChangedOncePerRealChange()
+        {
+            var Options = new VSDPOptions();
+            var Raised = new List<string>();
+            VSDPOptionChangedCallback Record = (Name, Old, New) => Raised.Add(Name);
+            VSDPOptions.OptionChanged += Record;
+            try
+            {
+                foreach (PropertyInfo Property in typeof(VSDPOptions).GetProperties().Where(p => p.DeclaringType == typeof(VSDPOptions) && p.CanWrite))
+                {
+                    object Old = Property.GetValue(Options);
+                    object New = Other(Property.PropertyType, Old);
+                    Raised.Clear();
+                    Property.SetValue(Options, New);
+                    Assert.Equal(new[] { Property.Name }, Raised);
+                    Assert.Equal(New, Property.GetValue(Options));
+
+                    // Arrays and lists are compared by reference, so only values are checked for
+                    // being set again unchanged.
+                    if (Property.PropertyType.IsValueType || Property.PropertyType == typeof(string))
+                    {
+                        Raised.Clear();
+                        Property.SetValue(Options, New);
+                        Assert.Empty(Raised);
+                    }
+                }
+            }
+            finally
+            {
+                VSDPOptions.OptionChanged -= Record;
+            }
+        }
+
+        private static object Other(Type Type, object Value)
+        {
+            if (Type == typeof(bool))
+                return !(bool)Value;
+            if (Type == typeof(int))
+                return (int)Value + 1;
+            if (Type == typeof(string))
+                return Value + "Foundation";
+            if (Type.IsEnum)
+            {
+                var Values = Enum.GetValues(Type);
+                return Values.GetValue((Array.IndexOf(Values, Value) + 1) % Values.Length);
+            }
+            return Activator.CreateInstance(Type, Type.IsArray ? new object[] { 0 } : new object[0]);
+        }
+
+        [Fact]
+        public void OptionWrapperStartsAtItsDefaultWithoutDteAndFollowsChanges()
+        {
+            var Options = new VSDPOptions();
+            var Wrapper = VSDPOptions.CreateWrapper("NavigationBarHeight", 120);
+            Assert.Equal(120, Wrapper.Value);
+
+            Options.NavigationBarHeight = 300;
+            Assert.Equal(300, (int)Wrapper);
+        }
+
+        // Command filters
+
+        [Fact]
+        public void CommandTargetHandlesItsCommandsAndPassesTheRestToNext()
+        {
+            var Next = new NextTarget();
+            var Filter = new GoToFilter(null) { Next = Next };
+            Guid Group = Std97;
+
+            Assert.Equal(VSConstants.S_OK, Filter.Exec(ref Group, (uint)VSConstants.VSStd97CmdID.GotoDefn, 0, IntPtr.Zero, IntPtr.Zero));
+            Group = Std2K;
+            Filter.Exec(ref Group, (uint)VSConstants.VSStd97CmdID.GotoDefn, 0, IntPtr.Zero, IntPtr.Zero);
+            Assert.Equal(1, Filter.Handled);
+            Assert.Equal(new[] { (uint)VSConstants.VSStd97CmdID.GotoDefn }, Next.Reached);
+
+            Group = Std97;
+            var Commands = new[] { new OLECMD { cmdID = (uint)VSConstants.VSStd97CmdID.GotoDefn }, new OLECMD { cmdID = (uint)VSConstants.VSStd97CmdID.AddClass } };
+            Assert.Equal(VSConstants.S_OK, Filter.QueryStatus(ref Group, 2, Commands, IntPtr.Zero));
+            Assert.Equal((uint)(OLECMDF.OLECMDF_SUPPORTED | OLECMDF.OLECMDF_ENABLED), Commands[0].cmdf);
+            Assert.Equal(0u, Commands[1].cmdf);
+            Filter.QueryStatus(ref Group, 1, new[] { Commands[1] }, IntPtr.Zero);
+            Assert.Equal(2, Next.Reached.Count);
+
+            Filter.Next = null;
+            Assert.Equal(unchecked((int)0x80040003), Filter.Exec(ref Group, (uint)VSConstants.VSStd97CmdID.AddClass, 0, IntPtr.Zero, IntPtr.Zero));
+        }
+
+        [Fact]
+        public void DocumentListenerQueuesNodesUntilTheFirstViewAndDispatchesToTheirFilters()
+        {
+            var Node = new SourceFile();
+            var Second = new SourceFile();
+            Guid Group = Std97;
+            uint GotoDefn = (uint)VSConstants.VSStd97CmdID.GotoDefn;
+
+            Assert.True(DocumentListener.AddFilter<GoToFilter>());
+            Assert.False(DocumentListener.AddFilter<GoToFilter>());
+            DocumentListener.AddNode(Node);
+            Assert.False(DocumentListener.DispatchMessage(ref Group, GotoDefn, 0, IntPtr.Zero, IntPtr.Zero, FilterTarget.FileNode, Parent: Node));
+
+            // The first view sets the listener up; this filter is for nodes only, so the view is
+            // not asked for anything.
+            new DocumentListener().VsTextViewCreated(null);
+            DocumentListener.AddNode(Second);
+            Assert.True(DocumentListener.DispatchMessage(ref Group, GotoDefn, 0, IntPtr.Zero, IntPtr.Zero, FilterTarget.FileNode, Parent: Node));
+            var Created = DocumentListener.QueryTargetsSupportingCommand(Group, GotoDefn, FilterTarget.FileNode).OfType<GoToFilter>().ToList();
+            Assert.Equal(new HierarchyNode[] { Node, Second }, Created.Select(f => f.Owner));
+            Assert.Equal(new HierarchyNode[] { Node, Second }, Created.Select(f => f.Node));
+            Assert.Equal(new[] { 1, 0 }, Created.Select(f => f.Handled));
+            Assert.False(DocumentListener.DispatchMessage(ref Group, GotoDefn, 0, IntPtr.Zero, IntPtr.Zero, FilterTarget.Project, Parent: Node));
+            Assert.True(DocumentListener.RemoveFilter<GoToFilter>());
+        }
+
+        [Fact]
+        public void FilterWithoutValidConstructorIsRefused()
+        {
+            Assert.Throws<ArgumentException>(() => DocumentListener.AddFilter<NoValidConstructorFilter>());
+        }
+
+        [Fact]
+        public void CommandsOfDifferentSetsDiffer()
+        {
+            VSDPCommand GotoDefn = VSConstants.VSStd97CmdID.GotoDefn;
+
+            Assert.True(GotoDefn == VSConstants.VSStd97CmdID.GotoDefn);
+            Assert.False(GotoDefn == new VSDPCommand(Std2K, (uint)VSConstants.VSStd97CmdID.GotoDefn));
+            Assert.True(GotoDefn.Equals(new VSDPCommand(Std97, (uint)VSConstants.VSStd97CmdID.GotoDefn)));
+        }
+    }
+}

@@ -1,0 +1,54 @@
+using System;
+using System.IO;
+using Microsoft.VisualStudio.Shell;
+using Xunit;
+
+namespace VSDP.Tests
+{
+    /// <summary>
+    /// The host, as Visual Studio would be: it sites a package once, before any test of the
+    /// collection runs, so ServiceProvider.GlobalProvider is set when the project's static state
+    /// (PackageUtils.ErrorHandler, OutputWindow's panes) is first used. Every test class that
+    /// reaches that state joins the collection: [Collection(HostCollection.Name)].
+    /// </summary>
+    public class HostFixture
+    {
+        public readonly VsHost.Host Host = new VsHost.Host();
+
+        public HostFixture()
+        {
+            Host.Load(new HostedPackage());
+        }
+
+        /// <summary>The package the tests' host loads until the project's own package is built.</summary>
+        private class HostedPackage : Package
+        {
+        }
+    }
+
+    [CollectionDefinition(Name)]
+    public class HostCollection : ICollectionFixture<HostFixture>
+    {
+        public const string Name = "Host";
+    }
+
+    public static class ConsoleOutput
+    {
+        /// <summary>Runs Action and returns what it printed on the console.</summary>
+        public static string Of(Action Action)
+        {
+            var Saved = Console.Out;
+            var Writer = new StringWriter();
+            Console.SetOut(Writer);
+            try
+            {
+                Action();
+            }
+            finally
+            {
+                Console.SetOut(Saved);
+            }
+            return Writer.ToString();
+        }
+    }
+}

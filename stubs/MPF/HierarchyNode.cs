@@ -1,16 +1,106 @@
 // Stand-in for the managed project framework's hierarchy nodes (Microsoft.VisualStudio.Project):
-// HierarchyNode, ProjectNode, FileNode, FolderNode, ReferenceNode, ProjectReferenceNode. No
-// registry serves that framework; this keeps the node tree of a project in memory.
+// HierarchyNode, FileNode, FolderNode, the reference container, ReferenceNode and
+// ProjectReferenceNode. No registry serves that framework; this keeps the node tree of a project in
+// memory, each file, folder and reference node over its item of the project file, and answers
+// Visual Studio's IVsUIHierarchy calls from that tree.
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Microsoft.VisualStudio.OLE.Interop;
+using Microsoft.VisualStudio.Project.Automation;
 using Microsoft.VisualStudio.Shell.Interop;
 
 namespace Microsoft.VisualStudio.Project
 {
-    public abstract class HierarchyNode : IVsHierarchy
+    /// <summary>What QueryStatusOnNode reports for a command (the OLECMDF flags).</summary>
+    [Flags]
+    public enum QueryStatusResult
     {
+        NOTSUPPORTED = 0,
+        SUPPORTED = 1,
+        ENABLED = 2,
+        LATCHED = 4,
+        NINCHED = 8,
+        INVISIBLE = 16
+    }
+
+    public abstract class HierarchyNode : IVsUIHierarchy
+    {
+        internal const uint RootId = 0xFFFFFFFE;
+        internal const uint NilId = 0xFFFFFFFF;
+        /// <summary>OLECMDERR_E_NOTSUPPORTED: the node does not handle the command.</summary>
+        internal const int CommandNotSupported = unchecked((int)0x80040100);
+
+        private readonly List<HierarchyNode> Children = new List<HierarchyNode>();
+        private OleServiceProvider _OleServiceProvider;
+
+        protected HierarchyNode()
+        {
+        }
+
+        protected HierarchyNode(ProjectNode Root, ProjectElement Element)
+        {
+            ProjectMgr = Root;
+            ItemNode = Element;
+            ID = Root.NextItemId();
+        }
+
         /// <summary>The project this node belongs to.</summary>
         public virtual ProjectNode ProjectMgr { get; set; }
+        public HierarchyNode Parent { get; private set; }
+        public ProjectElement ItemNode { get; protected set; }
+        public uint ID { get; protected set; }
+
+        /// <summary>The full path of the file or folder this node stands for.</summary>
+        public virtual string Url { get { return ItemNode == null ? null : ItemNode.GetFullPathForElement(); } }
+        public virtual string Caption { get { return Path.GetFileName(Url.TrimEnd('\\', '/')); } }
+
+        public HierarchyNode FirstChild { get { return Children.FirstOrDefault(); } }
+        public HierarchyNode NextSibling
+        {
+            get
+            {
+                if (Parent == null)
+                    return null;
+                int Index = Parent.Children.IndexOf(this);
+                return Index + 1 < Parent.Children.Count ? Parent.Children[Index + 1] : null;
+            }
+        }
+        public IEnumerable<HierarchyNode> AllChildren { get { return Children.ToList(); } }
+
+        /// <summary>The index of the node's icon in the project's ImageHandler list; -1 for none.</summary>
+        public virtual int ImageIndex { get { return -1; } }
+
+        public OleServiceProvider OleServiceProvider
+        {
+            get { return _OleServiceProvider ?? (_OleServiceProvider = new OleServiceProvider()); }
+        }
+
+        public virtual void AddChild(HierarchyNode Node)
+        {
+            if (Node.Parent == this)
+                return;
+            if (Node.Parent != null)
+                Node.Parent.RemoveChild(Node);
+            Node.Parent = this;
+            Children.Add(Node);
+        }
+
+        public virtual void RemoveChild(HierarchyNode Node)
+        {
+            if (Children.Remove(Node))
+                Node.Parent = null;
+        }
+
+        /// <summary>This node and every node under it.</summary>
+        public IEnumerable<HierarchyNode> Descendants()
+        {
+            yield return this;
+            foreach (var Child in Children.ToList())
+                foreach (var Node in Child.Descendants())
+                    yield return Node;
+        }
 
         /// <summary>The automation (EnvDTE) object for this node.</summary>
         public virtual object GetAutomationObject()
@@ -18,24 +108,203 @@ namespace Microsoft.VisualStudio.Project
             return null;
         }
 
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.SetSite(global::Microsoft.VisualStudio.OLE.Interop.IServiceProvider psp) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.GetSite(out global::Microsoft.VisualStudio.OLE.Interop.IServiceProvider ppSP) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.QueryClose(out global::System.Int32 pfCanClose) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.Close() { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.GetGuidProperty(global::System.UInt32 itemid, global::System.Int32 propid, out global::System.Guid pguid) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.SetGuidProperty(global::System.UInt32 itemid, global::System.Int32 propid, ref global::System.Guid rguid) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.GetProperty(global::System.UInt32 itemid, global::System.Int32 propid, out global::System.Object pvar) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.SetProperty(global::System.UInt32 itemid, global::System.Int32 propid, global::System.Object var) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.GetNestedHierarchy(global::System.UInt32 itemid, ref global::System.Guid iidHierarchyNested, out global::System.IntPtr ppHierarchyNested, out global::System.UInt32 pitemidNested) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.GetCanonicalName(global::System.UInt32 itemid, out global::System.String pbstrName) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.ParseCanonicalName(global::System.String pszName, out global::System.UInt32 pitemid) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.Unused0() { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.AdviseHierarchyEvents(global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchyEvents pEventSink, out global::System.UInt32 pdwCookie) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.UnadviseHierarchyEvents(global::System.UInt32 dwCookie) { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.Unused1() { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.Unused2() { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.Unused3() { throw new global::System.NotSupportedException(); }
-        global::System.Int32 global::Microsoft.VisualStudio.Shell.Interop.IVsHierarchy.Unused4() { throw new global::System.NotSupportedException(); }
+        public virtual object GetService(Type type)
+        {
+            return ProjectMgr == null || ProjectMgr.Site == null ? null : ProjectMgr.Site.GetService(type);
+        }
+
+        public virtual int GetGuidProperty(int propid, out Guid guid)
+        {
+            guid = Guid.Empty;
+            return VSConstants.E_NOTIMPL;
+        }
+
+        protected virtual bool CanDeleteItem(__VSDELETEITEMOPERATION deleteOperation)
+        {
+            return false;
+        }
+
+        /// <summary>Takes the node out of the tree and its item out of the project file; with
+        /// DeleteFromStorage (when the node allows it) the file or folder is deleted too.</summary>
+        public virtual void Remove(bool DeleteFromStorage)
+        {
+            if (DeleteFromStorage && !CanDeleteItem(__VSDELETEITEMOPERATION.DELITEMOP_DeleteFromStorage))
+                throw new InvalidOperationException("The item '" + Caption + "' cannot be deleted.");
+            foreach (var Child in Children.ToList())
+                Child.Remove(false);
+            if (ItemNode != null)
+                ItemNode.RemoveFromProjectFile();
+            if (DeleteFromStorage && File.Exists(Url))
+                File.Delete(Url);
+            else if (DeleteFromStorage && Directory.Exists(Url))
+                Directory.Delete(Url, true);
+            if (Parent != null)
+                Parent.RemoveChild(this);
+        }
+
+        protected virtual int QueryStatusOnNode(Guid cmdGroup, uint cmd, IntPtr pCmdText, ref QueryStatusResult result)
+        {
+            return CommandNotSupported;
+        }
+
+        protected virtual int ExecCommandOnNode(Guid cmdGroup, uint cmd, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
+        {
+            return CommandNotSupported;
+        }
+
+        #region IVsUIHierarchy: the host's calls, answered by the node of the item id
+
+        private HierarchyNode NodeOf(uint itemid)
+        {
+            return ProjectMgr == null ? null : ProjectMgr.NodeFromItemId(itemid);
+        }
+
+        public int QueryStatusCommand(uint itemid, ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
+        {
+            var Node = NodeOf(itemid);
+            if (Node == null)
+                return VSConstants.E_INVALIDARG;
+            int Result = VSConstants.S_OK;
+            for (int i = 0; i < cCmds; i++)
+            {
+                var Status = QueryStatusResult.NOTSUPPORTED;
+                Result = Node.QueryStatusOnNode(pguidCmdGroup, prgCmds[i].cmdID, pCmdText, ref Status);
+                prgCmds[i].cmdf = (uint)Status;
+            }
+            return Result;
+        }
+
+        public int ExecCommand(uint itemid, ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
+        {
+            var Node = NodeOf(itemid);
+            return Node == null ? VSConstants.E_INVALIDARG : Node.ExecCommandOnNode(pguidCmdGroup, nCmdID, nCmdexecopt, pvaIn, pvaOut);
+        }
+
+        public int GetProperty(uint itemid, int propid, out object pvar)
+        {
+            pvar = null;
+            var Node = NodeOf(itemid);
+            if (Node == null)
+                return VSConstants.E_INVALIDARG;
+            switch ((__VSHPROPID)propid)
+            {
+                case __VSHPROPID.VSHPROPID_Parent:
+                    pvar = Node.Parent == null ? NilId : Node.Parent.ID;
+                    break;
+                case __VSHPROPID.VSHPROPID_FirstChild:
+                    pvar = Node.FirstChild == null ? NilId : Node.FirstChild.ID;
+                    break;
+                case __VSHPROPID.VSHPROPID_NextSibling:
+                    pvar = Node.NextSibling == null ? NilId : Node.NextSibling.ID;
+                    break;
+                case __VSHPROPID.VSHPROPID_Name:
+                case __VSHPROPID.VSHPROPID_Caption:
+                    pvar = Node.Caption;
+                    break;
+                case __VSHPROPID.VSHPROPID_SaveName:
+                    pvar = Node.Url;
+                    break;
+                case __VSHPROPID.VSHPROPID_ExtObject:
+                    pvar = Node.GetAutomationObject();
+                    break;
+                default:
+                    return VSConstants.E_NOTIMPL;
+            }
+            return VSConstants.S_OK;
+        }
+
+        public int GetGuidProperty(uint itemid, int propid, out Guid pguid)
+        {
+            pguid = Guid.Empty;
+            var Node = NodeOf(itemid);
+            return Node == null ? VSConstants.E_INVALIDARG : Node.GetGuidProperty(propid, out pguid);
+        }
+
+        public int GetCanonicalName(uint itemid, out string pbstrName)
+        {
+            var Node = NodeOf(itemid);
+            pbstrName = Node == null ? null : Node.Url;
+            return Node == null ? VSConstants.E_INVALIDARG : VSConstants.S_OK;
+        }
+
+        public int ParseCanonicalName(string pszName, out uint pitemid)
+        {
+            var Node = ProjectMgr == null ? null : ProjectMgr.FindNodeByPath(pszName);
+            pitemid = Node == null ? NilId : Node.ID;
+            return Node == null ? VSConstants.E_FAIL : VSConstants.S_OK;
+        }
+
+        public virtual int SetSite(Microsoft.VisualStudio.OLE.Interop.IServiceProvider psp) { throw new NotSupportedException(); }
+        public int GetSite(out Microsoft.VisualStudio.OLE.Interop.IServiceProvider ppSP) { throw new NotSupportedException(); }
+        public int QueryClose(out int pfCanClose) { pfCanClose = 1; return VSConstants.S_OK; }
+        public virtual int Close() { return VSConstants.S_OK; }
+        public int SetGuidProperty(uint itemid, int propid, ref Guid rguid) { throw new NotSupportedException(); }
+        public int SetProperty(uint itemid, int propid, object var) { throw new NotSupportedException(); }
+        public int GetNestedHierarchy(uint itemid, ref Guid iidHierarchyNested, out IntPtr ppHierarchyNested, out uint pitemidNested) { ppHierarchyNested = IntPtr.Zero; pitemidNested = NilId; return VSConstants.E_FAIL; }
+        public int AdviseHierarchyEvents(IVsHierarchyEvents pEventSink, out uint pdwCookie) { pdwCookie = 0; return VSConstants.S_OK; }
+        public int UnadviseHierarchyEvents(uint dwCookie) { return VSConstants.S_OK; }
+        public int Unused0() { throw new NotSupportedException(); }
+        public int Unused1() { throw new NotSupportedException(); }
+        public int Unused2() { throw new NotSupportedException(); }
+        public int Unused3() { throw new NotSupportedException(); }
+        public int Unused4() { throw new NotSupportedException(); }
+
+        #endregion
+    }
+
+    /// <summary>Services a node hands out (to automation and to the host) through callbacks that
+    /// create them when first asked.</summary>
+    public class OleServiceProvider : System.IServiceProvider
+    {
+        public delegate object ServiceCreatorCallback(Type serviceType);
+
+        private readonly Dictionary<Type, ServiceCreatorCallback> Creators = new Dictionary<Type, ServiceCreatorCallback>();
+        private readonly Dictionary<Type, object> Created = new Dictionary<Type, object>();
+
+        public void AddService(Type serviceType, ServiceCreatorCallback callback, bool shouldDisposeServiceInstance)
+        {
+            Creators[serviceType] = callback;
+            Created.Remove(serviceType);
+        }
+
+        public object GetService(Type serviceType)
+        {
+            object Service;
+            ServiceCreatorCallback Creator;
+            if (!Created.TryGetValue(serviceType, out Service) && Creators.TryGetValue(serviceType, out Creator))
+                Created[serviceType] = Service = Creator(serviceType);
+            return Service;
+        }
+    }
+
+    public class FileNode : HierarchyNode
+    {
+        public FileNode(ProjectNode root, ProjectElement element)
+            : base(root, element)
+        {
+        }
+
+        public virtual string FileName { get { return Path.GetFileName(Url); } }
+
+        public override object GetAutomationObject()
+        {
+            return new OAFileItem((OAProject)ProjectMgr.GetAutomationObject(), this);
+        }
+    }
+
+    /// <summary>A folder: its item is a Folder item of the file, or a virtual one for a folder
+    /// known only from the files in it.</summary>
+    public class FolderNode : HierarchyNode
+    {
+        public FolderNode(ProjectNode root, string relativePath, ProjectElement element)
+            : base(root, element ?? root.BuildProject.CreateVirtualItem(ProjectFileConstants.Folder, relativePath))
+        {
+        }
+
+        public override object GetAutomationObject()
+        {
+            return new OAFolderItem((OAProject)ProjectMgr.GetAutomationObject(), this);
+        }
     }
 
     public interface IReferenceContainer
@@ -43,28 +312,48 @@ namespace Microsoft.VisualStudio.Project
         IList<ReferenceNode> EnumReferences();
     }
 
-    public abstract class ProjectNode : HierarchyNode
+    /// <summary>The "References" node under the project: it holds the project's reference nodes.</summary>
+    public class ReferenceContainerNode : HierarchyNode, IReferenceContainer
     {
-        public override ProjectNode ProjectMgr { get { return this; } set { } }
+        public ReferenceContainerNode(ProjectNode root)
+            : base(root, null)
+        {
+        }
 
-        public abstract IReferenceContainer GetReferenceContainer();
+        public override string Url { get { return null; } }
+        public override string Caption { get { return "References"; } }
 
-        public abstract string GetProjectProperty(string propertyName, bool resetCache);
-    }
-
-    public class FileNode : HierarchyNode
-    {
-    }
-
-    public class FolderNode : HierarchyNode
-    {
+        public IList<ReferenceNode> EnumReferences()
+        {
+            return AllChildren.OfType<ReferenceNode>().ToList();
+        }
     }
 
     public abstract class ReferenceNode : HierarchyNode
     {
+        protected ReferenceNode(ProjectNode root, ProjectElement element)
+            : base(root, element)
+        {
+        }
+
+        public override object GetAutomationObject()
+        {
+            return new OAReferenceItem((OAProject)ProjectMgr.GetAutomationObject(), this);
+        }
     }
 
+    /// <summary>A ProjectReference item: another project of the solution this one builds against;
+    /// its Url is that project's file.</summary>
     public class ProjectReferenceNode : ReferenceNode
     {
+        public ProjectReferenceNode(ProjectNode root, ProjectElement element)
+            : base(root, element)
+        {
+        }
+
+        public override string Caption
+        {
+            get { return ItemNode.GetMetadata(ProjectFileConstants.Name) ?? Path.GetFileNameWithoutExtension(Url); }
+        }
     }
 }

@@ -207,6 +207,9 @@ namespace Microsoft.VisualStudio.Project
                 case __VSHPROPID.VSHPROPID_ExtObject:
                     pvar = Node.GetAutomationObject();
                     break;
+                case __VSHPROPID.VSHPROPID_ShowProjInSolutionPage:
+                    pvar = ProjectMgr.ShowProjectInSolutionPage;
+                    break;
                 default:
                     return VSConstants.E_NOTIMPL;
             }

@@ -29,7 +29,7 @@ namespace Microsoft.VisualStudio.Project
         Async
     }
 
-    public abstract class ProjectNode : HierarchyNode, IVsGetCfgProvider, IVsComponentUser
+    public abstract class ProjectNode : HierarchyNode, IVsProject, IVsGetCfgProvider, IVsComponentUser
     {
         private uint LastItemId;
         private ConfigProvider _ConfigProvider;
@@ -40,6 +40,7 @@ namespace Microsoft.VisualStudio.Project
         protected ProjectNode()
         {
             ID = RootId;
+            ShowProjectInSolutionPage = true;
             ImageHandler = new ImageHandler();
             FileTemplateProcessor = new TokenProcessor();
         }
@@ -68,6 +69,7 @@ namespace Microsoft.VisualStudio.Project
         public bool CanProjectDeleteItems { get; set; }
         public bool CanFileNodesHaveChilds { get; set; }
         public bool SupportsProjectDesigner { get; set; }
+        /// <summary>Whether the component selector lists this project (VSHPROPID_ShowProjInSolutionPage).</summary>
         public bool ShowProjectInSolutionPage { get; set; }
 
         /// <summary>The configuration GetProjectProperty evaluates for; set by a build.</summary>
@@ -358,6 +360,52 @@ namespace Microsoft.VisualStudio.Project
                 pdwPriority[0] = Node == null ? VSDOCUMENTPRIORITY.DP_Unsupported : VSDOCUMENTPRIORITY.DP_Standard;
             return VSConstants.S_OK;
         }
+
+        /// <summary>IVsProject: Add New Item (VSADDITEMOP_CLONEFILE: the template, filled through
+        /// AddFileFromTemplate, becomes pszItemName in the folder of itemidLoc) and Add Existing Item
+        /// (VSADDITEMOP_OPENFILE: each file is copied into that folder unless already there).</summary>
+        public int AddItem(uint itemidLoc, VSADDITEMOPERATION dwAddItemOperation, string pszItemName, uint cFilesToOpen, string[] rgpszFilesToOpen, IntPtr hwndDlgOwner, VSADDRESULT[] pResult)
+        {
+            var Parent = NodeFromItemId(itemidLoc);
+            if (Parent == null || (Parent != this && !(Parent is FolderNode)))
+                return VSConstants.E_INVALIDARG;
+            string Folder = Parent == this ? ProjectFolder : Parent.Url;
+            var Targets = new List<string>();
+            if (dwAddItemOperation == VSADDITEMOPERATION.VSADDITEMOP_CLONEFILE)
+            {
+                string Target = Path.Combine(Folder, pszItemName);
+                AddFileFromTemplate(rgpszFilesToOpen[0], Target);
+                Targets.Add(Target);
+            }
+            else if (dwAddItemOperation == VSADDITEMOPERATION.VSADDITEMOP_OPENFILE)
+            {
+                for (int i = 0; i < cFilesToOpen; i++)
+                {
+                    string Target = Path.Combine(Folder, Path.GetFileName(rgpszFilesToOpen[i]));
+                    if (!String.Equals(Path.GetFullPath(rgpszFilesToOpen[i]), Path.GetFullPath(Target), StringComparison.OrdinalIgnoreCase))
+                        File.Copy(rgpszFilesToOpen[i], Target, true);
+                    Targets.Add(Target);
+                }
+            }
+            else
+                return VSConstants.E_NOTIMPL;
+            foreach (string Target in Targets)
+                Parent.AddChild(CreateFileNode(Target));
+            if (pResult != null && pResult.Length > 0)
+                pResult[0] = VSADDRESULT.ADDRESULT_Success;
+            return VSConstants.S_OK;
+        }
+
+        public int GetMkDocument(uint itemid, out string pbstrMkDocument)
+        {
+            var Node = NodeFromItemId(itemid);
+            pbstrMkDocument = Node == null ? null : Node.Url;
+            return Node == null ? VSConstants.E_INVALIDARG : VSConstants.S_OK;
+        }
+
+        public int OpenItem(uint itemid, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame) { throw new NotSupportedException(); }
+        public int GetItemContext(uint itemid, out Microsoft.VisualStudio.OLE.Interop.IServiceProvider ppSP) { throw new NotSupportedException(); }
+        public int GenerateUniqueItemName(uint itemidLoc, string pszExt, string pszSuggestedRoot, out string pbstrItemName) { throw new NotSupportedException(); }
 
         #endregion
 

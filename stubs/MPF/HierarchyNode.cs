@@ -49,7 +49,7 @@ namespace Microsoft.VisualStudio.Project
         /// <summary>The project this node belongs to.</summary>
         public virtual ProjectNode ProjectMgr { get; set; }
         public HierarchyNode Parent { get; private set; }
-        public ProjectElement ItemNode { get; protected set; }
+        public ProjectElement ItemNode { get; protected internal set; }
         public uint ID { get; protected set; }
 
         /// <summary>The full path of the file or folder this node stands for.</summary>

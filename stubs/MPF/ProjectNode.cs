@@ -255,9 +255,11 @@ namespace Microsoft.VisualStudio.Project
             {
                 Sofar += Part + "\\";
                 var Folder = Parent.AllChildren.OfType<FolderNode>().FirstOrDefault(f => String.Equals(f.Caption, Part, StringComparison.OrdinalIgnoreCase));
+                bool Last = Sofar.Length == Relative.TrimEnd('\\').Length + 1;
+                if (Folder != null && Last && element != null)
+                    Folder.ItemNode = element;
                 if (Folder == null)
                 {
-                    bool Last = Sofar.Length == Relative.TrimEnd('\\').Length + 1;
                     var Item = Last ? element : null;
                     if (Item == null && !Loading)
                     {

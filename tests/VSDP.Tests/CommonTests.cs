@@ -69,8 +69,18 @@ namespace VSDP.Tests
             }
         }
 
+        private class Project : ProjectNode
+        {
+            public override Guid ProjectGuid { get { return Guid.Empty; } }
+        }
+
         private class SourceFile : FileNode
         {
+            private static readonly Project Root = new Project();
+
+            public SourceFile() : base(Root, null)
+            {
+            }
         }
 
         // Options

@@ -48,7 +48,7 @@ namespace Calvenex.VSDP.Parser
         {
             get
             {
-                return Parser.StatementType.Alias;
+                return StatementType.Alias;
             }
         }
         public override string ToString()

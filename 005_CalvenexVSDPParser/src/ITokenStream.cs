@@ -4,7 +4,7 @@ using System.Linq;
 
 namespace Calvenex.VSDP.Parser
 {
-	public interface ITokenStream
+	public partial interface ITokenStream
 	{
 		Token LookAhead(int Amount, bool SkipComments = true);
 		Token Peek(bool SkipComments = true);
@@ -82,14 +82,14 @@ namespace Calvenex.VSDP.Parser
 						return new Token(TokenType.EndOfFile, PackageUtils.ScopeSpan.Empty);
 					else if (Index == Count)
 					{
-						string text = this[0].Location.GetFullText();
+						PackageUtils.ScopeStringBuffer text = this[0].Location.GetFullText();
 						int start = this[this.Count - 1].Location.End;
 
 						return new Token(TokenType.EndOfFile, new PackageUtils.UntrackedScopeSpan(text, start, start));
 					}
 					else if (Index == -1)
 					{
-						string text = this[0].Location.GetFullText();
+						PackageUtils.ScopeStringBuffer text = this[0].Location.GetFullText();
 						int start = this[0].Location.Start;
 
 						return new Token(TokenType.EndOfFile, new PackageUtils.UntrackedScopeSpan(text, start, start));

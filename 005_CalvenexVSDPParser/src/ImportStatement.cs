@@ -13,9 +13,9 @@ namespace Calvenex.VSDP.Parser
 		{
 			get
 			{
-				// A Normal import marked static is reported as Explicit; the stored value stays
-				// Normal, so the setter and getter can differ.
-				if(_ImportType == ImportType.Normal && Modifiers.ContainsFlag(Modifier.Static))
+				// An Implicit import marked static is reported as Explicit; the stored value stays
+				// Implicit, so the setter and getter can differ.
+				if(_ImportType == ImportType.Implicit && Modifiers.ContainsFlag(Modifier.Static))
 					return ImportType.Explicit;
 				return _ImportType;
 			}

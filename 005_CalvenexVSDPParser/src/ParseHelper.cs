@@ -107,6 +107,84 @@ namespace Calvenex.VSDP.Parser
 			return new TokenStreamSegment(Stream.Stream, Stream.Start + start, (Stream.Count - start));
 		}
 
+		/// <summary>
+		/// The text twin of Match: returns the index of the bracket that pairs with the one at
+		/// Position, searching forward from an opener (or ':') and backward from a closer, or -1
+		/// when there is none.
+		/// </summary>
+		public static int GetMatchingBrace(string Text, int Position)
+		{
+			char delimiter = GetMatchingDelimiter(Text[Position]);
+
+			int direction = IsClosingBrace(Text[Position]) == true ? -1 : 1;
+
+			for (int i = Position + direction; i >= 0 && i < Text.Length; i += direction)
+			{
+				char current = Text[i];
+
+				if (current == delimiter)
+					return i;
+
+				// A nested brace that opens against the search direction is skipped as a whole.
+				if (IsBraceExcludingAttribute(current) && IsClosingBrace(current) != (direction > 0))
+				{
+					if ((i = GetMatchingBrace(Text, i)) == -1)
+						return -1;
+				}
+			}
+
+			return -1;
+		}
+
+		/// <summary>
+		/// Returns the bare symbol name of a name as ReadQualifiedIdentifier writes it: template
+		/// arguments, '*' and '&', bracket suffixes and type-constructor wrappers such as
+		/// "const(...)" are taken off, so "const(Foo!(int))*" gives "Foo". Dots are kept.
+		/// </summary>
+		public static string GetRealName(string Name)
+		{
+			string result = "";
+
+			for (int i = 0; i < Name.Length; ++i)
+			{
+				char current = Name[i];
+
+				if (char.IsLetterOrDigit(current) || current == '_' || current == '.')
+					result += current;
+				else if (current == '!')
+				{
+					// A template argument is either a bracketed list or a single token.
+					if (i + 1 < Name.Length && Name[i + 1] == '(')
+					{
+						if ((i = GetMatchingBrace(Name, i + 1)) == -1)
+							break;
+					}
+					else
+						while (i + 1 < Name.Length && (char.IsLetterOrDigit(Name[i + 1]) || Name[i + 1] == '_'))
+							++i;
+				}
+				else if (current == '(' || current == '[' || current == '{')
+				{
+					int end = GetMatchingBrace(Name, i);
+
+					if (end == -1)
+						break;
+
+					// A type constructor such as const(T) stands for the type inside it.
+					string wrapper = result.Substring(result.LastIndexOf('.') + 1);
+
+					if (current == '(' && BasicIdentifiers.TypeModifiers.Contains(wrapper))
+						result = result.Substring(0, result.Length - wrapper.Length) + GetRealName(Name.Substring(i + 1, end - i - 1));
+
+					i = end;
+				}
+				else if (char.IsWhiteSpace(current) && result.Length != 0)
+					break;
+			}
+
+			return result;
+		}
+
 		public static bool IsTokenNesting(Token Token)
 		{
 			bool isOpen;
@@ -397,7 +475,6 @@ namespace Calvenex.VSDP.Parser
 			switch (ValueAppending)
 			{
 				case Modifier.None:
-				case Modifier.Auto:
 				case Modifier.Const:
 				case Modifier.Export:
 				case Modifier.Static:
@@ -457,7 +534,6 @@ namespace Calvenex.VSDP.Parser
 			switch (Modifier)
 			{
 				case Modifier.None:
-				case Modifier.Auto:
 				case Modifier.Const:
 				case Modifier.Export:
 				case Modifier.Static:

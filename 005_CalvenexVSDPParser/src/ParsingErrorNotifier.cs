@@ -49,7 +49,7 @@ namespace Calvenex.VSDP.Parser
 			if (ParseErrorHandler != null)
 				ParseErrorHandler(null, Span, Description);
 
-			PackageUtils.Error Error = new Error(Span, ModulePath, Description, ErrorType.Error, TaskErrorCategory.Error);
+			PackageUtils.Error Error = new Error(Span, ModulePath, Description, ErrorType.Parsing, TaskErrorCategory.Error);
 			return ErrorHandler.AddError(Error);
 		}
 
@@ -60,7 +60,7 @@ namespace Calvenex.VSDP.Parser
 				ParseErrorHandler(Module, Span, Description);
 
 			// A null Module gives the error no file path.
-			PackageUtils.Error Error = new Error(Span, Module == null ? null : Module.FilePath, Description, ErrorType.Error, TaskErrorCategory.Error);
+			PackageUtils.Error Error = new Error(Span, Module == null ? null : Module.FilePath, Description, ErrorType.Parsing, TaskErrorCategory.Error);
 			return ErrorHandler.AddError(Error);
 		}
 	}

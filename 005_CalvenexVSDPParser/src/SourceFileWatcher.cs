@@ -18,7 +18,7 @@ namespace Calvenex.VSDP.Parser
 		/// </summary>
 		public static void Initialize()
 		{
-			DTE dte = (DTE)Package.GetGlobalService(typeof(SDTE));
+			DTE dte = (DTE)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(SDTE));
 
 			if (string.IsNullOrWhiteSpace(dte.Solution.FullName))
 				return;

@@ -132,7 +132,7 @@ namespace Calvenex.VSDP.Parser
             IsDocumentationLoaded = true;
             if (string.IsNullOrWhiteSpace(DocumentationText))
                 return;
-            _Documentation = Parser.Documentation.Parse(DocumentationText);
+            _Documentation = Documentation.Parse(DocumentationText);
         }
 
         /// <summary>
@@ -166,21 +166,21 @@ namespace Calvenex.VSDP.Parser
         {
             switch (StatementType)
             {
-                case Parser.StatementType.Expression:
-                case Parser.StatementType.Module:
-                case Parser.StatementType.If:
-                case Parser.StatementType.Assembly:
-                case Parser.StatementType.Empty:
+                case StatementType.Expression:
+                case StatementType.Module:
+                case StatementType.If:
+                case StatementType.Assembly:
+                case StatementType.Empty:
                     return null;
-                case Parser.StatementType.Import:
+                case StatementType.Import:
                     return ((ImportStatement)this).ModuleImported.Identifier;
-                case Parser.StatementType.Alias:
+                case StatementType.Alias:
                     return ((AliasStatement)this).Renamed;
-                case Parser.StatementType.Method:
+                case StatementType.Method:
                     return ((MethodDeclarationStatement)this).Name;
-                case Parser.StatementType.Type:
+                case StatementType.Type:
                     return ((TypeDeclarationStatement)this).TypeName;
-                case Parser.StatementType.Variable:
+                case StatementType.Variable:
                     var Variable = (VariableDeclarationStatement)this;
                     if (string.IsNullOrWhiteSpace(Variable.Name.Identifier))
                         return Variable.Type.Identifier;
@@ -196,7 +196,7 @@ namespace Calvenex.VSDP.Parser
     {
         public override StatementType StatementType 
         { 
-            get { return Parser.StatementType.Assembly; } 
+            get { return StatementType.Assembly; } 
         }
 
         public override string ToString()
@@ -243,7 +243,7 @@ namespace Calvenex.VSDP.Parser
 
         public override StatementType StatementType
         {
-            get { return Parser.StatementType.Method; }
+            get { return StatementType.Method; }
         }
 
         private Reference _Name;

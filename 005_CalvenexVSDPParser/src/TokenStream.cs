@@ -6,7 +6,7 @@ using System.Linq;
 namespace Calvenex.VSDP.Parser {
 
     [Serializable]
-    public sealed class TokenStream : ITokenStream {
+    public sealed class TokenStream : IList<Token> {
         [NonSerialized]
         private Token[] Tokens;
 

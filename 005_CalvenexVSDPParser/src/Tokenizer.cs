@@ -282,6 +282,40 @@ namespace Calvenex.VSDP.Parser
             }
         }
 
+        /// <summary>
+        /// Returns the index of the last character of the comment at Start: the line break ending
+        /// a // comment, or the closing slash of /* */ and of nesting /+ +/. Returns -1 when it is
+        /// not closed.
+        /// </summary>
+        private static int GetCommentEndPos(string Text, int Start)
+        {
+            char Kind = Text[Start + 1];
+            if (Kind == '/')
+                return Text.IndexOf('\n', Start + 2);
+            if (Kind == '*')
+            {
+                int Close = Text.IndexOf("*/", Start + 2, StringComparison.Ordinal);
+                return Close == -1 ? -1 : Close + 1;
+            }
+            int Depth = 0;
+            for (int x = Start + 2; x < Text.Length - 1; x++)
+            {
+                if (Text[x] == '/' && Text[x + 1] == '+')
+                {
+                    Depth++;
+                    x++;
+                }
+                else if (Text[x] == '+' && Text[x + 1] == '/')
+                {
+                    if (Depth == 0)
+                        return x + 1;
+                    Depth--;
+                    x++;
+                }
+            }
+            return -1;
+        }
+
         private static void NotifyError(int Index, string Description, string FilePath, string Text)
         {
             ParsingErrorNotifier.NotifyError(FilePath, new PackageUtils.UntrackedScopeSpan(new PackageUtils.ScopeStringBuffer(Text), Index, Index + 1), Description);

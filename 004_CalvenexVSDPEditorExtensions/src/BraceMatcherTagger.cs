@@ -67,14 +67,14 @@ namespace Calvenex.VSDP.EditorExtensions
 				Point=Point.TranslateTo(spans[0].Snapshot, PointTrackingMode.Positive);
 			// A caret right after a closing brace still highlights it, e.g. "f(x)|" checks the
 			// ')'.
-			if (!Point.GetChar().IsBrace() && Point.Position > 0)
+			if (!ParseHelper.IsBrace(Point.GetChar()) && Point.Position > 0)
 				Point-=1;
-			if (!Point.GetChar().IsBrace())
+			if (!ParseHelper.IsBrace(Point.GetChar()))
 				yield break;
-			var Prefix = Point.GetChar().GetMatchingDelimiter();
+			var Prefix = ParseHelper.GetMatchingDelimiter(Point.GetChar());
 		  // The match is searched in the full snapshot text; -1 means no partner, so nothing is
 		  // marked.
-		  int Index = Point.Snapshot.GetText().GetMatchingBrace(Point.Position);
+		  int Index = ParseHelper.GetMatchingBrace(Point.Snapshot.GetText(), Point.Position);
 			if (Index == -1)
 				yield break;
 			yield return new TagSpan<TextMarkerTag>(new SnapshotSpan(Point.Snapshot, Index, 1),new TextMarkerTag("blue"));

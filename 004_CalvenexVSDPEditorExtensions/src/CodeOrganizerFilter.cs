@@ -51,7 +51,7 @@ namespace Calvenex.VSDP.EditorExtensions
 
         protected override FilterTarget AllowedTargets
         {
-            get { return FilterTarget.Editor; }
+            get { return FilterTarget.FileTextView; }
         }
 
         protected override int HandleCommand(VSDPCommand Command, uint CommandOptions, IntPtr Input, IntPtr Output)

@@ -1,7 +1,6 @@
 using System;
 using VSDP.Common;
 using Microsoft.VisualStudio.Language.Intellisense;
-using Microsoft.VisualStudio.VSCommon;
 using Microsoft.VisualStudio.Editor;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Text.Editor;
@@ -38,7 +37,7 @@ namespace Calvenex.VSDP.EditorExtensions
 		{
 			get
 			{
-				return FilterTarget.CompletionController;
+				return FilterTarget.FileTextView;
 			}
 		}
 

@@ -3,10 +3,9 @@ using System.Collections.Generic;
 using System.Linq;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
-using Microsoft.VisualStudio.Text.Editing;
 using Calvenex.VSDP.Parser;
+using ParserTokenType = Calvenex.VSDP.Parser.TokenType;
 using VSProject = Microsoft.VisualStudio.Project;
-using System.Extensions;
 using System.IO;
 using System.Text.RegularExpressions;
 
@@ -84,11 +83,10 @@ namespace Calvenex.VSDP.EditorExtensions
 		{
 			switch (Statement.StatementType)
 			{
-				case StatementType.Declaration:
-				case StatementType.TemplateDeclaration:
+				case StatementType.Type:
 					return CompletionTypes.Type;
 
-				case StatementType.Function:
+				case StatementType.Method:
 					return CompletionTypes.Method;
 
 				case StatementType.Variable:
@@ -102,7 +100,7 @@ namespace Calvenex.VSDP.EditorExtensions
 		public CompletionSource(CompletionSourceProvider Provider, ITextBuffer Buffer)
 		{
 			this.Buffer = Buffer;
-			Module = FileScopeManager.GetScope(Buffer.GetFilePath(), ParseStyle.Semantic);
+			Module = FileScopeManager.GetScope(Buffer.GetFilePath(), ParseStyle.Full);
 			this.Provider = Provider;
 
 			// Get the parser associated with the current view
@@ -185,7 +183,7 @@ namespace Calvenex.VSDP.EditorExtensions
                     {
                         Token Current = TextSegment.Current();
 
-                        if (Current.TokenType == TokenType.Symbol && new string[] { ";", "}", "{", "[", "(", ":", "=" }.Contains(Current.Value))
+                        if (Current.TokenType == ParserTokenType.Symbol && new string[] { ";", "}", "{", "[", "(", ":", "=" }.Contains(Current.Value))
                         {
                             TextSegment.Advance();
                             break;
@@ -246,7 +244,7 @@ namespace Calvenex.VSDP.EditorExtensions
 			// Any 'import' keyword in the expression segment switches to module and package
 			// completion and suppresses every other kind, including assembly instructions already
 			// yielded above.
-			if (Stream.Any(t => t.TokenType == TokenType.Keyword && t.Value == "import"))
+			if (Stream.Any(t => t.TokenType == ParserTokenType.Keyword && t.Value == "import"))
 			{
 			    // Get import completions in an 'import' statement
 			    foreach (Completion I in GetImports(Stream, Scope))
@@ -261,17 +259,17 @@ namespace Calvenex.VSDP.EditorExtensions
 			Token PrevToken = Stream.Count > 1 ? Stream[Stream.Count - 2] : null;
 
 			// Make sure we aren't in a declaration (e.g. int var. or int var.member)
-			if (CurrentToken.TokenTypeOrDefault() == TokenType.Identifier && PrevToken != null &&
-				(PrevToken.TokenType == TokenType.Identifier || BasicIdentifiers.ObjectDeclarations.Contains(PrevToken.Value)))
+			if (CurrentToken.TokenTypeOrDefault() == ParserTokenType.Identifier && PrevToken != null &&
+				(PrevToken.TokenType == ParserTokenType.Identifier || BasicIdentifiers.ObjectDeclarations.Contains(PrevToken.Value)))
 			{
 				yield break;
 			}
 
 			// If we're inside of a member expression (typeof(obj).identifier or (expression).identifier)
 			else if (PrevToken.IsSymbolWithValue(".") || CurrentToken.IsSymbolWithValue(".") ||
-				(CurrentToken.TokenTypeOrDefault() == TokenType.Identifier && PrevToken.IsSymbolWithValue(".")))
+				(CurrentToken.TokenTypeOrDefault() == ParserTokenType.Identifier && PrevToken.IsSymbolWithValue(".")))
 			{
-				TokenType Last = PrevToken.TokenTypeOrDefault();
+				var Last = PrevToken.TokenTypeOrDefault();
 				
 				PackageUtils.ScopeSpan LastSpan;
 				// The qualified name ends on the token before the dot: two back from the end when
@@ -520,7 +518,7 @@ namespace Calvenex.VSDP.EditorExtensions
 		private static IEnumerable<Completion> GetImports(TokenStreamSegment Stream, IScope Scope)
 		{
 			// Consume the 'import' token
-			Stream.ReadUntilMatch(new string[] { "import" }, TokenType.Keyword, 1, false).EatValues();
+			Stream.ReadUntilMatch(new string[] { "import" }, ParserTokenType.Keyword, 1, false).EatValues();
 			
 			// Advance past the '.'
 			Stream.Advance();

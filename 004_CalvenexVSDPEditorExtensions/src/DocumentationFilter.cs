@@ -32,7 +32,7 @@ namespace Calvenex.VSDP.EditorExtensions
 		private DocumentationFilter(IWpfTextView View)
 		{
 			this.View = View;
-			this.ActiveFile = FileScopeManager.GetScope(View.TextBuffer.GetFilePath());
+			this.ActiveFile = FileScopeManager.GetScope(View.TextBuffer.GetFilePath(), ParseStyle.Full);
 			this.Parser = ParseManager.GetParser(View.TextBuffer);
 		}
 
@@ -133,7 +133,7 @@ namespace Calvenex.VSDP.EditorExtensions
 				{
 					// For a type declaration the statement is itself the owning type; otherwise
 					// the enclosing type is used.
-					var OwningType = Statement.StatementType == StatementType.TypeDeclaration ? (TypeDeclarationStatement)Statement : Statement.Scope.GetTypeOwning();
+					var OwningType = Statement.StatementType == StatementType.Type ? (TypeDeclarationStatement)Statement : Statement.Scope.GetTypeOwning();
 					var OrigName = Statement.GetName();
 
 					foreach (var Base in OwningType.GetAllBases())
@@ -172,7 +172,7 @@ namespace Calvenex.VSDP.EditorExtensions
 
 		protected override FilterTarget AllowedTargets
 		{
-			get { return FilterTarget.TextView; }
+			get { return FilterTarget.FileTextView; }
 		}
 
 		/// <summary>
@@ -359,7 +359,7 @@ namespace Calvenex.VSDP.EditorExtensions
 
 					if (Statement != null)
 					{
-						if (Statement.StatementType == StatementType.VariableDeclaration || (Statement.StatementType == StatementType.FunctionDeclaration && Statement.Modifiers.ContainsFlag(Modifier.Property)))
+						if (Statement.StatementType == StatementType.Variable || (Statement.StatementType == StatementType.Method && Statement.Modifiers.ContainsFlag(Modifier.Property)))
 						{
 							// Continuation lines of the borrowed text get two tabs so they line up
 							// under the entry.
@@ -409,7 +409,6 @@ namespace Calvenex.VSDP.EditorExtensions
 			var Target = Tokens.CalculateClosestTokenIndex(Point.Position, EstimateType.Previous);
 			Tokens.Position = Target;
 
-			Tokens.SkipTokens(TokenType.Whitespace, 1);
 			return ActiveFile.GetStatementAtPoint(Tokens.Current().Location.Start - 1);
 		}
 
@@ -423,7 +422,6 @@ namespace Calvenex.VSDP.EditorExtensions
 			var Target = Tokens.CalculateClosestTokenIndex(Point.Position, EstimateType.Closest);
 			Tokens.Position = Target;
 
-			Tokens.SkipTokens(TokenType.Whitespace, 1);
 			return ActiveFile.GetStatementAtPoint(Tokens.Current().Location.End);
 		}
 

@@ -36,11 +36,11 @@ namespace Calvenex.VSDP.EditorExtensions
             {
                 case StatementType.Variable:
                     return (Statement as VariableDeclarationStatement).Name.Span;
-                case StatementType.TypeDeclaration:
+                case StatementType.Type:
                     return (Statement as TypeDeclarationStatement).TypeName.Span;
-                case StatementType.MethodDeclaration:
+                case StatementType.Method:
                     return (Statement as MethodDeclarationStatement).Name.Span;
-                case StatementType.AliasDeclaration:
+                case StatementType.Alias:
                     return (Statement as AliasStatement).Renamed.Span;
                 case StatementType.Expression:
                     return null;

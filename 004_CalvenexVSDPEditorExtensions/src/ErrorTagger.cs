@@ -43,7 +43,7 @@ namespace Calvenex.VSDP.EditorExtensions
 			{
 				// The error list is fetched once per requested span, so each span sees the latest
 				// errors for the module's file.
-				var Errors=ErrorHandler.GetErrors(ErrorType.Syntax, this.Parser.Module.FilePath);
+				var Errors=ErrorHandler.GetErrors(ErrorType.Parsing, this.Parser.Module.FilePath);
         
 				foreach (var Error in Errors)
 				{

@@ -24,12 +24,12 @@ namespace Calvenex.VSDP.EditorExtensions
 		{
 			this.View = View;
 			this.Services = Services;
-			this.Module = FileScopeManager.GetScope(View.TextBuffer.GetFilePath());
+			this.Module = FileScopeManager.GetScope(View.TextBuffer.GetFilePath(), ParseStyle.Full);
 		}
 
 		protected override FilterTarget AllowedTargets
 		{
-			get { return FilterTarget.TextView; }
+			get { return FilterTarget.FileTextView; }
 		}
 
 		protected override int HandleCommand(VSDPCommand Command, uint CommandOptions, IntPtr Input, IntPtr Output)

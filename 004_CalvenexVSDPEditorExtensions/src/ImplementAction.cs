@@ -142,16 +142,16 @@ namespace Calvenex.VSDP.EditorExtensions
             // Takes interface methods that aren't final, and abstract methods of any type. The &&
             // binds tighter than ||, so the final test applies only to interfaces.
             foreach (MethodDeclarationStatement Method in TypeToImplement.Scope.GetStatements(c =>
-                c.StatementType == StatementType.MethodDeclaration &&
+                c.StatementType == StatementType.Method &&
                 (TypeToImplement.DeclarationType == ObjectDeclarationType.Interface &&
                 !c.Modifiers.HasFlag(Modifier.Final) ||
-                c.Modifiers.HasFlag(Modifier.Abstract))))
+                c.Modifiers.HasFlag(Modifier.Abstract)), false))
             {
                 // Methods already overridden by name are skipped; overloads with the same name
                 // count as implemented too.
                 if (TypeImplementing.Scope.GetStatements(c =>
-                    c.StatementType == StatementType.MethodDeclaration &&
-                    c.Modifiers.HasFlag(Modifier.Override)).Any(c =>
+                    c.StatementType == StatementType.Method &&
+                    c.Modifiers.HasFlag(Modifier.Override), false).Any(c =>
                         ((MethodDeclarationStatement)c).Name.Identifier == Method.Name.Identifier))
                 {
                     continue;

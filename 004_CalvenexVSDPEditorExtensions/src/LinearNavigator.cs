@@ -43,7 +43,7 @@ namespace Calvenex.VSDP.EditorExtensions
     protected override void PopulateControl()
     {
       double Width=Element.RenderSize.Width;
-      EnvDTE.DTE DTE=(EnvDTE.DTE)Package.GetGlobalService(typeof(Microsoft.VisualStudio.Shell.Interop.SDTE));
+      EnvDTE.DTE DTE=(EnvDTE.DTE)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(Microsoft.VisualStudio.Shell.Interop.SDTE));
       // The width of the first document window wins; without one the bar keeps its own rendered
       // width.
       foreach (EnvDTE.Window Win in DTE.Windows)
@@ -61,12 +61,12 @@ namespace Calvenex.VSDP.EditorExtensions
       this.MemberList.Items.Clear();
       this.MemberList.Width=Width/2;
       // Functions, variables and templates from every nesting level.
-      foreach (var Statement in ((Scope)this.Parser.Module).GetStatements(c => c.StatementType==StatementType.Function || c.StatementType==StatementType.Variable || c.StatementType==StatementType.Template, true))
+      foreach (var Statement in ((Scope)this.Parser.Module).GetStatements(c => c.StatementType==StatementType.Method || c.StatementType==StatementType.Variable || c.Modifiers.ContainsFlag(Modifier.Template), true))
       {
         var DScope=Statement.Scope.GetDeclarationScope();
         // Members inside a template are left out; the template itself stays listed because it is
         // its own scope's statement.
-        if (DScope.ScopeStatement==Statement || DScope.ScopeStatement.StatementType!=StatementType.Template)
+        if (DScope.ScopeStatement==Statement || !DScope.ScopeStatement.Modifiers.ContainsFlag(Modifier.Template))
         {
           var Panel=GetPanel(Statement, MemberList.FontSize);
           MemberElements.Add(Panel);
@@ -75,7 +75,7 @@ namespace Calvenex.VSDP.EditorExtensions
       }
       TypeList.Items.Clear();
       TypeList.Width=Width/2;
-      foreach (var Child in ((Scope)this.Parser.Module).GetScopes(c => c.ScopeStatement.StatementType==StatementType.TypeDeclaration))
+      foreach (var Child in ((Scope)this.Parser.Module).GetScopes(c => c.ScopeStatement.StatementType==StatementType.Type, ChildSearchStyle.All))
       {
         var Panel=GetPanel(Child.ScopeStatement, TypeList.FontSize);
         TypeElements.Add(Panel);

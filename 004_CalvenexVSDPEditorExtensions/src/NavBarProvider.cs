@@ -32,8 +32,8 @@ namespace Calvenex.VSDP.EditorExtensions
             // afterwards.
             switch (NavStyle.Value)
             {
-                case NavigationStyle.Disabled:
-                    // Disabled returns null, so no navigation margin is added to this view.
+                case NavigationStyle.None:
+                    // None returns null, so no navigation margin is added to this view.
                     return null;
                 case NavigationStyle.Linear:
                     create = () => new LinearNavigator(wpfTextViewHost.TextView);

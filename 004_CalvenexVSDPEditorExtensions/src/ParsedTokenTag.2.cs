@@ -9,7 +9,7 @@ namespace Calvenex.VSDP.EditorExtensions
     /// Tag that links a span of text to its parsed statement and scope.
     /// </summary>
     [Export(typeof(ITag))]
-    public class ParsedTokenTag : ITag
+    public partial class ParsedTokenTag : ITag
     {
         private IStatement _Statement;
         public IStatement Statement { get { return _Statement; } }
@@ -31,9 +31,12 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             _Statement = Statement;
             _Scope = Scope;
+            RelatedToken = Statement;
+            this.IsStatement = IsStatement;
+            BeginScope = Scope;
 
-            // A true IsStatement makes the tag a statement token, and false makes it an indicator.
-            TokenType = IsStatement ? TokenType.Statement : TokenType.Indicator;     
+            // A true IsStatement makes the tag a statement token, and false makes it a scope.
+            TokenType = IsStatement ? TokenType.Statement : TokenType.Scope;     
         }
 
     }    

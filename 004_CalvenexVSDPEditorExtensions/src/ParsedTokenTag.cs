@@ -7,17 +7,11 @@ namespace Calvenex.VSDP.EditorExtensions
     /// Tag attached to parsed text; a statement tag has no scope, a scope tag carries the scope
     /// that begins there.
     /// </summary>
-    public class ParsedTokenTag : ITag
+    public partial class ParsedTokenTag : ITag
     {
         public IStatement RelatedToken { get; set; }
         public bool IsStatement { get; set; }
 
-        public ParsedTokenTag(IStatement Statement, IScope BeginScope, bool IsStatement)
-        {
-            this.RelatedToken = Statement;
-            this.IsStatement = IsStatement;
-            this.BeginScope = BeginScope;
-        }
         /// <summary>
         /// True whenever no scope was given, which is the case for every statement tag.
         /// </summary>

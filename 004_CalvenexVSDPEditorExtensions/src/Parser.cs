@@ -82,7 +82,7 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             this.Buffer = Buffer;
             var File = Path.GetFullPath(((ITextDocument)Buffer.Properties[typeof(ITextDocument)]).FilePath).ToLower();
-            this.Scope = FileScopeManager.GetScope(File, ParseStyle.TopLevel);
+            this.Scope = FileScopeManager.GetScope(File, ParseStyle.Identifiers);
             this.Buffer.Changed += Buffer_Changed;
         }
 
@@ -154,7 +154,7 @@ namespace Calvenex.VSDP.EditorExtensions
             {
                 lock (SyncLock)
                 {
-                    FileScopeManager.ReparseScope(Module, ParseStyle.TopLevel);
+                    FileScopeManager.ReparseScope(Module, ParseStyle.Identifiers);
                     if (br != null)
                         br(Scope);
                 }
@@ -182,7 +182,7 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             if (!Scope.Span.Contains(span))
                 return;
-            var expression = Scope.GetScopes(new Func<IScope, bool>((c) => c.Span.Intersects(span)), ChildSearchStyle.Recursive);
+            var expression = Scope.GetScopes(new Func<IScope, bool>((c) => c.Span.Intersects(span)), ChildSearchStyle.All);
             foreach (var item in expression)
             {
                 AppendTo.Add(new TagSpan<ParsedTokenTag>(item.Span.ToSnapshot(span.Snapshot), new ParsedTokenTag(item.ScopeStatement, item, false)));

@@ -31,7 +31,7 @@ namespace Calvenex.VSDP.EditorExtensions
         /// </summary>
         private static ProjectNode GetProject()
         {
-            var DTE = (DTE)Package.GetGlobalService(typeof(DTE));
+            var DTE = (DTE)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(DTE));
             var Document = DTE.ActiveDocument;
             var FullName = Path.GetFullPath(Document.FullName);
             foreach (var Project in DTE.Solution.EnumerateProjects())
@@ -57,7 +57,7 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             AutoCompleteStringCollection List = new AutoCompleteStringCollection();
             FileScopeManager.LoadAllScopes();
-            var DTE = (DTE)Package.GetGlobalService(typeof(DTE));
+            var DTE = (DTE)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(DTE));
             foreach (var Project in DTE.Solution.EnumerateProjects())
             {
                 foreach (var item in Project.GetFiles())
@@ -87,7 +87,7 @@ namespace Calvenex.VSDP.EditorExtensions
         private static void HandleOpen(QuickCommand Command, string Arguments)
         {
             Arguments = Arguments.Trim();
-            var DTE = (DTE)Package.GetGlobalService(typeof(DTE));
+            var DTE = (DTE)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(DTE));
             foreach (var Project in DTE.Solution.EnumerateProjects())
             {
                 foreach (ProjectItem item in Project.GetFiles())

@@ -8,7 +8,6 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Tagging;
 using Microsoft.VisualStudio.Utilities;
 using PackageUtils;
-using PackageUtils.Regions;
 using System.Windows.Controls;
 using System.Windows;
 using Microsoft.VisualStudio.Text.Classification;

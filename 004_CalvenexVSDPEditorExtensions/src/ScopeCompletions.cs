@@ -41,7 +41,7 @@ namespace Calvenex.VSDP.EditorExtensions
         static void GenerateCompletionsForScope(IScope Scope)
         {
             //Add cleanup mechanism
-            ((Parser.Scope)Scope.Root).ScopeRemoved += new ScopeChildHandledDelegate(Root_ScopeRemoved);
+            ((Calvenex.VSDP.Parser.Scope)Scope.Root).ScopeRemoved += new ScopeChildHandledDelegate(Root_ScopeRemoved);
 
             //Create completions
             List<CompletionPair> comps = new List<CompletionPair>();
@@ -95,7 +95,7 @@ namespace Calvenex.VSDP.EditorExtensions
         /// </summary>
         static void Root_ScopeRemoved(IScope sender, IScope Child)
         {
-            foreach (IScope s in Child.GetScopes(c => true))
+            foreach (IScope s in Child.GetScopes(c => true, ChildSearchStyle.All))
             {
                 ScopeCompletionCache.Remove(s);
             }

@@ -10,7 +10,6 @@ using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Utilities;
 
 using PackageUtils;
-using PackageUtils.Regions;
 using Calvenex.VSDP.Parser;
 using Microsoft.VisualStudio.Text.Editor;
 using System.Collections.ObjectModel;
@@ -159,7 +158,7 @@ namespace Calvenex.VSDP.EditorExtensions
 
                 var TokenStreamSegment = new TokenStreamSegment(Tokens, 0, Tokens.Count);
 
-                int Index = TokenStreamSegment.CalculateClosestTokenIndex(Point, EstimateType.Nearest);
+                int Index = TokenStreamSegment.CalculateClosestTokenIndex(Point, EstimateType.Closest);
 
                 // Nearest token must be '('; the name is expected in the token just before it.
                 if (TokenStreamSegment[Index].IsSymbolWithValue("("))
@@ -190,13 +189,13 @@ namespace Calvenex.VSDP.EditorExtensions
 
                 // Calling a type name maps to its constructor, the method named "this" in the
                 // type's scope.
-                if (Item.StatementType == StatementType.TypeDeclaration)
-                    Item = Item.Scope.GetStatements(c => c.StatementType == StatementType.MethodDeclaration
+                if (Item.StatementType == StatementType.Type)
+                    Item = Item.Scope.GetStatements(c => c.StatementType == StatementType.Method
                         && ((ISymbol)c).GetName() == "this", true).FirstOrDefault();
 
                 var Statements = new List<MethodDeclarationStatement>();
 
-                if (Item != null && Item.StatementType == StatementType.MethodDeclaration)
+                if (Item != null && Item.StatementType == StatementType.Method)
                     Statements.Add(Item as MethodDeclarationStatement);
 
                 return Statements.ToArray();

@@ -5,6 +5,7 @@ using Microsoft.VisualStudio.Text.Tagging;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
 using Calvenex.VSDP.Parser;
+using ParserTokenType = Calvenex.VSDP.Parser.TokenType;
 using System.Collections.ObjectModel;
 using Microsoft.VisualStudio.Language.Intellisense;
 using VSDP.Common;
@@ -24,7 +25,7 @@ namespace Calvenex.VSDP.EditorExtensions
         /// The style is read on every event and query, so a changed option takes effect without
         /// recreating the tagger. It defaults to OnCaretMove.
         /// </summary>
-        VSDPOptions.OptionWrapper<SmartTaggerStyle> ReparseStyle = VSDPOptions.CreateWrapper<SmartTaggerStyle>("SmartTagStyle", SmartTaggerStyle.OnCaretMove);
+        VSDPOptions.OptionWrapper<SmartTaggerStyle> ReparseStyle = VSDPOptions.CreateWrapper<SmartTaggerStyle>("SmartTagStyle", SmartTaggerStyle.CursorOnly);
 
         public event EventHandler<SnapshotSpanEventArgs> TagsChanged;
 
@@ -44,7 +45,7 @@ namespace Calvenex.VSDP.EditorExtensions
 
         void Caret_PositionChanged(object sender, CaretPositionChangedEventArgs e)
         {
-            if (ReparseStyle.Value== SmartTaggerStyle.OnCaretMove)
+            if (ReparseStyle.Value== SmartTaggerStyle.CursorOnly)
             {
                 if (TagsChanged != null && View!= null && View.TextSnapshot != null)
                 {
@@ -63,7 +64,7 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             // In OnSave mode layout changes raise nothing. Smart and OnCaretMove both report the
             // new or reformatted spans.
-            if (ReparseStyle.Value== SmartTaggerStyle.OnSave)
+            if (ReparseStyle.Value== SmartTaggerStyle.None)
             {
                 return;
             }
@@ -137,7 +138,7 @@ namespace Calvenex.VSDP.EditorExtensions
             {
                 yield return item;
             }
-            var SS = ScopeShadow.GetScopes(c => ScopeShadow.Span.Intersects(c.Span.ToSnapshot(Span.Snapshot)) || ScopeShadow.Span.Contains(c.Span), ChildSearchStyle.Deep);
+            var SS = ScopeShadow.GetScopes(c => ScopeShadow.Span.Intersects(c.Span.ToSnapshot(Span.Snapshot)) || ScopeShadow.Span.Contains(c.Span), ChildSearchStyle.All);
             foreach (var item in SS)
             {
                 yield return item.ScopeStatement;
@@ -157,7 +158,7 @@ namespace Calvenex.VSDP.EditorExtensions
                     {
                         // Statements whose enclosing scope is an error statement are skipped. A
                         // statement with no scope at all is still scanned.
-                        if (Statement != null && (Statement.Scope == null || Statement.Scope.ScopeStatement.StatementType != StatementType.Error))
+                        if (Statement != null && (Statement.Scope == null || Statement.Scope.ScopeStatement.StatementType != StatementType.None))
                         {
                             ////if we should add a refactoring action for this particular code block
                             if (Statement.StatementType == StatementType.Type)
@@ -175,16 +176,16 @@ namespace Calvenex.VSDP.EditorExtensions
                             // Rewind the shared token segment so every pass scans the statement
                             // from its first token, whatever position an earlier pass left it at.
                             Tokens.Position = 0;
-                            while (Tokens.Current().TokenType != TokenType.EOF)
+                            while (Tokens.Current().TokenType != ParserTokenType.EndOfFile)
                             {
                                 Token Token = Tokens.Current();
-                                if (Token.TokenType == TokenType.Identifier)
+                                if (Token.TokenType == ParserTokenType.Identifier)
                                 {
                                     // When the identifier follows another identifier, the loop
                                     // stops scanning this whole statement, not just this token.
                                     // The rest of the statement's tokens get no import tags.
                                     Token PrevToken = Tokens.LookAheadWithSkip(-1, Statement.Scope);
-                                    if (PrevToken.TokenTypeOrDefault() == TokenType.Identifier)
+                                    if (PrevToken.TokenTypeOrDefault() == ParserTokenType.Identifier)
                                     {
                                         break;
                                     }
@@ -269,9 +270,9 @@ namespace Calvenex.VSDP.EditorExtensions
             var Snapshot = Buffer.CurrentSnapshot;
             switch (ReparseStyle.Value)
             {
-                case SmartTaggerStyle.Smart: return GetTagsInSpans(Snapshot, spans);
-                case SmartTaggerStyle.OnSave: return Enumerable.Empty<ITagSpan<ActionTag>>();
-                case SmartTaggerStyle.OnCaretMove: return GetTagsForCursor(Snapshot, spans);
+                case SmartTaggerStyle.ReparseAlways: return GetTagsInSpans(Snapshot, spans);
+                case SmartTaggerStyle.None: return Enumerable.Empty<ITagSpan<ActionTag>>();
+                case SmartTaggerStyle.CursorOnly: return GetTagsForCursor(Snapshot, spans);
             }
 
             // Reached only for an option value outside the three handled styles.
@@ -287,11 +288,11 @@ namespace Calvenex.VSDP.EditorExtensions
             {
                 return;
             }
-            // Each target adds three actions, one for each modifier: public, protected and
-            // internal.
+            // Each target adds three actions, one for each modifier: public, private and
+            // static.
             Actions.Add(new ImportAction(Buffer, Statement, Modifier.Public));
-            Actions.Add(new ImportAction(Buffer, Statement, Modifier.Protected));
-            Actions.Add(new ImportAction(Buffer, Statement, Modifier.Internal));
+            Actions.Add(new ImportAction(Buffer, Statement, Modifier.Private));
+            Actions.Add(new ImportAction(Buffer, Statement, Modifier.Static));
         }
 
         ReadOnlyCollection<SmartTagActionSet> GetImportActionSet(string RefName, IScope ScopeContaining)
@@ -308,13 +309,13 @@ namespace Calvenex.VSDP.EditorExtensions
                 // as the import target.
                 if (Scope.GetName() == RefName)
                 {
-                    var Using = Scope.GetStatements(c => c.StatementType == StatementType.UsingUsing, false).FirstOrDefault();
+                    var Using = Scope.GetStatements(c => c.StatementType == StatementType.Module, false).FirstOrDefault();
                     if (Using != null)
                     {
                         AppendImportActions(Buffer, Using, Actions);
                     }
                 }
-                foreach (var Namespace in Scope.GetScopes(c => c.ScopeStatement.StatementType == StatementType.Type || c.ScopeStatement.StatementType == StatementType.Namespace))
+                foreach (var Namespace in Scope.GetScopes(c => c.ScopeStatement.StatementType == StatementType.Type, ChildSearchStyle.All))
                 {
                     ////we are only interested in namespaces inside this module here
                     ////make sure this scope is scope upscope (module scope);
@@ -340,7 +341,7 @@ namespace Calvenex.VSDP.EditorExtensions
                         continue;
                     }
                     // Among module symbols, only enums and aliases are import candidates.
-                    if (Classifier.StatementType != StatementType.Enum && Classifier.StatementType != StatementType.Alias)
+                    if (!(Classifier is TypeDeclarationStatement && ((TypeDeclarationStatement)Classifier).DeclarationType == ObjectDeclarationType.Enum) && Classifier.StatementType != StatementType.Alias)
                     {
                         continue;
                     }

@@ -2,7 +2,6 @@
 
 using System.ComponentModel.Composition;
 using PackageUtils;
-using PackageUtils.Regions;
 
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Shell;

@@ -26,7 +26,7 @@ namespace Calvenex.VSDP.EditorExtensions
         /// reordering this array remaps every icon and every resource name loaded in
         /// GenerateImages.
         /// </summary>
-        private static readonly Modifier[] ValidModifierImages = { Modifier.Public, Modifier.Protected, Modifier.Static, Modifier.Private, Modifier.Internal };
+        private static readonly Modifier[] ValidModifierImages = { Modifier.Public, Modifier.Protected, Modifier.Private, Modifier.Final, Modifier.Package };
         private static readonly Dictionary<int, ImageSource> Images = GenerateImages();
 
         public static ImageSource GetImage(ImageNames Name)
@@ -54,10 +54,10 @@ namespace Calvenex.VSDP.EditorExtensions
             switch (Statement.StatementType)
             {
                 case StatementType.Variable:
-                    // Variables use the modifier offset from PublicKeyword, so the four values
-                    // after it must be the Protected, Static, Private and Internal keyword images.
-                    return Images[(int)ImageNames.PublicKeyword + ValidModifierAddition];
-                case StatementType.TypeDeclaration:
+                    // Variables use the modifier offset from Variable, so the four values after it
+                    // must be the Protected, Private, Final and Package variable images.
+                    return Images[(int)ImageNames.Variable + ValidModifierAddition];
+                case StatementType.Type:
                     ObjectDeclarationType DeclType = ((TypeDeclarationStatement)Statement).DeclarationType;
                     ImageNames Name;
                     switch (DeclType)
@@ -83,21 +83,21 @@ namespace Calvenex.VSDP.EditorExtensions
                             throw new NotSupportedException("Invalid type declaration '" + DeclType + "'.");
                     }
                     return Images[(int)Name + ValidModifierAddition];
-                case StatementType.Function:
-                    if (Statement.Modifiers.ContainsFlag(Modifier.Virtual) || Statement.Modifiers.ContainsFlag(Modifier.Abstraction))
+                case StatementType.Method:
+                    if (Statement.Modifiers.ContainsFlag(Modifier.Override) || Statement.Modifiers.ContainsFlag(Modifier.Abstract))
                     {
-                        return Images[(int)ImageNames.VirtualMethod + ValidModifierAddition];
+                        return Images[(int)ImageNames.Method + ValidModifierAddition];
                     }
-                    return Images[(int)ImageNames.PublicMethod + ValidModifierAddition];
-                case StatementType.ImportStatement:
-                    // ImportAll and Import load only one image each, so any nonzero modifier
+                    return Images[(int)ImageNames.Method + ValidModifierAddition];
+                case StatementType.Import:
+                    // SourceImport and DefinitionImport load only one image each, so any nonzero modifier
                     // offset here points at a different entry or at a key that is absent and
                     // throws.
-                    if (Statement.Modifiers.ContainsFlag(Modifier.ImportAll))
+                    if (((ImportStatement)Statement).ImportType != ImportType.Selective)
                     {
-                        return Images[(int)ImageNames.ImportAll + ValidModifierAddition];
+                        return Images[(int)ImageNames.SourceImport + ValidModifierAddition];
                     }
-                    return Images[(int)ImageNames.Import + ValidModifierAddition];
+                    return Images[(int)ImageNames.DefinitionImport + ValidModifierAddition];
             }
             return null;
         }
@@ -222,7 +222,7 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             get
             {
-                return FilterTarget.VSStandard;
+                return FilterTarget.FileTextView;
             }
         }
 

@@ -43,13 +43,13 @@ namespace Calvenex.VSDP.EditorExtensions
             // replaced by the declaration of its enclosing scope.
             Statement = ((int)(StatementTypeFlags.TypeDeclaration |
                          StatementTypeFlags.MethodDeclaration |
-                         StatementTypeFlags.VariableDeclaration) & (int)Statement.StatementType) != 0
+                         StatementTypeFlags.VariableDeclaration) & (1 << (int)Statement.StatementType)) != 0
                          ? Statement
                          : Parser.Module.GetScopeAtPoint(Position).ScopeStatement;
 
-            // The fallback scope statement can be null or of type Null, for example at module
+            // The fallback scope statement can be null or of type Empty, for example at module
             // level, and there is nothing to select then.
-            if (Statement == null || Statement.StatementType == StatementType.Null) return;
+            if (Statement == null || Statement.StatementType == StatementType.Empty) return;
 
             //find TreeViewItem
 
@@ -122,10 +122,9 @@ namespace Calvenex.VSDP.EditorExtensions
 
                 foreach (var s in Scope.GetStatements())
                 {
-                    if (s.StatementType == StatementType.MethodDeclaration ||
-                        s.StatementType == StatementType.Return ||
-                        s.StatementType == StatementType.TypeDeclaration ||
-                        s.StatementType == StatementType.VariableDeclaration)
+                    if (s.StatementType == StatementType.Method ||
+                        s.StatementType == StatementType.Type ||
+                        s.StatementType == StatementType.Variable)
                     {
 
                         var Header = GetPanel(s, Element.FontSize);

@@ -139,6 +139,16 @@ namespace Calvenex.VSDP.EditorExtensions
         internal static ClassificationTypeDefinition UnknownSymbolClassification { get; set; }
         #endregion
 
+        #region Unknown Type
+
+        /// <summary>
+        /// Identifiers that name something other than a type or alias.
+        /// </summary>
+        [Export(typeof(ClassificationTypeDefinition))]
+        [Name(VSDPClassificationConstants.Unknown)]
+        internal static ClassificationTypeDefinition UnknownClassification { get; set; }
+        #endregion
+
         #region Unreachable Code Type
 
         /// <summary>

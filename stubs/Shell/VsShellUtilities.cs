@@ -25,6 +25,14 @@ namespace Microsoft.VisualStudio.Shell
             return Result;
         }
 
+        /// <summary>Whether an extensibility object (the host's IVsExtensibility) is running an
+        /// automation function; false when the host has none.</summary>
+        public static bool IsInAutomationFunction(IServiceProvider serviceProvider)
+        {
+            var Extensibility = serviceProvider == null ? null : serviceProvider.GetService(typeof(EnvDTE.IVsExtensibility)) as EnvDTE.IVsExtensibility;
+            return Extensibility != null && Extensibility.IsInAutomationFunction() != 0;
+        }
+
         public static void OpenDocument(IServiceProvider provider, string fullPath)
         {
             IVsUIHierarchy Hierarchy;

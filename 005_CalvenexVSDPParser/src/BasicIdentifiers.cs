@@ -20,7 +20,7 @@ namespace Calvenex.VSDP.Parser
 			"alias", "asm", "assert", "body", "break", "case", "cast", "catch",
 			"class", "continue", "default", "delete", "do", "else", "enum", "false",
 			"finally", "for", "foreach", "foreach_reverse", "goto", "if", "import",
-			"interface", "is", "macro", "mixin", "module", "new", "null", "pragma",
+			"interface", "invariant", "is", "macro", "mixin", "module", "new", "null", "pragma",
 			"return", "struct", "switch", "template", "throw", "true", "try",
 			"typedef", "typeid", "union", "unittest", "while", "with",
 			"__FILE__", "__LINE__"

@@ -162,15 +162,14 @@ namespace Calvenex.VSDP.Parser
 		}
 
 		/// <summary>
-		/// With no dot in the name the whole name is used as the package name.
+		/// With no dot in the name the package is the root.
 		/// </summary>
 		ISymbolContainer ISymbol.Parent
 		{
 			get {
 				string ModuleName = this.GetName();
 				int index = ModuleName.LastIndexOf('.');
-				if (index != -1)
-					ModuleName = ModuleName.Substring(0, index);
+				ModuleName = index != -1 ? ModuleName.Substring(0, index) : "";
 				return PackageManager.GetPackage(ModuleName);
 			}
 		}

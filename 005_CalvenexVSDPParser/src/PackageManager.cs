@@ -60,8 +60,8 @@ namespace Calvenex.VSDP.Parser
             // are created.
             int lastIndex = name.LastIndexOf('.');
             string packageName;
-            // With no dot, packageName is empty, so Split yields one empty segment and the module
-            // goes into a package named "" under the root, not directly into the root.
+            // With no dot, packageName is empty, so Split yields no segment and the module goes
+            // directly into the root.
             if (lastIndex == -1)
                 packageName = "";
             else
@@ -69,7 +69,7 @@ namespace Calvenex.VSDP.Parser
                 packageName = name.Substring(0, lastIndex);
                 name = name.Substring(lastIndex + 1);
             }
-            string[] packages = packageName.Split('.');
+            string[] packages = packageName.Split(new char[] { '.' }, StringSplitOptions.RemoveEmptyEntries);
             Package current = Root;
             for (int i = 0; i < packages.Length; i++)
             {

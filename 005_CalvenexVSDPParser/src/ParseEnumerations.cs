@@ -266,7 +266,7 @@ namespace Calvenex.VSDP.Parser
 		/// <summary>
 		/// Indicates a binary function will be exported to the executable.
 		/// </summary>
-		Export = 1 << 31,
+		Export = 1L << 31,
 
 		/// <summary>
 		/// Sets a package name for the given statement as an enforced rule.

@@ -100,7 +100,7 @@ namespace Calvenex.VSDP.Parser
 			{
 				ScopeSpan currentTokenLocation = currentToken.Location;
 
-				ParsingErrorNotifier.NotifyError(Scope.Root, currentTokenLocation, "Unable to find '" + delimiter + "' to match token '" + value + "'.");
+				ParsingErrorNotifier.NotifyError(Scope == null ? null : Scope.Root, currentTokenLocation, "Unable to find '" + delimiter + "' to match token '" + value + "'.");
 			}
 
 			// When no match is found, the segment runs from start to the end of the stream.
@@ -564,6 +564,7 @@ namespace Calvenex.VSDP.Parser
 					return false;
 				case Modifier.Version:
 				case Modifier.Align:
+				case Modifier.Deprecated:
 				case Modifier.If:
 				case Modifier.Debug:
 				case Modifier.Extern:

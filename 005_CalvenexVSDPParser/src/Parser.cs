@@ -434,7 +434,7 @@ namespace Calvenex.VSDP.Parser
                         else
                         {
                             yield return Statement = ParentStatement = new ImportStatement(Scope, Identifier, Stream, ImportType.Explicit);
-                            var RenameAlias = new AliasStatement(Rename, ScopeSpan.FromText(ParentStatement.ModuleImported.Identifier + "." + Identifier.GetText()), Scope, Stream);
+                            var RenameAlias = new AliasStatement(Rename, ScopeSpan.FromText(ParentStatement.ModuleImported.Identifier), Scope, Stream);
                             RenameAlias.Attributes = new StatementAttribute[] { new StatementAttribute(null, Modifier.Private) };
                             yield return RenameAlias;
                         }
@@ -1097,7 +1097,7 @@ namespace Calvenex.VSDP.Parser
                         {
                             var ParentStatement = Statements.FirstOrDefault();
                             if (ParentStatement == null)
-                                ParentStatement = new EmptyStatement(Scope, new TokenStreamSegment(Stream.Stream, Stream.Position, 0));
+                                ParentStatement = new EmptyStatement(Scope, new TokenStreamSegment(Stream.Stream, Stream.Start + Stream.Position, 0));
                             TokenStreamSegment BlockScope = ParseHelper.Match(Stream, Scope);
                             var wat = BlockScope.GetFullSpan();
 
@@ -1238,7 +1238,7 @@ namespace Calvenex.VSDP.Parser
                     ParseHelper.Match(pBackTokens, Statement.Scope);
                     pBackTokens.Position -= 1;
                 }
-                if (token.TokenType != TokenType.Modifier)
+                else if (token.TokenType != TokenType.Modifier)
                 {
                     return false;
                 }

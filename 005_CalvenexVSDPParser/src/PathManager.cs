@@ -84,7 +84,7 @@ namespace Calvenex.VSDP.Parser
 					// on its own if none does.
 					while (!Directory.Exists(Path.Combine(Combined, "src")))
 					{
-						Combined = Path.GetFullPath(Combined + "..\\");
+						Combined = Path.GetFullPath(Combined + "\\..\\");
 					}
 
 					Combined = Path.Combine(Combined, "src");

@@ -24,15 +24,16 @@ namespace Calvenex.VSDP.Parser
 					return PackageUtils.ScopeSpan.Empty;
 
 				// Merge and return absolute tokens.
-				int t1 = Collection.Position;
-				// An empty segment gets a gap span that runs from the end of the token at Position
-				// to just before the next token, and is clamped when no next token exists.
-				int t2 = Collection.Position + 1;
+				int t1 = Segment.Start + Collection.Position - 1;
+				// An empty segment gets a gap span that runs from the end of the token before it
+				// (or the start of the text) to just before the token it sits at, and is clamped
+				// when no such token exists.
+				int t2 = t1 + 1;
 				if (t2 >= Segment.Stream.Count)
 					t2--;
 
 				// Get Spans
-				int start = Segment.Stream[t1].Location.End;
+				int start = t1 < 0 ? 0 : Segment.Stream[t1].Location.End;
 				int last = Segment.Stream[t2].Location.Start - 1;
 				// When tokens are adjacent, the span is forced to a non-negative length.
 				if (last < start)

@@ -165,9 +165,9 @@ namespace Calvenex.VSDP.Parser
                 {
                     // A q that ends a longer word, as in "seq{" or "freq\"", is not a prefix, so
                     // the text is scanned as a normal escaped literal.
-                    if (Start <= 1 || char.IsLetterOrDigit(TextStart[Start - 2]))
+                    if (Start >= 2 && char.IsLetterOrDigit(TextStart[Start - 2]))
                     {
-                        // the char before the prefix is a letter/number (or there is none), this isn't short-hand string templating
+                        // the char before the prefix is a letter/number, this isn't short-hand string templating
                         Prev = '\0';
                         IgnoreEscapes = false;
                     }
@@ -211,8 +211,9 @@ namespace Calvenex.VSDP.Parser
                     }
                 }
                 int Search = Start + 1;
-                // Steps back onto the prefix letter so the returned span includes q, r or x.
-                if (IgnoreEscapes)
+                // Steps back onto the prefix letter so the returned span includes q, r or x; a
+                // backquote string has no prefix.
+                if (IgnoreEscapes && First != '`')
                     Start--;
                 int End = -1;
                 for (int x = Search; x < Text.Length; x++)
@@ -581,13 +582,14 @@ namespace Calvenex.VSDP.Parser
                     for (int x = Index; x < Text.Length; x++)
                     {
                         Char = TextStart[x];
-                        // Takes sign characters too, to cover exponents like 1e-5; so "1-2" also
-                        // becomes one number token.
-                        if (char.IsDigit(Char) || Char == '_' || Char == '.' || Char == 'i' ||
-                            Char == 'p' || Char == 'P' || Char == 'e' || Char == 'E' || Char == '+' || Char == '-' || Char == 'f'
+                        // Takes a sign only after an exponent letter, as in 1e-5, and a dot only
+                        // when no second dot follows, so "1-2" and "0..$" are not one number.
+                        if (char.IsDigit(Char) || Char == '_' || (Char == '.' && TextStart[x + 1] != '.') || Char == 'i' ||
+                            Char == 'p' || Char == 'P' || Char == 'e' || Char == 'E' || Char == 'f'
                             || Char == 'u' || Char == 'U' || Char == 'F' || Char == 'L' || Char == 'l'
                             || (Char == 'x' || Char == 'X')
-                            || Char == 'b' || Char == 'B')
+                            || Char == 'b' || Char == 'B'
+                            || ((Char == '+' || Char == '-') && (char.ToUpper(TextStart[x - 1]) == 'P' || (!InHex && char.ToUpper(TextStart[x - 1]) == 'E'))))
                             continue;
                         if (InHex && char.ToUpper(Char) >= 'A' && char.ToUpper(Char) <= 'F')
                             continue;

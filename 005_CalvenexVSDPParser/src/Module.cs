@@ -89,6 +89,9 @@ namespace Calvenex.VSDP.Parser
 			_Errors = new List<Error>();
 			
 			string Text = File.ReadAllText(FilePath);
+			//Set the text of the buffer the deserialized spans share, before the tokens are rescanned
+			if (Tokens.Count != 0)
+				Tokens.Span.SetStringBufferText(Text);
 			((TokenStream)Tokens.Stream).SetUnderlyingArray(Scanner.Scan(Text, this.FilePath));
 
 			// An empty file gives no tokens, so there is no first location to hold the text and
@@ -97,9 +100,6 @@ namespace Calvenex.VSDP.Parser
 			{
 				return;
 			}
-
-			//Set the text of the module's token stream
-			Tokens.Stream[0].Location.SetStringBufferText(Text);
 
 			foreach (IScope Scope in GetScopes(c => true, ChildSearchStyle.All))
 			{

@@ -443,6 +443,13 @@ namespace Calvenex.VSDP.Parser
                 if (stat.GetName() != null)
                     this.Symbols.AddSymbol(stat);
             }
+
+            // A named declaration scope is a symbol of its parent, as when it was pushed.
+            foreach (IScope child in ChildScopes)
+            {
+                if (child.IsDeclarationScope() && !string.IsNullOrWhiteSpace(child.GetName()))
+                    this.Symbols.AddSymbol(child.ScopeStatement);
+            }
         }
 
         /// <summary>

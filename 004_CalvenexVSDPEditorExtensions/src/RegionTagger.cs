@@ -47,12 +47,20 @@ namespace Calvenex.VSDP.EditorExtensions
             }
         }
 
+        /// <summary>
+        /// A reparse can move, add or drop any scope, so the regions of the whole text are
+        /// announced again.
+        /// </summary>
         private void Parser_ScopeReparsed(IScope obj)
         {
+            var NewSnapshot = Buffer.CurrentSnapshot;
+            if (TagsChanged != null)
+                TagsChanged(this, new SnapshotSpanEventArgs(new SnapshotSpan(NewSnapshot, 0, NewSnapshot.Length)));
         }
 
         private void Buffer_Changed(object sender, TextContentChangedEventArgs e)
         {
+            this.Snapshot = e.After;
         }
 
         public IEnumerable<ITagSpan<IOutliningRegionTag>> GetTags(NormalizedSnapshotSpanCollection spans)

@@ -11,8 +11,9 @@ namespace Calvenex.VSDP.EditorExtensions
 	/// Classifies a VSDP buffer from the tokens of its shared parse: comments, strings, numbers,
 	/// keywords and modifiers, attributes, basic types as primitives, and identifiers by what they
 	/// name (classes, structs and unions, interfaces, enums, aliases), unresolved ones as unknown
-	/// symbols and any other (variables, methods, modules) as unknown. A reparse raises
-	/// ClassificationChanged for the whole buffer.
+	/// symbols and any other (variables, methods, modules) as unknown. Names are resolved in the
+	/// full parse (method bodies too), asked for again after each reparse of the buffer's parser,
+	/// and a reparse raises ClassificationChanged for the whole buffer.
 	/// </summary>
 	public class VSDPClassifier : IClassifier
 	{
@@ -27,11 +28,15 @@ namespace Calvenex.VSDP.EditorExtensions
 			this.Registry = Registry;
 			this.Parser = ParseManager.GetParser(Buffer);
 			if (Parser != null)
+			{
+				FileScopeManager.GetScope(Buffer.GetFilePath(), ParseStyle.Full);
 				Parser.ScopeReparsed += Parser_ScopeReparsed;
+			}
 		}
 
 		private void Parser_ScopeReparsed(IScope Scope)
 		{
+			FileScopeManager.GetScope(Buffer.GetFilePath(), ParseStyle.Full);
 			var Snapshot = Buffer.CurrentSnapshot;
 			if (ClassificationChanged != null)
 				ClassificationChanged(this, new ClassificationChangedEventArgs(new SnapshotSpan(Snapshot, 0, Snapshot.Length)));

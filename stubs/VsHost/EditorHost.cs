@@ -2,11 +2,13 @@
 // extensions' MEF exports with the stand-in editor services (System.ComponentModel.Composition),
 // opens a file into a text buffer (with its ITextDocument) and a text view, and asks the composed
 // classifier and tagger providers whose content type and tag type fit, as the editor does when it
-// shows a document. What a provider or tagger throws is logged and the others go on, as in the editor.
+// shows a document. What a provider or tagger throws is logged and the others go on, as in the editor;
+// parts whose types cannot load here (WPF) are left out of the composition and logged.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
 using System.ComponentModel.Composition.Hosting;
+using System.ComponentModel.Composition.Primitives;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -32,8 +34,47 @@ namespace VsHost
             var Catalog = new AggregateCatalog();
             Catalog.Catalogs.Add(new AssemblyCatalog(typeof(EditorHost).Assembly));
             foreach (var Extension in Extensions.Distinct())
-                Catalog.Catalogs.Add(new AssemblyCatalog(Extension));
+                Catalog.Catalogs.Add(CatalogOf(Extension));
             Container = new CompositionContainer(Catalog);
+        }
+
+        /// <summary>
+        /// The assembly's parts; when some of its types cannot load here (those built on WPF), the
+        /// parts among the types that do, the others being logged as skipped.
+        /// </summary>
+        private ComposablePartCatalog CatalogOf(Assembly Extension)
+        {
+            try
+            {
+                Extension.GetTypes();
+                return new AssemblyCatalog(Extension);
+            }
+            catch (ReflectionTypeLoadException Error)
+            {
+                var Loaded = Error.Types.Where(t => t != null && CanReflect(t)).ToList();
+                Errors.Add(Extension.GetName().Name + ": " + (Error.Types.Length - Loaded.Count) + " types not loaded (WPF), their parts skipped");
+                return new TypeCatalog(Loaded);
+            }
+        }
+
+        /// <summary>
+        /// Whether the composition can read the type's members and attributes here.
+        /// </summary>
+        private static bool CanReflect(Type Type)
+        {
+            const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static;
+            try
+            {
+                Type.GetCustomAttributes(true);
+                Type.GetConstructors(All);
+                foreach (var Member in Type.GetProperties(All).Cast<MemberInfo>().Concat(Type.GetFields(All)).Concat(Type.GetMethods(All)))
+                    Member.GetCustomAttributes(true);
+                return true;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
         }
 
         internal static IEnumerable<string> MetadataStrings(IDictionary<string, object> Metadata, string Key)
@@ -92,8 +133,8 @@ namespace VsHost
         }
 
         /// <summary>
-        /// Opens a file as the editor does: its text in a buffer carrying its ITextDocument, and a view
-        /// over the buffer. ContentTypeName overrides the content type found from the extension.
+        /// Opens a file as the editor does: its text in a buffer carrying its ITextDocument, a view
+        /// over the buffer, and the view's classifiers and taggers. ContentTypeName overrides the content type found from the extension.
         /// </summary>
         public EditorDocument Open(string FilePath, string ContentTypeName = null)
         {
@@ -103,13 +144,15 @@ namespace VsHost
             var Buffer = Factory.CreateTextBuffer(File.ReadAllText(FilePath), ContentType);
             var Document = new EditorTextDocument(FilePath, Buffer);
             Buffer.Properties.AddProperty(typeof(ITextDocument), Document);
-            return new EditorDocument(this, Document, new EditorTextView(Buffer));
+            var Opened = new EditorDocument(this, Document, new EditorTextView(Buffer));
+            Opened.OpenParts();
+            return Opened;
         }
     }
 
     /// <summary>
     /// An open document: its buffer, its view, and what the composed providers give for it. Each
-    /// provider is asked once per document, as the editor's aggregators do.
+    /// provider is asked once per document (per tag type), as the editor's aggregators do.
     /// </summary>
     public class EditorDocument
     {
@@ -181,40 +224,49 @@ namespace VsHost
         }
 
         /// <summary>
+        /// Makes what the editor makes when a view opens: the classifiers, and a tagger from every
+        /// buffer and view tagger provider whose content type fits, for each tag type it declares.
+        /// </summary>
+        internal void OpenParts()
+        {
+            Classifiers();
+            Taggers<ITag>();
+        }
+
+        /// <summary>
         /// The taggers of every buffer and view tagger provider whose content type fits and whose
-        /// declared tag type is a T.
+        /// declared tag type is a T, each made once for its declared tag type.
         /// </summary>
         public IList<ITagger<T>> Taggers<T>() where T : ITag
         {
             var Taggers = new List<ITagger<T>>();
-            Func<IDictionary<string, object>, bool> Wanted = m => Fits(m) && EditorHost.MetadataTypes(m, "TagTypes").Any(t => typeof(T).IsAssignableFrom(t));
-            foreach (var Provider in Host.Container.GetExports<ITaggerProvider, IDictionary<string, object>>().Where(p => Wanted(p.Metadata)))
+            var Providers = Host.Container.GetExports<ITaggerProvider, IDictionary<string, object>>().Select(p => Tuple.Create((object)p.Value, p.Metadata))
+                .Concat(Host.Container.GetExports<IViewTaggerProvider, IDictionary<string, object>>().Select(p => Tuple.Create((object)p.Value, p.Metadata)));
+            foreach (var Provider in Providers.Where(p => Fits(p.Item2)))
             {
-                try
+                foreach (var TagType in EditorHost.MetadataTypes(Provider.Item2, "TagTypes").Where(t => typeof(T).IsAssignableFrom(t)))
                 {
-                    var Tagger = Once(Tuple.Create(Provider.Value, typeof(T)), () => Provider.Value.CreateTagger<T>(Buffer));
+                    var Tagger = Once(Tuple.Create(Provider.Item1, TagType), () => CreateTagger(Provider.Item1, TagType)) as ITagger<T>;
                     if (Tagger != null)
                         Taggers.Add(Tagger);
-                }
-                catch (Exception Error)
-                {
-                    Host.Log(Provider.Value.GetType().Name, Error);
-                }
-            }
-            foreach (var Provider in Host.Container.GetExports<IViewTaggerProvider, IDictionary<string, object>>().Where(p => Wanted(p.Metadata)))
-            {
-                try
-                {
-                    var Tagger = Once(Tuple.Create(Provider.Value, typeof(T)), () => Provider.Value.CreateTagger<T>(View, Buffer));
-                    if (Tagger != null)
-                        Taggers.Add(Tagger);
-                }
-                catch (Exception Error)
-                {
-                    Host.Log(Provider.Value.GetType().Name, Error);
                 }
             }
             return Taggers;
+        }
+
+        private object CreateTagger(object Provider, Type TagType)
+        {
+            try
+            {
+                if (Provider is IViewTaggerProvider)
+                    return typeof(IViewTaggerProvider).GetMethod("CreateTagger").MakeGenericMethod(TagType).Invoke(Provider, new object[] { View, Buffer });
+                return typeof(ITaggerProvider).GetMethod("CreateTagger").MakeGenericMethod(TagType).Invoke(Provider, new object[] { Buffer });
+            }
+            catch (TargetInvocationException Error)
+            {
+                Host.Log(Provider.GetType().Name, Error.InnerException);
+                return null;
+            }
         }
 
         /// <summary>

@@ -339,7 +339,8 @@ namespace VsHost
 
         /// <summary>
         /// Moves a position of this version through the changes of every later version up to Target.
-        /// A position on an edited span goes to the span's new end (Positive) or start (Negative).
+        /// A position on a changed span (its ends included) goes to the new text's end (Positive) or
+        /// start (Negative), as SnapshotPoint.TranslateTo does; one after it moves with the text.
         /// </summary>
         internal int TrackPosition(int Position, PointTrackingMode Mode, ITextVersion Target)
         {

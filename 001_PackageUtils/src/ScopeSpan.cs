@@ -245,6 +245,7 @@ namespace PackageUtils
 
     #region UntrackedScopeSpan
 
+    [Serializable]
     public class UntrackedScopeSpan : ScopeSpan
     {
         public UntrackedScopeSpan(ScopeStringBuffer Text, int Start, int End) : base(Text, Start, End) { }

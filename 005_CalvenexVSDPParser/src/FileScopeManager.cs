@@ -120,6 +120,17 @@ namespace Calvenex.VSDP.Parser
 
 			IsCacheLoaded = true;
 
+			// The modules of the include paths come from the parse cache, which parses and writes
+			// the ones it lacks; a module already parsed here is kept.
+			foreach (Module Module in ParsedScopeCacher.GetAllScopes())
+			{
+				if (!CreatedScopes.ContainsKey(GetScopePath(Module)))
+				{
+					CreatedScopes.Add(GetScopePath(Module), new ParsedFile(Module, ParseStyle.Identifiers));
+					PackageManager.AppendModule(Module);
+				}
+			}
+
 			Stopwatch.Stop();
 
 			OutputWindow.Parser.WriteLine("Loading scopes from file took " + Stopwatch.Elapsed.TotalMilliseconds + " milliseconds.");

@@ -1,0 +1,230 @@
+using System;
+using System.IO;
+using System.Linq;
+using Calvenex.VSDP.Parser;
+using PackageUtils;
+using Xunit;
+
+namespace VSDP.Tests
+{
+	/// <summary>
+	/// Part 005, the D parser, against the library of the stand-in compiler install (stubs/dmd,
+	/// found through the Path variable). Modules are read from disk, so each test writes its D
+	/// files into a folder of their own.
+	/// </summary>
+	public class ParserTests
+	{
+		private static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vsdp-parser-" + Guid.NewGuid().ToString("N"))).FullName;
+
+		private static string Write(string Name, string Text)
+		{
+			string FilePath = Path.Combine(Folder, Name);
+			File.WriteAllText(FilePath, Text);
+			return FilePath;
+		}
+
+		private static string[] ParseErrors(string FilePath)
+		{
+			return ErrorHandler.GetErrors(ErrorType.Parsing, FilePath).Select(c => c.Description).ToArray();
+		}
+
+		private static IStatement Find(IScope Scope, string Name)
+		{
+			return Scope.GetStatements(c => c.GetName() == Name, true).First();
+		}
+
+		private const string Shapes =
+			"/// The module.\n" +
+			"module app.shapes;\n" +
+			"import std.stdio;\n" +
+			"import io = std.stdio;\n" +
+			"import std.string : strip;\n" +
+			"static import std.conv;\n" +
+			"interface IShape { double area(); }\n" +
+			"class Shape(T) : IShape\n" +
+			"{\n" +
+			"private:\n" +
+			"\tT size;\n" +
+			"public:\n" +
+			"\t@property T Size() { return size; }\n" +
+			"\tdouble area() { return 0; }\n" +
+			"\tinvariant() { assert(true); }\n" +
+			"}\n" +
+			"struct Point { int x; int y; }\n" +
+			"enum Color { Red, Green }\n" +
+			"alias Point Pt;\n" +
+			"T twice(T)(T v) if (is(T : int)) { return v + v; }\n" +
+			"public { int shown; }\n" +
+			"extern(C) { int cfunc(int a, char* b); }\n" +
+			"version(Windows) { int onWindows; }\n" +
+			"static if (true) { int always; }\n" +
+			"export int exported;\n" +
+			"deprecated void old() { }\n" +
+			"unittest { assert(twice(1) == 2); }\n";
+
+		[Fact]
+		public void ScanGivesTheTokensOfDText()
+		{
+			var Tokens = Scanner.Scan("q{ a } class C /+ x /+ y +/ +/ r\"\\d\" `w` x\"0A\" q\"(a(b))\" \"e\\\"f\"w 'c' 1.5e-3 b[0..$] invariant", Path.Combine(Folder, "scan.d"));
+
+			Assert.Equal(new[]
+			{
+				"q{ a }:StringLiteral", "class:Keyword", "C:Identifier", "/+ x /+ y +/ +/:Comment",
+				"r\"\\d\":StringLiteral", "`w`:StringLiteral", "x\"0A\":StringLiteral", "q\"(a(b))\":StringLiteral",
+				"\"e\\\"f\"w:StringLiteral", "'c':StringLiteral", "1.5e-3:Number", "b:Identifier", "[:Symbol",
+				"0:Number", "..:Symbol", "$:Symbol", "]:Symbol", "invariant:Keyword", ":EndOfFile"
+			}, Tokens.Select(c => c.Value + ":" + c.TokenType));
+		}
+
+		[Fact]
+		public void ScanReportsAnUnclosedCommentOrString()
+		{
+			string Comment = Path.Combine(Folder, "comment.d"), String = Path.Combine(Folder, "string.d");
+
+			Scanner.Scan("int x; /* open", Comment);
+			Scanner.Scan("string s = \"open;", String);
+
+			Assert.Contains("Did not find a matching comment close for comment opened by /*.", ParseErrors(Comment));
+			Assert.Contains("Did not find terminating character for string or character literal.", ParseErrors(String));
+		}
+
+		[Fact]
+		public void GetScopeGivesTheTreeOfAModule()
+		{
+			string FilePath = Write("shapes.d", Shapes);
+
+			Module Module = FileScopeManager.GetScope(FilePath, ParseStyle.Identifiers);
+			Assert.Equal("app.shapes", Module.GetName());
+			Assert.Equal(new[] { "std.stdio:Implicit", "std.stdio:Explicit", "std.string:Selective", "std.conv:Explicit" },
+				Module.GetStatements(c => c.StatementType == StatementType.Import, true).Cast<ImportStatement>().Select(c => (string)c.ModuleImported + ":" + c.ImportType));
+			Assert.Equal("std.stdio", (string)((AliasStatement)Find(Module, "io")).Original);
+
+			var Shape = (TypeDeclarationStatement)Find(Module, "Shape");
+			Assert.Equal(ObjectDeclarationType.Class, Shape.DeclarationType);
+			Assert.Equal("IShape", (string)Shape.BaseClasses.Single());
+			Assert.Equal("T", Shape.TemplateParameters.Parameters.Single().GetName());
+			var Twice = (MethodDeclarationStatement)Find(Module, "twice");
+			Assert.Equal("v", Twice.GetParameters().Single().GetName());
+			Assert.True(Twice.TemplateParameters.HasConstraint);
+			Assert.Equal(new[] { "a", "b" }, ((MethodDeclarationStatement)Find(Module, "cfunc")).GetParameters().Select(c => c.GetName()));
+			Assert.Equal(ObjectDeclarationType.Enum, ((TypeDeclarationStatement)Find(Module, "Color")).DeclarationType);
+			Assert.Equal(StatementType.Variable, Find(Module, "Green").StatementType);
+			Assert.Equal(StatementType.Alias, Find(Module, "Pt").StatementType);
+
+			// Protection and attributes, from labels, blocks and the declarations themselves.
+			Assert.Equal(Modifier.Private, Find(Module, "size").Modifiers);
+			Assert.Equal(Modifier.Public | Modifier.Property, Find(Module, "Size").Modifiers);
+			Assert.Equal(Modifier.Public, Find(Module, "shown").Modifiers);
+			Assert.Equal(Modifier.Public | Modifier.Extern, Find(Module, "cfunc").Modifiers);
+			Assert.Equal(Modifier.Public | Modifier.Version, Find(Module, "onWindows").Modifiers);
+			Assert.Equal(Modifier.Public | Modifier.Export, Find(Module, "exported").Modifiers);
+			Assert.False(Find(Module, "exported").Modifiers.HasFlag(Modifier.Package));
+			Assert.Equal(Modifier.Public | Modifier.Deprecated, Find(Module, "old").Modifiers);
+			Assert.Equal(StatementType.If, Find(Module, "always").Scope.ScopeStatement.StatementType);
+			Assert.Equal(new[] { "invariant", "unittest" }, Module.GetStatements(c => c.StatementType == StatementType.Method && (c.GetName() == "invariant" || c.GetName() == "unittest"), true).Select(c => c.GetName()));
+
+			// A full parse also reads the method bodies.
+			FileScopeManager.GetScope(FilePath, ParseStyle.Full);
+			Assert.Contains(Find(Module, "twice").Scope.GetStatements(), c => c.StatementType == StatementType.Expression);
+
+			bool IsSpecial;
+			Assert.Same(Module, Module.GetScopeAtPoint(0, out IsSpecial));
+			Assert.Equal(StatementType.Module, Module.GetStatementAtPoint(Shapes.IndexOf("module app")).StatementType);
+			int Point = Shapes.IndexOf("int y");
+			Assert.Equal("y", Module.GetStatementAtPoint(Point).GetName());
+			Assert.Equal("Point", Module.GetScopeAtPoint(Point, out IsSpecial).ScopeStatement.GetName());
+		}
+
+		[Fact]
+		public void ReparseScopeGivesTheNewTreeAndClearsTheOldErrors()
+		{
+			string FilePath = Write("reparse.d", "module reparse;\nint f() { return (1;\n");
+			Module Module = FileScopeManager.GetScope(FilePath, ParseStyle.Full);
+			Assert.Contains("Unable to find ')' to match token '('.", ParseErrors(FilePath));
+
+			ScopeStringBuffer Text = Module.Span.GetFullText();
+			Text.BulkInsert(Text.ToString().IndexOf("(1;") + 2, ")");
+			Text.BulkInsert(Text.Length, "}\nint g;\n");
+			FileScopeManager.ReparseScope(Module, ParseStyle.Full);
+
+			Assert.Empty(ParseErrors(FilePath));
+			Assert.Equal(StatementType.Variable, Find(Module, "g").StatementType);
+			Assert.Equal(StatementType.Method, Find(Module, "f").StatementType);
+		}
+
+		[Fact]
+		public void ImportedModulesAndPackagesAreFound()
+		{
+			Module Module = FileScopeManager.GetScope(Write("imports.d", "module imports;\nimport std.stdio;\n"), ParseStyle.Identifiers);
+
+			string Stdio = PathManager.GetPathForImport("std.stdio");
+			Assert.Equal(Path.GetFullPath(Path.Combine(PathManager.SourcePath, "phobos/std/stdio.d")).ToLower(), Stdio);
+			Assert.Contains(Module.GetImportedModules(), c => c.GetName() == "std.stdio" && c.FilePath.ToLower() == Stdio);
+			Assert.Equal("object", FileScopeManager.ObjectModule.GetName());
+			Assert.Contains(PackageManager.GetPackage("std").Symbols.GetAllSymbols(), c => c is Module && c.GetName() == "stdio");
+			// A module without a package is found at the root.
+			Assert.Same(Module, PackageManager.GetPackage("").Symbols.GetSymbol("imports"));
+		}
+
+		[Fact]
+		public void EvaluateQualifiedNameResolvesNames()
+		{
+			Module Module = FileScopeManager.GetScope(Write("names.d", "module names;\nimport std.stdio;\nstruct Foo { int x; }\nenum Color { Red }\nvoid f() { Foo foo; }\n"), ParseStyle.Full);
+			IScope Body = Find(Module, "f").Scope;
+
+			Assert.Same(Find(Module, "x"), Evaluator.EvaluateQualifiedName("foo.x", Body));
+			Assert.Same(Find(Module, "Red"), Evaluator.EvaluateQualifiedName("Color.Red", Body));
+			Assert.Equal("std.stdio", ((IStatement)Evaluator.EvaluateQualifiedName("writeln", Body)).Scope.Root.GetName());
+			Assert.IsType<UnknownSymbol>(Evaluator.EvaluateQualifiedName("nothing", Body));
+		}
+
+		[Fact]
+		public void DocumentationAttachesToTheNextDeclaration()
+		{
+			Module Module = FileScopeManager.GetScope(Write("docs.d",
+				"module docs;\n" +
+				"/++ A point. +/\nstruct Point\n{\n\t/// The x.\n\tint x;\n\t/// ditto\n\tint y;\n}\n" +
+				"/**\n * Adds.\n * Params:\n *   a = the first\n *   b = the second\n * Returns: the sum\n */\n" +
+				"int add(int a, int b) { return a + b; }\n"), ParseStyle.Identifiers);
+
+			Assert.Equal("A point.", Find(Module, "Point").DocumentationText.Trim());
+			Assert.Equal("The x.", Find(Module, "y").DocumentationText.Trim());
+			Documentation Add = Find(Module, "add").Documentation;
+			Assert.Equal(new[] { "a", "b" }, Add.Children["Params"].Children.Select(c => c.Name));
+			Assert.Contains("the sum", Add.Children["Returns"].FullText);
+			Assert.Contains("Adds.", DocumentationHelper.GetDescription(Find(Module, "add")));
+		}
+
+		[Fact]
+		public void ParseErrorsAreListedAndRaised()
+		{
+			string FilePath = Write("errors.d", "module errors;\nvoid f() {\n");
+			string Raised = null;
+			ParsingErrorDelegate Handler = (Module, Span, Description) => { if (Module != null && Module.FilePath == FilePath) Raised = Description; };
+			ParsingErrorNotifier.ParseError += Handler;
+			try
+			{
+				FileScopeManager.GetScope(FilePath, ParseStyle.Full);
+			}
+			finally
+			{
+				ParsingErrorNotifier.ParseError -= Handler;
+			}
+
+			Error Error = ErrorHandler.GetErrors(ErrorType.Parsing, FilePath).First();
+			Assert.Equal("Unable to find '}' to match token '{'.", Error.Description);
+			Assert.Equal(Error.Description, Raised);
+			Assert.Contains(ErrorHandler.ErrorList.Tasks.Cast<Microsoft.VisualStudio.Shell.ErrorTask>(), c => c.Text == Error.Description && c.Document == FilePath && c.Line == 2);
+		}
+
+		[Fact]
+		public void TextHelpersMatchBracesAndStripNames()
+		{
+			Assert.Equal(8, ParseHelper.GetMatchingBrace("f(a, (b)) [", 1));
+			Assert.Equal(1, ParseHelper.GetMatchingBrace("f(a, (b)) [", 8));
+			Assert.Equal(-1, ParseHelper.GetMatchingBrace("f(a, (b)) [", 10));
+			Assert.Equal("Foo", ParseHelper.GetRealName("const(Foo!(int))*"));
+			Assert.Equal("std.Bar", ParseHelper.GetRealName("std.Bar!int[]"));
+		}
+	}
+}

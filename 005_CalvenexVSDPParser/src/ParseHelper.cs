@@ -365,8 +365,9 @@ namespace Calvenex.VSDP.Parser
 
 		/// <summary>
 		/// Decides whether the current symbol ends a statement. '{' and ';' always do. A ':' ends
-		/// one unless an identifier or an object-declaration keyword comes before it, possibly past
-		/// a bracketed group, and even then it does when '@' comes before that. The stream position
+		/// one unless an identifier, an object-declaration keyword or a template constraint's "if"
+		/// comes before it, possibly past a bracketed group, and even then it does when '@' comes
+		/// before that. The stream position
 		/// is restored afterwards.
 		/// </summary>
 		public static bool IsStatementEnd(TokenStreamSegment Stream, IScope Scope)
@@ -413,7 +414,7 @@ namespace Calvenex.VSDP.Parser
 
 				bool retVal = true;
 				
-				if (pevious != null && (pevious.TokenType == TokenType.Identifier || (pevious.TokenType == TokenType.Keyword && BasicIdentifiers.ObjectDeclarations.Contains(pevious.Value))))
+				if (pevious != null && (pevious.TokenType == TokenType.Identifier || (pevious.TokenType == TokenType.Keyword && (BasicIdentifiers.ObjectDeclarations.Contains(pevious.Value) || pevious.Value == "if"))))
 					retVal = false;
 
 				if (symbolBeforeIdentifier.IsSymbolWithValue("@"))

@@ -41,7 +41,7 @@ namespace VSDP.Tests
 			"import std.string : strip;\n" +
 			"static import std.conv;\n" +
 			"interface IShape { double area(); }\n" +
-			"class Shape(T) : IShape\n" +
+			"class Shape(T) if (is(T : double)) : IShape\n" +
 			"{\n" +
 			"private:\n" +
 			"\tT size;\n" +
@@ -103,6 +103,7 @@ namespace VSDP.Tests
 			Assert.Equal(ObjectDeclarationType.Class, Shape.DeclarationType);
 			Assert.Equal("IShape", (string)Shape.BaseClasses.Single());
 			Assert.Equal("T", Shape.TemplateParameters.Parameters.Single().GetName());
+			Assert.True(Shape.TemplateParameters.HasConstraint);
 			var Twice = (MethodDeclarationStatement)Find(Module, "twice");
 			Assert.Equal("v", Twice.GetParameters().Single().GetName());
 			Assert.True(Twice.TemplateParameters.HasConstraint);

@@ -89,6 +89,9 @@ namespace Calvenex.VSDP.Parser
 			_Errors = new List<Error>();
 			
 			string Text = File.ReadAllText(FilePath);
+			//Set the text of the buffer the deserialized spans share, before the tokens are rescanned
+			if (Tokens.Count != 0)
+				Tokens.Span.SetStringBufferText(Text);
 			((TokenStream)Tokens.Stream).SetUnderlyingArray(Scanner.Scan(Text, this.FilePath));
 
 			// An empty file gives no tokens, so there is no first location to hold the text and
@@ -97,9 +100,6 @@ namespace Calvenex.VSDP.Parser
 			{
 				return;
 			}
-
-			//Set the text of the module's token stream
-			Tokens.Stream[0].Location.SetStringBufferText(Text);
 
 			foreach (IScope Scope in GetScopes(c => true, ChildSearchStyle.All))
 			{
@@ -162,15 +162,14 @@ namespace Calvenex.VSDP.Parser
 		}
 
 		/// <summary>
-		/// With no dot in the name the whole name is used as the package name.
+		/// With no dot in the name the package is the root.
 		/// </summary>
 		ISymbolContainer ISymbol.Parent
 		{
 			get {
 				string ModuleName = this.GetName();
 				int index = ModuleName.LastIndexOf('.');
-				if (index != -1)
-					ModuleName = ModuleName.Substring(0, index);
+				ModuleName = index != -1 ? ModuleName.Substring(0, index) : "";
 				return PackageManager.GetPackage(ModuleName);
 			}
 		}

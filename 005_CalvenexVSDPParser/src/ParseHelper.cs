@@ -100,11 +100,89 @@ namespace Calvenex.VSDP.Parser
 			{
 				ScopeSpan currentTokenLocation = currentToken.Location;
 
-				ParsingErrorNotifier.NotifyError(Scope.Root, currentTokenLocation, "Unable to find '" + delimiter + "' to match token '" + value + "'.");
+				ParsingErrorNotifier.NotifyError(Scope == null ? null : Scope.Root, currentTokenLocation, "Unable to find '" + delimiter + "' to match token '" + value + "'.");
 			}
 
 			// When no match is found, the segment runs from start to the end of the stream.
 			return new TokenStreamSegment(Stream.Stream, Stream.Start + start, (Stream.Count - start));
+		}
+
+		/// <summary>
+		/// The text twin of Match: returns the index of the bracket that pairs with the one at
+		/// Position, searching forward from an opener (or ':') and backward from a closer, or -1
+		/// when there is none.
+		/// </summary>
+		public static int GetMatchingBrace(string Text, int Position)
+		{
+			char delimiter = GetMatchingDelimiter(Text[Position]);
+
+			int direction = IsClosingBrace(Text[Position]) == true ? -1 : 1;
+
+			for (int i = Position + direction; i >= 0 && i < Text.Length; i += direction)
+			{
+				char current = Text[i];
+
+				if (current == delimiter)
+					return i;
+
+				// A nested brace that opens against the search direction is skipped as a whole.
+				if (IsBraceExcludingAttribute(current) && IsClosingBrace(current) != (direction > 0))
+				{
+					if ((i = GetMatchingBrace(Text, i)) == -1)
+						return -1;
+				}
+			}
+
+			return -1;
+		}
+
+		/// <summary>
+		/// Returns the bare symbol name of a name as ReadQualifiedIdentifier writes it: template
+		/// arguments, '*' and '&', bracket suffixes and type-constructor wrappers such as
+		/// "const(...)" are taken off, so "const(Foo!(int))*" gives "Foo". Dots are kept.
+		/// </summary>
+		public static string GetRealName(string Name)
+		{
+			string result = "";
+
+			for (int i = 0; i < Name.Length; ++i)
+			{
+				char current = Name[i];
+
+				if (char.IsLetterOrDigit(current) || current == '_' || current == '.')
+					result += current;
+				else if (current == '!')
+				{
+					// A template argument is either a bracketed list or a single token.
+					if (i + 1 < Name.Length && Name[i + 1] == '(')
+					{
+						if ((i = GetMatchingBrace(Name, i + 1)) == -1)
+							break;
+					}
+					else
+						while (i + 1 < Name.Length && (char.IsLetterOrDigit(Name[i + 1]) || Name[i + 1] == '_'))
+							++i;
+				}
+				else if (current == '(' || current == '[' || current == '{')
+				{
+					int end = GetMatchingBrace(Name, i);
+
+					if (end == -1)
+						break;
+
+					// A type constructor such as const(T) stands for the type inside it.
+					string wrapper = result.Substring(result.LastIndexOf('.') + 1);
+
+					if (current == '(' && BasicIdentifiers.TypeModifiers.Contains(wrapper))
+						result = result.Substring(0, result.Length - wrapper.Length) + GetRealName(Name.Substring(i + 1, end - i - 1));
+
+					i = end;
+				}
+				else if (char.IsWhiteSpace(current) && result.Length != 0)
+					break;
+			}
+
+			return result;
 		}
 
 		public static bool IsTokenNesting(Token Token)
@@ -287,8 +365,9 @@ namespace Calvenex.VSDP.Parser
 
 		/// <summary>
 		/// Decides whether the current symbol ends a statement. '{' and ';' always do. A ':' ends
-		/// one unless an identifier or an object-declaration keyword comes before it, possibly past
-		/// a bracketed group, and even then it does when '@' comes before that. The stream position
+		/// one unless an identifier, an object-declaration keyword or a template constraint's "if"
+		/// comes before it, possibly past a bracketed group, and even then it does when '@' comes
+		/// before that. The stream position
 		/// is restored afterwards.
 		/// </summary>
 		public static bool IsStatementEnd(TokenStreamSegment Stream, IScope Scope)
@@ -335,7 +414,7 @@ namespace Calvenex.VSDP.Parser
 
 				bool retVal = true;
 				
-				if (pevious != null && (pevious.TokenType == TokenType.Identifier || (pevious.TokenType == TokenType.Keyword && BasicIdentifiers.ObjectDeclarations.Contains(pevious.Value))))
+				if (pevious != null && (pevious.TokenType == TokenType.Identifier || (pevious.TokenType == TokenType.Keyword && (BasicIdentifiers.ObjectDeclarations.Contains(pevious.Value) || pevious.Value == "if"))))
 					retVal = false;
 
 				if (symbolBeforeIdentifier.IsSymbolWithValue("@"))
@@ -397,7 +476,6 @@ namespace Calvenex.VSDP.Parser
 			switch (ValueAppending)
 			{
 				case Modifier.None:
-				case Modifier.Auto:
 				case Modifier.Const:
 				case Modifier.Export:
 				case Modifier.Static:
@@ -457,7 +535,6 @@ namespace Calvenex.VSDP.Parser
 			switch (Modifier)
 			{
 				case Modifier.None:
-				case Modifier.Auto:
 				case Modifier.Const:
 				case Modifier.Export:
 				case Modifier.Static:
@@ -488,6 +565,7 @@ namespace Calvenex.VSDP.Parser
 					return false;
 				case Modifier.Version:
 				case Modifier.Align:
+				case Modifier.Deprecated:
 				case Modifier.If:
 				case Modifier.Debug:
 				case Modifier.Extern:

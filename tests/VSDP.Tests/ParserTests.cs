@@ -65,14 +65,14 @@ namespace VSDP.Tests
 		[Fact]
 		public void ScanGivesTheTokensOfDText()
 		{
-			var Tokens = Scanner.Scan("q{ a } class C /+ x /+ y +/ +/ r\"\\d\" `w` x\"0A\" q\"(a(b))\" \"e\\\"f\"w 'c' 1.5e-3 b[0..$] invariant", Path.Combine(Folder, "scan.d"));
+			var Tokens = Scanner.Scan("q{ a } class C /+ x /+ y +/ +/ r\"\\d\" `w` x\"0A\" q\"(a(b))\" \"e\\\"f\"w 'c' 1.5e-3 b[0..$] invariant // end", Path.Combine(Folder, "scan.d"));
 
 			Assert.Equal(new[]
 			{
 				"q{ a }:StringLiteral", "class:Keyword", "C:Identifier", "/+ x /+ y +/ +/:Comment",
 				"r\"\\d\":StringLiteral", "`w`:StringLiteral", "x\"0A\":StringLiteral", "q\"(a(b))\":StringLiteral",
 				"\"e\\\"f\"w:StringLiteral", "'c':StringLiteral", "1.5e-3:Number", "b:Identifier", "[:Symbol",
-				"0:Number", "..:Symbol", "$:Symbol", "]:Symbol", "invariant:Keyword", ":EndOfFile"
+				"0:Number", "..:Symbol", "$:Symbol", "]:Symbol", "invariant:Keyword", "// end:Comment", ":EndOfFile"
 			}, Tokens.Select(c => c.Value + ":" + c.TokenType));
 		}
 
@@ -108,6 +108,8 @@ namespace VSDP.Tests
 			Assert.Equal("v", Twice.GetParameters().Single().GetName());
 			Assert.True(Twice.TemplateParameters.HasConstraint);
 			Assert.Equal(new[] { "a", "b" }, ((MethodDeclarationStatement)Find(Module, "cfunc")).GetParameters().Select(c => c.GetName()));
+			Assert.Equal(ObjectDeclarationType.Interface, ((TypeDeclarationStatement)Find(Module, "IShape")).DeclarationType);
+			Assert.Equal(ObjectDeclarationType.Struct, ((TypeDeclarationStatement)Find(Module, "Point")).DeclarationType);
 			Assert.Equal(ObjectDeclarationType.Enum, ((TypeDeclarationStatement)Find(Module, "Color")).DeclarationType);
 			Assert.Equal(StatementType.Variable, Find(Module, "Green").StatementType);
 			Assert.Equal(StatementType.Alias, Find(Module, "Pt").StatementType);
@@ -162,6 +164,7 @@ namespace VSDP.Tests
 			Assert.Equal(Path.GetFullPath(Path.Combine(PathManager.SourcePath, "phobos/std/stdio.d")).ToLower(), Stdio);
 			Assert.Contains(Module.GetImportedModules(), c => c.GetName() == "std.stdio" && c.FilePath.ToLower() == Stdio);
 			Assert.Equal("object", FileScopeManager.ObjectModule.GetName());
+			Assert.NotNull(FileScopeManager.ObjectModule.Symbols.GetSymbol("int"));
 			Assert.Contains(PackageManager.GetPackage("std").Symbols.GetAllSymbols(), c => c is Module && c.GetName() == "stdio");
 			// A module without a package is found at the root.
 			Assert.Same(Module, PackageManager.GetPackage("").Symbols.GetSymbol("imports"));

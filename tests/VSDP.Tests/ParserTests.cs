@@ -12,6 +12,7 @@ namespace VSDP.Tests
 	/// found through the Path variable). Modules are read from disk, so each test writes its D
 	/// files into a folder of their own.
 	/// </summary>
+	[Collection(HostCollection.Name)]
 	public class ParserTests
 	{
 		private static readonly string Folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vsdp-parser-" + Guid.NewGuid().ToString("N"))).FullName;

@@ -25,5 +25,13 @@ namespace Calvenex.VSDP
     [ContentType(ContentType)]
     [FileExtension(".d")]
     public static FileExtensionToContentTypeDefinition VSDPFileExtension { get; set; }
+
+    /// <summary>
+    /// Maps .di files to the same content type, since the package registers .d and .di alike.
+    /// </summary>
+    [Export(typeof(FileExtensionToContentTypeDefinition))]
+    [ContentType(ContentType)]
+    [FileExtension(".di")]
+    public static FileExtensionToContentTypeDefinition VSDPInterfaceFileExtension { get; set; }
   }
 }

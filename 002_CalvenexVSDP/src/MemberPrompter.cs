@@ -49,15 +49,15 @@ namespace Calvenex.VSDP
 
       AutoCompleteStringCollection acsc = new AutoCompleteStringCollection();
       foreach (var item in File.GetStatements(c => 
-        c.StatementType == StatementType.Class || 
-        c.StatementType == StatementType.Enum || 
-        c.StatementType == StatementType.Interface || 
-        c.StatementType == StatementType.Function, true))
+        c.StatementType == StatementType.Type && ((TypeDeclarationStatement)c).DeclarationType == ObjectDeclarationType.Class || 
+        c.StatementType == StatementType.Type && ((TypeDeclarationStatement)c).DeclarationType == ObjectDeclarationType.Enum || 
+        c.StatementType == StatementType.Type && ((TypeDeclarationStatement)c).DeclarationType == ObjectDeclarationType.Interface || 
+        c.StatementType == StatementType.Method, true))
       {
         var ModuleScope = item.Scope.GetDeclarationScope();
         // Keeps an item only when its declaration scope statement is the item itself or is not a
         // function.
-        if (ModuleScope.ScopeStatement == item || ModuleScope.ScopeStatement.StatementType != StatementType.Function)
+        if (ModuleScope.ScopeStatement == item || ModuleScope.ScopeStatement.StatementType != StatementType.Method)
         {
           string MemberName = item.GetName();
           if (MemberName != null && !Map.ContainsKey(MemberName))

@@ -6,9 +6,7 @@ using Microsoft.VisualStudio.TextManager.Interop;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using PackageUtils;
-using Calvenex.VSDP.Common;
 using Calvenex.VSDP.EditorExtensions;
-using Calvenex.VSDP.Expressions;
 using Calvenex.VSDP.Parser;
 using Calvenex.VSDP.Project;
 using System;
@@ -180,7 +178,7 @@ namespace Calvenex.VSDP
 
 			// The scope is parsed without members, which is enough for the prompter to list
 			// top-level declarations.
-			Module scope = (Module)FileScopeManager.GetScope(path, ParseStyle.NoMembers);
+			Module scope = (Module)FileScopeManager.GetScope(path, ParseStyle.Identifiers);
 
 			using (var prompter = new MemberPrompter(scope))
 			{

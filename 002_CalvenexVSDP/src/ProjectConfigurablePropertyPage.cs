@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 using System.ComponentModel;
 using Microsoft.VisualStudio.Project;
-using VSDP.VSDK;
+using Microsoft.VisualStudio;
 
 namespace Calvenex.VSDP
 {

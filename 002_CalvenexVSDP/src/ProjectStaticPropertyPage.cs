@@ -146,7 +146,7 @@ namespace Calvenex.VSDP
 				IsDirty = true;
 			}
 		}
-		private BuildType _BuildType = BuildType.Exe;
+		private BuildType _BuildType = BuildType.Console;
 
 		[Description("The path to the project file.")]
 		[DisplayName("Project File")]
@@ -160,16 +160,16 @@ namespace Calvenex.VSDP
 		{
 			get
 			{
-				// Each build type maps to an extension: WindowsExecutable and Exe give .exe. An
+				// Each build type maps to an extension: Executable and Console give .exe. An
 				// enum value not listed here throws.
 				switch (BuildType)
 				{
-					case BuildType.SharedLibrary:
+					case BuildType.DLL:
 						return AssemblyName + ".dll";
-					case BuildType.WindowsExecutable:
-					case BuildType.Exe:
+					case BuildType.Executable:
+					case BuildType.Console:
 						return AssemblyName + ".exe";
-					case BuildType.Lib:
+					case BuildType.Library:
 						return AssemblyName + ".lib";
 					default:
 						throw new NotSupportedException();

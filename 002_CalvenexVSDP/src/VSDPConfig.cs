@@ -4,7 +4,6 @@ using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Calvenex.VSDP.Build;
 using Calvenex.VSDP.Project;
-using Calvenex.VSDP.Utility;
 using System;
 using System.Collections.Concurrent;
 using System.Diagnostics;
@@ -24,7 +23,7 @@ namespace Calvenex.VSDP
 		#region VSDPOptions Implementation
 
 		/// <summary>
-		/// Debug engine id handed to the debugger when the Mago option is selected; Auto uses the
+		/// Debug engine id handed to the debugger when the Mago option is selected; cv2pdb uses the
 		/// combined managed and native engine instead.
 		/// </summary>
 		static readonly Guid MagoGuid = new Guid("{97348AC0-2B6B-4B99-A245-4C7E2C09D403}");
@@ -59,7 +58,7 @@ namespace Calvenex.VSDP
 			info.bstrCurDir = FSIO.Path.GetDirectoryName(mainFile);
 			info.grfLaunch = grfLaunch;
 
-			if(DebuggerUsedOption.Value == DebuggerUsed.Auto)
+			if(DebuggerUsedOption.Value == DebuggerUsed.cv2pdb)
 			{
 				info.clsidCustom = VSConstants.DebugEnginesGuids.ManagedAndNative_guid;
 			}
@@ -69,7 +68,7 @@ namespace Calvenex.VSDP
 			}
 			else
 			{
-				// Any debugger value other than Auto or Mago ends here; NONE never arrives because
+				// Any debugger value other than cv2pdb or Mago ends here; None never arrives because
 				// IsAvailableForDebugging rejects it first.
 				throw new ArgumentException("Invalid debugger " + DebuggerUsedOption.Value);
 			}
@@ -96,8 +95,8 @@ namespace Calvenex.VSDP
 		}
 
 		/// <summary>
-		/// Debugging needs a BuildType that parses as a known value, a debugger other than NONE,
-		/// and a Debug or UnitTest build.
+		/// Debugging needs a BuildType that parses as a known value, a debugger other than None,
+		/// and a Debug or UnitTest build: a configuration that compiles debug code or unittests.
 		/// </summary>
 		bool IsAvailableForDebugging()
 		{
@@ -106,10 +105,13 @@ namespace Calvenex.VSDP
 			if (!Enum.TryParse(buildType, out btype))
 				return false;
 
-			if (DebuggerUsedOption.Value == DebuggerUsed.NONE)
+			if (DebuggerUsedOption.Value == DebuggerUsed.None)
 				return false;
 
-			return btype == BuildType.UnitTest || btype == BuildType.Debug;
+			bool UnitTest, Debug;
+			bool.TryParse(GetConfigurationProperty("CompileUnitTests", true), out UnitTest);
+			bool.TryParse(GetConfigurationProperty("CompileDebug", true), out Debug);
+			return UnitTest || Debug;
 		}
 
 		private string GetOutputFile()

@@ -11,8 +11,6 @@ using Calvenex.VSDP.Parser;
 using System.ComponentModel.Design;
 using Calvenex.VSDP.Project;
 using Calvenex.VSDP.EditorExtensions;
-using Calvenex.VSDP.EditorExtensions.Outlining;
-using Calvenex.VSDP.Parser.Expression;
 using Calvenex.VSDP.Build;
 using PackageUtils;
 using VSDP.Common;
@@ -69,14 +67,14 @@ namespace Calvenex.VSDP
 		global::VSDP.Common.VSDPOptions.OptionWrapper<List<BuildCommand>> PreBuildCommands;
 		global::VSDP.Common.VSDPOptions.OptionWrapper<List<BuildCommand>> PostBuildCommands;
 
-		// Shows parser errors and errors for the activated document, and hides errors for other
-		// modules. Errors with no module path are hidden unless they are parser errors.
+		// Shows compiler errors and errors for the activated document, and hides errors for other
+		// modules. Errors with no module path are hidden unless they are compiler errors.
 		private void WindowEvents_WindowActivated(EnvDTE.Window GotFocus, EnvDTE.Window LostFocus)
 		{
 			if (GotFocus.Document != null)
 			{
 				string DocPath = GotFocus.Document.FullName;
-				Predicate<Error> ShouldHide = c => c.ErrorType != ErrorType.ParserError && (c.ModulePath == null || !String.Equals(Path.GetFullPath(DocPath), Path.GetFullPath(c.ModulePath), System.StringComparison.InvariantCultureIgnoreCase));
+				Predicate<Error> ShouldHide = c => c.ErrorType != ErrorType.Compiler && (c.ModulePath == null || !String.Equals(Path.GetFullPath(DocPath), Path.GetFullPath(c.ModulePath), System.StringComparison.InvariantCultureIgnoreCase));
 				ErrorHandler.HideAll(ShouldHide);
 				ErrorHandler.UnHideAll(c => !ShouldHide(c));
 				ErrorHandler.ForceRefresh();
@@ -87,7 +85,7 @@ namespace Calvenex.VSDP
 		{
 			// This count is never used; the check below counts again after post-build commands
 			// have run.
-			int ErrorCount = ErrorHandler.GetErrors(ErrorType.DMDCompilerError).Count();
+			int ErrorCount = ErrorHandler.GetErrors(ErrorType.Compiler).Count();
 
 			Dictionary<string, string> Params = new Dictionary<string, string>();
 			foreach (BuildCommand Command in PostBuildCommands.Value)
@@ -96,7 +94,7 @@ namespace Calvenex.VSDP
 			// Don't refresh error list until we know the output lib didn't build.
 			((TaskProvider)ErrorHandler.ErrorList).ResumeRefresh();
 			((TaskProvider)ErrorHandler.ErrorList).Refresh();
-			if (ErrorHandler.GetErrors(ErrorType.DMDCompilerError).Count() > 0)
+			if (ErrorHandler.GetErrors(ErrorType.Compiler).Count() > 0)
 				ErrorHandler.ShowErrors();
 		}
 
@@ -115,6 +113,34 @@ namespace Calvenex.VSDP
 		public VSDPPackage()
 			: base()
 		{
+		}
+
+		// Called by the shell once the package is sited: starts the menus, filters, factories,
+		// build and window event handlers, build option wrappers and the source file watcher.
+		protected override void Initialize()
+		{
+			base.Initialize();
+			InitializeMenus();
+			InitializeFilters();
+			RegisterProjectFactory(new VSDPProjectFactory(this));
+			RegisterEditorFactory(new VSDPCodeEditorFactory(this));
+
+			PreBuildCommands = global::VSDP.Common.VSDPOptions.CreateWrapper<List<BuildCommand>>("PreBuildCommands", new List<BuildCommand>());
+			PostBuildCommands = global::VSDP.Common.VSDPOptions.CreateWrapper<List<BuildCommand>>("PostBuildCommands", new List<BuildCommand>());
+
+			// The event objects and handlers are kept in fields so that they stay hooked.
+			EnvDTE.DTE DTE = (EnvDTE.DTE)GetService(typeof(SDTE));
+			BuildEvents = DTE.Events.BuildEvents;
+			WindowEvents = DTE.Events.get_WindowEvents(null);
+			BuildBeginEvent = BuildEvents_OnBuildBegin;
+			BuildDoneEvent = BuildEvents_OnBuildDone;
+			BuildEvents.OnBuildBegin += BuildBeginEvent;
+			BuildEvents.OnBuildDone += BuildDoneEvent;
+			WindowEvents.WindowActivated += WindowEvents_WindowActivated;
+
+			BuildEngine.BuildStarted += BuildEngine_BuildStarted;
+			BuildEngine.BuildComplete += BuildEngine_BuildComplete;
+			SourceFileWatcher.Initialize();
 		}
 
 		// The command ids must match the ids declared in Menus.ctmenu under guidVSDPMenus.
@@ -151,6 +177,7 @@ namespace Calvenex.VSDP
 			DocumentListener.AddFilter<DocumentationFilter>();
 			DocumentListener.AddFilter<AddClassFilter>();
 			DocumentListener.AddFilter<CompletionCommandFilter>();
+			DocumentListener.AddFilter<CodeOrganizerFilter>();
 		}
 
 		private void BuildEngine_BuildStarted(Calvenex.VSDP.Build.BuildParameters Parameters, global::VSDP.Common.Compiler Compiler)
@@ -192,8 +219,8 @@ namespace Calvenex.VSDP
 					if (Start > End)
 					{
 						int temp = Start;
-						End = Start;
-						Start = temp;
+						Start = End;
+						End = temp;
 					}
 
 					// The span is built over a snapshot of the file text, so it does not follow
@@ -225,9 +252,9 @@ namespace Calvenex.VSDP
 				else
 					ErrorCategory = TaskErrorCategory.Message;
 
-				// These are added as ParserError, so the window filter in
+				// These are added as Compiler errors, so the window filter in
 				// WindowEvents_WindowActivated never hides them.
-				Error E = new Error(Est, Message.File, Message.Message, ErrorType.ParserError, ErrorCategory);
+				Error E = new Error(Est, Message.File, Message.Message, ErrorType.Compiler, ErrorCategory);
 				ErrorHandler.AddError(E);
 			}
 			PackageUtils.OutputWindow.Build.Show();

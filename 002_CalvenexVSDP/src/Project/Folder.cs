@@ -29,7 +29,7 @@ namespace Calvenex.VSDP.Project
     /// </summary>
     protected override int QueryStatusOnNode(Guid cmdGroup, uint cmd, IntPtr pCmdText, ref QueryStatusResult result)
     {
-      if (CommandHelper.ShouldDispatchCommand(cmdGroup, cmd, FilterTarget.Project, this))
+      if (CommandHelper.ShouldDispatchCommand(cmdGroup, cmd, FilterTarget.Folder, this))
       {
         result = QueryStatusResult.SUPPORTED | QueryStatusResult.ENABLED;
         return VSConstants.S_OK;
@@ -41,7 +41,7 @@ namespace Calvenex.VSDP.Project
     {
       // The first handling target ends dispatch, because SingleOnly is true. When nothing handles
       // the command, the base node runs it.
-      if (CommandHelper.DispatchCommand(cmdGroup, cmd, nCmdexecopt, pvaIn, pvaOut, FilterTarget.Project, true, this))
+      if (CommandHelper.DispatchCommand(cmdGroup, cmd, nCmdexecopt, pvaIn, pvaOut, FilterTarget.Folder, true, this))
         return VSConstants.S_OK;
 
       return base.ExecCommandOnNode(cmdGroup, cmd, nCmdexecopt, pvaIn, pvaOut);

@@ -64,7 +64,7 @@ namespace Calvenex.VSDP.Project {
 			ProjectsBeingBuilt = new List<string>();
 		}
 		public override int GetGuidProperty(int propid, out Guid guid) {
-			if (propid == (int)__VSHPROPID2.VSHPROPID_PreferredLanguageSID) {
+			if (propid == (int)__VSHPROPID.VSHPROPID_PreferredLanguageSID) {
 				guid = GuidList.guidVSDPLanguage;
 			} else {
 				return base.GetGuidProperty(propid, out guid);
@@ -75,7 +75,7 @@ namespace Calvenex.VSDP.Project {
 			IVsComponentSelectorDlg2 dlg = (IVsComponentSelectorDlg2)GetService(typeof(SVsComponentSelectorDlg));
 			VSCOMPONENTSELECTORTABINIT[] tabInit = new VSCOMPONENTSELECTORTABINIT[1];
 			tabInit[0].dwSize = (uint)Marshal.SizeOf(typeof(VSCOMPONENTSELECTORTABINIT));
-			tabInit[0].varTabInitInfo = (int)__VSHPROPID2.VSHPROPID_ShowProjInSolutionPage;
+			tabInit[0].varTabInitInfo = (int)__VSHPROPID.VSHPROPID_ShowProjInSolutionPage;
 			tabInit[0].guidTab = VSConstants.GUID_SolutionPage;
 			try {
 				if (dlg != null) {
@@ -397,10 +397,10 @@ namespace Calvenex.VSDP.Project {
 		private void OnPostBuild(BuildResults Result){
 			BuildType buildType = (BuildType)Enum.Parse(typeof(BuildType), GetProjectProperty("BuildType"));
 
-			if(buildType != BuildType.StaticLibrary){
+			if(buildType != BuildType.Library){
 				//Run debugger fixups if they're on.
-				DebuggerUsed used = VSDPOptions.GetOption<DebuggerUsed>("DebuggerUsed", DebuggerUsed.VisualD);
-				if(used == DebuggerUsed.CodeView){
+				DebuggerUsed used = VSDPOptions.GetOption<DebuggerUsed>("DebuggerUsed", DebuggerUsed.Mago);
+				if(used == DebuggerUsed.cv2pdb){
 					string debugger = VSDPOptions.GetOption<string>("DebuggerPath", null);
 					if(debugger != null && File.Exists(debugger)){
 						Process p = new Process();
@@ -414,7 +414,7 @@ namespace Calvenex.VSDP.Project {
 						// running, the build carries on without it.
 						p.WaitForExit(10000);
 					} else {
-						PackageUtils.ErrorHandler.AddError(new PackageUtils.Error(null, null, "The path to cv2pdb was not valid. Debugging will not work until a rebuild when this is fixed. You may change this path in the VSDP settings.", PackageUtils.ErrorType.Warning, TaskErrorCategory.Warning));
+						PackageUtils.ErrorHandler.AddError(new PackageUtils.Error(null, null, "The path to cv2pdb was not valid. Debugging will not work until a rebuild when this is fixed. You may change this path in the VSDP settings.", PackageUtils.ErrorType.Build, TaskErrorCategory.Warning));
 					}
 				}
 			}
@@ -438,7 +438,7 @@ namespace Calvenex.VSDP.Project {
 					BuildType type = (BuildType)Enum.Parse(typeof(BuildType), GetProjectProperty("BuildType"));
 					// When SkipLibraries is set, only static and dynamic library projects are
 					// built; every other type reports a skipped success.
-					if (type != BuildType.StaticLibrary && type != BuildType.DynamicLibrary) {
+					if (type != BuildType.Library && type != BuildType.DLL) {
 						OutputWindow.Build.WriteLine("Skipping build of '"
 										  + GetProjectName() + "' because it is a " +
 										  type.ToString() + " and SkipLibraries is set to true.");

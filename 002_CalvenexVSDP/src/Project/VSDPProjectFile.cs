@@ -68,14 +68,14 @@ namespace Calvenex.VSDP.Project {
 			return true;
 		}
 		protected override int QueryStatusOnNode(Guid cmdGroup, uint cmd, IntPtr pCmdText, ref QueryStatusResult result){
-			if(CommandHelper.ShouldDispatchCommand(cmdGroup, cmd, FilterTarget.File, this)){
+			if(CommandHelper.ShouldDispatchCommand(cmdGroup, cmd, FilterTarget.FileNode, this)){
 				result = QueryStatusResult.SUPPORTED | QueryStatusResult.ENABLED;
 				return VSConstants.S_OK;
 			}
 			return base.QueryStatusOnNode(cmdGroup, cmd, pCmdText, ref result);
 		}
 		protected override int ExecCommandOnNode(Guid cmdGroup, uint cmd, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut){
-			if (CommandHelper.DispatchCommand(cmdGroup, cmd, nCmdexecopt, pvaIn, pvaOut, FilterTarget.File, true, this)) {
+			if (CommandHelper.DispatchCommand(cmdGroup, cmd, nCmdexecopt, pvaIn, pvaOut, FilterTarget.FileNode, true, this)) {
 				return VSConstants.S_OK;
 			}
 			return base.ExecCommandOnNode(cmdGroup, cmd, nCmdexecopt, pvaIn, pvaOut);

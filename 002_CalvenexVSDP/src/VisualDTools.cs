@@ -264,6 +264,40 @@ namespace Calvenex.VSDP
       }
     }
 
+    /// <summary>
+    /// The reverse of CreateConfigProperties: writes the configuration's properties as a DProject
+    /// Config element, booleans as "1" or "0", with the lib flag that CreateGlobalProperties reads.
+    /// </summary>
+    private static void WriteConfig(ProjectNode Project, XmlTextWriter Writer, string ConfigName)
+    {
+      var Config = new VSDPConfig(Project, ConfigName);
+      Func<string, string> Bool = Name => {
+        bool Value;
+        return bool.TryParse(Config.GetConfigurationProperty(Name, true), out Value) && Value ? "1" : "0";
+      };
+
+      Writer.WriteStartElement("Config");
+      Writer.WriteAttributeString("name", ConfigName);
+      Writer.WriteRaw("\r\n\t\t");
+      Writer.WriteElementString("lib", Project.GetProjectProperty("BuildType", true) == "Library" ? "1" : "0");
+      Writer.WriteRaw("\r\n\t\t");
+      Writer.WriteElementString("optimize", Bool("OptimizeCode"));
+      Writer.WriteRaw("\r\n\t\t");
+      Writer.WriteElementString("useInline", Bool("AllowInlining"));
+      Writer.WriteRaw("\r\n\t\t");
+      Writer.WriteElementString("noboundscheck", Bool("RemoveBoundaryChecks"));
+      Writer.WriteRaw("\r\n\t\t");
+      Writer.WriteElementString("vtls", Bool("DisplayThreadLocal"));
+      Writer.WriteRaw("\r\n\t\t");
+      Writer.WriteElementString("useUnitTests", Bool("CompileUnitTests"));
+      Writer.WriteRaw("\r\n\t\t");
+      Writer.WriteElementString("imppath", Config.GetConfigurationProperty("ImportPaths", true) ?? "");
+      Writer.WriteRaw("\r\n\t\t");
+      Writer.WriteElementString("libfiles", Config.GetConfigurationProperty("LibraryIncludes", true) ?? "");
+      Writer.WriteRaw("\r\n\t");
+      Writer.WriteEndElement();
+    }
+
     private static void WriteFiles(ProjectNode Project, XmlTextWriter Writer, string ProjectFolder)
     {
       OAProject ProjAutomate = Project.GetAutomationObject() as OAProject;

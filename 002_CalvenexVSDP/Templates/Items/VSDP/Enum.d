@@ -1,0 +1,8 @@
+module %FullModuleName%;
+
+%StandardImports%
+
+enum %ClassName% %BaseClassList%
+{
+	None
+}

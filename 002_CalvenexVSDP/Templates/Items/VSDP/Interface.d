@@ -1,0 +1,7 @@
+module %FullModuleName%;
+
+%StandardImports%
+
+interface %ClassName% %BaseClassList%
+{
+}

@@ -1,0 +1,3 @@
+module %FullModuleName%;
+
+%StandardImports%

@@ -1,8 +1,0 @@
-module %FullModuleName%;
-
-%StandardImports%
-
-enum %ClassName% %BaseClassList%
-{
-	None
-}

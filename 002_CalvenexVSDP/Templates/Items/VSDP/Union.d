@@ -1,7 +1,0 @@
-module %FullModuleName%;
-
-%StandardImports%
-
-union %ClassName%
-{
-}

@@ -9,6 +9,7 @@ using PackageUtils;
 using Calvenex.VSDP.EditorExtensions;
 using Calvenex.VSDP.Parser;
 using Calvenex.VSDP.Project;
+using Package = Microsoft.VisualStudio.Shell.Package;
 using System;
 using System.Collections.Generic;
 using System.IO;

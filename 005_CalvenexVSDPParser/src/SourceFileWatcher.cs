@@ -23,12 +23,13 @@ namespace Calvenex.VSDP.Parser
 			if (string.IsNullOrWhiteSpace(dte.Solution.FullName))
 				return;
 
-			Watcher = new FileSystemWatcher(Path.GetDirectoryName(dte.Solution.FullName), "*.cs");
+			Watcher = new FileSystemWatcher(Path.GetDirectoryName(dte.Solution.FullName), "*.d");
 
 			// 1 MiB is used so that bursts of changes are less likely to overflow the buffer.
 			Watcher.InternalBufferSize = 1048576;
 			
 			Watcher.Changed += Watcher_Changed;
+			Watcher.EnableRaisingEvents = true;
 		}
 
 		private static void Watcher_Changed(object sender, FileSystemEventArgs e)

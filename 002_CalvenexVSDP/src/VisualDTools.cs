@@ -271,31 +271,37 @@ namespace Calvenex.VSDP
     private static void WriteConfig(ProjectNode Project, XmlTextWriter Writer, string ConfigName)
     {
       var Config = new VSDPConfig(Project, ConfigName);
-      Func<string, string> Bool = Name => {
-        bool Value;
-        return bool.TryParse(Config.GetConfigurationProperty(Name, true), out Value) && Value ? "1" : "0";
-      };
 
       Writer.WriteStartElement("Config");
       Writer.WriteAttributeString("name", ConfigName);
       Writer.WriteRaw("\r\n\t\t");
       Writer.WriteElementString("lib", Project.GetProjectProperty("BuildType", true) == "Library" ? "1" : "0");
       Writer.WriteRaw("\r\n\t\t");
-      Writer.WriteElementString("optimize", Bool("OptimizeCode"));
+      Writer.WriteElementString("optimize", GetBoolConfigVD(Config, "OptimizeCode"));
       Writer.WriteRaw("\r\n\t\t");
-      Writer.WriteElementString("useInline", Bool("AllowInlining"));
+      Writer.WriteElementString("useInline", GetBoolConfigVD(Config, "AllowInlining"));
       Writer.WriteRaw("\r\n\t\t");
-      Writer.WriteElementString("noboundscheck", Bool("RemoveBoundaryChecks"));
+      Writer.WriteElementString("noboundscheck", GetBoolConfigVD(Config, "RemoveBoundaryChecks"));
       Writer.WriteRaw("\r\n\t\t");
-      Writer.WriteElementString("vtls", Bool("DisplayThreadLocal"));
+      Writer.WriteElementString("vtls", GetBoolConfigVD(Config, "DisplayThreadLocal"));
       Writer.WriteRaw("\r\n\t\t");
-      Writer.WriteElementString("useUnitTests", Bool("CompileUnitTests"));
+      Writer.WriteElementString("useUnitTests", GetBoolConfigVD(Config, "CompileUnitTests"));
       Writer.WriteRaw("\r\n\t\t");
       Writer.WriteElementString("imppath", Config.GetConfigurationProperty("ImportPaths", true) ?? "");
       Writer.WriteRaw("\r\n\t\t");
       Writer.WriteElementString("libfiles", Config.GetConfigurationProperty("LibraryIncludes", true) ?? "");
       Writer.WriteRaw("\r\n\t");
       Writer.WriteEndElement();
+    }
+
+    /// <summary>
+    /// "1" when the configuration property reads as true, otherwise "0", the form GetBoolElementVD
+    /// reads back.
+    /// </summary>
+    private static string GetBoolConfigVD(ProjectConfig Config, string PropertyName)
+    {
+      bool Value;
+      return bool.TryParse(Config.GetConfigurationProperty(PropertyName, true), out Value) && Value ? "1" : "0";
     }
 
     private static void WriteFiles(ProjectNode Project, XmlTextWriter Writer, string ProjectFolder)

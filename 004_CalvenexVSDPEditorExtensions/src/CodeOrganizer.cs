@@ -48,7 +48,7 @@ namespace Calvenex.VSDP.EditorExtensions
 			IndentLevel Level = GetLineIndentCount(StartLine);
 
 			// Lines are joined with "\r\n" whatever line breaks the buffer uses.
-			string IndentedText = StartLine.GetText() + "\r\n";
+			string IndentedText = StartLine.GetText();
 			int SemiColonsInARow = 0;
 
 			// Go through each line from Start to end, and properly indent them.
@@ -79,7 +79,7 @@ namespace Calvenex.VSDP.EditorExtensions
 					}
 
 					string IndentedLine = new string('\t', DesiredTabCount) + new string(' ', DesiredSpaceCount) + Text;
-					IndentedText += IndentedLine;
+					IndentedText += "\r\n" + IndentedLine;
 				}
 
 				// Now, we need to increase/decrease our desired char count.
@@ -99,6 +99,10 @@ namespace Calvenex.VSDP.EditorExtensions
 						break;
 
 					case IndentReason.NewScope:
+						// A scope opened below an unfinished line, as "void f()" then "{", takes
+						// back that line's continuation levels first.
+						Level.Tabs -= SemiColonsInARow;
+						SemiColonsInARow = 0;
 						++Level.Tabs;
 						break;
 
@@ -116,10 +120,6 @@ namespace Calvenex.VSDP.EditorExtensions
 					case IndentReason.None:
 						break;
 				}
-
-				// If this is the last line, and it's empty, complete it :D
-				if (i == EndLineNumber && string.IsNullOrEmpty(Line.GetText()))
-					IndentedText += (new string('\t', Level.Tabs) + new string(' ', Level.Spaces));
 			}
 
 			Buffer.TextBuffer.Replace(new Span(StartLine.Start.Position, EndLine.End.Position - StartLine.Start.Position), IndentedText);
@@ -140,6 +140,9 @@ namespace Calvenex.VSDP.EditorExtensions
 			// For ':' the end is also found through GetMatchingBrace.
 			int StartPosition = Char == '{' || Char == ':' ? Point.Position : ParseHelper.GetMatchingBrace(Point.Snapshot.GetText(), Point.Position);
 			int EndPosition = Char == '}' ? Point.Position : ParseHelper.GetMatchingBrace(Point.Snapshot.GetText(), Point.Position);
+			// An unmatched brace has no block to indent.
+			if (StartPosition == -1 || EndPosition == -1)
+				return;
 
 			ITextSnapshotLine StartLine = new global::Microsoft.VisualStudio.Text.SnapshotPoint(Buffer, StartPosition).GetContainingLine();
 			ITextSnapshotLine EndLine = new global::Microsoft.VisualStudio.Text.SnapshotPoint(Buffer, EndPosition).GetContainingLine();

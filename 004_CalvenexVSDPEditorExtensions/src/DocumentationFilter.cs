@@ -52,7 +52,7 @@ namespace Calvenex.VSDP.EditorExtensions
 				if (Char == '\n'|| Char == '\r')
 					break;
 
-				Builder.Append(Char);
+				Builder.Insert(0, Char);
 
 				if (Point == 0)
 					break;
@@ -413,13 +413,13 @@ namespace Calvenex.VSDP.EditorExtensions
 		}
 
 		/// <summary>
-		/// Uses the end of the first non-whitespace token near Point, which is the start of the
-		/// following declaration after the opener.
+		/// Uses the end of the first token after Point, which is the start of the following
+		/// declaration after the opener.
 		/// </summary>
 		private IStatement GetNextStatement(SnapshotPoint Point)
 		{
 			var Tokens = ActiveFile.Tokens;
-			var Target = Tokens.CalculateClosestTokenIndex(Point.Position, EstimateType.Closest);
+			var Target = Tokens.CalculateClosestTokenIndex(Point.Position, EstimateType.Next);
 			Tokens.Position = Target;
 
 			return ActiveFile.GetStatementAtPoint(Tokens.Current().Location.End);

@@ -162,10 +162,11 @@ namespace Calvenex.VSDP.EditorExtensions
         }
 
         /// <summary>
-        /// Left empty. The tree selection is handled by FocusOnActive, not by this override.
+        /// The tree selection is made by FocusOnActive, which finds the statement at the caret itself.
         /// </summary>
         protected override void SelectStatement(IStatement Statement, IScope Scope)
         {
+            FocusOnActive();
         }
     }
 }

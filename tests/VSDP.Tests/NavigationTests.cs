@@ -1,0 +1,116 @@
+using System;
+using System.IO;
+using System.Reflection;
+using System.Runtime.Serialization;
+using Calvenex.VSDP.EditorExtensions;
+using Calvenex.VSDP.Parser;
+using Microsoft.VisualStudio.Text;
+using VSDP.Common;
+using VsHost;
+using Xunit;
+
+namespace VSDP.Tests
+{
+    /// <summary>
+    /// What 004's view command filters (go to definition, documentation comments, auto-indent) do
+    /// without a view: they get an IWpfTextView, which cannot be made here, so their steps are taken
+    /// as they take them, on .d files opened into the stand-in editor's buffer.
+    /// </summary>
+    [Collection(HostCollection.Name)]
+    public class NavigationTests
+    {
+        private static readonly EditorHost Editor = new EditorHost(typeof(VSDPClassificationProvider).Assembly, typeof(VSDPOptions).Assembly);
+
+        private static EditorDocument Open(string Name, string Text)
+        {
+            var Folder = Path.Combine(Path.GetTempPath(), "vsdp-navigation-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            var File = Path.Combine(Folder, Name);
+            System.IO.File.WriteAllText(File, Text);
+            return Editor.Open(File, "VSDP");
+        }
+
+        private static ITextBuffer Buffer(string Text)
+        {
+            return Editor.Container.GetExportedValue<ITextBufferFactoryService>().CreateTextBuffer(Text, Editor.GetContentType("VSDP"));
+        }
+
+        /// <summary>GoToDefinitionFilter's steps for a caret at Word: the file and the span it opens.</summary>
+        private static Tuple<string, int, int> GoToDefinition(EditorDocument Document, string Word)
+        {
+            var Module = FileScopeManager.GetScope(Document.Buffer.GetFilePath(), ParseStyle.Full);
+            int Caret = Document.Buffer.CurrentSnapshot.GetText().IndexOf(Word);
+            var Name = ParseHelper.GetQualifiedName(Module, Caret, false);
+            var Result = (IStatement)Evaluator.EvaluateQualifiedName(Name, Module.GetScopeAtPoint(Caret));
+            var Span = EditorTools.GetNavigateToSpan(Result);
+            return Tuple.Create(Result.Scope.Root.FilePath, Span.Start, Span.Length);
+        }
+
+        [Fact]
+        public void GoToDefinition_LeadsToTheDeclarationInTheFile_AndInAnImportedModule()
+        {
+            var Document = Open("goto.d", "module goto;\nimport std.stdio;\nint twice(int a) { return a + a; }\nvoid main()\n{\n\twriteln(twice(2));\n}\n");
+            Func<Tuple<string, int, int>, string> Text = t => File.ReadAllText(t.Item1).Substring(t.Item2, t.Item3);
+
+            var Local = GoToDefinition(Document, "twice(2)");
+            Assert.Equal(Document.Document.FilePath.ToLower(), Local.Item1.ToLower());
+            Assert.Equal(Document.Buffer.CurrentSnapshot.GetText().IndexOf("twice"), Local.Item2);
+
+            var Imported = GoToDefinition(Document, "writeln");
+            Assert.EndsWith("phobos/std/stdio.d", Imported.Item1.Replace('\\', '/'));
+            Assert.Equal("writeln", Text(Imported));
+        }
+
+        [Fact]
+        public void CodeOrganizer_ClosingBraceIndentsTheBlockByItsDepth()
+        {
+            var Text = Buffer("void f()\r\n{\r\nif (a)\r\n{\r\nint x =\r\n5;\r\n}\r\nint y;\r\n}\r\n");
+
+            // CodeOrganizerFilter on '}': the block closed by the brace before the caret.
+            CodeOrganizer.IndentBlock(new SnapshotPoint(Text.CurrentSnapshot, Text.CurrentSnapshot.GetText().LastIndexOf('}')));
+
+            Assert.Equal("void f()\r\n{\r\n\tif (a)\r\n\t{\r\n\t\tint x =\r\n\t\t\t5;\r\n\t}\r\n\tint y;\r\n}\r\n", Text.CurrentSnapshot.GetText());
+        }
+
+        [Fact]
+        public void CodeOrganizer_EnterIndentsTheNewLineOnce_AndAnUnmatchedBraceChangesNothing()
+        {
+            // CodeOrganizerFilter on Enter: the caret's line, the new one, after the line above.
+            var Text = Buffer("\tvoid f()\r\n\t{\r\n");
+            CodeOrganizer.IndentLine(new SnapshotPoint(Text.CurrentSnapshot, Text.CurrentSnapshot.Length));
+            Assert.Equal("\tvoid f()\r\n\t{\r\n\t\t", Text.CurrentSnapshot.GetText());
+
+            var Unmatched = Buffer("int y;\r\n}");
+            CodeOrganizer.IndentBlock(new SnapshotPoint(Unmatched.CurrentSnapshot, Unmatched.CurrentSnapshot.Length - 1));
+            Assert.Equal("int y;\r\n}", Unmatched.CurrentSnapshot.GetText());
+        }
+
+        /// <summary>
+        /// DocumentationFilter's checks after an opener is typed above a declaration: the line before
+        /// the caret is the opener, and the statement after it is the declaration. The filter is made
+        /// as DocumentListener makes it before its constructor runs, and given the module its
+        /// constructor takes, since its view cannot be made here.
+        /// </summary>
+        [Theory]
+        [InlineData("///")]
+        [InlineData("/**")]
+        [InlineData("/++")]
+        public void DocumentationFilter_TypedOpenerIsSeen_AndTheDeclarationBelowIsFound(string Opener)
+        {
+            var Document = Open("doc.d", "module doc;\nint a;\n\nint add(int x, int y) { return x + y; }\n");
+            var Filter = (DocumentationFilter)FormatterServices.GetUninitializedObject(typeof(DocumentationFilter));
+            const BindingFlags Private = BindingFlags.NonPublic | BindingFlags.Instance;
+            typeof(DocumentationFilter).GetField("ActiveFile", Private).SetValue(Filter, FileScopeManager.GetScope(Document.Buffer.GetFilePath(), ParseStyle.Full));
+            int At = Document.Buffer.CurrentSnapshot.GetText().IndexOf("\n\n") + 1;
+            Document.Buffer.Insert(At, "\t" + Opener);
+            ParseManager.GetParser(Document.Buffer).WaitForReparse();
+            var Caret = new SnapshotPoint(Document.Buffer.CurrentSnapshot, At + 4);
+            Func<string, object, object> Call = (Name, Argument) => typeof(DocumentationFilter).GetMethod(Name, Private).Invoke(Filter, new[] { Argument });
+
+            string Line = (string)Call("GetLine", Caret - 1);
+            Assert.Equal("\t" + Opener, Line);
+            Assert.True((bool)Call("IsDocComment", Line.Trim()));
+            Assert.Equal("add", ((IStatement)Call("GetNextStatement", Caret)).GetName());
+        }
+    }
+}

@@ -38,13 +38,13 @@ namespace Calvenex.VSDP.EditorExtensions
             if (cur == null)
                 return false;
 
-            // IndentBlock takes the '}' just typed, before the caret; IndentLine the caret's line,
-            //   which after Enter is the new line.
+            // IndentBlock and IndentLine both work on the current line.
+            //   Indenting the line immediately after the cursor is wrong.
             SnapshotPoint c = cur.Value - 1;
             if (Scope)
                 CodeOrganizer.IndentBlock(c);
             else
-                CodeOrganizer.IndentLine(cur.Value);
+                CodeOrganizer.IndentLine(c);
 
             return true;
         }

@@ -73,12 +73,17 @@ namespace VSDP.Tests
         }
 
         [Fact]
-        public void CodeOrganizer_EnterIndentsTheNewLineOnce_AndAnUnmatchedBraceChangesNothing()
+        public void CodeOrganizer_EnterIndentsTheLineItEnds_AndAnUnmatchedBraceChangesNothing()
         {
-            // CodeOrganizerFilter on Enter: the caret's line, the new one, after the line above.
-            var Text = Buffer("\tvoid f()\r\n\t{\r\n");
-            CodeOrganizer.IndentLine(new SnapshotPoint(Text.CurrentSnapshot, Text.CurrentSnapshot.Length));
-            Assert.Equal("\tvoid f()\r\n\t{\r\n\t\t", Text.CurrentSnapshot.GetText());
+            // CodeOrganizerFilter on Enter: the line before the caret's new line, after the line above it.
+            Func<string, string> Enter = Before =>
+            {
+                var Text = Buffer(Before);
+                CodeOrganizer.IndentLine(new SnapshotPoint(Text.CurrentSnapshot, Text.CurrentSnapshot.Length - 1));
+                return Text.CurrentSnapshot.GetText();
+            };
+            Assert.Equal("\tif (a) {\r\n\t\tint x;\r\n", Enter("\tif (a) {\r\nint x;\r\n"));
+            Assert.Equal("\t{\r\n\t\t\r\n", Enter("\t{\r\n\r\n"));
 
             var Unmatched = Buffer("int y;\r\n}");
             CodeOrganizer.IndentBlock(new SnapshotPoint(Unmatched.CurrentSnapshot, Unmatched.CurrentSnapshot.Length - 1));

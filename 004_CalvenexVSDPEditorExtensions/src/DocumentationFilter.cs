@@ -359,7 +359,7 @@ namespace Calvenex.VSDP.EditorExtensions
 
 					if (Statement != null)
 					{
-						if (Statement.StatementType == StatementType.Variable || (Statement.StatementType == StatementType.Method && Statement.Modifiers.ContainsFlag(Modifier.Property)))
+						if (Statement.HasDocumentation && (Statement.StatementType == StatementType.Variable || (Statement.StatementType == StatementType.Method && Statement.Modifiers.ContainsFlag(Modifier.Property))))
 						{
 							// Continuation lines of the borrowed text get two tabs so they line up
 							// under the entry.

@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using System.Runtime.Serialization;
 using Calvenex.VSDP.EditorExtensions;
@@ -116,6 +117,18 @@ namespace VSDP.Tests
             Assert.Equal("\t" + Opener, Line);
             Assert.True((bool)Call("IsDocComment", Line.Trim()));
             Assert.Equal("add", ((IStatement)Call("GetNextStatement", Caret)).GetName());
+        }
+
+        [Fact]
+        public void DocumentationFilter_SkeletonListsTheParameters_WithTheDocumentationOfFieldsOfTheirName()
+        {
+            var Document = Open("skeleton.d", "module skeleton;\nclass C\n{\n\t/// The size.\n\tint size;\n\tint count;\n\t///\n\tvoid grow(int size, int count) { }\n}\n");
+            var Grow = FileScopeManager.GetScope(Document.Buffer.GetFilePath(), ParseStyle.Full).GetStatements(c => c.GetName() == "grow", true).First();
+            var Filter = FormatterServices.GetUninitializedObject(typeof(DocumentationFilter));
+            var Skeleton = (string)typeof(DocumentationFilter).GetMethod("GetSkeletonDocumentaton", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(Filter, new object[] { Grow });
+            var Opener = new SnapshotPoint(Document.Buffer.CurrentSnapshot, Document.Buffer.CurrentSnapshot.GetText().IndexOf("///\n\tvoid") + 3);
+
+            Assert.Equal("/// \r\n\t/// Params:\r\n\t/// \tsize = The size.\r\n\t/// \tcount = ", DocumentationFilter.FixDocumentation(Skeleton, Opener));
         }
     }
 }

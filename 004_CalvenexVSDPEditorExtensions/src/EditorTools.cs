@@ -37,7 +37,8 @@ namespace Calvenex.VSDP.EditorExtensions
                 case StatementType.Variable:
                     return (Statement as VariableDeclarationStatement).Name.Span;
                 case StatementType.Type:
-                    return (Statement as TypeDeclarationStatement).TypeName.Span;
+                    // An anonymous struct, union or enum has no name; its whole statement is used.
+                    return (Statement as TypeDeclarationStatement).TypeName == null ? Statement.Span : (Statement as TypeDeclarationStatement).TypeName.Span;
                 case StatementType.Method:
                     return (Statement as MethodDeclarationStatement).Name.Span;
                 case StatementType.Alias:

@@ -63,6 +63,18 @@ namespace VSDP.Tests
         }
 
         [Fact]
+        public void NavigationBar_TypesItLists_NavigateToTheirNameOrAnonymousStatement()
+        {
+            var Document = Open("types.d", "module types;\nstruct Size { int w; }\nenum { Red, Green }\n");
+            var Text = Document.Buffer.CurrentSnapshot.GetText();
+
+            // LinearNavigator's type list, and where EditorTools.NavigateTo puts the caret on a pick.
+            var Starts = ((Scope)ParseManager.GetParser(Document.Buffer).Module).GetScopes(c => c.ScopeStatement.StatementType == StatementType.Type, ChildSearchStyle.All)
+                .Select(c => EditorTools.GetNavigateToSpan(c.ScopeStatement).Start);
+            Assert.Equal(new[] { Text.IndexOf("Size"), Text.IndexOf("enum") }, Starts);
+        }
+
+        [Fact]
         public void CodeOrganizer_ClosingBraceIndentsTheBlockByItsDepth()
         {
             var Text = Buffer("void f()\r\n{\r\nif (a)\r\n{\r\nint x =\r\n5;\r\n}\r\nint y;\r\n}\r\n");

@@ -72,9 +72,9 @@ namespace Calvenex.VSDP.EditorExtensions
                         p.IsExpanded = true;
                         p = p.Parent as TreeViewItem;
                     }
-                    // This selects the containing item, not the matched child, so a statement
-                    // panel highlights its declaring scope.
-                    Item.IsSelected = true;
+                    // A statement panel's item is the containing one, so the panel highlights its
+                    // declaring scope; a scope's own item is selected itself.
+                    TreeItem.IsSelected = true;
                     return true;
                 }
                 else if (f is TreeViewItem)

@@ -1,6 +1,8 @@
 // Stands in for Visual Studio's editor text view over a buffer (without its WPF surface): the view
 // follows the buffer's snapshots and raises LayoutChanged after each edit, and its caret moves on
-// MoveTo and with edits, raising PositionChanged. Only the members the project calls do work.
+// MoveTo and with edits, raising PositionChanged. The host moves the mouse over a position with
+// HoverAt, which raises MouseHover there; the buffer graph holds the view's one buffer. Only the
+// members the project calls do work.
 using System;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Editor;
@@ -46,6 +48,8 @@ namespace VsHost
         public event EventHandler ViewportHeightChanged;
         public event EventHandler ViewportWidthChanged;
         public event EventHandler<MouseHoverEventArgs> MouseHover;
+        /// <summary>The mouse moved over a point of the text (sessions that track the mouse follow it).</summary>
+        public event EventHandler<SnapshotPoint> MouseMoved;
         public event EventHandler Closed;
         public event EventHandler LostAggregateFocus;
         public event EventHandler GotAggregateFocus;
@@ -67,6 +71,20 @@ namespace VsHost
                 LayoutChanged(this, new TextViewLayoutChangedEventArgs(Old, new ViewState(this), new ITextViewLine[0], new ITextViewLine[0]));
         }
 
+        /// <summary>
+        /// The mouse rests over the given position of the current text, as when the user hovers there.
+        /// </summary>
+        public void HoverAt(int Position)
+        {
+            var Point = new SnapshotPoint(TextSnapshot, Position);
+            if (MouseMoved != null)
+                MouseMoved(this, Point);
+            if (MouseHover != null)
+                MouseHover(this, new MouseHoverEventArgs(this, Position, new EditorMappingPoint(Point)));
+        }
+
+        public IBufferGraph BufferGraph { get { return TextBuffer.Properties.GetOrCreateSingletonProperty(() => new EditorBufferGraph(TextBuffer)); } }
+
         public void Close()
         {
             if (IsClosed)
@@ -84,7 +102,6 @@ namespace VsHost
         public ITextSelection Selection { get { throw new NotSupportedException(); } }
         public ITrackingSpan ProvisionalTextHighlight { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
         public ITextViewRoleSet Roles { get { throw new NotSupportedException(); } }
-        public IBufferGraph BufferGraph { get { throw new NotSupportedException(); } }
         public ITextViewModel TextViewModel { get { throw new NotSupportedException(); } }
         public ITextDataModel TextDataModel { get { throw new NotSupportedException(); } }
         public double MaxTextRightCoordinate { get { throw new NotSupportedException(); } }
@@ -214,5 +231,46 @@ namespace VsHost
         }
 
         public IBufferGraph BufferGraph { get { throw new NotSupportedException(); } }
+    }
+
+    /// <summary>
+    /// The buffer graph of a view over one buffer (the stand-in has no projection buffers): mapping
+    /// down or up reaches that buffer's snapshots only.
+    /// </summary>
+    public class EditorBufferGraph : IBufferGraph
+    {
+        public EditorBufferGraph(ITextBuffer Buffer)
+        {
+            TopBuffer = Buffer;
+        }
+
+        public ITextBuffer TopBuffer { get; private set; }
+
+        public SnapshotPoint? MapDownToFirstMatch(SnapshotPoint position, PointTrackingMode trackingMode, Predicate<ITextSnapshot> match, PositionAffinity affinity)
+        {
+            if (position.Snapshot.TextBuffer != TopBuffer)
+                return null;
+            var Point = position.TranslateTo(TopBuffer.CurrentSnapshot, trackingMode);
+            return match(Point.Snapshot) ? Point : (SnapshotPoint?)null;
+        }
+
+        // Members nothing in the project calls.
+        public event EventHandler<GraphBuffersChangedEventArgs> GraphBuffersChanged { add { } remove { } }
+        public event EventHandler<GraphBufferContentTypeChangedEventArgs> GraphBufferContentTypeChanged { add { } remove { } }
+        public System.Collections.ObjectModel.Collection<ITextBuffer> GetTextBuffers(Predicate<ITextBuffer> match) { throw new NotSupportedException(); }
+        public IMappingPoint CreateMappingPoint(SnapshotPoint point, PointTrackingMode trackingMode) { throw new NotSupportedException(); }
+        public IMappingSpan CreateMappingSpan(SnapshotSpan span, SpanTrackingMode trackingMode) { throw new NotSupportedException(); }
+        public SnapshotPoint? MapDownToBuffer(SnapshotPoint position, PointTrackingMode trackingMode, ITextBuffer targetBuffer, PositionAffinity affinity) { throw new NotSupportedException(); }
+        public SnapshotPoint? MapDownToSnapshot(SnapshotPoint position, PointTrackingMode trackingMode, ITextSnapshot targetSnapshot, PositionAffinity affinity) { throw new NotSupportedException(); }
+        public SnapshotPoint? MapDownToInsertionPoint(SnapshotPoint position, PointTrackingMode trackingMode, Predicate<ITextSnapshot> match) { throw new NotSupportedException(); }
+        public NormalizedSnapshotSpanCollection MapDownToBuffer(SnapshotSpan span, SpanTrackingMode trackingMode, ITextBuffer targetBuffer) { throw new NotSupportedException(); }
+        public NormalizedSnapshotSpanCollection MapDownToSnapshot(SnapshotSpan span, SpanTrackingMode trackingMode, ITextSnapshot targetSnapshot) { throw new NotSupportedException(); }
+        public NormalizedSnapshotSpanCollection MapDownToFirstMatch(SnapshotSpan span, SpanTrackingMode trackingMode, Predicate<ITextSnapshot> match) { throw new NotSupportedException(); }
+        public SnapshotPoint? MapUpToBuffer(SnapshotPoint point, PointTrackingMode trackingMode, PositionAffinity affinity, ITextBuffer targetBuffer) { throw new NotSupportedException(); }
+        public SnapshotPoint? MapUpToSnapshot(SnapshotPoint point, PointTrackingMode trackingMode, PositionAffinity affinity, ITextSnapshot targetSnapshot) { throw new NotSupportedException(); }
+        public SnapshotPoint? MapUpToFirstMatch(SnapshotPoint point, PointTrackingMode trackingMode, Predicate<ITextSnapshot> match, PositionAffinity affinity) { throw new NotSupportedException(); }
+        public NormalizedSnapshotSpanCollection MapUpToBuffer(SnapshotSpan span, SpanTrackingMode trackingMode, ITextBuffer targetBuffer) { throw new NotSupportedException(); }
+        public NormalizedSnapshotSpanCollection MapUpToSnapshot(SnapshotSpan span, SpanTrackingMode trackingMode, ITextSnapshot targetSnapshot) { throw new NotSupportedException(); }
+        public NormalizedSnapshotSpanCollection MapUpToFirstMatch(SnapshotSpan span, SpanTrackingMode trackingMode, Predicate<ITextSnapshot> match) { throw new NotSupportedException(); }
     }
 }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Calvenex.VSDP.Parser;
+using VSDP.Common;
 
 namespace Calvenex.VSDP.EditorExtensions
 {
@@ -11,6 +12,11 @@ namespace Calvenex.VSDP.EditorExtensions
     /// </summary>
     public class QuickInfoSource : IQuickInfoSource
     {
+        /// <summary>
+        /// Set from the VSDP Editor's Options, indicates whether or not quick info should be displayed
+        /// </summary>
+        private static readonly VSDPOptions.OptionWrapper<bool> UseQuickInfo = VSDPOptions.CreateWrapper("UseQuickInfo", true);
+
         private readonly QuickInfoSourceProvider Provider;
         private readonly ITextBuffer Buffer;
 
@@ -23,6 +29,8 @@ namespace Calvenex.VSDP.EditorExtensions
         public void AugmentQuickInfoSession(IQuickInfoSession session, IList<object> quickInfoContent, out ITrackingSpan applicableToSpan)
         {
             applicableToSpan = null;
+            if (!UseQuickInfo)
+                return;
             var Point = session.GetTriggerPoint(Buffer.CurrentSnapshot);
             if (!Point.HasValue)
                 return;

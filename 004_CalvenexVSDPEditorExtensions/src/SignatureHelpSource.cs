@@ -75,7 +75,7 @@ namespace Calvenex.VSDP.EditorExtensions
                 while (CurPoint.Position > 0 && CurPoint.GetChar() != '(')
                     CurPoint -= 1;
 
-                while (NewPoint.Position < TextSnaphot.Length && NewPoint.GetChar() != ')' && NewPoint.GetChar() != '}' && NewPoint.GetChar() != ')')
+                while (NewPoint.Position < TextSnaphot.Length && NewPoint.GetChar() != ')' && NewPoint.GetChar() != '}')
                     NewPoint += 1;
 
                 if (CurPoint.Position <= 0 || NewPoint.Position >= TextSnaphot.Length)
@@ -103,8 +103,6 @@ namespace Calvenex.VSDP.EditorExtensions
             int Diff;
             var MethodSet = GetMethodsAtPoint(Text, Point.Position, Session.TextView.Caret.Position.BufferPosition, out ParentSpan, out Diff);
 
-            ParseHelper.GetQualifiedName(Module, Point.Position, false);
-
             if (MethodSet == null || MethodSet.Length == 0)
                 return;
 
@@ -112,22 +110,25 @@ namespace Calvenex.VSDP.EditorExtensions
             {
                 string ParentDescription = DocumentationHelper.GetDescription(Method, false, false, true, new string[] { "Params" });
 
-                Signature Sig = new Signature(Buffer, Method.ToString(), ParentDescription, null, Session.TextView);
+                string Content = Method.ToString();
+
+                Signature Sig = new Signature(Buffer, Content, ParentDescription, null, Session.TextView);
 
                 var ParaList = new List<ParameterInfo>();
+
+                // The parameters stand, comma-separated, in the brackets before " as " in Content.
+                int Locus = Content.IndexOf("(" + string.Join(", ", Method.GetParameters()) + ") as ") + 1;
 
                 foreach (var Para in Method.GetParameters())
                 {
                     var Text2 = DocumentationHelper.GetDescription(Para, false, false, false, null);
 
-                    var Para2 = new ParameterInfo(Text2, new Span(Para.Span.Start, Para.Span.Length), (string)Para.Name, Sig);
+                    var Para2 = new ParameterInfo(Text2, new Span(Locus, Para.ToString().Length), (string)Para.Name, Sig);
+
+                    Locus += Para.ToString().Length + 2;
 
                     ParaList.Add(Para2);
                 }
-
-                // Each signature follows buffer edits to keep its current parameter in step with
-                // the caret.
-                Buffer.Changed += Sig.OnBufferChanged;
 
                 Sig.Parameters = new ReadOnlyCollection<IParameter>(ParaList.Cast<IParameter>().ToArray());
                 // EdgeInclusive tracking lets the span grow as the user types at either end of the
@@ -195,8 +196,15 @@ namespace Calvenex.VSDP.EditorExtensions
 
                 var Statements = new List<MethodDeclarationStatement>();
 
+                // Every overload: the methods of that name declared beside it, in the order written;
+                // a method with a body owns a scope of its own (its Scope), one without is a statement.
                 if (Item != null && Item.StatementType == StatementType.Method)
-                    Statements.Add(Item as MethodDeclarationStatement);
+                {
+                    var Owner = Item.Scope.ScopeStatement == Item ? Item.Scope.Parent : Item.Scope;
+                    Func<IStatement, bool> IsOverload = c => c != null && c.StatementType == StatementType.Method && c.GetName() == Item.GetName();
+                    Statements.AddRange(Owner.GetScopes(c => IsOverload(c.ScopeStatement), ChildSearchStyle.None).Select(c => c.ScopeStatement)
+                        .Concat(Owner.GetStatements(IsOverload, false)).Distinct().OrderBy(c => c.Span.Start).Cast<MethodDeclarationStatement>());
+                }
 
                 return Statements.ToArray();
             }

@@ -1,8 +1,8 @@
 // Stands in for the part of Visual Studio's editor that hosts editor extensions: composes the
 // extensions' MEF exports with the stand-in editor services (System.ComponentModel.Composition),
 // opens a file into a text buffer (with its ITextDocument) and a text view, and asks the composed
-// classifier and tagger providers whose content type and tag type fit, as the editor does when it
-// shows a document. What a provider or tagger throws is logged and the others go on, as in the editor;
+// classifier, tagger and IntelliSense controller providers whose content type and tag type fit, as
+// the editor does when it shows a document. What a provider or tagger throws is logged and the others go on, as in the editor;
 // parts whose types cannot load here (WPF) are left out of the composition and logged.
 using System;
 using System.Collections.Generic;
@@ -12,6 +12,7 @@ using System.ComponentModel.Composition.Primitives;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Text;
 using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Text.Editor;
@@ -224,13 +225,38 @@ namespace VsHost
         }
 
         /// <summary>
-        /// Makes what the editor makes when a view opens: the classifiers, and a tagger from every
-        /// buffer and view tagger provider whose content type fits, for each tag type it declares.
+        /// Makes what the editor makes when a view opens: the classifiers, a tagger from every
+        /// buffer and view tagger provider whose content type fits, for each tag type it declares,
+        /// and the IntelliSense controllers.
         /// </summary>
         internal void OpenParts()
         {
             Classifiers();
             Taggers<ITag>();
+            Controllers();
+        }
+
+        /// <summary>
+        /// The controller of every IntelliSense controller provider whose content type fits, for
+        /// the view with its buffer as the subject buffer.
+        /// </summary>
+        public IList<IIntellisenseController> Controllers()
+        {
+            var Controllers = new List<IIntellisenseController>();
+            foreach (var Provider in Host.Container.GetExports<IIntellisenseControllerProvider, IDictionary<string, object>>().Where(p => Fits(p.Metadata)))
+            {
+                try
+                {
+                    var Controller = Once(Provider.Value, () => Provider.Value.TryCreateIntellisenseController(View, new List<ITextBuffer> { Buffer }));
+                    if (Controller != null)
+                        Controllers.Add(Controller);
+                }
+                catch (Exception Error)
+                {
+                    Host.Log(Provider.Value.GetType().Name, Error);
+                }
+            }
+            return Controllers;
         }
 
         /// <summary>

@@ -116,7 +116,8 @@ namespace Calvenex.VSDP.EditorExtensions
 				else
 				{
 					// A '.' counts as both commit and trigger: it commits the current item, is
-					// typed, then the list is refiltered.
+					// typed, then a new list opens for what follows it; other trigger keys refilter
+					// the open list.
 					if (IsCommitKey(TypeChar) || IsTriggerKey(TypeChar))
 					{
             if (IsCommitKey(TypeChar))
@@ -132,6 +133,8 @@ namespace Calvenex.VSDP.EditorExtensions
             if (IsTriggerKey(TypeChar))
               if (this.IsSessionActive())
                 this.Session.Filter();
+              else
+                ShowCompletion();
             return Result;
 					}
 				}

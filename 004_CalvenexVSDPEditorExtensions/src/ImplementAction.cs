@@ -148,10 +148,11 @@ namespace Calvenex.VSDP.EditorExtensions
                 c.Modifiers.HasFlag(Modifier.Abstract)), false))
             {
                 // Methods already overridden by name are skipped; overloads with the same name
-                // count as implemented too.
+                // count as implemented too. A method with a body owns a child scope, so the
+                // search takes in the child scopes.
                 if (TypeImplementing.Scope.GetStatements(c =>
                     c.StatementType == StatementType.Method &&
-                    c.Modifiers.HasFlag(Modifier.Override), false).Any(c =>
+                    c.Modifiers.HasFlag(Modifier.Override), true).Any(c =>
                         ((MethodDeclarationStatement)c).Name.Identifier == Method.Name.Identifier))
                 {
                     continue;

@@ -58,6 +58,12 @@ namespace Calvenex.VSDP.EditorExtensions
 
         void Parser_ScopeReparsed(IScope obj)
         {
+            // A reparse can change which names resolve and which methods are implemented, so the
+            // tags of the whole buffer are asked for again.
+            if (TagsChanged != null)
+            {
+                TagsChanged(this, new SnapshotSpanEventArgs(new SnapshotSpan(Buffer.CurrentSnapshot, 0, Buffer.CurrentSnapshot.Length)));
+            }
         }
 
         void View_LayoutChanged(object sender, TextViewLayoutChangedEventArgs e)

@@ -126,6 +126,7 @@ namespace PackageUtils
 
         public static void ForceRefresh()
         {
+            _ErrorList.Refresh();
         }
 
         public static void ClearAllBuildErrors()

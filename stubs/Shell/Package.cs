@@ -1,6 +1,9 @@
 // Stand-in for Microsoft.VisualStudio.Shell.Package: the base of a VSPackage. SetSite makes the
 // host's provider the global one; Initialize is what a package overrides to start its parts.
+// Editor factories are registered with the host's SVsRegisterEditors; CreateInstance asks the
+// host's local registry (SLocalRegistry) for the object of a class id, as a COM creation would.
 using System;
+using System.Runtime.InteropServices;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell.Interop;
 
@@ -17,6 +20,33 @@ namespace Microsoft.VisualStudio.Shell
 
         protected virtual void Initialize()
         {
+        }
+
+        /// <summary>Registers the factory under its class GUID with the host's SVsRegisterEditors.</summary>
+        protected void RegisterEditorFactory(IVsEditorFactory factory)
+        {
+            var Registry = (IVsRegisterEditors)GetService(typeof(SVsRegisterEditors));
+            Guid EditorType = factory.GetType().GUID;
+            uint Cookie;
+            ErrorHandler.ThrowOnFailure(Registry.RegisterEditor(ref EditorType, factory, out Cookie));
+        }
+
+        /// <summary>Creates the object of class clsid through the host's local registry and returns
+        /// it as interface iid; null when the registry does not know the class.</summary>
+        public object CreateInstance(ref Guid clsid, ref Guid iid, Type type)
+        {
+            var Registry = (ILocalRegistry)GetService(typeof(SLocalRegistry));
+            IntPtr Unknown;
+            if (Registry == null || ErrorHandler.Failed(Registry.CreateInstance(clsid, null, ref iid, (uint)CLSCTX.CLSCTX_INPROC_SERVER, out Unknown)) || Unknown == IntPtr.Zero)
+                return null;
+            try
+            {
+                return Marshal.GetObjectForIUnknown(Unknown);
+            }
+            finally
+            {
+                Marshal.Release(Unknown);
+            }
         }
 
         protected virtual object GetService(Type serviceType)

@@ -1,6 +1,8 @@
 // Stand-in for Microsoft.VisualStudio.Shell.VsShellUtilities: message boxes go to the host's
-// SVsUIShell, documents open through its SVsUIShellOpenDocument and the opened frame's view.
+// SVsUIShell, documents open through its SVsUIShellOpenDocument and the opened frame's view, a
+// debug launch goes to its SVsShellDebugger.
 using System;
+using System.Runtime.InteropServices;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.TextManager.Interop;
 
@@ -23,6 +25,23 @@ namespace Microsoft.VisualStudio.Shell
             int Result;
             ErrorHandler.ThrowOnFailure(Shell.ShowMessageBox(0, ref Empty, title, message, null, 0, msgButton, defaultButton, icon, 0, out Result));
             return Result;
+        }
+
+        /// <summary>Hands one debug target to the host's debugger (IVsDebugger.LaunchDebugTargets).</summary>
+        public static void LaunchDebugger(IServiceProvider serviceProvider, VsDebugTargetInfo info)
+        {
+            var Debugger = (IVsDebugger)serviceProvider.GetService(typeof(SVsShellDebugger));
+            IntPtr Target = Marshal.AllocCoTaskMem((int)info.cbSize);
+            try
+            {
+                Marshal.StructureToPtr(info, Target, false);
+                ErrorHandler.ThrowOnFailure(Debugger.LaunchDebugTargets(1, Target));
+            }
+            finally
+            {
+                Marshal.DestroyStructure(Target, typeof(VsDebugTargetInfo));
+                Marshal.FreeCoTaskMem(Target);
+            }
         }
 
         /// <summary>Whether an extensibility object (the host's IVsExtensibility) is running an

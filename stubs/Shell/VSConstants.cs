@@ -13,10 +13,16 @@ namespace Microsoft.VisualStudio
         public const int E_FAIL = unchecked((int)0x80004005);
         public const int E_NOTIMPL = unchecked((int)0x80004001);
         public const int E_INVALIDARG = unchecked((int)0x80070057);
+        public const int E_NOINTERFACE = unchecked((int)0x80004002);
         public const int VS_E_UNSUPPORTEDFORMAT = unchecked((int)0x80041FEB);
         public const int VS_E_INCOMPATIBLEDOCDATA = unchecked((int)0x80041FEA);
         public const uint CEF_OPENFILE = 0x00000002;
         public const uint CEF_SILENT = 0x00000004;
+        public const uint VSITEMID_NIL = 0xFFFFFFFF;
+        public const uint VSITEMID_ROOT = 0xFFFFFFFE;
+
+        public static readonly Guid IID_IUnknown = new Guid("00000000-0000-0000-c000-000000000046");
+        public static readonly Guid VSStd2K = CMDSETID.StandardCommandSet2K_guid;
 
         public static readonly Guid GUID_SolutionPage = new Guid("2a6eb6d4-7b14-4a4c-9b2e-6f2d0a8c1e01");
 

@@ -12,6 +12,12 @@ namespace VsHost
     {
         private readonly Dictionary<Guid, HostOutputWindowPane> Panes = new Dictionary<Guid, HostOutputWindowPane>();
 
+        /// <summary>The panes, in no particular order.</summary>
+        public IEnumerable<HostOutputWindowPane> AllPanes
+        {
+            get { return Panes.Values; }
+        }
+
         public int GetPane(ref Guid rguidPane, out IVsOutputWindowPane ppPane)
         {
             HostOutputWindowPane Pane;
@@ -41,6 +47,11 @@ namespace VsHost
         public HostOutputWindowPane(string Name)
         {
             this.Name = Name;
+        }
+
+        public string PaneName
+        {
+            get { return Name; }
         }
 
         /// <summary>Everything written to the pane since it was last cleared.</summary>

@@ -13,6 +13,13 @@ namespace VSDP.Tests
     [Collection(HostCollection.Name)]
     public class CommonTests
     {
+        private readonly HostFixture Fixture;
+
+        public CommonTests(HostFixture Fixture)
+        {
+            this.Fixture = Fixture;
+        }
+
         private static readonly Guid Std97 = VSConstants.CMDSETID.StandardCommandSet97_guid;
         private static readonly Guid Std2K = VSConstants.CMDSETID.StandardCommandSet2K_guid;
 
@@ -136,11 +143,11 @@ namespace VSDP.Tests
         }
 
         [Fact]
-        public void OptionWrapperStartsAtItsDefaultWithoutDteAndFollowsChanges()
+        public void OptionWrapperStartsAtTheOptionsPageValueAndFollowsChanges()
         {
             var Options = new VSDPOptions();
             var Wrapper = VSDPOptions.CreateWrapper("NavigationBarHeight", 120);
-            Assert.Equal(120, Wrapper.Value);
+            Assert.Equal(Fixture.Host.DTE.get_Properties("VSDP", "VSDP").Item("NavigationBarHeight").Value, Wrapper.Value);
 
             Options.NavigationBarHeight = 300;
             Assert.Equal(300, (int)Wrapper);
@@ -184,11 +191,14 @@ namespace VSDP.Tests
             Assert.True(DocumentListener.AddFilter<GoToFilter>());
             Assert.False(DocumentListener.AddFilter<GoToFilter>());
             DocumentListener.AddNode(Node);
-            Assert.False(DocumentListener.DispatchMessage(ref Group, GotoDefn, 0, IntPtr.Zero, IntPtr.Zero, FilterTarget.FileNode, Parent: Node));
 
-            // The first view sets the listener up; this filter is for nodes only, so the view is
-            // not asked for anything.
-            new DocumentListener().VsTextViewCreated(null);
+            // A node added before the first view waits for it; the first D source opened in the
+            // host sets the listener up (if no test has opened one before), and a node added later
+            // gets its filters at once. This filter is for nodes only, so the view is not asked for
+            // anything.
+            string Source = System.IO.Path.Combine(System.IO.Path.GetTempPath(), "CommonTestsView.d");
+            System.IO.File.WriteAllText(Source, "module CommonTestsView;\n");
+            Assert.NotNull(Fixture.Host.OpenDocument(Source));
             DocumentListener.AddNode(Second);
             Assert.True(DocumentListener.DispatchMessage(ref Group, GotoDefn, 0, IntPtr.Zero, IntPtr.Zero, FilterTarget.FileNode, Parent: Node));
             var Created = DocumentListener.QueryTargetsSupportingCommand(Group, GotoDefn, FilterTarget.FileNode).OfType<GoToFilter>().ToList();

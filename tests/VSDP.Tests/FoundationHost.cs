@@ -6,10 +6,11 @@ using Xunit;
 namespace VSDP.Tests
 {
     /// <summary>
-    /// The host, as Visual Studio would be: it sites a package once, before any test of the
+    /// The host, as Visual Studio would be: it loads VSDPPackage once, before any test of the
     /// collection runs, so ServiceProvider.GlobalProvider is set when the project's static state
-    /// (PackageUtils.ErrorHandler, OutputWindow's panes) is first used. Every test class that
-    /// reaches that state joins the collection: [Collection(HostCollection.Name)].
+    /// (PackageUtils.ErrorHandler, OutputWindow's panes) is first used, and the package's options
+    /// page, factories, menu commands and event handlers are there. Every test class that reaches
+    /// that state joins the collection: [Collection(HostCollection.Name)].
     /// </summary>
     public class HostFixture
     {
@@ -17,12 +18,7 @@ namespace VSDP.Tests
 
         public HostFixture()
         {
-            Host.Load(new HostedPackage());
-        }
-
-        /// <summary>The package the tests' host loads until the project's own package is built.</summary>
-        private class HostedPackage : Package
-        {
+            Host.Load(new Calvenex.VSDP.VSDPPackage());
         }
     }
 

@@ -9,6 +9,7 @@ using System.ComponentModel;
 using System.IO;
 using System.Linq;
 using Microsoft.VisualStudio;
+using Microsoft.VisualStudio.Language.Intellisense;
 using Microsoft.VisualStudio.Shell;
 using Microsoft.VisualStudio.Shell.Interop;
 using Microsoft.VisualStudio.Text;
@@ -36,6 +37,8 @@ namespace VsHost
   caret LINE COL            move the caret of the active document
   type TEXT                 type at the caret (\n: Enter, \b: Backspace)
   show                      what the editor parts give for the active document
+  hover LINE COL            rest the mouse over a position of the active document: its quick info
+  signature                 Edit > IntelliSense > Parameter Info: signature help at the caret
   text                      the active document's text
   errors                    show the error list
   output [PANE]             show the output panes (or one)
@@ -190,6 +193,12 @@ namespace VsHost
                 case "show":
                     PrintParts(ActiveView(Host).Lines.Document);
                     break;
+                case "hover":
+                    Hover(Host, Int32.Parse(Words[1]) - 1, Int32.Parse(Words[2]) - 1);
+                    break;
+                case "signature":
+                    PrintSignatures(Host);
+                    break;
                 case "text":
                     Console.Write(ActiveView(Host).Lines.Document.Buffer.CurrentSnapshot.GetText());
                     Console.WriteLine();
@@ -254,6 +263,46 @@ namespace VsHost
                     continue;
                 }
                 View.Execute(VSConstants.VSStd2K, (uint)VSConstants.VSStd2KCmdID.TYPECHAR, (ushort)Text[i]);
+            }
+        }
+
+        /// <summary>The mouse rests over the position: the quick info the editor then shows.</summary>
+        private static void Hover(Host Host, int Line, int Column)
+        {
+            var Document = ActiveView(Host).Lines.Document;
+            Document.View.HoverAt(Document.Buffer.CurrentSnapshot.GetLineFromLineNumber(Line).Start.Position + Column);
+            var Session = Host.Editor.Container.GetExportedValue<IQuickInfoBroker>().GetSessions(Document.View).LastOrDefault();
+            if (Session == null)
+            {
+                Console.WriteLine("No quick info.");
+                return;
+            }
+            var Span = Session.ApplicableToSpan.GetSpan(Document.Buffer.CurrentSnapshot);
+            Console.WriteLine("Quick info for " + Where(Span) + " " + Quote(Span.GetText()) + ":");
+            foreach (var Content in Session.QuickInfoContent)
+                Console.WriteLine(Content);
+        }
+
+        /// <summary>Signature help at the caret, as the editor shows it: each signature (* the selected
+        /// one), its documentation and its parameters (> the current one).</summary>
+        private static void PrintSignatures(Host Host)
+        {
+            var Document = ActiveView(Host).Lines.Document;
+            var Broker = Host.Editor.Container.GetExportedValue<ISignatureHelpBroker>();
+            Broker.DismissAllSessions(Document.View);
+            var Session = Broker.TriggerSignatureHelp(Document.View);
+            if (Session == null)
+            {
+                Console.WriteLine("No signature help.");
+                return;
+            }
+            foreach (var Signature in Session.Signatures)
+            {
+                var Span = Signature.ApplicableToSpan.GetSpan(Document.Buffer.CurrentSnapshot);
+                Console.WriteLine((Signature == Session.SelectedSignature ? "* " : "  ") + Signature.Content + " for " + Where(Span) + " " + Quote(Span.GetText()));
+                Console.WriteLine("    " + Signature.Documentation.Replace("\n", "\n    "));
+                foreach (var Parameter in Signature.Parameters)
+                    Console.WriteLine("    " + (Parameter == Signature.CurrentParameter ? "> " : "  ") + Signature.Content.Substring(Parameter.Locus.Start, Parameter.Locus.Length) + ": " + Parameter.Documentation);
             }
         }
 

@@ -166,7 +166,9 @@ namespace VsHost
                 case "options":
                     foreach (var Registration in Host.OptionPageRegistrations)
                         foreach (EnvDTE.Property Property in Host.DTE.get_Properties(Registration.CategoryName, Registration.PageName))
-                            Console.WriteLine(Registration.CategoryName + " > " + Registration.PageName + " > " + Property.Name + " = " + Show(Property.Value));
+                            // The page's settings are what its property grid shows (browsable ones).
+                            if (TypeDescriptor.GetProperties(Registration.PageType)[Property.Name].IsBrowsable)
+                                Console.WriteLine(Registration.CategoryName + " > " + Registration.PageName + " > " + Property.Name + " = " + Show(Property.Value));
                     break;
                 case "set":
                     SetOption(Host, Words[1], Rest(Line, 2));
@@ -396,7 +398,8 @@ namespace VsHost
         {
             if (Value is string || !(Value is IEnumerable))
                 return Value == null ? "(none)" : Value.ToString();
-            return "[" + String.Join("; ", ((IEnumerable)Value).Cast<object>().Select(o => String.Join(", ", TypeDescriptor.GetProperties(o).Cast<PropertyDescriptor>().Select(p => p.Name + "=" + p.GetValue(o))))) + "]";
+            return "[" + String.Join("; ", ((IEnumerable)Value).Cast<object>().Select(o => o is string || o.GetType().IsPrimitive || o.GetType().IsEnum ? o.ToString()
+                : String.Join(", ", TypeDescriptor.GetProperties(o).Cast<PropertyDescriptor>().Select(p => p.Name + "=" + p.GetValue(o))))) + "]";
         }
     }
 }

@@ -184,16 +184,16 @@ namespace Calvenex.VSDP
 		{
 		}
 
-		// Line is counted by newlines before it, so line 1 starts at the first '\n'. For "a\n
-		// b\n", line 1 gives the start at 'b' and the end at the next '\n'. 0 and -1 mean no line,
-		// and a line past the end of the text returns null.
+		// Line is one-based, as the compiler counts: line 1 starts the text and line N follows the
+		// (N-1)th '\n'. For "a\nb\n", line 2 gives the start at 'b' and the end at the next '\n'.
+		// 0 and -1 mean no line, and a line past the end of the text returns null.
 		private ScopeSpan LineToSpan(string Text, int Line)
 		{
 			if (Line == 0 || Line == -1)
 				return ScopeSpan.Empty;
 
 			// Find first character of the line
-			int Counter = 0;
+			int Counter = 1;
 			for (int CharPos = 0; CharPos < Text.Length; CharPos++)
 			{
 				char CurChar = Text[CharPos];

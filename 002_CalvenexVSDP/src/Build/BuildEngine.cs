@@ -62,9 +62,9 @@ namespace Calvenex.VSDP.Build
 		public string ArgumentsFile { get; private set; }
 
 		/// <summary>
-		/// With SkipLibraries, referenced libraries are compiled from their sources instead of being
-		/// linked; a referenced library whose own SkipLibraryStage is set is compiled from its sources
-		/// as well.
+		/// With SkipLibraries, referenced libraries (static or DLL) are compiled from their sources
+		/// instead of being linked; a referenced library whose own SkipLibraryStage is set, and which
+		/// is therefore not built, is compiled from its sources as well.
 		/// </summary>
 		public static BuildParameters FromProject(VSDPProject Project, bool SkipLibraries)
 		{
@@ -105,7 +105,7 @@ namespace Calvenex.VSDP.Build
 				ImportPaths.Add(Path.GetDirectoryName(Folder.TrimEnd('\\', '/')));
 
 				BuildType RefType = BuildEngine.GetBuildType(Referenced);
-				if (RefType == BuildType.Library && (SkipLibraries || Referenced.GetBooleanProjectProperty("SkipLibraryStage")))
+				if ((RefType == BuildType.Library || RefType == BuildType.DLL) && (SkipLibraries || Referenced.GetBooleanProjectProperty("SkipLibraryStage")))
 					Sources.AddRange(BuildEngine.GetSourceFiles(Referenced));
 				else if (RefType == BuildType.Library)
 					Libraries.Add(BuildEngine.GetOutputFile(Referenced, null, null, RefType));

@@ -135,6 +135,12 @@ namespace Calvenex.VSDP.Project {
 			DocumentListener.AddNode(this);
 		}
 
+		// The project folder is known once the project file is loaded, so the watcher starts here.
+		public override void Load(string fileName, string location, string name, uint flags){
+			base.Load(fileName, location, name, flags);
+			CodeWatcher = new CodeWatcher(this);
+		}
+
 		protected override ConfigProvider CreateConfigProvider(){
 			return new VSDPConfigProvider(this);
 		}
@@ -418,8 +424,8 @@ namespace Calvenex.VSDP.Project {
 					}
 				}
 			}
-			//Don't run implib.exe if we're making a library.
-			if (buildType == BuildType.Executable) {
+			//implib.exe makes the import library of a DLL.
+			if (buildType == BuildType.DLL) {
 				Process impLibProc = new Process();
 				impLibProc.StartInfo.FileName = PathManager.DmdDirectory + "\\implib.exe";
 				string outputFileName = Path.GetDirectoryName(Result.InputParameters.OutputFile) + "\\" + Path.GetFileNameWithoutExtension(Result.InputParameters.OutputFile);
@@ -436,9 +442,9 @@ namespace Calvenex.VSDP.Project {
 			if (SkipLibraries) {
 				try {
 					BuildType type = (BuildType)Enum.Parse(typeof(BuildType), GetProjectProperty("BuildType"));
-					// When SkipLibraries is set, only static and dynamic library projects are
-					// built; every other type reports a skipped success.
-					if (type != BuildType.Library && type != BuildType.DLL) {
+					// When SkipLibraries is set, static and dynamic library projects are not
+					// built (their users compile their sources) and report a skipped success.
+					if (type == BuildType.Library || type == BuildType.DLL) {
 						OutputWindow.Build.WriteLine("Skipping build of '"
 										  + GetProjectName() + "' because it is a " +
 										  type.ToString() + " and SkipLibraries is set to true.");
@@ -461,9 +467,9 @@ namespace Calvenex.VSDP.Project {
 			//The lowest overhead things should always be done first.
 			bool dirty = CodeWatcher.HasChangedFiles;
 			if (!dirty) {
-				foreach(ReferenceNode forProject in System.Extensions.EnumerateReferences(this, false))
+				foreach(ProjectNode forProject in BuildEngine.GetReferencedProjects(this))
 				{
-					VSDPProject referencedProj = forProject.ProjectMgr as VSDPProject;
+					VSDPProject referencedProj = forProject as VSDPProject;
 					if (referencedProj != null && referencedProj.CodeWatcher.HasChangedFiles) {
 						dirty = true;
 						break;

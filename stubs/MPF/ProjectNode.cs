@@ -322,7 +322,7 @@ namespace Microsoft.VisualStudio.Project
         {
             for (int i = 0; i < cComponents; i++)
             {
-                var Data = (VSCOMPONENTSELECTORDATA)Marshal.PtrToStructure(rgpcsdComponents[i], typeof(VSCOMPONENTSELECTORDATA));
+                var Data = Microsoft.VisualStudio.Shell.ComStructure.Read<VSCOMPONENTSELECTORDATA>(rgpcsdComponents[i]);
                 if (Data.type != VSCOMPONENTTYPE.VSCOMPONENTTYPE_Project)
                     continue;
                 Guid Id;

@@ -27,19 +27,20 @@ namespace Microsoft.VisualStudio.Shell
             return Result;
         }
 
-        /// <summary>Hands one debug target to the host's debugger (IVsDebugger.LaunchDebugTargets).</summary>
+        /// <summary>Hands one debug target to the host's debugger (IVsDebugger.LaunchDebugTargets),
+        /// written by ComStructure since Mono cannot marshal its BSTR fields.</summary>
         public static void LaunchDebugger(IServiceProvider serviceProvider, VsDebugTargetInfo info)
         {
             var Debugger = (IVsDebugger)serviceProvider.GetService(typeof(SVsShellDebugger));
             IntPtr Target = Marshal.AllocCoTaskMem((int)info.cbSize);
             try
             {
-                Marshal.StructureToPtr(info, Target, false);
+                ComStructure.Write(info, Target);
                 ErrorHandler.ThrowOnFailure(Debugger.LaunchDebugTargets(1, Target));
             }
             finally
             {
-                Marshal.DestroyStructure(Target, typeof(VsDebugTargetInfo));
+                ComStructure.Free<VsDebugTargetInfo>(Target);
                 Marshal.FreeCoTaskMem(Target);
             }
         }

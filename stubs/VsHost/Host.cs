@@ -60,6 +60,7 @@ namespace VsHost
             Services.Add(typeof(SDTE), DTE);
             Services.Add(typeof(EnvDTE.DTE), DTE);
             Services.Add(typeof(SVsUIShellOpenDocument), Documents);
+            Services.Add(typeof(SVsShellDebugger), new HostDebugger(this));
         }
 
         /// <summary>Sites the package with this provider, as Visual Studio does when it loads a

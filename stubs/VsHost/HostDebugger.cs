@@ -31,7 +31,7 @@ namespace VsHost
             int Size = Marshal.SizeOf(typeof(VsDebugTargetInfo));
             for (int i = 0; i < cTargets; i++)
             {
-                var Info = (VsDebugTargetInfo)Marshal.PtrToStructure(rgDebugTargetInfo + i * Size, typeof(VsDebugTargetInfo));
+                var Info = Microsoft.VisualStudio.Shell.ComStructure.Read<VsDebugTargetInfo>(rgDebugTargetInfo + i * Size);
                 if (Info.dlo != DEBUG_LAUNCH_OPERATION.DLO_CreateProcess)
                     return VSConstants.E_NOTIMPL;
                 int Result = Run(Info);

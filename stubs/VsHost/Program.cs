@@ -27,6 +27,9 @@ namespace VsHost
   add-folder FOLDER         Add > New Folder to the first project
   save                      save the projects
   build|rebuild|clean [CONFIG]  build the solution's projects (Debug when no CONFIG)
+  add-reference FILE [PROJECT]  Add Reference > Projects: the first project (or PROJECT) references FILE's
+  property NAME VALUE [CONFIG] [PROJECT]  set a property on the first project's (or PROJECT's) property page
+  debug [CONFIG] [PROJECT]  Start Debugging the first project (or PROJECT) in CONFIG (Debug when none)
   commands                  list the package's menu commands
   command NAME              run a menu command (e.g. QuickCommand, ImportVisualD)
   options                   show Tools > Options > VSDP
@@ -156,6 +159,15 @@ namespace VsHost
                 case "clean":
                     var Action = Words[0] == "build" ? EnvDTE.vsBuildAction.vsBuildActionBuild : Words[0] == "rebuild" ? EnvDTE.vsBuildAction.vsBuildActionRebuildAll : EnvDTE.vsBuildAction.vsBuildActionClean;
                     Console.WriteLine(Words[0] + (Host.Build(Action, Words.Length > 1 ? Words[1] : "Debug") ? " succeeded" : " failed"));
+                    break;
+                case "add-reference":
+                    HostProjectCommands.AddReference(Host, Words[1], Words.Length > 2 ? Words[2] : null);
+                    break;
+                case "property":
+                    HostProjectCommands.SetProperty(Host, Words[1], Words[2], Words.Length > 3 ? Words[3] : null, Words.Length > 4 ? Words[4] : null);
+                    break;
+                case "debug":
+                    Console.WriteLine("debug " + (HostProjectCommands.DebugLaunch(Host, Words.Length > 1 ? Words[1] : "Debug", Words.Length > 2 ? Words[2] : null) ? "launched" : "not launched"));
                     break;
                 case "commands":
                     PrintCommands(Host);

@@ -335,8 +335,8 @@ namespace Calvenex.VSDP.Project {
 					break;
 				case "ReBuild":
 					// The clean always runs synchronously, so outputs are deleted before a
-					// possibly queued build starts.
-					RunClean(false, uiThreadCallback);
+					// possibly queued build starts. Only the build's result ends the submission.
+					RunClean(false, delegate { });
 					RunBuild(buildKind == BuildKind.Async, uiThreadCallback);
 					known = true;
 					break;

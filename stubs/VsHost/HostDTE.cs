@@ -176,7 +176,8 @@ namespace VsHost
         public global::EnvDTE.Project AddFromTemplate(global::System.String FileName, global::System.String Destination, global::System.String ProjectName, global::System.Boolean Exclusive) { throw new global::System.NotSupportedException(); }
         public void Open(global::System.String FileName) { throw new global::System.NotSupportedException(); }
         public void Close(global::System.Boolean SaveFirst) { throw new global::System.NotSupportedException(); }
-        public void Remove(global::EnvDTE.Project proj) { throw new global::System.NotSupportedException(); }
+        /// <summary>Closes the project: it leaves the solution, and the host builds it no more.</summary>
+        public void Remove(EnvDTE.Project proj) { Items.RemoveAll(p => p.FullName == proj.FullName); HostProjectCommands.Close(Host, proj); }
         public global::EnvDTE.ProjectItem FindProjectItem(global::System.String FileName) { throw new global::System.NotSupportedException(); }
         public global::System.String ProjectItemsTemplatePath(global::System.String ProjectKind) { throw new global::System.NotSupportedException(); }
     }

@@ -30,6 +30,17 @@ namespace VsHost
             throw new ArgumentException(Name == null ? "No project is open." : "No project " + Name + " is open.");
         }
 
+        /// <summary>Drops the project's hierarchy from the host's open projects (Solution.Remove).</summary>
+        internal static void Close(Host Host, EnvDTE.Project Project)
+        {
+            Host.Projects.RemoveAll(Hierarchy =>
+            {
+                object Automation;
+                Hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out Automation);
+                return ((EnvDTE.Project)Automation).FullName == Project.FullName;
+            });
+        }
+
         /// <summary>Adds a reference from the project named (or the first) to another open project,
         /// the way the component selector's Projects tab hands it over.</summary>
         public static void AddReference(Host Host, string ReferencedFile, string ProjectName)

@@ -222,6 +222,27 @@ namespace VSDP.Tests
         }
 
         [Fact]
+        public void Cv2pdbDebugger_MissingConverterWarnsAfterTheBuild_LaunchAsksForTheNativeEngine()
+        {
+            NewProject("App", "import std.stdio;\n\nvoid main() { writeln(\"launched\"); }\n");
+            object OldDebugger = SetOption("DebuggerUsed", DebuggerUsed.cv2pdb);
+            object OldPath = SetOption("DebuggerPath", Path.Combine(Folder, "cv2pdb.exe"));
+            try
+            {
+                Build(EnvDTE.vsBuildAction.vsBuildActionBuild, "Debug");
+                Assert.Contains(PackageUtils.ErrorHandler.GetErrors(PackageUtils.ErrorType.Build), e => e.Category == TaskErrorCategory.Warning && e.Description.StartsWith("The path to cv2pdb was not valid."));
+
+                string Printed = ConsoleOutput.Of(() => HostProjectCommands.DebugLaunch(Host, "Debug", "App"));
+                Assert.Contains("debug engine " + VSConstants.DebugEnginesGuids.ManagedAndNative_guid.ToString("B"), Printed);
+            }
+            finally
+            {
+                SetOption("DebuggerUsed", OldDebugger);
+                SetOption("DebuggerPath", OldPath);
+            }
+        }
+
+        [Fact]
         public void DebugLaunch_HostRunsTheProgramAndShowsItsOutput_ReleaseIsNotLaunchable()
         {
             NewProject("App", "import std.stdio;\n\nvoid main() { writeln(\"launched\"); }\n");

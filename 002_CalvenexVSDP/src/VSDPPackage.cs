@@ -210,8 +210,10 @@ namespace Calvenex.VSDP
 					while (Start < Text.Length - 1 && char.IsWhiteSpace(Text[Start]))
 						Start++;
 
-					// If this is the last line, IndexOf returns -1 and the loop below is skipped.
+					// The last line, with no '\n' after it, ends at the end of the text.
 					int End = Text.IndexOf('\n', CharPos + 1);
+					if (End == -1)
+						End = Text.Length - 1;
 					while (End > Start + 1 && char.IsWhiteSpace(Text[End]))
 						End--;
 

@@ -136,7 +136,8 @@ namespace VSDP.Tests
         [Fact]
         public void TypeError_FailsTheBuild_ErrorListHoldsTheCompilersMessageAtFileAndLine()
         {
-            var Project = NewProject("App", "import std.stdio;\n\nvoid main()\n{\n\tstring s = 42;\n}\n");
+            // On the last line, with no line end after it.
+            var Project = NewProject("App", "import std.stdio;\n\nvoid main()\n{\n\tstring s = 42; }");
             string Main = Path.Combine(Project.ProjectFolder, "main.d");
 
             string Printed = Build(EnvDTE.vsBuildAction.vsBuildActionBuild, "Debug", false);

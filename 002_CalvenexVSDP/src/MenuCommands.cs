@@ -75,33 +75,40 @@ namespace Calvenex.VSDP
 
 			var solution = dte.Solution;
 
-			// The project built here is never added to the solution that was fetched above.
-			VSDPProject project = new VSDPProject((VSDPPackage)Package.GetGlobalService(typeof(VSDPPackage)));
-
 			FolderBrowserDialog browser = new FolderBrowserDialog();
 
 			if (browser.ShowDialog() == System.Windows.Forms.DialogResult.OK)
 			{
-				string selectedPath = Path.GetFullPath(browser.SelectedPath);
-				var folders = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
-
-				// Only ".d" files directly in the chosen folder are enumerated, not those in
-				// subfolders.
-				foreach (string file in Directory.EnumerateFiles(selectedPath + "\\", "*.d"))
-				{
-					string path = Path.GetFullPath(Path.GetDirectoryName(file));
-					// Nothing is ever added to the set, so the directory check runs for every
-					// file; CreateDirectory does nothing for a folder that already exists.
-					if (!folders.Contains(path))
-						Directory.CreateDirectory(path);
-
-					// Takes the first selectedPath.Length characters, so the result is the chosen
-					// folder path itself rather than the part after it.
-					string relativePath = Path.GetFullPath(file).Substring(0, selectedPath.Length);
-
-					project.CreateFileNode(relativePath);
-				}
+				ProjectFromFolder(solution, browser.SelectedPath);
 			}
+		}
+
+		/// <summary>
+		/// The chosen folder gets a project file as an imported project does; it is added to the
+		/// solution, its .d files are added to it, and it is saved.
+		/// </summary>
+		public static VSDPProject ProjectFromFolder(EnvDTE.Solution solution, string folder)
+		{
+			string selectedPath = Path.GetFullPath(folder);
+			VSDPProject project = (VSDPProject)((OAProject)solution.AddFromFile(VisualDTools.CreateFolderProject(selectedPath))).Project;
+			var folders = new HashSet<string>(StringComparer.InvariantCultureIgnoreCase);
+
+			// Only ".d" files directly in the chosen folder are enumerated, not those in
+			// subfolders.
+			foreach (string file in Directory.EnumerateFiles(selectedPath + "\\", "*.d"))
+			{
+				string path = Path.GetFullPath(Path.GetDirectoryName(file));
+				// Nothing is ever added to the set, so the directory check runs for every
+				// file; CreateDirectory does nothing for a folder that already exists.
+				if (!folders.Contains(path))
+					Directory.CreateDirectory(path);
+
+				string relativePath = Path.GetFullPath(file).Substring(selectedPath.Length).TrimStart('\\', '/');
+
+				project.CreateFolderNodes(Path.GetDirectoryName(relativePath)).AddChild(project.CreateFileNode(relativePath));
+			}
+			project.Save();
+			return project;
 		}
 
 		internal static void ExportVisualD(object sender, EventArgs e)
@@ -189,27 +196,36 @@ namespace Calvenex.VSDP
 					if (stmt == null)
 						return;
 
-					IVsUIHierarchy ppHierOpen;
-					uint opendDoc;
-					IVsWindowFrame pFrame;
-					IVsTextView textView;
-					// Opening the file again is harmless if it is already open and yields the text
-					// view needed for navigation.
-					VsShellUtilities.OpenDocument(ServiceProvider.GlobalProvider, scope.FilePath, Guid.Empty, out ppHierOpen, out opendDoc, out pFrame, out textView);
-
-					ScopeSpan sp = EditorTools.GetNavigateToSpan(stmt);
-					TextSpan span = new TextSpan();
-
-					// The span's buffer positions become line and column values before the view
-					// can show and place the caret.
-					textView.GetLineAndColumn(sp.Start, out span.iStartLine, out span.iStartIndex);
-					textView.GetLineAndColumn(sp.End, out span.iEndLine, out span.iEndIndex);
-
-					textView.EnsureSpanVisible(span);
-					// Scroll first so the member is on screen, then put the caret at its start.
-					textView.SetCaretPos(span.iStartLine, span.iStartIndex);
+					GoToMember(scope.FilePath, stmt);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Opens the file with the caret on the member.
+		/// </summary>
+		public static IVsTextView GoToMember(string FilePath, IStatement stmt)
+		{
+			IVsUIHierarchy ppHierOpen;
+			uint opendDoc;
+			IVsWindowFrame pFrame;
+			IVsTextView textView;
+			// Opening the file again is harmless if it is already open and yields the text
+			// view needed for navigation.
+			VsShellUtilities.OpenDocument(ServiceProvider.GlobalProvider, FilePath, Guid.Empty, out ppHierOpen, out opendDoc, out pFrame, out textView);
+
+			ScopeSpan sp = EditorTools.GetNavigateToSpan(stmt);
+			TextSpan span = new TextSpan();
+
+			// The span's buffer positions become line and column values before the view
+			// can show and place the caret.
+			textView.GetLineAndColumn(sp.Start, out span.iStartLine, out span.iStartIndex);
+			textView.GetLineAndColumn(sp.End, out span.iEndLine, out span.iEndIndex);
+
+			textView.EnsureSpanVisible(span);
+			// Scroll first so the member is on screen, then put the caret at its start.
+			textView.SetCaretPos(span.iStartLine, span.iStartIndex);
+			return textView;
 		}
 
 		internal static void QuickCommand(object sender, EventArgs e)

@@ -77,8 +77,10 @@ namespace Calvenex.VSDP
                 SSP("LibraryIncludes",_LibraryIncludes);
                 SSP("ImportPaths",_ImportPaths);
 
-                // The snapshots are released once the values have been written.
-                ImportPathClone=LibraryIncludeClone=ExtraCommandLineClone=null;
+                // The snapshots are retaken from the values written, so the page reads as clean.
+                ImportPathClone = CloneArray(_ImportPaths);
+                LibraryIncludeClone = CloneArray(_LibraryIncludes);
+                ExtraCommandLineClone = CloneArray(_ExtraCommandLine);
                 IsDirty = false;
             }
             return VSConstants.S_OK;
@@ -184,7 +186,7 @@ namespace Calvenex.VSDP
         /// The path to any extra libraries (excluding the current project and any referenced projects) to be linked.
         /// </summary>
         [Category("Compile"),DisplayName("Library Includes"),Description("The path to any extra libraries (excluding the current project and any referenced projects) to be linked.")]
-        public string[] LibraryIncludes { get { return _LibraryIncludes; } set { if (value == _LibraryIncludes) return; _LibraryIncludes = value; IsDirty = true; } }
+        public string[] LibraryIncludes { get { return _LibraryIncludes; } set { if (ArrayEquals(value, _LibraryIncludes)) return; _LibraryIncludes = value; IsDirty = true; } }
         #endregion
 
         /// <summary>

@@ -9,6 +9,9 @@ using System.Diagnostics.CodeAnalysis;
 using PackageUtils;
 using VSDP.Common;
 using System.Windows.Forms;
+using System.IO;
+using System.Xml;
+using System.Xml.Serialization;
 
 namespace Calvenex.VSDP
 {
@@ -26,7 +29,7 @@ namespace Calvenex.VSDP
 			this.Name = "Configuration Independent Properties";
 		}
 
-		[Description("Indicates a list of commands to be run immediately after this project builds. Other projects may have already been built or be in the process of building.")]
+		[Description("Indicates a list of commands to be run immediately before this project builds. Other projects may have already been built or be in the process of building.")]
 		[DisplayName("Prebuild Commands")]
 		[Category("Build")]
 		public BuildCommand[] PreBuildCommands
@@ -221,6 +224,9 @@ namespace Calvenex.VSDP
 			else
 				_DefaultImports = new string[0];
 			
+			_PreBuildCommands = GetBuildCommand(ProjectMgr, "PreBuildCommands");
+			_PostBuildCommands = GetBuildCommand(ProjectMgr, "PostBuildCommands");
+
 			// An unknown or malformed value keeps the previous build type.
 			string TypeRep = ProjectMgr.GetProjectProperty("BuildType", false);
 			if (TypeRep != null && TypeRep.Length > 0)
@@ -235,8 +241,29 @@ namespace Calvenex.VSDP
 			}
 		}
 
-		private void GetBuildCommand(string CommName)
+		/// <summary>
+		/// The build commands stored in the project property CommName (the XML of the array, as
+		/// ApplyChanges writes it); none when the property is missing or blank.
+		/// </summary>
+		internal static BuildCommand[] GetBuildCommand(ProjectNode Project, string CommName)
 		{
+			string Value = Project.GetProjectProperty(CommName);
+			if (String.IsNullOrWhiteSpace(Value))
+				return new BuildCommand[0];
+			using (var Reader = new StringReader(Value))
+				return (BuildCommand[])new XmlSerializer(typeof(BuildCommand[])).Deserialize(Reader);
+		}
+
+		private static string SetBuildCommand(BuildCommand[] Commands)
+		{
+			var Namespaces = new XmlSerializerNamespaces();
+			Namespaces.Add("", "");
+			using (var Writer = new StringWriter())
+			{
+				using (var Xml = XmlWriter.Create(Writer, new XmlWriterSettings { OmitXmlDeclaration = true }))
+					new XmlSerializer(typeof(BuildCommand[])).Serialize(Xml, Commands ?? new BuildCommand[0], Namespaces);
+				return Writer.ToString();
+			}
 		}
 
 		/// <summary>
@@ -246,8 +273,6 @@ namespace Calvenex.VSDP
 		/// <returns>Whether or not the properties could be persisted.</returns>
 		protected override int ApplyChanges()
 		{
-			// Pre- and post-build command arrays are not persisted here; they are only stored in
-			// memory.
 			if (this.ProjectMgr == null)
 				return VSConstants.E_INVALIDARG;
 
@@ -261,6 +286,8 @@ namespace Calvenex.VSDP
 				ProjectMgr.SetProjectProperty("GenerateDocumentation", GenerateDocumentation.ToString());
 				ProjectMgr.SetProjectProperty("SkipLibraryStage", SkipLibraryStage.ToString());
 				ProjectMgr.SetProjectProperty("DefaultImports", String.Join(";", DefaultImports));
+				ProjectMgr.SetProjectProperty("PreBuildCommands", SetBuildCommand(PreBuildCommands));
+				ProjectMgr.SetProjectProperty("PostBuildCommands", SetBuildCommand(PostBuildCommands));
 
 				IsDirty = false;
 			}

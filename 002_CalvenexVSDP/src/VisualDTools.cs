@@ -51,7 +51,30 @@ namespace Calvenex.VSDP
       DTE _DTE = (DTE)Package.GetGlobalService(typeof(SDTE));
       string ProjectName = Path.GetFileNameWithoutExtension(ProjectPath);
       var OutputPath = Path.GetFullPath(Path.GetDirectoryName(_DTE.Solution.FullName) + "\\" + ProjectName + "\\" + ProjectName + ".vsdproj");
+      Directory.CreateDirectory(Path.GetDirectoryName(OutputPath));
 
+      WriteProject(Document, ProjectName, OutputPath, Path.GetDirectoryName(ProjectPath));
+
+      _DTE.Solution.AddFromFile(OutputPath);
+    }
+
+    /// <summary>
+    /// Writes &lt;Folder&gt;\&lt;folder name&gt;.vsdproj as ImportProject writes an imported project, from a
+    /// DProject with Debug and Release configurations of default values and no files; returns its path.
+    /// </summary>
+    public static string CreateFolderProject(string Folder)
+    {
+      XmlDocument Document = new XmlDocument();
+      Document.LoadXml("<DProject><Config name=\"Debug\" /><Config name=\"Release\" /></DProject>");
+      string ProjectName = Path.GetFileName(Path.GetFullPath(Folder).TrimEnd('\\', '/'));
+      string OutputPath = Path.GetFullPath(Folder + "\\" + ProjectName + ".vsdproj");
+
+      WriteProject(Document, ProjectName, OutputPath, Folder);
+      return OutputPath;
+    }
+
+    private static void WriteProject(XmlDocument Document, string ProjectName, string OutputPath, string SourceDirectory)
+    {
       XmlDocument CreatedProject = new XmlDocument();
 
       //Create Header
@@ -60,13 +83,11 @@ namespace Calvenex.VSDP
       CreateConfigGroups(CreatedProject, ProjElement);
 
       var CompileGroup = CreateElement(CreatedProject, ProjElement, "ItemGroup");
-      CreateFiles(CreatedProject, Document, CompileGroup, Path.GetDirectoryName(OutputPath), Path.GetDirectoryName(ProjectPath));
+      CreateFiles(CreatedProject, Document, CompileGroup, Path.GetDirectoryName(OutputPath), SourceDirectory);
       CreateGlobalProperties(CreatedProject, Document, ProjElement, ProjectName);
       CreateConfigProperties(CreatedProject, ProjElement, Document, "Debug");
       CreateConfigProperties(CreatedProject, ProjElement, Document, "Release");
       CreatedProject.Save(OutputPath);
-
-      _DTE.Solution.AddFromFile(OutputPath);
     }
 
     private static void CreateConfigProperties(XmlDocument CreatedProject, XmlElement ProjectElement, XmlDocument VDDocument, string ConfigName)
@@ -215,7 +236,7 @@ namespace Calvenex.VSDP
     /// </summary>
     private static bool IsInsideFolder(string BaseFolder, string FilePath)
     {
-      string BaseFull = System.IO.Path.GetFullPath(BaseFolder).TrimEnd('\\', '/') + "\\";
+      string BaseFull = System.IO.Path.GetFullPath(System.IO.Path.GetFullPath(BaseFolder).TrimEnd('\\', '/') + "\\");
       string FileFull = System.IO.Path.GetFullPath(FilePath);
       return FileFull.StartsWith(BaseFull, StringComparison.OrdinalIgnoreCase);
     }
@@ -249,7 +270,7 @@ namespace Calvenex.VSDP
         XMLWriter.WriteStartElement("DProject");
 
         XMLWriter.WriteRaw("\r\n\t");
-        XMLWriter.WriteElementString("ProjectGUID", Project.ProjectGuid.ToString());
+        XMLWriter.WriteElementString("ProjectGuid", Project.ProjectGuid.ToString());
 
         XMLWriter.WriteRaw("\r\n\t");
         WriteConfig(Project, XMLWriter, "Debug");

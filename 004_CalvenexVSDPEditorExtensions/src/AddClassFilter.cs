@@ -62,124 +62,129 @@ namespace Calvenex.VSDP.EditorExtensions
             {
                 if (Form.ShowDialog() == System.Windows.Forms.DialogResult.OK)
                 {
-                    string TypeName = Form.TypeName;
-                    string BaseType = Form.BaseType;
-                    var DecType = Form.DeclarationType;
-                    // Interfaces may be separated by commas, spaces or semicolons; empty pieces
-                    // are dropped.
-                    string[] Interfaces = Form.Interfaces.Split(new char[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);
-
-                    string BaseClassList = "";
-
-                    var Bases = new List<string>();
-
-                    // "Object" is treated as no base type, so no base list entry and no import is
-                    // produced for it.
-                    if (!String.IsNullOrWhiteSpace(BaseType)
-                        && BaseType != "Object")
-                    {
-                        BaseClassList += ": " + BaseType;
-                        Bases.Add(BaseType.Trim());
-                    }
-
-                    if (Interfaces.Length > 0)
-                    {
-                        foreach (var Interface in Interfaces)
-                            if (!String.IsNullOrWhiteSpace(Interface))
-                            {
-                                if (String.IsNullOrWhiteSpace(BaseClassList))
-                                    BaseClassList += ": " + Interface;
-                                else
-                                    BaseClassList += ", " + Interface;
-                                Bases.Add(Interface.Trim());
-                            }
-                    }
-
-                    Project.FileTemplateProcessor.AddReplace("%BaseClassList%", BaseClassList);
-
-                    string srcFilePath = GetTemplateDir(DecType);
-
-                    string destFilePath = Project.ProjectFolder + "\\" + RelativePath + "\\" + TypeName + ".d";
-
-                    // More than one ':' after resolving means a second drive or rooted path got
-                    // into the relative part, so the path is rejected.
-                    if (destFilePath.Any(c => Path.GetInvalidPathChars().Contains(c))
-                        || Path.GetFullPath(destFilePath).Count(c => c == ':') > 1)
-                    {
-                        VsShellUtilities.ShowMessageBox(ServiceProvider.GlobalProvider, "The path '" + destFilePath + "' is invalid. Note that the path must be relative to the current project folder.", "Invalid Path", OLEMSGICON.OLEMSGICON_WARNING, OLEMSGBUTTON.OLEMSGBUTTON_OK, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
-                        return false;
-                    }
-
-                    destFilePath = Path.GetFullPath(destFilePath);
-
-                    if (File.Exists(destFilePath))
-                    {
-                        int Result = VsShellUtilities.ShowMessageBox(ServiceProvider.GlobalProvider, "The file at '" + destFilePath + "' already exists. Would you like to overwrite it?", "Overwrite File", OLEMSGICON.OLEMSGICON_WARNING, OLEMSGBUTTON.OLEMSGBUTTON_YESNO, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_SECOND);
-                        // Only an explicit No cancels; any other result goes on and overwrites.
-                        if (Result == IDNO)
-                            return false;
-                    }
-
-                    var StdImports = new List<string>();
-
-                    string DefaultImports = Project.GetProjectProperty("DefaultImports");
-
-                    // A missing DefaultImports property is treated as no default imports.
-                    if (DefaultImports == null)
-                        DefaultImports = "";
-
-                    StdImports.AddRange(DefaultImports.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
-
-                    foreach (string Base in Bases)
-                    {
-                        foreach (var Module in FileScopeManager.GetAllScopes())
-                        {
-                            // For each base name, every type declaration in every loaded module is
-                            // checked; a case-insensitive match adds that module as an import
-                            // unless already listed under the type's nested name.
-                            foreach (var Class in Module.GetStatements((IStatement c) => c.StatementType == StatementType.Type, true))
-                            {
-                                string NestedName = Class.GetNestedName();
-                                if (String.Equals(NestedName, Base.Trim(), StringComparison.InvariantCultureIgnoreCase)
-                                    && !StdImports.Any(c => String.Equals(c, NestedName, StringComparison.InvariantCultureIgnoreCase)))
-                                    StdImports.Add(Module.GetName());
-                            }
-                        }
-                    }
-
-                    string StandardImportsString = "";
-
-                    foreach (var Import in StdImports)
-                    {
-                        if (!String.IsNullOrWhiteSpace(Import))
-                            StandardImportsString += "import " + Import + ";\r\n";
-                    }
-
-                    // Both placeholders must be registered before the template is copied, since
-                    // the copy applies the replacements.
-                    Project.FileTemplateProcessor.AddReplace("%StandardImports%", StandardImportsString);
-
-                    Project.AddFileFromTemplate(srcFilePath, destFilePath);
-
-                    var FileNode = Project.CreateFileNode(destFilePath);
-
-                    // This replacement is registered after the file was already written from the
-                    // template.
-                    if (Interfaces.Length > 0)
-                        Project.FileTemplateProcessor.AddReplace("%Interfaces%", ": " + String.Join(", ", Interfaces));
-
-                    // Folder nodes are created as needed so the new file shows under its directory
-                    // in the project tree.
-                    var FolderNode = Project.CreateFolderNodes(Path.GetDirectoryName(destFilePath));
-
-                    FolderNode.AddChild(FileNode);
-
-                    VsShellUtilities.OpenDocument(ServiceProvider.GlobalProvider, destFilePath);
-
-                    return true;
+                    return AddClass(Project, RelativePath, Form.TypeName, Form.DeclarationType, Form.BaseType, Form.Interfaces);
                 }
             }
             return false;
+        }
+
+        /// <summary>
+        /// What Add Class does with the dialog's answers: the kind's template, filled, becomes
+        /// TypeName.d under RelativePath, is added to the project and opened; returns false on a bad
+        /// path or a declined overwrite.
+        /// </summary>
+        public static bool AddClass(ProjectNode Project, string RelativePath, string TypeName, AddClassForm.ObjectType DecType, string BaseType, string InterfaceList)
+        {
+            // Interfaces may be separated by commas, spaces or semicolons; empty pieces
+            // are dropped.
+            string[] Interfaces = InterfaceList.Split(new char[] { ',', ' ', ';' }, StringSplitOptions.RemoveEmptyEntries);
+
+            string BaseClassList = "";
+
+            var Bases = new List<string>();
+
+            // "Object" is treated as no base type, so no base list entry and no import is
+            // produced for it.
+            if (!String.IsNullOrWhiteSpace(BaseType)
+                && BaseType != "Object")
+            {
+                BaseClassList += ": " + BaseType;
+                Bases.Add(BaseType.Trim());
+            }
+
+            if (Interfaces.Length > 0)
+            {
+                foreach (var Interface in Interfaces)
+                    if (!String.IsNullOrWhiteSpace(Interface))
+                    {
+                        if (String.IsNullOrWhiteSpace(BaseClassList))
+                            BaseClassList += ": " + Interface;
+                        else
+                            BaseClassList += ", " + Interface;
+                        Bases.Add(Interface.Trim());
+                    }
+            }
+
+            Project.FileTemplateProcessor.AddReplace("%BaseClassList%", BaseClassList);
+
+            string srcFilePath = GetTemplateDir(DecType);
+
+            string destFilePath = Project.ProjectFolder + "\\" + RelativePath + "\\" + TypeName + ".d";
+
+            // More than one ':' after resolving means a second drive or rooted path got
+            // into the relative part, so the path is rejected.
+            if (destFilePath.Any(c => Path.GetInvalidPathChars().Contains(c))
+                || Path.GetFullPath(destFilePath).Count(c => c == ':') > 1)
+            {
+                VsShellUtilities.ShowMessageBox(ServiceProvider.GlobalProvider, "The path '" + destFilePath + "' is invalid. Note that the path must be relative to the current project folder.", "Invalid Path", OLEMSGICON.OLEMSGICON_WARNING, OLEMSGBUTTON.OLEMSGBUTTON_OK, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
+                return false;
+            }
+
+            destFilePath = Path.GetFullPath(destFilePath);
+
+            if (File.Exists(destFilePath))
+            {
+                int Result = VsShellUtilities.ShowMessageBox(ServiceProvider.GlobalProvider, "The file at '" + destFilePath + "' already exists. Would you like to overwrite it?", "Overwrite File", OLEMSGICON.OLEMSGICON_WARNING, OLEMSGBUTTON.OLEMSGBUTTON_YESNO, OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_SECOND);
+                // Only an explicit No cancels; any other result goes on and overwrites.
+                if (Result == IDNO)
+                    return false;
+            }
+
+            var StdImports = new List<string>();
+
+            string DefaultImports = Project.GetProjectProperty("DefaultImports");
+
+            // A missing DefaultImports property is treated as no default imports.
+            if (DefaultImports == null)
+                DefaultImports = "";
+
+            StdImports.AddRange(DefaultImports.Split(new char[] { ';' }, StringSplitOptions.RemoveEmptyEntries));
+
+            foreach (string Base in Bases)
+            {
+                foreach (var Module in FileScopeManager.GetAllScopes())
+                {
+                    // For each base name, every type declaration in every loaded module is
+                    // checked; a case-insensitive match adds that module as an import
+                    // unless already listed under the type's nested name.
+                    foreach (var Class in Module.GetStatements((IStatement c) => c.StatementType == StatementType.Type, true))
+                    {
+                        string NestedName = Class.GetNestedName();
+                        if (String.Equals(NestedName, Base.Trim(), StringComparison.InvariantCultureIgnoreCase)
+                            && !StdImports.Any(c => String.Equals(c, NestedName, StringComparison.InvariantCultureIgnoreCase)))
+                            StdImports.Add(Module.GetName());
+                    }
+                }
+            }
+
+            string StandardImportsString = "";
+
+            foreach (var Import in StdImports)
+            {
+                if (!String.IsNullOrWhiteSpace(Import))
+                    StandardImportsString += "import " + Import + ";\r\n";
+            }
+
+            // The placeholders must be registered before the template is copied, since
+            // the copy applies the replacements.
+            Project.FileTemplateProcessor.AddReplace("%StandardImports%", StandardImportsString);
+
+            if (Interfaces.Length > 0)
+                Project.FileTemplateProcessor.AddReplace("%Interfaces%", ": " + String.Join(", ", Interfaces));
+
+            Project.AddFileFromTemplate(srcFilePath, destFilePath);
+
+            var FileNode = Project.CreateFileNode(destFilePath);
+
+            // Folder nodes are created as needed so the new file shows under its directory
+            // in the project tree.
+            var FolderNode = Project.CreateFolderNodes(Path.GetDirectoryName(destFilePath));
+
+            FolderNode.AddChild(FileNode);
+
+            VsShellUtilities.OpenDocument(ServiceProvider.GlobalProvider, destFilePath);
+
+            return true;
         }
 
         /// <summary>

@@ -123,6 +123,7 @@ namespace VsHost
             {
                 case "help":
                     Console.WriteLine(Help);
+                    Console.WriteLine(HostDialogs.Help);
                     break;
                 case "open":
                     Open(Host, Rest(Line, 1));
@@ -207,7 +208,8 @@ namespace VsHost
                     }
                     break;
                 default:
-                    Console.WriteLine("Unknown command " + Words[0] + ". " + Help);
+                    if (!HostDialogs.Run(Host, Words))
+                        Console.WriteLine("Unknown command " + Words[0] + ". " + Help);
                     break;
             }
         }

@@ -524,11 +524,13 @@ namespace Calvenex.VSDP.Project {
 					// The flag is cleared before compiling, so changes made during the build set
 					// it again for the next run.
 					CodeWatcher.HasChangedFiles = false;
+					RunBuildCommands("PreBuildCommands", null);
 					Result = RunActualBuild(uiThreadCallback, out BuildFailed);
 					//Further parameter, run more commands if it was not a complete failure (such as implib.exe).
 					if (!BuildFailed) {
 						OnPostBuild(Result);
 					}
+					RunBuildCommands("PostBuildCommands", !BuildFailed);
 
 					if (BuildFailed) {
 						uiThreadCallback(MSBuildResult.Failed, "Build failed due to one or more compiler errors.");
@@ -547,6 +549,20 @@ namespace Calvenex.VSDP.Project {
 				PackageUtils.OutputWindow.Errors.WriteLine("--- "+  stacktrace + " ---");
 				uiThreadCallback(MSBuildResult.Failed, stacktrace);
 			}
+		}
+		/// <summary>
+		/// Runs the project's own build commands stored by ProjectStaticPropertyPage, with the
+		/// variables BuildCommand describes (BuildSuccessful only after the build).
+		/// </summary>
+		private void RunBuildCommands(string PropertyName, bool? BuildSuccessful) {
+			var Params = new Dictionary<string, string>();
+			Params["OutputFile"] = BuildEngine.GetOutputFile(this, null, null, null);
+			Params["ProjectFile"] = ProjectFile;
+			Params["Configuration"] = CurrentConfig ?? "";
+			if (BuildSuccessful.HasValue)
+				Params["BuildSuccessful"] = BuildSuccessful.Value ? "1" : "0";
+			foreach (BuildCommand Command in ProjectStaticPropertyPage.GetBuildCommand(this, PropertyName))
+				Command.Execute(Params);
 		}
 		private void RunClean(object Parameters) {
 			Action<MSBuildResult, string> uiThreadCallback = (Action<MSBuildResult, string>)Parameters;

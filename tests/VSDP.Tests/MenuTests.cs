@@ -39,11 +39,12 @@ namespace VSDP.Tests
             return Folder;
         }
 
-        /// <summary>A project made from a folder holding one module with a unique name.</summary>
-        private VSDPProject FolderProject(string Name, string Source)
+        /// <summary>A project made from a folder holding one module. The projects stay in the shared
+        /// solution, which other tests build: each builds.</summary>
+        private VSDPProject FolderProject(string Name, string Module, string Source)
         {
             string Folder = NewFolder(Name);
-            File.WriteAllText(Path.Combine(Folder, Name + ".d"), Source);
+            File.WriteAllText(Path.Combine(Folder, Module + ".d"), Source);
             return MenuCommands.ProjectFromFolder(Fixture.Host.DTE.Solution, Folder);
         }
 
@@ -55,7 +56,7 @@ namespace VSDP.Tests
         [Fact]
         public void QuickCommandOpenOpensAProjectFileByNameAndGotoIsNotSupported()
         {
-            var Project = FolderProject("quickopen", "module quickopen;\n");
+            var Project = FolderProject("quickopen", "quickopen", "module quickopen;\nvoid main() {}\n");
 
             var Open = QuickCommandHandler.GetCommand("open");
             Open.Callback(Open, "QUICKOPEN.D");
@@ -68,7 +69,7 @@ namespace VSDP.Tests
         [Fact]
         public void GoToMemberPutsTheCaretOnTheChosenMember()
         {
-            var Project = FolderProject("gototarget", "module gototarget;\n\nint x;\n\nclass Widget\n{\n}\n");
+            var Project = FolderProject("gototarget", "gototarget", "module gototarget;\n\nint x;\n\nclass Widget\n{\n}\n\nvoid main() {}\n");
             string File = Path.Combine(Project.ProjectFolder, "gototarget.d");
             var Scope = (Module)FileScopeManager.GetScope(File, ParseStyle.Identifiers);
             var Widget = Scope.GetStatements(s => s.GetName() == "Widget", true).First();
@@ -140,7 +141,7 @@ namespace VSDP.Tests
         public void ProjectFromFolderIsSavedAndAddedWithTheFolderModules()
         {
             string Folder = NewFolder("fromfolder");
-            File.WriteAllText(Path.Combine(Folder, "one.d"), "module one;\n");
+            File.WriteAllText(Path.Combine(Folder, "one.d"), "module one;\nvoid main() {}\n");
             File.WriteAllText(Path.Combine(Folder, "two.d"), "module two;\n");
             File.WriteAllText(Path.Combine(Folder, "notes.txt"), "not D\n");
 
@@ -154,13 +155,15 @@ namespace VSDP.Tests
         [Fact]
         public void AddClassFillsTheKindsTemplateUnderTheFolderAndOpensIt()
         {
-            var Project = FolderProject("addclasshost", "module addclasshost;\n");
+            var Project = FolderProject("addclasshost", "shapes", "module shapes;\nclass Control {}\ninterface IClickable {}\ninterface IDrawable {}\nvoid main() {}\n");
+            Project.SetProjectProperty("DefaultImports", "shapes");
 
             Assert.True(AddClassFilter.AddClass(Project, "widgets", "Button", AddClassForm.ObjectType.Class, "Control", "IClickable, IDrawable"));
 
             string File = Path.Combine(Project.ProjectFolder, "widgets", "Button.d");
             string Text = System.IO.File.ReadAllText(File);
             Assert.Contains("module addclasshost.widgets.Button;", Text);
+            Assert.Contains("import shapes;", Text);
             Assert.Contains("class Button : Control, IClickable, IDrawable", Text);
             Assert.Equal(File, Fixture.Host.DTE.ActiveDocument.FullName, StringComparer.OrdinalIgnoreCase);
             var Node = Project.Descendants().OfType<FileNode>().Single(n => n.Url == File);
@@ -169,25 +172,25 @@ namespace VSDP.Tests
         [Fact]
         public void PropertyPagesWriteBackOnApplyAndReadAsCleanAfterwards()
         {
-            var Project = FolderProject("pageshost", "module pageshost;\nvoid main() {}\n");
+            var Project = FolderProject("pageshost", "pageshost", "module pageshost;\nvoid main() {}\n");
             var Debug = Project.ConfigProvider.GetProjectConfiguration("Debug");
             var Configurable = new ProjectConfigurablePropertyPage();
             Configurable.SetObjects(1, new object[] { Debug });
-            Configurable.LibraryIncludes = new[] { "extra.lib" };
+            Configurable.ImportPaths = new[] { "imports" };
             Assert.Equal(VSConstants.S_OK, Configurable.Apply());
             Assert.Equal(VSConstants.S_FALSE, Configurable.IsPageDirty());
 
             var Static = new ProjectStaticPropertyPage();
             Static.SetObjects(1, new object[] { Debug });
-            Static.PostBuildCommands = new[] { new BuildCommand { Name = "Post", Type = BuildCommandType.SystemCommand, Arguments = "echo post > post.txt" } };
+            Static.PostBuildCommands = new[] { new BuildCommand { Name = "Post", Type = BuildCommandType.SystemCommand, Arguments = "echo post" } };
             Assert.Equal(VSConstants.S_OK, Static.Apply());
             Project.Save();
 
             var Reread = new ProjectStaticPropertyPage();
             Reread.SetObjects(1, new object[] { Debug });
-            Assert.Equal("echo post > post.txt", Reread.PostBuildCommands.Single().Arguments);
+            Assert.Equal("echo post", Reread.PostBuildCommands.Single().Arguments);
             Assert.Equal(BuildCommandType.SystemCommand, Reread.PostBuildCommands.Single().Type);
-            Assert.Equal("extra.lib", Saved(Project).Descendants(MSBuild + "LibraryIncludes").Single(e => e.Parent.Attribute("Condition").Value.Contains("Debug")).Value);
+            Assert.Equal("imports", Saved(Project).Descendants(MSBuild + "ImportPaths").Single(e => e.Parent.Attribute("Condition").Value.Contains("Debug")).Value);
         }
 
         [Fact]

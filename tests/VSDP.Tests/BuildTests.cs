@@ -155,7 +155,7 @@ namespace VSDP.Tests
         {
             var Project = NewProject("App", UsesUtil);
             AddModule(Host, Project, "util.d", UtilBody + "\nunittest { import std.stdio; writeln(\"util unittest ran\"); }\n");
-            HostProjectCommands.SetProperty(Host, "GenerateDocumentation", "True", null, null);
+            HostProjectCommands.SetProperty(Host, "GenerateDocumentation", "True", null, "App");
             object OldArgs = SetOption("CompilerArgsPath", "release.args");
             try
             {

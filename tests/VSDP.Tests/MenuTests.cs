@@ -194,6 +194,24 @@ namespace VSDP.Tests
         }
 
         [Fact]
+        public void TheProjectsOwnBuildCommandsRunAroundItsBuild()
+        {
+            var Project = FolderProject("commandshost", "commandshost", "module commandshost;\nvoid main() {}\n");
+            string Log = Path.Combine(Project.ProjectFolder, "commands.txt");
+            var Static = new ProjectStaticPropertyPage();
+            Static.SetObjects(1, new object[] { Project.ConfigProvider.GetProjectConfiguration("Debug") });
+            Static.PreBuildCommands = new[] { new BuildCommand { Name = "Pre", Type = BuildCommandType.SystemCommand, Arguments = "echo pre $Configuration >> '" + Log + "'" } };
+            Static.PostBuildCommands = new[] { new BuildCommand { Name = "Post", Type = BuildCommandType.SystemCommand, Arguments = "echo post $BuildSuccessful >> '" + Log + "'" } };
+            Static.Apply();
+
+            var Done = new System.Threading.ManualResetEvent(false);
+            Project.BuildAsync(0, "Debug", null, "Build", (Result, Text) => Done.Set());
+
+            Assert.True(Done.WaitOne(60000));
+            Assert.Equal(new[] { "pre Debug", "post 1" }, File.ReadAllLines(Log));
+        }
+
+        [Fact]
         public void AnOptionChangedOnTheOptionsPageReachesGetOptionAndWrappers()
         {
             var Page = (VSDPOptions)Fixture.Host.GetOptionPage("VSDP", "VSDP");

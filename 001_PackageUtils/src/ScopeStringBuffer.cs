@@ -53,15 +53,17 @@ namespace PackageUtils
             for (int c1 = 0; c1 < Spans.Count; c1++)
             {
                 WeakReference Span = Spans[c1];
+                ScopeSpan Target = (ScopeSpan)Span.Target;
 
-                // If the weak reference has been garbage collected, remove it from the list.
-                if (!Span.IsAlive)
+                // If the span has been garbage collected, remove it from the list. Target is read
+                // once, as a collection between IsAlive and Target would give null.
+                if (Target == null)
                 {
                     Spans.RemoveAt(c1);
                     // Steps back so the entry that shifted into this index is still visited.
                     c1--;
                 }
-                else ((ScopeSpan)Span.Target).NotifyCharacterAdded(Index);
+                else Target.NotifyCharacterAdded(Index);
             }
 
             // Notify delegates.
@@ -91,14 +93,15 @@ namespace PackageUtils
             for (int c1 = 0; c1 < Spans.Count; c1++)
             {
                 WeakReference Span = Spans[c1];
+                ScopeSpan Target = (ScopeSpan)Span.Target;
 
-                // If the weak reference has been garbage collected, remove it from the list.
-                if (!Span.IsAlive)
+                // If the span has been garbage collected, remove it from the list.
+                if (Target == null)
                 {
                     Spans.RemoveAt(c1);
                     c1--;
                 }
-                else ((ScopeSpan)Span.Target).NotifyCharacterRemoved(Position);
+                else Target.NotifyCharacterRemoved(Position);
             }
 
             // Notify delegates.
@@ -125,14 +128,15 @@ namespace PackageUtils
             for (int c1 = 0; c1 < Spans.Count; c1++)
             {
                 WeakReference Span = Spans[c1];
+                ScopeSpan Target = (ScopeSpan)Span.Target;
 
-                // If the weak reference has been garbage collected, remove it from the list.
-                if (!Span.IsAlive)
+                // If the span has been garbage collected, remove it from the list.
+                if (Target == null)
                 {
                     Spans.RemoveAt(c1);
                     c1--;
                 }
-                else ((ScopeSpan)Span.Target).NotifyClear();
+                else Target.NotifyClear();
             }
 
             // Notify delegates.
@@ -148,14 +152,15 @@ namespace PackageUtils
             for (int c1 = 0; c1 < Spans.Count; c1++)
             {
                 WeakReference Span = Spans[c1];
+                ScopeSpan Target = (ScopeSpan)Span.Target;
 
-                // If the weak reference has been garbage collected, remove it from the list.
-                if (!Span.IsAlive)
+                // If the span has been garbage collected, remove it from the list.
+                if (Target == null)
                 {
                     Spans.RemoveAt(c1);
                     c1--;
                 }
-                else ((ScopeSpan)Span.Target).NotifyBulkInsert(Index, Text);
+                else Target.NotifyBulkInsert(Index, Text);
             }
 
             // Notify delegates.

@@ -231,5 +231,67 @@ namespace VSDP.Tests
 			Assert.Equal("Foo", ParseHelper.GetRealName("const(Foo!(int))*"));
 			Assert.Equal("std.Bar", ParseHelper.GetRealName("std.Bar!int[]"));
 		}
+
+		[Fact]
+		public void LoadAllScopesWritesTheParseCacheAndLoadsModulesFromIt()
+		{
+			// The cache holds every module of the include paths and is read once per process, so each
+			// load runs in a host of its own, as a solution opened again in a new session would.
+			string Solution = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vsdp-cache-" + Guid.NewGuid().ToString("N"))).FullName;
+			try
+			{
+				string[] Written = CacheHost.Load(Solution);
+				string CacheFile = Path.Combine(Solution, "VSDPParserCache.dat");
+				Assert.Contains("Generating cached file list complete.", Written[0]);
+				Assert.True(new FileInfo(CacheFile).Length > 0);
+				DateTime WrittenAt = File.GetLastWriteTimeUtc(CacheFile);
+
+				string[] Read = CacheHost.Load(Solution);
+				Assert.DoesNotContain("Generating cached file list", Read[0]);
+				Assert.Equal(WrittenAt, File.GetLastWriteTimeUtc(CacheFile));
+				// std.stdio is there once the scopes are loaded, and writeln resolves from it.
+				Assert.Equal(new[] { "True", PathManager.GetPathForImport("std.stdio") }, Read.Skip(1));
+			}
+			finally
+			{
+				Directory.Delete(Solution, true);
+			}
+		}
+
+		/// <summary>A host with a solution in the given folder, in an AppDomain of its own: loads all
+		/// scopes, then resolves writeln from a module of the solution that imports std.stdio.</summary>
+		public class CacheHost : MarshalByRefObject
+		{
+			public static string[] Load(string Solution)
+			{
+				var Domain = AppDomain.CreateDomain("ParseCache", null, AppDomain.CurrentDomain.SetupInformation);
+				try
+				{
+					return ((CacheHost)Domain.CreateInstanceAndUnwrap(typeof(CacheHost).Assembly.FullName, typeof(CacheHost).FullName)).Run(Solution);
+				}
+				finally
+				{
+					AppDomain.Unload(Domain);
+				}
+			}
+
+			public string[] Run(string Solution)
+			{
+				bool Loaded = false;
+				IStatement Writeln = null;
+				string Printed = ConsoleOutput.Of(() =>
+				{
+					var Host = new VsHost.Host();
+					Host.Load(new Calvenex.VSDP.VSDPPackage());
+					Host.DTE.HostSolution.Create(Solution, "cache");
+					FileScopeManager.LoadAllScopes();
+					Loaded = FileScopeManager.ScopeExists(PathManager.GetPathForImport("std.stdio"));
+					File.WriteAllText(Path.Combine(Solution, "app.d"), "module app;\nimport std.stdio;\nvoid main() { }\n");
+					Module App = FileScopeManager.GetScope(Path.Combine(Solution, "app.d"), ParseStyle.Full);
+					Writeln = (IStatement)Evaluator.EvaluateQualifiedName("writeln", Find(App, "main").Scope);
+				});
+				return new[] { Printed, Loaded.ToString(), Writeln.Scope.Root.FilePath.ToLower() };
+			}
+		}
 	}
 }

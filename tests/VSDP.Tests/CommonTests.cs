@@ -118,6 +118,9 @@ namespace VSDP.Tests
                         Property.SetValue(Options, New);
                         Assert.Empty(Raised);
                     }
+
+                    // The event is shared, so every wrapper followed the change: set it back.
+                    Property.SetValue(Options, Old);
                 }
             }
             finally

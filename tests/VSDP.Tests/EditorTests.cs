@@ -17,17 +17,11 @@ namespace VSDP.Tests
     [Collection(HostCollection.Name)]
     public class EditorTests
     {
-        private static readonly EditorHost Editor = new EditorHost(typeof(VSDPClassificationProvider).Assembly, typeof(VSDPOptions).Assembly);
+        private static readonly EditorHost Editor = TestEditor.Editor;
 
-        /// <summary>Writes the file into a folder of its own (the parser caches modules by path)
-        /// and opens it with the VSDP content type.</summary>
         private static EditorDocument Open(string Name, string Text)
         {
-            var Folder = Path.Combine(Path.GetTempPath(), "vsdp-editor-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
-            var File = Path.Combine(Folder, Name);
-            System.IO.File.WriteAllText(File, Text);
-            return Editor.Open(File, "VSDP");
+            return TestEditor.Open(Name, Text);
         }
 
         private static void MoveCaret(EditorDocument Document, string Before, int Offset = 0)

@@ -28,6 +28,26 @@ namespace VSDP.Tests
         public const string Name = "Host";
     }
 
+    /// <summary>
+    /// The stand-in editor composed once with 004's and 003's exports, as Visual Studio composes
+    /// them, for the test classes that open .d files into it.
+    /// </summary>
+    public static class TestEditor
+    {
+        public static readonly VsHost.EditorHost Editor = new VsHost.EditorHost(typeof(Calvenex.VSDP.EditorExtensions.VSDPClassificationProvider).Assembly, typeof(global::VSDP.Common.VSDPOptions).Assembly);
+
+        /// <summary>Writes the file into a folder of its own (the parser caches modules by path)
+        /// and opens it with the VSDP content type.</summary>
+        public static VsHost.EditorDocument Open(string Name, string Text)
+        {
+            var Folder = Path.Combine(Path.GetTempPath(), "vsdp-editor-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(Folder);
+            var File = Path.Combine(Folder, Name);
+            System.IO.File.WriteAllText(File, Text);
+            return Editor.Open(File, "VSDP");
+        }
+    }
+
     public static class ConsoleOutput
     {
         /// <summary>Runs Action and returns what it printed on the console.</summary>

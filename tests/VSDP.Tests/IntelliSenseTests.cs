@@ -17,7 +17,7 @@ namespace VSDP.Tests
     [Collection(HostCollection.Name)]
     public class IntelliSenseTests
     {
-        private static readonly EditorHost Editor = new EditorHost(typeof(VSDPClassificationProvider).Assembly, typeof(VSDPOptions).Assembly);
+        private static readonly EditorHost Editor = TestEditor.Editor;
 
         private const string Source = @"module calls;
 import std.stdio;
@@ -57,11 +57,7 @@ void main()
 
         private static EditorDocument Open()
         {
-            var Folder = Path.Combine(Path.GetTempPath(), "vsdp-intellisense-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
-            var File = Path.Combine(Folder, "calls.d");
-            System.IO.File.WriteAllText(File, Source);
-            return Editor.Open(File, "VSDP");
+            return TestEditor.Open("calls.d", Source);
         }
 
         /// <summary>Hovers over the text at Before + Offset; the quick info session then showing, or null.</summary>

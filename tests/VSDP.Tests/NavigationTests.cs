@@ -20,15 +20,11 @@ namespace VSDP.Tests
     [Collection(HostCollection.Name)]
     public class NavigationTests
     {
-        private static readonly EditorHost Editor = new EditorHost(typeof(VSDPClassificationProvider).Assembly, typeof(VSDPOptions).Assembly);
+        private static readonly EditorHost Editor = TestEditor.Editor;
 
         private static EditorDocument Open(string Name, string Text)
         {
-            var Folder = Path.Combine(Path.GetTempPath(), "vsdp-navigation-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(Folder);
-            var File = Path.Combine(Folder, Name);
-            System.IO.File.WriteAllText(File, Text);
-            return Editor.Open(File, "VSDP");
+            return TestEditor.Open(Name, Text);
         }
 
         private static ITextBuffer Buffer(string Text)

@@ -107,6 +107,17 @@ namespace VSDP.Tests
         }
 
         [Fact]
+        public void TemplateProject_ItsModuleImportedFromAnotherFile_ResolvesInTheParser()
+        {
+            var Project = NewProject("calc", "module calc.main;\nimport calc.mathx;\n");
+            AddModule(Host, Project, "mathx.d", "int twice(int x) { return 2 * x; }\n");
+            string Main = Path.Combine(Project.ProjectFolder, "main.d");
+
+            Calvenex.VSDP.Parser.FileScopeManager.GetScope(Main, Calvenex.VSDP.Parser.ParseStyle.Full);
+            Assert.Empty(PackageUtils.ErrorHandler.GetErrors(PackageUtils.ErrorType.Parsing, Main));
+        }
+
+        [Fact]
         public void ExecutableReferencingLibrary_LinksIt_OrCompilesItsSourcesWithSkipLibraryStage_AndDllBuilds()
         {
             var Library = NewProject("Lib", "module Lib.main;\n");

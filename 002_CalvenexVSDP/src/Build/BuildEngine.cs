@@ -200,7 +200,7 @@ namespace Calvenex.VSDP.Build
 		/// <summary>
 		/// Reads a ';'-separated property, the form the property pages store lists in.
 		/// </summary>
-		private static IEnumerable<string> GetListProperty(ProjectNode Project, string PropertyName)
+		internal static IEnumerable<string> GetListProperty(ProjectNode Project, string PropertyName)
 		{
 			string Value = Project.GetProjectProperty(PropertyName, true);
 			if (String.IsNullOrWhiteSpace(Value))

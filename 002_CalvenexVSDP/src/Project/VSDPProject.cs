@@ -135,10 +135,17 @@ namespace Calvenex.VSDP.Project {
 			DocumentListener.AddNode(this);
 		}
 
-		// The project folder is known once the project file is loaded, so the watcher starts here.
+		// The project folder is known once the project file is loaded, so the watcher starts here,
+		// and the parser resolves imports in the folders the build names modules from: the
+		// project folder, the folder holding it and the project's ImportPaths.
 		public override void Load(string fileName, string location, string name, uint flags){
 			base.Load(fileName, location, name, flags);
 			CodeWatcher = new CodeWatcher(this);
+			string Folder = Path.GetFullPath(ProjectFolder);
+			PathManager.AppendIncludePath(Folder);
+			PathManager.AppendIncludePath(Path.GetDirectoryName(Folder.TrimEnd('\\', '/')));
+			foreach (string ImportPath in Calvenex.VSDP.Build.BuildParameters.GetListProperty(this, "ImportPaths"))
+				PathManager.AppendIncludePath(Path.IsPathRooted(ImportPath) ? ImportPath : ProjectFolder + "\\" + ImportPath);
 		}
 
 		protected override ConfigProvider CreateConfigProvider(){

@@ -27,6 +27,8 @@ namespace Calvenex.VSDP.Parser
 
 			// 1 MiB is used so that bursts of changes are less likely to overflow the buffer.
 			Watcher.InternalBufferSize = 1048576;
+			// The projects, and their modules, are in folders below the solution's.
+			Watcher.IncludeSubdirectories = true;
 			
 			Watcher.Changed += Watcher_Changed;
 			Watcher.EnableRaisingEvents = true;
@@ -55,6 +57,9 @@ namespace Calvenex.VSDP.Parser
 					initialText.Clear();
 
 					initialText.BulkInsert(0, text);
+
+					// The module is parsed again from its new text, so its declarations follow it.
+					FileScopeManager.ReparseScope(scope, ParseStyle.Identifiers);
 
 					if (FileChanged != null)
 						FileChanged(e.FullPath);

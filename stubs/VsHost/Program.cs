@@ -1,6 +1,6 @@
 // Stand-in for Visual Studio itself: its start and its user. It loads VSDPPackage as Visual Studio
-// does (creates it and sites it with the host, which runs its Initialize), says what the package
-// registered, then runs commands, each the way a user reaches that job in Visual Studio: given as
+// does, when first needed (creates it and sites it with the host, which runs its Initialize), says
+// what the package registered, and runs commands, each the way a user reaches that job in Visual Studio: given as
 // arguments (one command each), else read from standard input (one a line). "help" lists them.
 using System;
 using System.Collections;
@@ -49,7 +49,7 @@ namespace VsHost
 
         public static int Main(string[] args)
         {
-            var Host = Start();
+            var Host = new Host();
             bool Failed = false;
             IEnumerable<string> Commands = args.Length > 0 ? args : ReadLines(Console.In);
             foreach (var Line in Commands)
@@ -61,6 +61,10 @@ namespace VsHost
                 Console.WriteLine("> " + Line);
                 try
                 {
+                    // The package has no auto-load: it loads on the first command that needs it, so
+                    // a solution named before (new-solution) is there when it initializes.
+                    if (Host.Packages.Count == 0 && Split(Line)[0] != "new-solution" && Split(Line)[0] != "help")
+                        Start(Host);
                     Run(Host, Line.Trim());
                 }
                 catch (Exception Error)
@@ -79,10 +83,9 @@ namespace VsHost
                 yield return Line;
         }
 
-        /// <summary>Visual Studio's start: the package is created and sited; then what it registered.</summary>
-        public static Host Start()
+        /// <summary>Visual Studio's load of the package: it is created and sited; then what it registered.</summary>
+        public static void Start(Host Host)
         {
-            var Host = new Host();
             Host.Load(new Calvenex.VSDP.VSDPPackage());
             Console.WriteLine("Loaded VSDPPackage.");
             foreach (var Factory in Host.Registry.ProjectFactories)
@@ -94,7 +97,6 @@ namespace VsHost
             PrintCommands(Host);
             Console.WriteLine("DTE events hooked: OnBuildBegin " + Host.DTE.BuildEvents.BeginHandlers + ", OnBuildDone " + Host.DTE.BuildEvents.DoneHandlers
                 + ", WindowActivated " + Host.DTE.WindowEvents.ActivatedHandlers);
-            return Host;
         }
 
         private static void PrintCommands(Host Host)
@@ -286,8 +288,12 @@ namespace VsHost
         private static void Hover(Host Host, int Line, int Column)
         {
             var Document = ActiveView(Host).Lines.Document;
+            var Broker = Host.Editor.Container.GetExportedValue<IQuickInfoBroker>();
+            // The mouse comes to rest from elsewhere: a tip shown before is gone.
+            foreach (var Shown in Broker.GetSessions(Document.View))
+                Shown.Dismiss();
             Document.View.HoverAt(Document.Buffer.CurrentSnapshot.GetLineFromLineNumber(Line).Start.Position + Column);
-            var Session = Host.Editor.Container.GetExportedValue<IQuickInfoBroker>().GetSessions(Document.View).LastOrDefault();
+            var Session = Broker.GetSessions(Document.View).LastOrDefault();
             if (Session == null)
             {
                 Console.WriteLine("No quick info.");

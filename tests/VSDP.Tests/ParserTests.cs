@@ -258,16 +258,40 @@ namespace VSDP.Tests
 			}
 		}
 
+		[Fact]
+		public void SourceFileWatcher_AModuleRewrittenOnDisk_IsParsedAgain()
+		{
+			string Solution = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vsdp-watch-" + Guid.NewGuid().ToString("N"))).FullName;
+			try
+			{
+				string[] Described = CacheHost.In(Host => Host.Watch(Solution));
+				Assert.Contains("f(int a) as int", Described[0]);
+				Assert.Contains("Old doc.", Described[0]);
+				Assert.Contains("f(int a, int b", Described[1]);
+				Assert.Contains("New doc.", Described[1]);
+			}
+			finally
+			{
+				Directory.Delete(Solution, true);
+			}
+		}
+
 		/// <summary>A host with a solution in the given folder, in an AppDomain of its own: loads all
-		/// scopes, then resolves writeln from a module of the solution that imports std.stdio.</summary>
+		/// scopes, then resolves writeln from a module of the solution that imports std.stdio; or
+		/// watches the solution's modules.</summary>
 		public class CacheHost : MarshalByRefObject
 		{
 			public static string[] Load(string Solution)
 			{
+				return In(Host => Host.Run(Solution));
+			}
+
+			public static string[] In(Func<CacheHost, string[]> Call)
+			{
 				var Domain = AppDomain.CreateDomain("ParseCache", null, AppDomain.CurrentDomain.SetupInformation);
 				try
 				{
-					return ((CacheHost)Domain.CreateInstanceAndUnwrap(typeof(CacheHost).Assembly.FullName, typeof(CacheHost).FullName)).Run(Solution);
+					return Call((CacheHost)Domain.CreateInstanceAndUnwrap(typeof(CacheHost).Assembly.FullName, typeof(CacheHost).FullName));
 				}
 				finally
 				{
@@ -291,6 +315,35 @@ namespace VSDP.Tests
 					Writeln = (IStatement)Evaluator.EvaluateQualifiedName("writeln", Find(App, "main").Scope);
 				});
 				return new[] { Printed, Loaded.ToString(), Writeln.Scope.Root.FilePath.ToLower() };
+			}
+
+			/// <summary>The solution is named before the package loads, as when Visual Studio loads it
+			/// on demand, so its SourceFileWatcher runs; a module below it is then rewritten on disk.</summary>
+			public string[] Watch(string Solution)
+			{
+				string Lib = Path.Combine(Directory.CreateDirectory(Path.Combine(Solution, "app")).FullName, "lib.d");
+				File.WriteAllText(Lib, "module app.lib;\n/// Old doc.\nint f(int a) { return a; }\n");
+				string Before = null, After = null;
+				ConsoleOutput.Of(() =>
+				{
+					var Host = new VsHost.Host();
+					Host.DTE.HostSolution.Create(Solution, "watch");
+					Host.Load(new Calvenex.VSDP.VSDPPackage());
+					Before = Describe(FileScopeManager.GetScope(Lib, ParseStyle.Identifiers));
+					File.WriteAllText(Lib, "module app.lib;\n/// New doc.\nint f(int a, int b = 2) { return a + b; }\n");
+					for (int i = 0; i < 100 && (After == null || !After.Contains("New doc.")); i++)
+					{
+						System.Threading.Thread.Sleep(100);
+						After = Describe(FileScopeManager.GetScope(Lib, ParseStyle.None));
+					}
+				});
+				return new[] { Before, After };
+			}
+
+			private static string Describe(Module Module)
+			{
+				ISymbol F = Module.Symbols.GetSymbol("f");
+				return F == null ? null : DocumentationHelper.GetDescription(F);
 			}
 		}
 	}

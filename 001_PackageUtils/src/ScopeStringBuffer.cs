@@ -55,8 +55,7 @@ namespace PackageUtils
                 WeakReference Span = Spans[c1];
                 ScopeSpan Target = (ScopeSpan)Span.Target;
 
-                // If the span has been garbage collected, remove it from the list. Target is read
-                // once, as a collection between IsAlive and Target would give null.
+                // If the span has been garbage collected, remove it from the list.
                 if (Target == null)
                 {
                     Spans.RemoveAt(c1);

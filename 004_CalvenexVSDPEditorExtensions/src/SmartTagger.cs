@@ -23,7 +23,7 @@ namespace Calvenex.VSDP.EditorExtensions
         Parser Parser;
         /// <summary>
         /// The style is read on every event and query, so a changed option takes effect without
-        /// recreating the tagger. It defaults to OnCaretMove.
+        /// recreating the tagger. It defaults to CursorOnly.
         /// </summary>
         VSDPOptions.OptionWrapper<SmartTaggerStyle> ReparseStyle = VSDPOptions.CreateWrapper<SmartTaggerStyle>("SmartTagStyle", SmartTaggerStyle.CursorOnly);
 
@@ -68,7 +68,7 @@ namespace Calvenex.VSDP.EditorExtensions
 
         void View_LayoutChanged(object sender, TextViewLayoutChangedEventArgs e)
         {
-            // In OnSave mode layout changes raise nothing. Smart and OnCaretMove both report the
+            // With None, layout changes raise nothing. ReparseAlways and CursorOnly both report the
             // new or reformatted spans.
             if (ReparseStyle.Value== SmartTaggerStyle.None)
             {
@@ -153,7 +153,7 @@ namespace Calvenex.VSDP.EditorExtensions
 
         IEnumerable<ITagSpan<ActionTag>> GetTagsInSpans(ITextSnapshot Snapshot, NormalizedSnapshotSpanCollection spans)
         {
-            // An empty buffer, or one with more than 5000 lines, never gets tags in Smart mode.
+            // An empty buffer, or one with more than 5000 lines, never gets tags with ReparseAlways.
             // This keeps the full statement scan bounded.
             int InvariantMaxAllowedLinesAmount = 5000;
             if (Snapshot.Length != 0 && Snapshot.LineCount <= InvariantMaxAllowedLinesAmount)
@@ -162,8 +162,8 @@ namespace Calvenex.VSDP.EditorExtensions
                 {
                     foreach (var Statement in GetStatements(Parser.Module, Span))
                     {
-                        // Statements whose enclosing scope is an error statement are skipped. A
-                        // statement with no scope at all is still scanned.
+                        // The parser drops what it cannot type, so no scope's statement is None:
+                        // every statement is scanned.
                         if (Statement != null && (Statement.Scope == null || Statement.Scope.ScopeStatement.StatementType != StatementType.None))
                         {
                             ////if we should add a refactoring action for this particular code block
@@ -254,8 +254,8 @@ namespace Calvenex.VSDP.EditorExtensions
             if (Ref == null || (Ref is UnknownSymbol))
             {
                 ReadOnlyCollection<SmartTagActionSet> ActionSet = GetImportActionSet(Name, Scope);
-                // Unlike the Smart path, this tag is returned even when no import candidates are
-                // found, so its action set may be empty.
+                // Unlike the ReparseAlways path, this tag is returned even when no import candidates
+                // are found, so its action set may be empty.
                 yield return new TagSpan<ActionTag>(Span.ToSnapshot(Snapshot), new ActionTag(ActionSet));
             }
             // A null reference fails this test, so an unresolved name yields at most the import

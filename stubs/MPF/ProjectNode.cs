@@ -73,7 +73,7 @@ namespace Microsoft.VisualStudio.Project
         public bool ShowProjectInSolutionPage { get; set; }
 
         /// <summary>The configuration GetProjectProperty evaluates for; set by a build.</summary>
-        public string CurrentConfig { get; private set; }
+        private string CurrentConfig;
 
         internal uint NextItemId()
         {

@@ -337,7 +337,18 @@ namespace VsHost
             Directory.CreateDirectory(Folder);
             foreach (var Item in Project.Elements(Ns + "ProjectItem"))
                 File.Copy(Path.Combine(TemplateFolder, Item.Value), Path.Combine(Folder, (string)Item.Attribute("TargetFileName") ?? Item.Value), true);
-            return CreateProject(Path.Combine(TemplateFolder, (string)Project.Attribute("File")), Folder, Name, (uint)__VSCREATEPROJFLAGS.CPF_CLONEFILE);
+            string ProjectFile = Path.Combine(TemplateFolder, (string)Project.Attribute("File"));
+            // With ReplaceParameters the factory clones a copy whose parameters are filled.
+            if ((string)Project.Attribute("ReplaceParameters") == "true")
+            {
+                string Filled = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName, Path.GetFileName(ProjectFile));
+                File.WriteAllText(Filled, File.ReadAllText(ProjectFile).Replace("$safeprojectname$", Name));
+                ProjectFile = Filled;
+            }
+            var Created = CreateProject(ProjectFile, Folder, Name, (uint)__VSCREATEPROJFLAGS.CPF_CLONEFILE);
+            if (!ProjectFile.StartsWith(TemplateFolder))
+                Directory.Delete(Path.GetDirectoryName(ProjectFile), true);
+            return Created;
         }
 
         private EnvDTE.Project CreateProject(string FilePath, string Location, string Name, uint Flags)

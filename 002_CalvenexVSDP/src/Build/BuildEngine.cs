@@ -209,8 +209,7 @@ namespace Calvenex.VSDP.Build
 		}
 
 		/// <summary>
-		/// Paths reach here full, through Path.GetFullPath (which also turns Windows separators round
-		/// under Mono's IOMAP), and are quoted when they hold a space.
+		/// Paths reach here full, through Path.GetFullPath, and are quoted when they hold a space.
 		/// </summary>
 		internal static string Quote(string Argument)
 		{

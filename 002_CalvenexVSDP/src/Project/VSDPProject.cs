@@ -571,7 +571,7 @@ namespace Calvenex.VSDP.Project {
 			var Params = new Dictionary<string, string>();
 			Params["OutputFile"] = BuildEngine.GetOutputFile(this, null, null, null);
 			Params["ProjectFile"] = ProjectFile;
-			Params["Configuration"] = CurrentConfig ?? "";
+			Params["Configuration"] = GetProjectProperty("Configuration") ?? "";
 			if (BuildSuccessful.HasValue)
 				Params["BuildSuccessful"] = BuildSuccessful.Value ? "1" : "0";
 			foreach (BuildCommand Command in ProjectStaticPropertyPage.GetBuildCommand(this, PropertyName))

@@ -2,7 +2,8 @@
 // Visual Studio hands between its parts by pointer (VsDebugTargetInfo, VSCOMPONENTSELECTORDATA)
 // hold BSTR strings, and Mono cannot convert a structure's BSTR fields (MarshalDirectiveException:
 // "marshaling conversion 3 not implemented"). These write and read such a structure field by field
-// at the offsets of its layout (Marshal.OffsetOf), strings as BSTRs.
+// at the offsets of its layout (Marshal.OffsetOf), strings as BSTRs. TakeObject is the stand-ins'
+// one way to take the object behind an IUnknown pointer handed to them.
 using System;
 using System.Runtime.InteropServices;
 
@@ -10,6 +11,22 @@ namespace Microsoft.VisualStudio.Shell
 {
     public static class ComStructure
     {
+        /// <summary>The object behind an IUnknown pointer that the caller owns (null for a null
+        /// pointer); the pointer is released.</summary>
+        public static object TakeObject(IntPtr Unknown)
+        {
+            if (Unknown == IntPtr.Zero)
+                return null;
+            try
+            {
+                return Marshal.GetObjectForIUnknown(Unknown);
+            }
+            finally
+            {
+                Marshal.Release(Unknown);
+            }
+        }
+
         /// <summary>Writes the structure at Target, which holds Marshal.SizeOf of its type.</summary>
         public static void Write(object Structure, IntPtr Target)
         {

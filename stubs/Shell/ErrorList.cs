@@ -23,13 +23,6 @@ namespace Microsoft.VisualStudio.Shell
         public int Column { get; set; }
         public bool CanDelete { get; set; }
         public event EventHandler Navigate;
-
-        /// <summary>Raises Navigate, as a double-click in the error list does.</summary>
-        public void OnNavigate(EventArgs e)
-        {
-            if (Navigate != null)
-                Navigate(this, e);
-        }
     }
 
     public class ErrorTask : Task
@@ -45,7 +38,7 @@ namespace Microsoft.VisualStudio.Shell
         void Show(TaskProvider Provider);
     }
 
-    public class TaskProvider : IDisposable
+    public class TaskProvider
     {
         private readonly IServiceProvider Provider;
         private int Suspended;
@@ -88,21 +81,14 @@ namespace Microsoft.VisualStudio.Shell
                 Window.Show(this);
         }
 
-        public void Dispose()
-        {
-            Tasks.Clear();
-        }
-
         public class TaskCollection : IEnumerable<Task>
         {
             private readonly List<Task> Items = new List<Task>();
 
             public int Count { get { return Items.Count; } }
-            public Task this[int Index] { get { return Items[Index]; } }
             public void Add(Task Task) { Items.Add(Task); }
             public bool Remove(Task Task) { return Items.Remove(Task); }
             public bool Contains(Task Task) { return Items.Contains(Task); }
-            public void Clear() { Items.Clear(); }
             public IEnumerator<Task> GetEnumerator() { return Items.GetEnumerator(); }
             IEnumerator IEnumerable.GetEnumerator() { return Items.GetEnumerator(); }
         }

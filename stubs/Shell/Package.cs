@@ -3,13 +3,12 @@
 // Editor factories are registered with the host's SVsRegisterEditors; CreateInstance asks the
 // host's local registry (SLocalRegistry) for the object of a class id, as a COM creation would.
 using System;
-using System.Runtime.InteropServices;
 using Microsoft.VisualStudio.OLE.Interop;
 using Microsoft.VisualStudio.Shell.Interop;
 
 namespace Microsoft.VisualStudio.Shell
 {
-    public abstract class Package : IVsPackage, System.IServiceProvider
+    public abstract class Package : System.IServiceProvider
     {
         private ServiceProvider Provider;
 
@@ -37,16 +36,9 @@ namespace Microsoft.VisualStudio.Shell
         {
             var Registry = (ILocalRegistry)GetService(typeof(SLocalRegistry));
             IntPtr Unknown;
-            if (Registry == null || ErrorHandler.Failed(Registry.CreateInstance(clsid, null, ref iid, (uint)CLSCTX.CLSCTX_INPROC_SERVER, out Unknown)) || Unknown == IntPtr.Zero)
+            if (Registry == null || ErrorHandler.Failed(Registry.CreateInstance(clsid, null, ref iid, (uint)CLSCTX.CLSCTX_INPROC_SERVER, out Unknown)))
                 return null;
-            try
-            {
-                return Marshal.GetObjectForIUnknown(Unknown);
-            }
-            finally
-            {
-                Marshal.Release(Unknown);
-            }
+            return ComStructure.TakeObject(Unknown);
         }
 
         protected virtual object GetService(Type serviceType)
@@ -66,12 +58,5 @@ namespace Microsoft.VisualStudio.Shell
             Initialize();
             return VSConstants.S_OK;
         }
-
-        public int QueryClose(out int pfCanClose) { pfCanClose = 1; return VSConstants.S_OK; }
-        public int Close() { return VSConstants.S_OK; }
-        public int GetAutomationObject(string pszPropName, out object ppDisp) { ppDisp = null; return VSConstants.E_NOTIMPL; }
-        public int CreateTool(ref Guid rguidPersistenceSlot) { return VSConstants.E_NOTIMPL; }
-        public int ResetDefaults(uint grfFlags) { return VSConstants.S_OK; }
-        public int GetPropertyPage(ref Guid rguidPage, VSPROPSHEETPAGE[] ppage) { return VSConstants.E_NOTIMPL; }
     }
 }

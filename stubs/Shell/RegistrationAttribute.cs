@@ -1,9 +1,5 @@
-// Stand-in for Microsoft.VisualStudio.Shell.RegistrationAttribute and the registration attributes
-// a package carries (PackageRegistration, InstalledProductRegistration, ProvideProjectFactory,
-// ProvideProjectItem, ProvideLanguageService, ProvideLanguageExtension, ProvideEditorExtension,
-// ProvideEditorLogicalView, ProvideObject, ProvideOptionPage, ProvideMenuResource). Visual Studio
-// reads them at install time to write its registry; at run time they only describe the package,
-// so each keeps what it is given.
+// Stand-in for the shell's registration attributes (PackageRegistration, Provide*): the host reads
+// from them the factories, templates, option pages and menus a package registers.
 using System;
 
 namespace Microsoft.VisualStudio.Shell
@@ -23,14 +19,8 @@ namespace Microsoft.VisualStudio.Shell
     {
         public InstalledProductRegistrationAttribute(string productName, string productDetails, string productId)
         {
-            ProductName = productName;
-            ProductDetails = productDetails;
-            ProductId = productId;
         }
 
-        public string ProductName { get; private set; }
-        public string ProductDetails { get; private set; }
-        public string ProductId { get; private set; }
         public int IconResourceID { get; set; }
     }
 
@@ -41,13 +31,11 @@ namespace Microsoft.VisualStudio.Shell
             string defaultProjectExtension, string possibleProjectExtensions, string projectTemplatesDirectory)
         {
             FactoryType = factoryType;
-            Name = name;
             DefaultProjectExtension = defaultProjectExtension;
             ProjectTemplatesDirectory = projectTemplatesDirectory;
         }
 
         public Type FactoryType { get; private set; }
-        public string Name { get; private set; }
         public string DefaultProjectExtension { get; private set; }
         public string ProjectTemplatesDirectory { get; private set; }
         public string LanguageVsTemplate { get; set; }
@@ -60,12 +48,10 @@ namespace Microsoft.VisualStudio.Shell
         public ProvideProjectItemAttribute(Type projectFactoryType, string itemCategoryName, string templatesDir, int priority)
         {
             ProjectFactoryType = projectFactoryType;
-            ItemCategoryName = itemCategoryName;
             TemplatesDir = templatesDir;
         }
 
         public Type ProjectFactoryType { get; private set; }
-        public string ItemCategoryName { get; private set; }
         public string TemplatesDir { get; private set; }
     }
 
@@ -74,12 +60,8 @@ namespace Microsoft.VisualStudio.Shell
     {
         public ProvideLanguageServiceAttribute(object languageServiceGuid, string strLanguageName, int languageResourceID)
         {
-            LanguageServiceGuid = languageServiceGuid;
-            LanguageName = strLanguageName;
         }
 
-        public object LanguageServiceGuid { get; private set; }
-        public string LanguageName { get; private set; }
         public bool RequestStockColors { get; set; }
         public bool EnableAdvancedMembersOption { get; set; }
         public bool EnableCommenting { get; set; }
@@ -103,12 +85,7 @@ namespace Microsoft.VisualStudio.Shell
     {
         public ProvideLanguageExtensionAttribute(string languageService, string extension)
         {
-            LanguageService = languageService;
-            Extension = extension;
         }
-
-        public string LanguageService { get; private set; }
-        public string Extension { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -131,12 +108,7 @@ namespace Microsoft.VisualStudio.Shell
     {
         public ProvideEditorLogicalViewAttribute(Type factoryType, string logicalViewGuid)
         {
-            FactoryType = factoryType;
-            LogicalViewGuid = logicalViewGuid;
         }
-
-        public Type FactoryType { get; private set; }
-        public string LogicalViewGuid { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -158,13 +130,11 @@ namespace Microsoft.VisualStudio.Shell
             PageType = pageType;
             CategoryName = categoryName;
             PageName = pageName;
-            SupportsAutomation = supportsAutomation;
         }
 
         public Type PageType { get; private set; }
         public string CategoryName { get; private set; }
         public string PageName { get; private set; }
-        public bool SupportsAutomation { get; private set; }
     }
 
     [AttributeUsage(AttributeTargets.Class, AllowMultiple = true)]
@@ -173,10 +143,8 @@ namespace Microsoft.VisualStudio.Shell
         public ProvideMenuResourceAttribute(string resourceID, int version)
         {
             ResourceID = resourceID;
-            Version = version;
         }
 
         public string ResourceID { get; private set; }
-        public int Version { get; private set; }
     }
 }

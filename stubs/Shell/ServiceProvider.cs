@@ -12,7 +12,7 @@ namespace Microsoft.VisualStudio.Shell
     }
 
     /// <summary>Wraps the host's provider; GlobalProvider is the one handed to Package.SetSite.</summary>
-    public class ServiceProvider : SVsServiceProvider, IDisposable
+    public class ServiceProvider : SVsServiceProvider
     {
         private object Site;
 
@@ -33,11 +33,6 @@ namespace Microsoft.VisualStudio.Shell
         {
             var Managed = Site as IServiceProvider;
             return Managed == null ? null : Managed.GetService(serviceType);
-        }
-
-        public void Dispose()
-        {
-            Site = null;
         }
     }
 }

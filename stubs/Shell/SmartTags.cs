@@ -9,7 +9,6 @@ namespace Microsoft.VisualStudio.Language.Intellisense
 {
     public enum SmartTagType
     {
-        Ephemeral,
         Factoid
     }
 
@@ -26,22 +25,13 @@ namespace Microsoft.VisualStudio.Language.Intellisense
     {
         public SmartTagActionSet(ReadOnlyCollection<ISmartTagAction> Actions)
         {
-            this.Actions = Actions;
         }
-
-        public ReadOnlyCollection<ISmartTagAction> Actions { get; private set; }
     }
 
     public class SmartTag : ITag
     {
         public SmartTag(SmartTagType SmartTagType, ReadOnlyCollection<SmartTagActionSet> ActionSets)
         {
-            this.SmartTagType = SmartTagType;
-            this.ActionSets = ActionSets;
         }
-
-        public SmartTagType SmartTagType { get; private set; }
-
-        public ReadOnlyCollection<SmartTagActionSet> ActionSets { get; private set; }
     }
 }

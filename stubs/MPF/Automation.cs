@@ -25,23 +25,12 @@ namespace Microsoft.VisualStudio.Project.Automation
         /// <summary>The project file's full path: unique among the solution's projects.</summary>
         public string UniqueName { get { return Project.ProjectFile; } }
         public string Kind { get { return Project.ProjectGuid.ToString("B"); } }
-        public bool IsDirty { get { return Project.IsDirty; } set { throw new NotSupportedException(); } }
-        public bool Saved { get { return !Project.IsDirty; } set { throw new NotSupportedException(); } }
         public EnvDTE.ProjectItems ProjectItems { get { return new OAProjectItems(this, Project); } }
 
-        public void Save(string FileName)
-        {
-            if (String.IsNullOrEmpty(FileName))
-                Project.Save();
-            else
-                Project.SaveAs(FileName);
-        }
-
-        public void SaveAs(string NewFileName)
-        {
-            Project.SaveAs(NewFileName);
-        }
-
+        public bool IsDirty { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+        public bool Saved { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
+        public void Save(string FileName) { throw new NotSupportedException(); }
+        public void SaveAs(string NewFileName) { throw new NotSupportedException(); }
         public EnvDTE.Projects Collection { get { throw new NotSupportedException(); } }
         public EnvDTE.DTE DTE { get { throw new NotSupportedException(); } }
         public EnvDTE.Properties Properties { get { throw new NotSupportedException(); } }
@@ -122,7 +111,7 @@ namespace Microsoft.VisualStudio.Project.Automation
 
         public EnvDTE.Project ContainingProject { get { return Project; } }
         public EnvDTE.ProjectItems ProjectItems { get { return new OAProjectItems(Project, Node); } }
-        public virtual EnvDTE.Properties Properties { get { return new OAProperties(this, new Dictionary<string, object> { { "FullPath", Node.Url } }); } }
+        public virtual EnvDTE.Properties Properties { get { return new OAProperties(this, new Dictionary<string, object>()); } }
         public virtual string Kind { get { throw new NotSupportedException(); } }
 
         public bool IsDirty { get { throw new NotSupportedException(); } set { throw new NotSupportedException(); } }
@@ -160,12 +149,7 @@ namespace Microsoft.VisualStudio.Project.Automation
         {
             get
             {
-                return new OAProperties(this, new Dictionary<string, object>
-                {
-                    { "BuildAction", Node.ItemNode.ItemName },
-                    { "FileName", Node.FileName },
-                    { "FullPath", Node.Url }
-                });
+                return new OAProperties(this, new Dictionary<string, object> { { "BuildAction", Node.ItemNode.ItemName } });
             }
         }
     }

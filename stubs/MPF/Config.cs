@@ -63,44 +63,16 @@ namespace Microsoft.VisualStudio.Project
             get { return ProjectMgr.BuildProject.GetConfigurationNames().ToList(); }
         }
 
-        public virtual int GetCfgNames(uint celt, string[] rgbstr, uint[] pcActual)
-        {
-            return CopyNames(celt, rgbstr, pcActual, ConfigurationNames);
-        }
-
-        public virtual int GetPlatformNames(uint celt, string[] rgbstr, uint[] pcActual)
-        {
-            return CopyNames(celt, rgbstr, pcActual, ProjectMgr.BuildProject.GetPlatformNames().ToList());
-        }
-
-        public virtual int GetSupportedPlatformNames(uint celt, string[] rgbstr, uint[] pcActual)
-        {
-            return GetPlatformNames(celt, rgbstr, pcActual);
-        }
-
-        public virtual int GetCfgs(uint celt, IVsCfg[] rgpcfg, uint[] pcActual, uint[] prgfFlags)
-        {
-            var All = ConfigurationNames.Select(n => (IVsCfg)GetProjectConfiguration(n)).ToList();
-            if (celt == 0 || rgpcfg == null)
-            {
-                if (pcActual != null && pcActual.Length > 0)
-                    pcActual[0] = (uint)All.Count;
-                return VSConstants.S_OK;
-            }
-            uint Copied = Math.Min(celt, (uint)All.Count);
-            for (int i = 0; i < Copied; i++)
-                rgpcfg[i] = All[i];
-            if (pcActual != null && pcActual.Length > 0)
-                pcActual[0] = Copied;
-            return VSConstants.S_OK;
-        }
-
         public virtual int GetCfgOfName(string pszCfgName, string pszPlatformName, out IVsCfg ppCfg)
         {
             ppCfg = ConfigurationNames.Contains(pszCfgName, StringComparer.OrdinalIgnoreCase) ? GetProjectConfiguration(pszCfgName) : null;
             return ppCfg == null ? VSConstants.E_INVALIDARG : VSConstants.S_OK;
         }
 
+        public virtual int GetCfgNames(uint celt, string[] rgbstr, uint[] pcActual) { throw new NotSupportedException(); }
+        public virtual int GetPlatformNames(uint celt, string[] rgbstr, uint[] pcActual) { throw new NotSupportedException(); }
+        public virtual int GetSupportedPlatformNames(uint celt, string[] rgbstr, uint[] pcActual) { throw new NotSupportedException(); }
+        public virtual int GetCfgs(uint celt, IVsCfg[] rgpcfg, uint[] pcActual, uint[] prgfFlags) { throw new NotSupportedException(); }
         public virtual int AddCfgsOfCfgName(string pszCfgName, string pszCloneCfgName, int fPrivate) { throw new NotSupportedException(); }
         public virtual int DeleteCfgsOfCfgName(string pszCfgName) { throw new NotSupportedException(); }
         public virtual int RenameCfgsOfCfgName(string pszOldName, string pszNewName) { throw new NotSupportedException(); }
@@ -189,7 +161,6 @@ namespace Microsoft.VisualStudio.Project
         private readonly ProjectConfig Config;
         private readonly Dictionary<uint, IVsBuildStatusCallback> Callbacks = new Dictionary<uint, IVsBuildStatusCallback>();
         private uint LastCookie;
-        private volatile bool Running;
 
         public BuildableProjectConfig(ProjectConfig Config)
         {
@@ -227,53 +198,26 @@ namespace Microsoft.VisualStudio.Project
 
         private int Start(IVsOutputWindowPane Pane, string Target)
         {
-            Running = true;
             int Continue = 1;
             foreach (var Callback in Callbacks.Values.ToList())
                 Callback.BuildBegin(ref Continue);
             if (Continue == 0)
-            {
-                Running = false;
                 return VSConstants.S_OK;
-            }
             Config.ProjectMgr.BuildAsync(0, Config.ConfigName, Pane, Target, (Result, Text) =>
             {
                 if (Pane != null && !String.IsNullOrEmpty(Text))
                     Pane.OutputString(Text + Environment.NewLine);
-                Running = false;
                 foreach (var Callback in Callbacks.Values.ToList())
                     Callback.BuildEnd(Result == MSBuildResult.Successful ? 1 : 0);
             });
             return VSConstants.S_OK;
         }
 
-        public int QueryStatus(out int pfBuildDone)
-        {
-            pfBuildDone = Running ? 0 : 1;
-            return VSConstants.S_OK;
-        }
-
-        public int QueryStartBuild(uint dwOptions, int[] pfSupported, int[] pfReady)
-        {
-            return QueryStart(pfSupported, pfReady);
-        }
-
-        public int QueryStartClean(uint dwOptions, int[] pfSupported, int[] pfReady)
-        {
-            return QueryStart(pfSupported, pfReady);
-        }
-
-        private int QueryStart(int[] pfSupported, int[] pfReady)
-        {
-            if (pfSupported != null && pfSupported.Length > 0)
-                pfSupported[0] = 1;
-            if (pfReady != null && pfReady.Length > 0)
-                pfReady[0] = Running ? 0 : 1;
-            return VSConstants.S_OK;
-        }
-
+        public int QueryStatus(out int pfBuildDone) { throw new NotSupportedException(); }
+        public int QueryStartBuild(uint dwOptions, int[] pfSupported, int[] pfReady) { throw new NotSupportedException(); }
+        public int QueryStartClean(uint dwOptions, int[] pfSupported, int[] pfReady) { throw new NotSupportedException(); }
         public int StartUpToDateCheck(IVsOutputWindowPane pIVsOutputWindowPane, uint dwOptions) { return VSConstants.E_NOTIMPL; }
-        public int QueryStartUpToDateCheck(uint dwOptions, int[] pfSupported, int[] pfReady) { if (pfSupported != null && pfSupported.Length > 0) pfSupported[0] = 0; return VSConstants.S_OK; }
+        public int QueryStartUpToDateCheck(uint dwOptions, int[] pfSupported, int[] pfReady) { throw new NotSupportedException(); }
         public int Stop(int fSync) { throw new NotSupportedException(); }
         public int Wait(uint dwMilliseconds, int fTickWhenMessageQNotEmpty) { throw new NotSupportedException(); }
     }

@@ -19,10 +19,7 @@ namespace Microsoft.VisualStudio.Project
     {
         NOTSUPPORTED = 0,
         SUPPORTED = 1,
-        ENABLED = 2,
-        LATCHED = 4,
-        NINCHED = 8,
-        INVISIBLE = 16
+        ENABLED = 2
     }
 
     public abstract class HierarchyNode : IVsUIHierarchy
@@ -56,17 +53,6 @@ namespace Microsoft.VisualStudio.Project
         public virtual string Url { get { return ItemNode == null ? null : ItemNode.GetFullPathForElement(); } }
         public virtual string Caption { get { return Path.GetFileName(Url.TrimEnd('\\', '/')); } }
 
-        public HierarchyNode FirstChild { get { return Children.FirstOrDefault(); } }
-        public HierarchyNode NextSibling
-        {
-            get
-            {
-                if (Parent == null)
-                    return null;
-                int Index = Parent.Children.IndexOf(this);
-                return Index + 1 < Parent.Children.Count ? Parent.Children[Index + 1] : null;
-            }
-        }
         public IEnumerable<HierarchyNode> AllChildren { get { return Children.ToList(); } }
 
         /// <summary>The index of the node's icon in the project's ImageHandler list; -1 for none.</summary>
@@ -81,16 +67,8 @@ namespace Microsoft.VisualStudio.Project
         {
             if (Node.Parent == this)
                 return;
-            if (Node.Parent != null)
-                Node.Parent.RemoveChild(Node);
             Node.Parent = this;
             Children.Add(Node);
-        }
-
-        public virtual void RemoveChild(HierarchyNode Node)
-        {
-            if (Children.Remove(Node))
-                Node.Parent = null;
         }
 
         /// <summary>This node and every node under it.</summary>
@@ -124,24 +102,6 @@ namespace Microsoft.VisualStudio.Project
             return false;
         }
 
-        /// <summary>Takes the node out of the tree and its item out of the project file; with
-        /// DeleteFromStorage (when the node allows it) the file or folder is deleted too.</summary>
-        public virtual void Remove(bool DeleteFromStorage)
-        {
-            if (DeleteFromStorage && !CanDeleteItem(__VSDELETEITEMOPERATION.DELITEMOP_DeleteFromStorage))
-                throw new InvalidOperationException("The item '" + Caption + "' cannot be deleted.");
-            foreach (var Child in Children.ToList())
-                Child.Remove(false);
-            if (ItemNode != null)
-                ItemNode.RemoveFromProjectFile();
-            if (DeleteFromStorage && File.Exists(Url))
-                File.Delete(Url);
-            else if (DeleteFromStorage && Directory.Exists(Url))
-                Directory.Delete(Url, true);
-            if (Parent != null)
-                Parent.RemoveChild(this);
-        }
-
         protected virtual int QueryStatusOnNode(Guid cmdGroup, uint cmd, IntPtr pCmdText, ref QueryStatusResult result)
         {
             return CommandNotSupported;
@@ -159,21 +119,6 @@ namespace Microsoft.VisualStudio.Project
             return ProjectMgr == null ? null : ProjectMgr.NodeFromItemId(itemid);
         }
 
-        public int QueryStatusCommand(uint itemid, ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText)
-        {
-            var Node = NodeOf(itemid);
-            if (Node == null)
-                return VSConstants.E_INVALIDARG;
-            int Result = VSConstants.S_OK;
-            for (int i = 0; i < cCmds; i++)
-            {
-                var Status = QueryStatusResult.NOTSUPPORTED;
-                Result = Node.QueryStatusOnNode(pguidCmdGroup, prgCmds[i].cmdID, pCmdText, ref Status);
-                prgCmds[i].cmdf = (uint)Status;
-            }
-            return Result;
-        }
-
         public int ExecCommand(uint itemid, ref Guid pguidCmdGroup, uint nCmdID, uint nCmdexecopt, IntPtr pvaIn, IntPtr pvaOut)
         {
             var Node = NodeOf(itemid);
@@ -188,17 +133,7 @@ namespace Microsoft.VisualStudio.Project
                 return VSConstants.E_INVALIDARG;
             switch ((__VSHPROPID)propid)
             {
-                case __VSHPROPID.VSHPROPID_Parent:
-                    pvar = Node.Parent == null ? NilId : Node.Parent.ID;
-                    break;
-                case __VSHPROPID.VSHPROPID_FirstChild:
-                    pvar = Node.FirstChild == null ? NilId : Node.FirstChild.ID;
-                    break;
-                case __VSHPROPID.VSHPROPID_NextSibling:
-                    pvar = Node.NextSibling == null ? NilId : Node.NextSibling.ID;
-                    break;
                 case __VSHPROPID.VSHPROPID_Name:
-                case __VSHPROPID.VSHPROPID_Caption:
                     pvar = Node.Caption;
                     break;
                 case __VSHPROPID.VSHPROPID_SaveName:
@@ -207,27 +142,10 @@ namespace Microsoft.VisualStudio.Project
                 case __VSHPROPID.VSHPROPID_ExtObject:
                     pvar = Node.GetAutomationObject();
                     break;
-                case __VSHPROPID.VSHPROPID_ShowProjInSolutionPage:
-                    pvar = ProjectMgr.ShowProjectInSolutionPage;
-                    break;
                 default:
                     return VSConstants.E_NOTIMPL;
             }
             return VSConstants.S_OK;
-        }
-
-        public int GetGuidProperty(uint itemid, int propid, out Guid pguid)
-        {
-            pguid = Guid.Empty;
-            var Node = NodeOf(itemid);
-            return Node == null ? VSConstants.E_INVALIDARG : Node.GetGuidProperty(propid, out pguid);
-        }
-
-        public int GetCanonicalName(uint itemid, out string pbstrName)
-        {
-            var Node = NodeOf(itemid);
-            pbstrName = Node == null ? null : Node.Url;
-            return Node == null ? VSConstants.E_INVALIDARG : VSConstants.S_OK;
         }
 
         public int ParseCanonicalName(string pszName, out uint pitemid)
@@ -239,6 +157,9 @@ namespace Microsoft.VisualStudio.Project
 
         public virtual int SetSite(Microsoft.VisualStudio.OLE.Interop.IServiceProvider psp) { throw new NotSupportedException(); }
         public int GetSite(out Microsoft.VisualStudio.OLE.Interop.IServiceProvider ppSP) { throw new NotSupportedException(); }
+        public int QueryStatusCommand(uint itemid, ref Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, IntPtr pCmdText) { throw new NotSupportedException(); }
+        public int GetGuidProperty(uint itemid, int propid, out Guid pguid) { throw new NotSupportedException(); }
+        public int GetCanonicalName(uint itemid, out string pbstrName) { throw new NotSupportedException(); }
         public int QueryClose(out int pfCanClose) { pfCanClose = 1; return VSConstants.S_OK; }
         public virtual int Close() { return VSConstants.S_OK; }
         public int SetGuidProperty(uint itemid, int propid, ref Guid rguid) { throw new NotSupportedException(); }
@@ -255,28 +176,13 @@ namespace Microsoft.VisualStudio.Project
         #endregion
     }
 
-    /// <summary>Services a node hands out (to automation and to the host) through callbacks that
-    /// create them when first asked.</summary>
-    public class OleServiceProvider : System.IServiceProvider
+    /// <summary>Services a node hands out through callbacks; none is asked for here.</summary>
+    public class OleServiceProvider
     {
         public delegate object ServiceCreatorCallback(Type serviceType);
 
-        private readonly Dictionary<Type, ServiceCreatorCallback> Creators = new Dictionary<Type, ServiceCreatorCallback>();
-        private readonly Dictionary<Type, object> Created = new Dictionary<Type, object>();
-
         public void AddService(Type serviceType, ServiceCreatorCallback callback, bool shouldDisposeServiceInstance)
         {
-            Creators[serviceType] = callback;
-            Created.Remove(serviceType);
-        }
-
-        public object GetService(Type serviceType)
-        {
-            object Service;
-            ServiceCreatorCallback Creator;
-            if (!Created.TryGetValue(serviceType, out Service) && Creators.TryGetValue(serviceType, out Creator))
-                Created[serviceType] = Service = Creator(serviceType);
-            return Service;
         }
     }
 

@@ -18,7 +18,6 @@ namespace Microsoft.VisualStudio.Project
 
         public XDocument Document { get; private set; }
         public string FullPath { get; set; }
-        public bool IsDirty { get; set; }
 
         private XElement Root { get { return Document.Root; } }
 
@@ -33,13 +32,6 @@ namespace Microsoft.VisualStudio.Project
             return new MSBuildFile(XDocument.Load(FullPath), Path.GetFullPath(FullPath));
         }
 
-        /// <summary>A new, empty project that is written to FullPath on Save.</summary>
-        public static MSBuildFile Create(string FullPath)
-        {
-            var Document = new XDocument(new XDeclaration("1.0", "utf-8", null), new XElement(Namespace + "Project"));
-            return new MSBuildFile(Document, Path.GetFullPath(FullPath)) { IsDirty = true };
-        }
-
         public void Save()
         {
             Save(FullPath);
@@ -51,7 +43,6 @@ namespace Microsoft.VisualStudio.Project
             Directory.CreateDirectory(Path.GetDirectoryName(FileName));
             Document.Save(FileName);
             FullPath = FileName;
-            IsDirty = false;
         }
 
         #region properties
@@ -128,10 +119,7 @@ namespace Microsoft.VisualStudio.Project
                 Group.Add(Property);
             }
             if (Property.Value != (Value ?? ""))
-            {
                 Property.Value = Value ?? "";
-                IsDirty = true;
-            }
         }
 
         /// <summary>The configuration names the file declares: ProjectConfiguration items and the
@@ -139,12 +127,6 @@ namespace Microsoft.VisualStudio.Project
         public IEnumerable<string> GetConfigurationNames()
         {
             return GetConfigurationParts(0);
-        }
-
-        /// <summary>The platform names the file declares, in the same places.</summary>
-        public IEnumerable<string> GetPlatformNames()
-        {
-            return GetConfigurationParts(1);
         }
 
         private IEnumerable<string> GetConfigurationParts(int Part)
@@ -185,7 +167,6 @@ namespace Microsoft.VisualStudio.Project
             }
             var Element = new XElement(Namespace + ItemType, new XAttribute("Include", Include));
             Group.Add(Element);
-            IsDirty = true;
             return new ProjectElement(this, Element);
         }
 
@@ -203,7 +184,6 @@ namespace Microsoft.VisualStudio.Project
                 Last.AddAfterSelf(Group);
             else
                 Root.Add(Group);
-            IsDirty = true;
         }
 
         #endregion
@@ -276,25 +256,12 @@ namespace Microsoft.VisualStudio.Project
                 Element.SetAttributeValue("Include", Value);
             else
                 Element.SetElementValue(MSBuildFile.Namespace + Name, Value);
-            File.IsDirty = true;
         }
 
         /// <summary>The full path of the file or folder the item names, relative to the project file.</summary>
         public string GetFullPathForElement()
         {
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(File.FullPath), Include.Replace('\\', Path.DirectorySeparatorChar)));
-        }
-
-        /// <summary>Takes the item out of the project file (a virtual item is in none).</summary>
-        public void RemoveFromProjectFile()
-        {
-            var Group = Element.Parent;
-            if (Group == null)
-                return;
-            Element.Remove();
-            if (Group != null && !Group.Elements().Any())
-                Group.Remove();
-            File.IsDirty = true;
         }
     }
 

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.InteropServices;
-using System.Threading;
 using Microsoft.Build.Execution;
 using Microsoft.VisualStudio.Project.Automation;
 using Microsoft.VisualStudio.Shell.Interop;
@@ -40,7 +39,6 @@ namespace Microsoft.VisualStudio.Project
         protected ProjectNode()
         {
             ID = RootId;
-            ShowProjectInSolutionPage = true;
             ImageHandler = new ImageHandler();
             FileTemplateProcessor = new TokenProcessor();
         }
@@ -64,12 +62,10 @@ namespace Microsoft.VisualStudio.Project
         public string ProjectFolder { get { return BuildProject == null ? null : Path.GetDirectoryName(BuildProject.FullPath); } }
         public override string Url { get { return ProjectFile; } }
         public override string Caption { get { return Path.GetFileNameWithoutExtension(ProjectFile); } }
-        public bool IsDirty { get { return BuildProject != null && BuildProject.IsDirty; } }
 
         public bool CanProjectDeleteItems { get; set; }
         public bool CanFileNodesHaveChilds { get; set; }
         public bool SupportsProjectDesigner { get; set; }
-        /// <summary>Whether the component selector lists this project (VSHPROPID_ShowProjInSolutionPage).</summary>
         public bool ShowProjectInSolutionPage { get; set; }
 
         /// <summary>The configuration GetProjectProperty evaluates for; set by a build.</summary>
@@ -90,16 +86,6 @@ namespace Microsoft.VisualStudio.Project
         public override object GetAutomationObject()
         {
             return Automation ?? (Automation = new OAProject(this));
-        }
-
-        public override int GetGuidProperty(int propid, out Guid guid)
-        {
-            if (propid == (int)__VSHPROPID.VSHPROPID_TypeGuid)
-            {
-                guid = ProjectGuid;
-                return VSConstants.S_OK;
-            }
-            return base.GetGuidProperty(propid, out guid);
         }
 
         #region loading and saving
@@ -146,11 +132,6 @@ namespace Microsoft.VisualStudio.Project
         public virtual void Save()
         {
             BuildProject.Save();
-        }
-
-        public virtual void SaveAs(string fileName)
-        {
-            BuildProject.Save(fileName);
         }
 
         #endregion
@@ -275,16 +256,17 @@ namespace Microsoft.VisualStudio.Project
         }
 
         /// <summary>A path relative to the project folder, with backslashes as the project file
-        /// writes them; "" for the project folder.</summary>
+        /// writes them: "" for the project folder, ".." for each folder out of it (names compared
+        /// without case).</summary>
         private string RelativeToProject(string FullPath)
         {
-            string Root = Path.GetFullPath(ProjectFolder).TrimEnd('\\', '/') + Path.DirectorySeparatorChar;
-            string Full = Path.GetFullPath(FullPath);
-            if (String.Equals(Full.TrimEnd('\\', '/') + Path.DirectorySeparatorChar, Root, StringComparison.OrdinalIgnoreCase))
-                return "";
-            if (!Full.StartsWith(Root, StringComparison.OrdinalIgnoreCase))
-                throw new ArgumentException("'" + FullPath + "' is not under the project folder '" + ProjectFolder + "'.");
-            return Full.Substring(Root.Length).Replace(Path.DirectorySeparatorChar, '\\');
+            char[] Separators = { '\\', '/' };
+            string[] From = Path.GetFullPath(ProjectFolder).Split(Separators, StringSplitOptions.RemoveEmptyEntries);
+            string[] To = Path.GetFullPath(FullPath).Split(Separators, StringSplitOptions.RemoveEmptyEntries);
+            int Common = 0;
+            while (Common < From.Length && Common < To.Length && String.Equals(From[Common], To[Common], StringComparison.OrdinalIgnoreCase))
+                Common++;
+            return String.Join("\\", Enumerable.Repeat("..", From.Length - Common).Concat(To.Skip(Common)));
         }
 
         protected virtual ProjectReferenceNode CreateProjectReferenceNode(ProjectElement element)
@@ -295,19 +277,13 @@ namespace Microsoft.VisualStudio.Project
         /// <summary>Adds a ProjectReference item for another project file and its node.</summary>
         public virtual ProjectReferenceNode AddProjectReferenceNode(string projectFile, string name, Guid projectId)
         {
-            string Include = MakeRelative(ProjectFolder, Path.GetFullPath(projectFile));
+            string Include = RelativeToProject(projectFile);
             var Item = BuildProject.AddItem(ProjectFileConstants.ProjectReference, Include);
             Item.SetMetadata(ProjectFileConstants.Project, projectId.ToString("B"));
             Item.SetMetadata(ProjectFileConstants.Name, name);
             var Node = CreateProjectReferenceNode(Item);
             ReferenceContainer.AddChild(Node);
             return Node;
-        }
-
-        private static string MakeRelative(string Folder, string File)
-        {
-            var From = new Uri(Path.GetFullPath(Folder).TrimEnd('\\', '/') + "/");
-            return Uri.UnescapeDataString(From.MakeRelativeUri(new Uri(File)).ToString()).Replace('/', '\\');
         }
 
         /// <summary>Shows the host's component selector; its choice comes back through AddComponent.</summary>
@@ -334,11 +310,10 @@ namespace Microsoft.VisualStudio.Project
             return VSConstants.S_OK;
         }
 
-        /// <summary>Copies a template to the target, filling its tokens with FileTemplateProcessor.</summary>
+        /// <summary>Copies a template to the target, filling its tokens; the project type does it.</summary>
         public virtual void AddFileFromTemplate(string source, string target)
         {
-            FileTemplateProcessor.UntokenFile(source, target);
-            FileTemplateProcessor.Reset();
+            throw new NotSupportedException();
         }
 
         public virtual bool IsCodeFile(string fileName)
@@ -348,7 +323,7 @@ namespace Microsoft.VisualStudio.Project
 
         public virtual bool IsEmbeddedResource(string fileName)
         {
-            return String.Equals(Path.GetExtension(fileName), ".resx", StringComparison.OrdinalIgnoreCase);
+            throw new NotSupportedException();
         }
 
         /// <summary>IVsProject's lookup: pfFound is 1 and pitemid the node's id when a node of this
@@ -398,13 +373,7 @@ namespace Microsoft.VisualStudio.Project
             return VSConstants.S_OK;
         }
 
-        public int GetMkDocument(uint itemid, out string pbstrMkDocument)
-        {
-            var Node = NodeFromItemId(itemid);
-            pbstrMkDocument = Node == null ? null : Node.Url;
-            return Node == null ? VSConstants.E_INVALIDARG : VSConstants.S_OK;
-        }
-
+        public int GetMkDocument(uint itemid, out string pbstrMkDocument) { throw new NotSupportedException(); }
         public int OpenItem(uint itemid, ref Guid rguidLogicalView, IntPtr punkDocDataExisting, out IVsWindowFrame ppWindowFrame) { throw new NotSupportedException(); }
         public int GetItemContext(uint itemid, out Microsoft.VisualStudio.OLE.Interop.IServiceProvider ppSP) { throw new NotSupportedException(); }
         public int GenerateUniqueItemName(uint itemidLoc, string pszExt, string pszSuggestedRoot, out string pbstrItemName) { throw new NotSupportedException(); }
@@ -460,23 +429,14 @@ namespace Microsoft.VisualStudio.Project
         {
         }
 
-        /// <summary>Builds the target in the configuration and waits for the result.</summary>
         public virtual MSBuildResult Build(uint vsopts, string config, IVsOutputWindowPane output, string target)
         {
-            PrepareBuild(config, target == "Clean" || target == "ReBuild");
-            SetConfiguration(config);
-            return InvokeMsBuild(target);
+            throw new NotSupportedException();
         }
 
         protected virtual MSBuildResult InvokeMsBuild(string target)
         {
-            var Result = MSBuildResult.Failed;
-            using (var Done = new ManualResetEvent(false))
-            {
-                DoMSBuildSubmission(BuildKind.Sync, target, (r, t) => { Result = r; Done.Set(); });
-                Done.WaitOne();
-            }
-            return Result;
+            throw new NotSupportedException();
         }
 
         /// <summary>Starts a build of the target in the configuration; uiThreadCallback gets the
@@ -488,12 +448,11 @@ namespace Microsoft.VisualStudio.Project
             DoMSBuildSubmission(BuildKind.Async, target, uiThreadCallback);
         }
 
-        /// <summary>Runs the target through MSBuild. MSBuild's engine does not run here (see
-        /// MSBuildFile), so a project that does not build by itself reports the target failed.</summary>
+        /// <summary>Runs the target; the project overrides it, as MSBuild's engine does not run
+        /// here (see MSBuildFile).</summary>
         protected internal virtual BuildSubmission DoMSBuildSubmission(BuildKind buildKind, string target, Action<MSBuildResult, string> uiThreadCallback)
         {
-            uiThreadCallback(MSBuildResult.Failed, "MSBuild cannot run target '" + target + "' here.");
-            return null;
+            throw new NotSupportedException();
         }
 
         #endregion

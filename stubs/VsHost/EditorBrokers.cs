@@ -1,9 +1,5 @@
-// Stands in for the editor's IntelliSense brokers (ICompletionBroker, ISignatureHelpBroker and the
-// quick info broker, IQuickInfoBroker) and their sessions, without presenters (those are WPF): a
-// broker keeps the sessions of each view; a session, when started or recalculated, asks a source
-// of every composed source provider whose content type fits the buffer, in turn, and keeps what
-// they give. A session that gets nothing dismisses itself; one that tracks the caret (or the mouse)
-// is dismissed when the caret (or the mouse) leaves what it applies to.
+// Stands in for the editor's IntelliSense brokers (completion, signature help, quick info) and their
+// sessions, without their WPF presenters.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;

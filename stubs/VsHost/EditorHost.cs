@@ -1,9 +1,5 @@
-// Stands in for the part of Visual Studio's editor that hosts editor extensions: composes the
-// extensions' MEF exports with the stand-in editor services (System.ComponentModel.Composition),
-// opens a file into a text buffer (with its ITextDocument) and a text view, and asks the composed
-// classifier, tagger and IntelliSense controller providers whose content type and tag type fit, as
-// the editor does when it shows a document. What a provider or tagger throws is logged and the others go on, as in the editor;
-// parts whose types cannot load here (WPF) are left out of the composition and logged.
+// Stands in for the part of Visual Studio's editor that hosts editor extensions: composes their MEF
+// exports with the stand-in editor services and opens a file into a buffer and view with them.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -117,7 +113,7 @@ namespace VsHost
             var Definition = Container.GetExports<ContentTypeDefinition, IDictionary<string, object>>()
                 .FirstOrDefault(d => MetadataStrings(d.Metadata, "Name").Contains(Name, StringComparer.OrdinalIgnoreCase));
             var Bases = Definition == null ? new string[0] : MetadataStrings(Definition.Metadata, "BaseDefinition");
-            return ContentTypes[Name] = new EditorContentType(Name, Bases.Select(GetContentType).ToList());
+            return ContentTypes[Name] = new EditorType(Name, Bases.Select(GetContentType).Cast<EditorType>().ToList());
         }
 
         /// <summary>

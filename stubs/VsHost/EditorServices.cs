@@ -16,31 +16,6 @@ using Microsoft.VisualStudio.Utilities;
 
 namespace VsHost
 {
-    public class EditorClassificationType : IClassificationType
-    {
-        private readonly List<IClassificationType> Bases;
-
-        public EditorClassificationType(string Classification, IEnumerable<IClassificationType> BaseTypes)
-        {
-            this.Classification = Classification;
-            Bases = BaseTypes.ToList();
-        }
-
-        public string Classification { get; private set; }
-
-        public IEnumerable<IClassificationType> BaseTypes { get { return Bases; } }
-
-        public bool IsOfType(string type)
-        {
-            return string.Equals(Classification, type, StringComparison.OrdinalIgnoreCase) || Bases.Any(b => b.IsOfType(type));
-        }
-
-        public override string ToString()
-        {
-            return Classification;
-        }
-    }
-
     /// <summary>
     /// Classification types by name (case-insensitive), made from the composed definitions: a
     /// definition's [Name] is the type, its [BaseDefinition]s its bases.
@@ -70,14 +45,14 @@ namespace VsHost
             IEnumerable<string> Bases;
             if (!Definitions.TryGetValue(type, out Bases))
                 return null;
-            return Types[type] = new EditorClassificationType(type, Bases.Select(b => GetClassificationType(b) ?? CreateClassificationType(b, new IClassificationType[0])));
+            return Types[type] = new EditorType(type, Bases.Select(b => (EditorType)(GetClassificationType(b) ?? CreateClassificationType(b, new IClassificationType[0]))));
         }
 
         public IClassificationType CreateClassificationType(string type, IEnumerable<IClassificationType> baseTypes)
         {
             if (Types.ContainsKey(type))
                 throw new InvalidOperationException("The classification type '" + type + "' already exists.");
-            return Types[type] = new EditorClassificationType(type, baseTypes);
+            return Types[type] = new EditorType(type, baseTypes.Cast<EditorType>());
         }
 
         public IClassificationType CreateTransientClassificationType(IEnumerable<IClassificationType> baseTypes) { throw new NotSupportedException(); }
@@ -93,16 +68,6 @@ namespace VsHost
     [Export(typeof(ITextSearchService))]
     public class EditorTextSearchService : ITextSearchService
     {
-        public SnapshotSpan? FindNext(int startIndex, bool wraparound, FindData findData)
-        {
-            var Matches = FindAll(findData);
-            bool Reverse = (findData.FindOptions & FindOptions.SearchReverse) != 0;
-            var Next = Reverse ? Matches.LastOrDefault(m => m.Start.Position <= startIndex) : Matches.FirstOrDefault(m => m.Start.Position >= startIndex);
-            if (Next.Snapshot == null && wraparound && Matches.Count > 0)
-                Next = Reverse ? Matches.Last() : Matches.First();
-            return Next.Snapshot == null ? (SnapshotSpan?)null : Next;
-        }
-
         public Collection<SnapshotSpan> FindAll(FindData findData)
         {
             var Snapshot = findData.TextSnapshotToSearch;
@@ -135,6 +100,8 @@ namespace VsHost
             return (Span.Start.Position == 0 || !EditorTextStructureNavigator.IsWordChar(Snapshot[Span.Start - 1]))
                 && (Span.End.Position == Snapshot.Length || !EditorTextStructureNavigator.IsWordChar(Snapshot[Span.End]));
         }
+
+        public SnapshotSpan? FindNext(int startIndex, bool wraparound, FindData findData) { throw new NotSupportedException(); }
     }
 
     /// <summary>
@@ -181,20 +148,7 @@ namespace VsHost
             return new TextExtent(new SnapshotSpan(Snapshot, Start, End - Start), Significant);
         }
 
-        /// <summary>
-        /// The word, then the line, then the whole text that holds more than the given span.
-        /// </summary>
-        public SnapshotSpan GetSpanOfEnclosing(SnapshotSpan activeSpan)
-        {
-            var Word = GetExtentOfWord(activeSpan.Start).Span;
-            if (Word.Contains(activeSpan) && Word.Length > activeSpan.Length)
-                return Word;
-            var Line = activeSpan.Start.GetContainingLine().Extent;
-            if (Line.Contains(activeSpan) && Line.Length > activeSpan.Length)
-                return Line;
-            return new SnapshotSpan(activeSpan.Snapshot, 0, activeSpan.Snapshot.Length);
-        }
-
+        public SnapshotSpan GetSpanOfEnclosing(SnapshotSpan activeSpan) { throw new NotSupportedException(); }
         public SnapshotSpan GetSpanOfFirstChild(SnapshotSpan activeSpan) { throw new NotSupportedException(); }
         public SnapshotSpan GetSpanOfNextSibling(SnapshotSpan activeSpan) { throw new NotSupportedException(); }
         public SnapshotSpan GetSpanOfPreviousSibling(SnapshotSpan activeSpan) { throw new NotSupportedException(); }
@@ -219,10 +173,10 @@ namespace VsHost
     {
         public EditorTextBufferFactory()
         {
-            var Any = new EditorContentType("any", null);
-            TextContentType = new EditorContentType("text", new[] { Any });
-            PlaintextContentType = new EditorContentType("plaintext", new[] { TextContentType });
-            InertContentType = new EditorContentType("inert", null);
+            var Text = new EditorType("text", new[] { new EditorType("any", null) });
+            TextContentType = Text;
+            PlaintextContentType = new EditorType("plaintext", new[] { Text });
+            InertContentType = new EditorType("inert", null);
         }
 
         public IContentType TextContentType { get; private set; }
@@ -231,27 +185,13 @@ namespace VsHost
 
         public event EventHandler<TextBufferCreatedEventArgs> TextBufferCreated;
 
-        public ITextBuffer CreateTextBuffer()
-        {
-            return CreateTextBuffer("", TextContentType);
-        }
-
-        public ITextBuffer CreateTextBuffer(IContentType contentType)
-        {
-            return CreateTextBuffer("", contentType);
-        }
-
-        public ITextBuffer CreateTextBuffer(TextReader reader, IContentType contentType)
-        {
-            return CreateTextBuffer(reader.ReadToEnd(), contentType);
-        }
-
         public ITextBuffer CreateTextBuffer(string text, IContentType contentType)
         {
-            var Buffer = new EditorTextBuffer(text, contentType);
-            if (TextBufferCreated != null)
-                TextBufferCreated(this, new TextBufferCreatedEventArgs(Buffer));
-            return Buffer;
+            return new EditorTextBuffer(text, contentType);
         }
+
+        public ITextBuffer CreateTextBuffer() { throw new NotSupportedException(); }
+        public ITextBuffer CreateTextBuffer(IContentType contentType) { throw new NotSupportedException(); }
+        public ITextBuffer CreateTextBuffer(TextReader reader, IContentType contentType) { throw new NotSupportedException(); }
     }
 }

@@ -1,7 +1,8 @@
 // Stands in for Visual Studio's editor text model (the text buffer behind an open document): a
 // buffer whose text lives in immutable snapshots, one version per edit carrying that edit's
 // changes, lines, tracking points and spans that follow the edits, the ITextDocument with the
-// file's path, and content types. Only the members the project calls do work; the rest throw.
+// file's path, and content and classification types. Only the members the project calls do work;
+// the rest throw.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -9,25 +10,31 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Classification;
 using Microsoft.VisualStudio.Utilities;
 
 namespace VsHost
 {
-    public class EditorContentType : IContentType
+    /// <summary>A content type or a classification type: a name with base types of its kind.</summary>
+    public class EditorType : IContentType, IClassificationType
     {
-        private readonly List<IContentType> Bases;
+        private readonly List<EditorType> Bases;
 
-        public EditorContentType(string TypeName, IEnumerable<IContentType> BaseTypes)
+        public EditorType(string TypeName, IEnumerable<EditorType> BaseTypes)
         {
             this.TypeName = TypeName;
-            Bases = BaseTypes == null ? new List<IContentType>() : BaseTypes.ToList();
+            Bases = BaseTypes == null ? new List<EditorType>() : BaseTypes.ToList();
         }
 
         public string TypeName { get; private set; }
 
         public string DisplayName { get { return TypeName; } }
 
-        public IEnumerable<IContentType> BaseTypes { get { return Bases; } }
+        public string Classification { get { return TypeName; } }
+
+        IEnumerable<IContentType> IContentType.BaseTypes { get { return Bases; } }
+
+        IEnumerable<IClassificationType> IClassificationType.BaseTypes { get { return Bases; } }
 
         public bool IsOfType(string Type)
         {
@@ -297,7 +304,7 @@ namespace VsHost
         public Span OldSpan { get { return new Span(OldPosition, OldLength); } }
         public Span NewSpan { get { return new Span(NewPosition, NewLength); } }
         public int Delta { get { return NewLength - OldLength; } }
-        public int LineCountDelta { get { return EditorTextSnapshot.CountLineBreaks(NewText) - EditorTextSnapshot.CountLineBreaks(OldText); } }
+        public int LineCountDelta { get { return EditorTextSnapshot.LineBreakEnds(NewText).Count() - EditorTextSnapshot.LineBreakEnds(OldText).Count(); } }
 
         public override string ToString()
         {
@@ -311,7 +318,7 @@ namespace VsHost
 
         public bool IncludesLineChanges
         {
-            get { return this.Any(c => EditorTextSnapshot.CountLineBreaks(c.OldText) > 0 || EditorTextSnapshot.CountLineBreaks(c.NewText) > 0); }
+            get { return this.Any(c => EditorTextSnapshot.LineBreakEnds(c.OldText).Any() || EditorTextSnapshot.LineBreakEnds(c.NewText).Any()); }
         }
     }
 
@@ -506,26 +513,19 @@ namespace VsHost
             this.Version = Version;
             this.Text = Text;
             LineStarts.Add(0);
-            for (int I = 0; I < Text.Length; I++)
-            {
-                if (Text[I] == '\r' && I + 1 < Text.Length && Text[I + 1] == '\n')
-                    I++;
-                if (Text[I] == '\r' || Text[I] == '\n')
-                    LineStarts.Add(I + 1);
-            }
+            LineStarts.AddRange(LineBreakEnds(Text));
         }
 
-        internal static int CountLineBreaks(string Text)
+        /// <summary>The position after each line break (\r\n, \r or \n) of the text.</summary>
+        internal static IEnumerable<int> LineBreakEnds(string Text)
         {
-            int Count = 0;
             for (int I = 0; I < Text.Length; I++)
             {
                 if (Text[I] == '\r' && I + 1 < Text.Length && Text[I + 1] == '\n')
                     I++;
                 if (Text[I] == '\r' || Text[I] == '\n')
-                    Count++;
+                    yield return I + 1;
             }
-            return Count;
         }
 
         public ITextBuffer TextBuffer { get; private set; }

@@ -32,7 +32,7 @@ namespace VsHost
         public ITextSnapshot TextSnapshot { get; private set; }
         public ITextSnapshot VisualSnapshot { get { return TextSnapshot; } }
         public ITextCaret Caret { get { return TextCaret; } }
-        public bool IsClosed { get; private set; }
+        public bool IsClosed { get { return false; } }
         public bool InLayout { get { return false; } }
 
         // A view with no screen: its viewport is empty.
@@ -85,18 +85,8 @@ namespace VsHost
 
         public IBufferGraph BufferGraph { get { return TextBuffer.Properties.GetOrCreateSingletonProperty(() => new EditorBufferGraph(TextBuffer)); } }
 
-        public void Close()
-        {
-            if (IsClosed)
-                throw new InvalidOperationException("The view is already closed.");
-            IsClosed = true;
-            TextBuffer.ChangedHighPriority -= Buffer_ChangedHighPriority;
-            TextBuffer.PostChanged -= Buffer_PostChanged;
-            if (Closed != null)
-                Closed(this, EventArgs.Empty);
-        }
-
         // Members nothing in the project calls (or only its WPF parts do).
+        public void Close() { throw new NotSupportedException(); }
         public IViewScroller ViewScroller { get { throw new NotSupportedException(); } }
         public ITextViewLineCollection TextViewLines { get { throw new NotSupportedException(); } }
         public ITextSelection Selection { get { throw new NotSupportedException(); } }
@@ -165,18 +155,6 @@ namespace VsHost
         public CaretPosition MoveTo(VirtualSnapshotPoint bufferPosition, PositionAffinity caretAffinity) { return SetPosition(bufferPosition.Position, caretAffinity); }
         public CaretPosition MoveTo(VirtualSnapshotPoint bufferPosition, PositionAffinity caretAffinity, bool captureHorizontalPosition) { return SetPosition(bufferPosition.Position, caretAffinity); }
 
-        public CaretPosition MoveToNextCaretPosition()
-        {
-            var Point = CurrentPosition.BufferPosition;
-            return Point.Position < Point.Snapshot.Length ? SetPosition(Point + 1, PositionAffinity.Successor) : CurrentPosition;
-        }
-
-        public CaretPosition MoveToPreviousCaretPosition()
-        {
-            var Point = CurrentPosition.BufferPosition;
-            return Point.Position > 0 ? SetPosition(Point - 1, PositionAffinity.Successor) : CurrentPosition;
-        }
-
         public void EnsureVisible()
         {
         }
@@ -193,6 +171,8 @@ namespace VsHost
         public CaretPosition MoveTo(ITextViewLine textLine, double xCoordinate, bool captureHorizontalPosition) { throw new NotSupportedException(); }
         public CaretPosition MoveTo(ITextViewLine textLine) { throw new NotSupportedException(); }
         public CaretPosition MoveToPreferredCoordinates() { throw new NotSupportedException(); }
+        public CaretPosition MoveToNextCaretPosition() { throw new NotSupportedException(); }
+        public CaretPosition MoveToPreviousCaretPosition() { throw new NotSupportedException(); }
     }
 
     /// <summary>
@@ -215,21 +195,13 @@ namespace VsHost
             return targetBuffer == AnchorBuffer ? Point.GetPoint(targetBuffer.CurrentSnapshot) : (SnapshotPoint?)null;
         }
 
-        public SnapshotPoint? GetPoint(ITextSnapshot targetSnapshot, PositionAffinity affinity)
-        {
-            return targetSnapshot.TextBuffer == AnchorBuffer ? Point.GetPoint(targetSnapshot) : (SnapshotPoint?)null;
-        }
-
         public SnapshotPoint? GetPoint(Predicate<ITextBuffer> match, PositionAffinity affinity)
         {
             return match(AnchorBuffer) ? Point.GetPoint(AnchorBuffer.CurrentSnapshot) : (SnapshotPoint?)null;
         }
 
-        public SnapshotPoint? GetInsertionPoint(Predicate<ITextBuffer> match)
-        {
-            return GetPoint(match, PositionAffinity.Successor);
-        }
-
+        public SnapshotPoint? GetPoint(ITextSnapshot targetSnapshot, PositionAffinity affinity) { throw new NotSupportedException(); }
+        public SnapshotPoint? GetInsertionPoint(Predicate<ITextBuffer> match) { throw new NotSupportedException(); }
         public IBufferGraph BufferGraph { get { throw new NotSupportedException(); } }
     }
 

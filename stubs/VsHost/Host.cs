@@ -1,13 +1,5 @@
-// Stand-in for Visual Studio itself, the host: its service provider. A package is sited with this
-// provider as Visual Studio sites a package on load (Package.SetSite), which makes it the global
-// provider of the Shell stand-in. It serves the output window (with its Build pane), the UI shell,
-// the error list, the menu command service, DTE, the registries of project and editor factories and
-// the local registry, and document opening. As Visual Studio does from a package's registration
-// (its Provide* attributes, its menu resource and its extension manifest), it finds the editor
-// factory of a file extension, the project factory and template of a project type, the options
-// pages, the menu commands by name and the MEF components its editor composes. It opens projects and
-// documents, and builds the solution's projects through their configurations' buildable parts,
-// raising DTE's build events around the build.
+// Stand-in for Visual Studio itself, the host: the service provider a package is sited with. It
+// opens documents and projects through the package's factories and builds the solution.
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.Composition;
@@ -15,7 +7,6 @@ using System.ComponentModel.Design;
 using System.IO;
 using System.Linq;
 using System.Reflection;
-using System.Runtime.InteropServices;
 using System.Threading;
 using System.Xml.Linq;
 using Microsoft.VisualStudio;
@@ -79,20 +70,7 @@ namespace VsHost
 
         int Microsoft.VisualStudio.OLE.Interop.IServiceProvider.QueryService(ref Guid guidService, ref Guid riid, out IntPtr ppvObject)
         {
-            ppvObject = IntPtr.Zero;
-            Guid Wanted = guidService;
-            var Found = Services.FirstOrDefault(s => s.Key.GUID == Wanted);
-            if (Found.Value == null)
-                return VSConstants.E_NOINTERFACE;
-            IntPtr Unknown = Marshal.GetIUnknownForObject(Found.Value);
-            try
-            {
-                return Marshal.QueryInterface(Unknown, ref riid, out ppvObject);
-            }
-            finally
-            {
-                Marshal.Release(Unknown);
-            }
+            throw new NotSupportedException();
         }
 
         #region what the loaded packages registered
@@ -350,15 +328,7 @@ namespace VsHost
             IntPtr Created;
             int Canceled;
             ErrorHandler.ThrowOnFailure(Factory.CreateProject(FilePath, Location ?? Path.GetDirectoryName(FilePath), Name ?? Path.GetFileNameWithoutExtension(FilePath), Flags, ref Unknown, out Created, out Canceled));
-            IVsHierarchy Hierarchy;
-            try
-            {
-                Hierarchy = (IVsHierarchy)Marshal.GetObjectForIUnknown(Created);
-            }
-            finally
-            {
-                Marshal.Release(Created);
-            }
+            var Hierarchy = (IVsHierarchy)ComStructure.TakeObject(Created);
             object Automation;
             ErrorHandler.ThrowOnFailure(Hierarchy.GetProperty(VSConstants.VSITEMID_ROOT, (int)__VSHPROPID.VSHPROPID_ExtObject, out Automation));
             Projects.Add(Hierarchy);
@@ -394,7 +364,6 @@ namespace VsHost
                     }
                     IVsBuildableProjectCfg Buildable;
                     ErrorHandler.ThrowOnFailure(((IVsProjectCfg)Config).get_BuildableProjectCfg(out Buildable));
-                    DTE.BuildEvents.RaiseBuildProjConfigBegin((string)Name, Configuration);
                     var Status = new BuildStatus();
                     uint Cookie;
                     Buildable.AdviseBuildStatusCallback(Status, out Cookie);
@@ -410,7 +379,6 @@ namespace VsHost
                     {
                         Buildable.UnadviseBuildStatusCallback(Cookie);
                     }
-                    DTE.BuildEvents.RaiseBuildProjConfigDone((string)Name, Configuration, Status.Success);
                     Succeeded &= Status.Success;
                 }
             }

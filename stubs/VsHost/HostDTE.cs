@@ -127,7 +127,6 @@ namespace VsHost
         }
 
         public string FileName { get { return FullName; } }
-        public bool IsOpen { get { return SolutionFile != null || Items.Count > 0; } }
 
         /// <summary>Names the solution file (Visual Studio's File > New > Solution).</summary>
         public void Create(string Destination, string Name)
@@ -162,6 +161,7 @@ namespace VsHost
         public EnvDTE.DTE DTE { get { return Owner; } }
         public EnvDTE.DTE Parent { get { return Owner; } }
 
+        public global::System.Boolean IsOpen { get { throw new global::System.NotSupportedException(); } }
         public global::System.String Kind { get { throw new global::System.NotSupportedException(); } }
         public global::EnvDTE.Properties Properties { get { throw new global::System.NotSupportedException(); } }
         public global::System.Boolean IsDirty { get { throw new global::System.NotSupportedException(); } set { throw new global::System.NotSupportedException(); } }
@@ -194,9 +194,6 @@ namespace VsHost
         }
 
         public EnvDTE.BuildDependencies BuildDependencies { get { return this; } }
-        public EnvDTE.Solution Parent { get { return Owner; } }
-        public int Count { get { return Owner.Count; } }
-        public IEnumerator GetEnumerator() { return Owner.Cast<EnvDTE.Project>().Select(p => new HostBuildDependency(p)).GetEnumerator(); }
 
         public EnvDTE.BuildDependency Item(object index)
         {
@@ -204,8 +201,10 @@ namespace VsHost
             return Project == null ? null : new HostBuildDependency(Project);
         }
 
-        EnvDTE.SolutionBuild EnvDTE.BuildDependencies.Parent { get { return this; } }
-
+        public global::EnvDTE.Solution Parent { get { throw new global::System.NotSupportedException(); } }
+        global::EnvDTE.SolutionBuild global::EnvDTE.BuildDependencies.Parent { get { throw new global::System.NotSupportedException(); } }
+        public global::System.Int32 Count { get { throw new global::System.NotSupportedException(); } }
+        public global::System.Collections.IEnumerator GetEnumerator() { throw new global::System.NotSupportedException(); }
         public global::EnvDTE.DTE DTE { get { throw new global::System.NotSupportedException(); } }
         public global::EnvDTE.SolutionConfiguration ActiveConfiguration { get { throw new global::System.NotSupportedException(); } }
         public global::EnvDTE.vsBuildState BuildState { get { throw new global::System.NotSupportedException(); } }
@@ -286,18 +285,6 @@ namespace VsHost
             if (OnBuildDone != null)
                 OnBuildDone(Scope, Action);
         }
-
-        public void RaiseBuildProjConfigBegin(string Project, string ProjectConfig)
-        {
-            if (OnBuildProjConfigBegin != null)
-                OnBuildProjConfigBegin(Project, ProjectConfig, "", "");
-        }
-
-        public void RaiseBuildProjConfigDone(string Project, string ProjectConfig, bool Success)
-        {
-            if (OnBuildProjConfigDone != null)
-                OnBuildProjConfigDone(Project, ProjectConfig, "", "", Success);
-        }
     }
 
     public class HostWindowEvents : EnvDTE.WindowEvents
@@ -310,12 +297,6 @@ namespace VsHost
         /// <summary>How many handlers are hooked to WindowActivated.</summary>
         public int ActivatedHandlers { get { return WindowActivated == null ? 0 : WindowActivated.GetInvocationList().Length; } }
 
-        public void RaiseWindowCreated(EnvDTE.Window Window)
-        {
-            if (WindowCreated != null)
-                WindowCreated(Window);
-        }
-
         public void RaiseWindowActivated(EnvDTE.Window GotFocus, EnvDTE.Window LostFocus)
         {
             if (WindowActivated != null)
@@ -326,28 +307,23 @@ namespace VsHost
     /// <summary>An open document and its one window.</summary>
     public class HostDocument : EnvDTE.Document
     {
-        private readonly HostDTE Owner;
-
-        public HostDocument(HostDTE Owner, string FullName, EnvDTE.ProjectItem ProjectItem)
+        public HostDocument(string FullName, EnvDTE.ProjectItem ProjectItem)
         {
-            this.Owner = Owner;
             this.FullName = FullName;
             this.ProjectItem = ProjectItem;
             ActiveWindow = new HostWindow(this);
         }
 
         public string FullName { get; private set; }
-        public string Name { get { return System.IO.Path.GetFileName(FullName); } }
-        public string Path { get { return System.IO.Path.GetDirectoryName(FullName) + System.IO.Path.DirectorySeparatorChar; } }
+        /// <summary>The project item of the file (null when no project holds it), which the host names.</summary>
         public EnvDTE.ProjectItem ProjectItem { get; private set; }
+        /// <summary>The window that WindowActivated hands on.</summary>
         public EnvDTE.Window ActiveWindow { get; private set; }
-        public EnvDTE.DTE DTE { get { return Owner; } }
 
-        public void Activate()
-        {
-            Owner.Activate(this);
-        }
-
+        public global::System.String Name { get { throw new global::System.NotSupportedException(); } }
+        public global::System.String Path { get { throw new global::System.NotSupportedException(); } }
+        public global::EnvDTE.DTE DTE { get { throw new global::System.NotSupportedException(); } }
+        public void Activate() { throw new global::System.NotSupportedException(); }
         public global::System.String Kind { get { throw new global::System.NotSupportedException(); } }
         public global::EnvDTE.Documents Collection { get { throw new global::System.NotSupportedException(); } }
         public global::System.Boolean ReadOnly { get { throw new global::System.NotSupportedException(); } set { throw new global::System.NotSupportedException(); } }
@@ -383,16 +359,12 @@ namespace VsHost
         }
 
         public EnvDTE.Document Document { get { return Owner; } }
-        public string Caption { get { return Owner.Name; } set { throw new NotSupportedException(); } }
-        public EnvDTE.ProjectItem ProjectItem { get { return Owner.ProjectItem; } }
-        public EnvDTE.Project Project { get { return Owner.ProjectItem == null ? null : Owner.ProjectItem.ContainingProject; } }
-        public EnvDTE.DTE DTE { get { return Owner.DTE; } }
 
-        public void Activate()
-        {
-            Owner.Activate();
-        }
-
+        public global::System.String Caption { get { throw new global::System.NotSupportedException(); } set { throw new global::System.NotSupportedException(); } }
+        public global::EnvDTE.ProjectItem ProjectItem { get { throw new global::System.NotSupportedException(); } }
+        public global::EnvDTE.Project Project { get { throw new global::System.NotSupportedException(); } }
+        public global::EnvDTE.DTE DTE { get { throw new global::System.NotSupportedException(); } }
+        public void Activate() { throw new global::System.NotSupportedException(); }
         public global::EnvDTE.Windows Collection { get { throw new global::System.NotSupportedException(); } }
         public global::System.Boolean Visible { get { throw new global::System.NotSupportedException(); } set { throw new global::System.NotSupportedException(); } }
         public global::System.Int32 Left { get { throw new global::System.NotSupportedException(); } set { throw new global::System.NotSupportedException(); } }

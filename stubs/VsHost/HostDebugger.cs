@@ -23,9 +23,6 @@ namespace VsHost
             this.Host = Host;
         }
 
-        /// <summary>The exit code of the last program run, or null when none has run.</summary>
-        public int? LastExitCode { get; private set; }
-
         public int LaunchDebugTargets(uint cTargets, IntPtr rgDebugTargetInfo)
         {
             int Size = Marshal.SizeOf(typeof(VsDebugTargetInfo));
@@ -70,7 +67,6 @@ namespace VsHost
             Program.WaitForExit();
             foreach (string Line in Output)
                 Console.WriteLine(Line);
-            LastExitCode = Program.ExitCode;
             Pane.OutputString("The program '" + Info.bstrExe + "' has exited with code " + Program.ExitCode + " (0x" + Program.ExitCode.ToString("x") + ")." + Environment.NewLine);
             return VSConstants.S_OK;
         }

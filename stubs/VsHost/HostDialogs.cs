@@ -1,10 +1,5 @@
-// Stand-in for the parts of Visual Studio's own windows that the menu, node and options jobs are
-// reached through: File > New > Solution (a named solution file, so its folder is known), a
-// project or folder node's command (Add > Class... goes to the node's command chain), Project >
-// Properties (the project's property pages, made from the class ids the project lists and the
-// package registers with ProvideObject, shown in a window with OK, Cancel and Apply; the project is
-// saved after Apply) and Tools > Options (the packages' options pages in a tree, each shown in a
-// property grid).
+// Stand-in for Visual Studio's own windows the menu, node and options jobs go through: New Solution,
+// Add > Class..., the project's property pages and Tools > Options.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -45,19 +40,11 @@ namespace VsHost
             return false;
         }
 
-        private static ProjectNode FirstProject(Host Host)
-        {
-            var Project = Host.Projects.OfType<ProjectNode>().FirstOrDefault();
-            if (Project == null)
-                throw new InvalidOperationException("No project is open.");
-            return Project;
-        }
-
         /// <summary>The node's command: the hierarchy is asked to run Add Class on the item, as the
         /// solution explorer's context menu does.</summary>
         private static void AddClass(Host Host, string Folder)
         {
-            var Project = FirstProject(Host);
+            var Project = (ProjectNode)HostProjectCommands.FindProject(Host, null);
             HierarchyNode Node = Project;
             if (Folder != null)
                 Node = Project.Descendants().OfType<FolderNode>().First(f => String.Equals(f.Url.TrimEnd('\\', '/'), System.IO.Path.Combine(Project.ProjectFolder, Folder).TrimEnd('\\', '/'), StringComparison.OrdinalIgnoreCase));
@@ -70,7 +57,7 @@ namespace VsHost
         /// applies the dirty pages and saves the project.</summary>
         private static void ShowPropertyPages(Host Host, string Configuration)
         {
-            var Project = FirstProject(Host);
+            var Project = (ProjectNode)HostProjectCommands.FindProject(Host, null);
             var Config = Project.ConfigProvider.GetProjectConfiguration(Configuration);
             var Registered = Host.Packages.SelectMany(p => p.GetType().GetCustomAttributes(typeof(ProvideObjectAttribute), true).Cast<ProvideObjectAttribute>()).ToList();
             var Pages = new List<IPropertyPage>();

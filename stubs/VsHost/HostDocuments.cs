@@ -1,11 +1,5 @@
-// Stand-in for Visual Studio's document windows over its editor: opening a document
-// (SVsUIShellOpenDocument) through the editor factory registered for the file's extension, the
-// window frame of an open document (IVsWindowFrame), the text buffer (IVsTextLines, loaded from the
-// file as Visual Studio loads a document's data) and the code window (IVsCodeWindow) the factory asks
-// the host for, and the code window's text view (IVsTextView) over the stand-in editor's view: its
-// caret, and its command chain, where filters join and the view itself types characters at the
-// caret. When a code window's view is first shown, the composed IVsTextViewCreationListeners whose
-// content type and view roles fit are told (what one throws is logged, as the editor does).
+// Stand-in for Visual Studio's document windows: opening a document through its editor factory,
+// its window frame, text buffer, code window and text view over the stand-in editor.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -83,24 +77,10 @@ namespace VsHost
             int Flags;
             ErrorHandler.ThrowOnFailure(Factory.CreateEditorInstance(VSConstants.CEF_OPENFILE, FullPath, PhysicalView, Hierarchy, ItemId, IntPtr.Zero,
                 out DocView, out DocData, out Caption, out CommandUI, out Flags));
-            object View = TakeObject(DocView);
-            object Data = TakeObject(DocData);
+            object View = Microsoft.VisualStudio.Shell.ComStructure.TakeObject(DocView);
+            object Data = Microsoft.VisualStudio.Shell.ComStructure.TakeObject(DocData);
             ErrorHandler.ThrowOnFailure(((IVsPersistDocData)Data).LoadDocData(FullPath));
-            return new HostWindowFrame(Host, FullPath, Hierarchy, ItemId, View, Data, Caption);
-        }
-
-        private static object TakeObject(IntPtr Unknown)
-        {
-            if (Unknown == IntPtr.Zero)
-                return null;
-            try
-            {
-                return Marshal.GetObjectForIUnknown(Unknown);
-            }
-            finally
-            {
-                Marshal.Release(Unknown);
-            }
+            return new HostWindowFrame(Host, FullPath, Hierarchy, ItemId, View);
         }
 
         public global::System.Int32 IsDocumentOpen(global::Microsoft.VisualStudio.Shell.Interop.IVsUIHierarchy pHierCaller, global::System.UInt32 itemidCaller, global::System.String pszMkDocument, ref global::System.Guid rguidLogicalView, global::System.UInt32 grfIDO, out global::Microsoft.VisualStudio.Shell.Interop.IVsUIHierarchy ppHierOpen, global::System.UInt32[] pitemidOpen, out global::Microsoft.VisualStudio.Shell.Interop.IVsWindowFrame ppWindowFrame, out global::System.Int32 pfOpen) { throw new global::System.NotSupportedException(); }
@@ -128,19 +108,15 @@ namespace VsHost
         public readonly IVsUIHierarchy Hierarchy;
         public readonly uint ItemId;
         public readonly object DocView;
-        public readonly object DocData;
-        public readonly string Caption;
         public HostDocument Document { get; private set; }
 
-        public HostWindowFrame(Host Host, string Path, IVsUIHierarchy Hierarchy, uint ItemId, object DocView, object DocData, string Caption)
+        public HostWindowFrame(Host Host, string Path, IVsUIHierarchy Hierarchy, uint ItemId, object DocView)
         {
             this.Host = Host;
             this.Path = Path;
             this.Hierarchy = Hierarchy;
             this.ItemId = ItemId;
             this.DocView = DocView;
-            this.DocData = DocData;
-            this.Caption = Caption;
         }
 
         /// <summary>The code window's primary view, or the view itself.</summary>
@@ -160,8 +136,7 @@ namespace VsHost
         {
             if (Document == null)
             {
-                Document = new HostDocument(Host.DTE, Path, Host.FindProjectItem(Path));
-                Host.DTE.WindowEvents.RaiseWindowCreated(Document.ActiveWindow);
+                Document = new HostDocument(Path, Host.FindProjectItem(Path));
                 var View = TextView;
                 if (View != null)
                     Host.ViewCreated(View);
@@ -172,27 +147,10 @@ namespace VsHost
 
         public int GetProperty(int propid, out object pvar)
         {
-            switch ((__VSFPROPID)propid)
+            if (propid == (int)__VSFPROPID.VSFPROPID_DocView)
             {
-                case __VSFPROPID.VSFPROPID_DocView:
-                    pvar = DocView;
-                    return VSConstants.S_OK;
-                case __VSFPROPID.VSFPROPID_DocData:
-                    pvar = DocData;
-                    return VSConstants.S_OK;
-                case __VSFPROPID.VSFPROPID_pszMkDocument:
-                    pvar = Path;
-                    return VSConstants.S_OK;
-                case __VSFPROPID.VSFPROPID_Caption:
-                case __VSFPROPID.VSFPROPID_EditorCaption:
-                    pvar = Caption;
-                    return VSConstants.S_OK;
-                case __VSFPROPID.VSFPROPID_Hierarchy:
-                    pvar = Hierarchy;
-                    return VSConstants.S_OK;
-                case __VSFPROPID.VSFPROPID_ItemID:
-                    pvar = ItemId;
-                    return VSConstants.S_OK;
+                pvar = DocView;
+                return VSConstants.S_OK;
             }
             pvar = null;
             return VSConstants.E_NOTIMPL;
@@ -216,7 +174,6 @@ namespace VsHost
     public class HostTextLines : IVsTextLines, IVsPersistDocData, IObjectWithSite
     {
         private readonly Host Host;
-        private object Site;
 
         public HostTextLines(Host Host)
         {
@@ -234,64 +191,6 @@ namespace VsHost
 
         public void SetSite(object pUnkSite)
         {
-            Site = pUnkSite;
-        }
-
-        public void GetSite(ref Guid riid, out IntPtr ppvSite)
-        {
-            ppvSite = IntPtr.Zero;
-            if (Site == null)
-                throw new COMException("No site.", VSConstants.E_FAIL);
-            IntPtr Unknown = Marshal.GetIUnknownForObject(Site);
-            try
-            {
-                Marshal.ThrowExceptionForHR(Marshal.QueryInterface(Unknown, ref riid, out ppvSite));
-            }
-            finally
-            {
-                Marshal.Release(Unknown);
-            }
-        }
-
-        public int GetLineCount(out int piLineCount)
-        {
-            piLineCount = Document.Buffer.CurrentSnapshot.LineCount;
-            return VSConstants.S_OK;
-        }
-
-        public int GetSize(out int piLength)
-        {
-            piLength = Document.Buffer.CurrentSnapshot.Length;
-            return VSConstants.S_OK;
-        }
-
-        public int GetLengthOfLine(int iLine, out int piLength)
-        {
-            piLength = Document.Buffer.CurrentSnapshot.GetLineFromLineNumber(iLine).Length;
-            return VSConstants.S_OK;
-        }
-
-        public int GetPositionOfLineIndex(int iLine, int iIndex, out int piPosition)
-        {
-            piPosition = Document.Buffer.CurrentSnapshot.GetLineFromLineNumber(iLine).Start.Position + iIndex;
-            return VSConstants.S_OK;
-        }
-
-        public int GetLineIndexOfPosition(int iPosition, out int piLine, out int piColumn)
-        {
-            var Line = Document.Buffer.CurrentSnapshot.GetLineFromPosition(iPosition);
-            piLine = Line.LineNumber;
-            piColumn = iPosition - Line.Start.Position;
-            return VSConstants.S_OK;
-        }
-
-        public int GetLineText(int iStartLine, int iStartIndex, int iEndLine, int iEndIndex, out string pbstrBuf)
-        {
-            int Start, End;
-            GetPositionOfLineIndex(iStartLine, iStartIndex, out Start);
-            GetPositionOfLineIndex(iEndLine, iEndIndex, out End);
-            pbstrBuf = Document.Buffer.CurrentSnapshot.GetText(Start, End - Start);
-            return VSConstants.S_OK;
         }
 
         public int Close()
@@ -299,6 +198,13 @@ namespace VsHost
             return VSConstants.S_OK;
         }
 
+        public void GetSite(ref Guid riid, out IntPtr ppvSite) { throw new NotSupportedException(); }
+        public int GetLineCount(out int piLineCount) { throw new NotSupportedException(); }
+        public int GetSize(out int piLength) { throw new NotSupportedException(); }
+        public int GetLengthOfLine(int iLine, out int piLength) { throw new NotSupportedException(); }
+        public int GetPositionOfLineIndex(int iLine, int iIndex, out int piPosition) { throw new NotSupportedException(); }
+        public int GetLineIndexOfPosition(int iPosition, out int piLine, out int piColumn) { throw new NotSupportedException(); }
+        public int GetLineText(int iStartLine, int iStartIndex, int iEndLine, int iEndIndex, out string pbstrBuf) { throw new NotSupportedException(); }
         public global::System.Int32 LockBuffer() { throw new global::System.NotSupportedException(); }
         public global::System.Int32 UnlockBuffer() { throw new global::System.NotSupportedException(); }
         public global::System.Int32 InitializeContent(global::System.String pszText, global::System.Int32 iLength) { throw new global::System.NotSupportedException(); }
@@ -430,9 +336,6 @@ namespace VsHost
 
         public EditorTextView View { get { return Lines.Document.View; } }
         private ITextSnapshot Snapshot { get { return Lines.Document.Buffer.CurrentSnapshot; } }
-
-        /// <summary>The first target of the view's command chain (the last filter added).</summary>
-        public IOleCommandTarget CommandChain { get { return Chain; } }
 
         public int AddCommandFilter(IOleCommandTarget pNewCmdTarg, out IOleCommandTarget ppNextCmdTarg)
         {

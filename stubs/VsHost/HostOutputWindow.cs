@@ -41,7 +41,7 @@ namespace VsHost
 
     public class HostOutputWindowPane : IVsOutputWindowPane
     {
-        private string Name;
+        private readonly string Name;
         private readonly StringBuilder Content = new StringBuilder();
 
         public HostOutputWindowPane(string Name)
@@ -88,18 +88,8 @@ namespace VsHost
             return VSConstants.S_OK;
         }
 
-        public int GetName(ref string pbstrPaneName)
-        {
-            pbstrPaneName = Name;
-            return VSConstants.S_OK;
-        }
-
-        public int SetName(string pszPaneName)
-        {
-            Name = pszPaneName;
-            return VSConstants.S_OK;
-        }
-
+        public int GetName(ref string pbstrPaneName) { throw new NotSupportedException(); }
+        public int SetName(string pszPaneName) { throw new NotSupportedException(); }
         public int FlushToTaskList() { throw new NotSupportedException(); }
         public int OutputTaskItemString(string pszOutputString, VSTASKPRIORITY nPriority, VSTASKCATEGORY nCategory, string pszSubcategory, int nBitmap, string pszFilename, uint nLineNum, string pszTaskItemText) { throw new NotSupportedException(); }
         public int OutputTaskItemStringEx(string pszOutputString, VSTASKPRIORITY nPriority, VSTASKCATEGORY nCategory, string pszSubcategory, int nBitmap, string pszFilename, uint nLineNum, string pszTaskItemText, string pszLookupKwd) { throw new NotSupportedException(); }

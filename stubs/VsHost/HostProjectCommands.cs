@@ -1,9 +1,5 @@
-// Stand-in for three more of Visual Studio's project jobs, as a user reaches them: Add Reference's
-// Projects tab (the component selector hands the chosen project to the project's
-// IVsComponentUser.AddComponent), the project's property pages (the page holding the property is
-// given the project or the configuration, its property set as the property grid sets it, then
-// applied) and Start Debugging (the startup project's configuration is asked whether it can launch,
-// then launched: IVsDebuggableProjectCfg.QueryDebugLaunch, DebugLaunch).
+// Stand-in for Visual Studio's Add Reference > Projects, project property pages (set by name) and
+// Start Debugging.
 using System;
 using System.ComponentModel;
 using System.IO;

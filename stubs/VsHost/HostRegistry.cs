@@ -21,7 +21,6 @@ namespace VsHost
         private uint LastCookie;
         public readonly Dictionary<Guid, IVsProjectFactory> ProjectFactories = new Dictionary<Guid, IVsProjectFactory>();
         public readonly Dictionary<Guid, IVsEditorFactory> EditorFactories = new Dictionary<Guid, IVsEditorFactory>();
-        private readonly Dictionary<uint, Guid> Cookies = new Dictionary<uint, Guid>();
 
         public HostRegistry(Host Host)
         {
@@ -32,34 +31,14 @@ namespace VsHost
         {
             ProjectFactories[rguidProjType] = pVsPF;
             pdwCookie = ++LastCookie;
-            Cookies[pdwCookie] = rguidProjType;
             return pVsPF.SetSite(Host);
-        }
-
-        public int UnregisterProjectType(uint dwCookie)
-        {
-            Guid Type;
-            if (!Cookies.TryGetValue(dwCookie, out Type))
-                return VSConstants.E_INVALIDARG;
-            ProjectFactories.Remove(Type);
-            return VSConstants.S_OK;
         }
 
         public int RegisterEditor(ref Guid rguidEditor, IVsEditorFactory pVsPF, out uint pdwCookie)
         {
             EditorFactories[rguidEditor] = pVsPF;
             pdwCookie = ++LastCookie;
-            Cookies[pdwCookie] = rguidEditor;
             return pVsPF.SetSite(Host);
-        }
-
-        public int UnregisterEditor(uint dwCookie)
-        {
-            Guid Type;
-            if (!Cookies.TryGetValue(dwCookie, out Type))
-                return VSConstants.E_INVALIDARG;
-            EditorFactories.Remove(Type);
-            return VSConstants.S_OK;
         }
 
         /// <summary>Creates a text buffer or a code window of the host's editor and hands it out;
@@ -81,6 +60,8 @@ namespace VsHost
             return VSConstants.S_OK;
         }
 
+        public int UnregisterProjectType(uint dwCookie) { throw new NotSupportedException(); }
+        public int UnregisterEditor(uint dwCookie) { throw new NotSupportedException(); }
         public global::System.Int32 GetTypeLibOfClsid(global::System.Guid clsid, out global::System.Runtime.InteropServices.ComTypes.ITypeLib pptLib) { throw new global::System.NotSupportedException(); }
         public global::System.Int32 GetClassObjectOfClsid(ref global::System.Guid clsid, global::System.UInt32 dwFlags, global::System.IntPtr lpReserved, ref global::System.Guid riid, out global::System.IntPtr ppvClassObject) { throw new global::System.NotSupportedException(); }
     }

@@ -148,7 +148,7 @@ namespace VsHost
                     AddItem(Host, VSADDITEMOPERATION.VSADDITEMOP_CLONEFILE, Words[2], Host.ItemTemplate(Words[1]), Words.Length > 3 ? Words[3] : null);
                     break;
                 case "add-folder":
-                    ((Microsoft.VisualStudio.Project.ProjectNode)FirstProject(Host)).CreateFolderNodes(Words[1]);
+                    ((Microsoft.VisualStudio.Project.ProjectNode)HostProjectCommands.FindProject(Host, null)).CreateFolderNodes(Words[1]);
                     PrintNodes((EnvDTE.Project)Host.DTE.Solution.Projects.Item(1));
                     break;
                 case "save":
@@ -381,18 +381,11 @@ namespace VsHost
             }
         }
 
-        private static IVsHierarchy FirstProject(Host Host)
-        {
-            if (Host.Projects.Count == 0)
-                throw new InvalidOperationException("No project is open.");
-            return Host.Projects[0];
-        }
-
         /// <summary>Adds through the project's IVsProject.AddItem, under the folder's node (the
         /// project node when none is given).</summary>
         private static void AddItem(Host Host, VSADDITEMOPERATION Operation, string Name, string File, string Folder)
         {
-            var Project = FirstProject(Host);
+            var Project = HostProjectCommands.FindProject(Host, null);
             uint Parent = VSConstants.VSITEMID_ROOT;
             if (Folder != null)
             {

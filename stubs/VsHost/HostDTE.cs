@@ -128,10 +128,11 @@ namespace VsHost
 
         public string FileName { get { return FullName; } }
 
-        /// <summary>Names the solution file (Visual Studio's File > New > Solution).</summary>
+        /// <summary>Names the solution file in its folder, made when missing (Visual Studio's File >
+        /// New > Solution).</summary>
         public void Create(string Destination, string Name)
         {
-            SolutionFile = Path.Combine(Path.GetFullPath(Destination), Name.EndsWith(".sln") ? Name : Name + ".sln");
+            SolutionFile = Path.Combine(Directory.CreateDirectory(Destination).FullName, Name.EndsWith(".sln") ? Name : Name + ".sln");
         }
 
         /// <summary>Called by the host once a project is loaded.</summary>

@@ -90,11 +90,8 @@ namespace Calvenex.VSDP.Build
 				Result.ArgumentsFile = Path.GetFullPath(Project.ProjectFolder + "\\" + ArgsPath);
 
 			var Sources = new List<string>(BuildEngine.GetSourceFiles(Project));
-			var ImportPaths = new List<string>();
+			var ImportPaths = GetImportPaths(Project);
 			var Libraries = new List<string>();
-			ImportPaths.Add(Path.GetFullPath(Project.ProjectFolder));
-			foreach (string ImportPath in GetListProperty(Project, "ImportPaths"))
-				ImportPaths.Add(Path.GetFullPath(Path.IsPathRooted(ImportPath) ? ImportPath : Project.ProjectFolder + "\\" + ImportPath));
 
 			foreach (ProjectNode Referenced in BuildEngine.GetReferencedProjects(Project))
 			{
@@ -198,9 +195,21 @@ namespace Calvenex.VSDP.Build
 		}
 
 		/// <summary>
+		/// The project's folder and its ImportPaths, full, as the compiler is given them with -I.
+		/// </summary>
+		internal static List<string> GetImportPaths(ProjectNode Project)
+		{
+			var ImportPaths = new List<string>();
+			ImportPaths.Add(Path.GetFullPath(Project.ProjectFolder));
+			foreach (string ImportPath in GetListProperty(Project, "ImportPaths"))
+				ImportPaths.Add(Path.GetFullPath(Path.IsPathRooted(ImportPath) ? ImportPath : Project.ProjectFolder + "\\" + ImportPath));
+			return ImportPaths;
+		}
+
+		/// <summary>
 		/// Reads a ';'-separated property, the form the property pages store lists in.
 		/// </summary>
-		internal static IEnumerable<string> GetListProperty(ProjectNode Project, string PropertyName)
+		private static IEnumerable<string> GetListProperty(ProjectNode Project, string PropertyName)
 		{
 			string Value = Project.GetProjectProperty(PropertyName, true);
 			if (String.IsNullOrWhiteSpace(Value))

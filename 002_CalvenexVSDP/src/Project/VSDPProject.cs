@@ -141,11 +141,9 @@ namespace Calvenex.VSDP.Project {
 		public override void Load(string fileName, string location, string name, uint flags){
 			base.Load(fileName, location, name, flags);
 			CodeWatcher = new CodeWatcher(this);
-			string Folder = Path.GetFullPath(ProjectFolder);
-			PathManager.AppendIncludePath(Folder);
-			PathManager.AppendIncludePath(Path.GetDirectoryName(Folder.TrimEnd('\\', '/')));
-			foreach (string ImportPath in Calvenex.VSDP.Build.BuildParameters.GetListProperty(this, "ImportPaths"))
-				PathManager.AppendIncludePath(Path.IsPathRooted(ImportPath) ? ImportPath : ProjectFolder + "\\" + ImportPath);
+			foreach (string ImportPath in Calvenex.VSDP.Build.BuildParameters.GetImportPaths(this))
+				PathManager.AppendIncludePath(ImportPath);
+			PathManager.AppendIncludePath(Path.GetDirectoryName(Path.GetFullPath(ProjectFolder).TrimEnd('\\', '/')));
 		}
 
 		protected override ConfigProvider CreateConfigProvider(){

@@ -83,9 +83,10 @@ namespace PackageUtils
         public void SetStringBufferText(string Text)
         {
             // SetText replaces the text without notifying spans, so this span keeps its old Start
-            // and End and is added to the span list again.
-            this.Text.SetText(Text);
-            this.Text.AppendSpan(this);
+            // and End. It is added to the span list again only when the list was lost with
+            // deserialization: a live buffer already tracks it.
+            if (this.Text.SetText(Text))
+                AddToText(this.Text);
         }
 
         #endregion // Atomic operations
@@ -114,13 +115,14 @@ namespace PackageUtils
 
         internal void NotifyCharacterRemoved(int Position)
         {
-            // The > 0 guards keep positions from going negative when the first character is
-            // removed.
-            if (_Start >= Position && _Start > 0)
+            // Only a removal before Start or End moves it: the character at Start is inside the
+            // span and the one at End is outside it. The > 0 guards keep positions from going
+            // negative.
+            if (_Start > Position && _Start > 0)
             {
                 _Start--;
             }
-            if (_End >= Position && _End > 0)
+            if (_End > Position && _End > 0)
             {
                 _End--;
             }

@@ -168,14 +168,19 @@ namespace PackageUtils
         }
 
         /// <summary>Overrides the text stored in this StringBuffer.</summary>
-        internal void SetText(string Text)
+        /// <returns>True when the span list was recreated, as after deserialization.</returns>
+        internal bool SetText(string Text)
         {
             // Spans are not notified, and after deserialization the span list is null, so it is
             // recreated here.
             Builder = new StringBuilder(Text);
 
             if (Spans == null)
+            {
                 Spans = new List<WeakReference>();
+                return true;
+            }
+            return false;
         }
 
         /// <summary>Adds the specified span to this StringBuffer.</summary>

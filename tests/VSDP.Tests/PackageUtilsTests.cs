@@ -58,6 +58,31 @@ namespace VSDP.Tests
             Assert.Throws<ArgumentOutOfRangeException>(() => new ScopeSpan(Buffer, 0, Buffer.Length + 1));
         }
 
+        [Fact]
+        public void RemoveAtStartShrinksSpanAndRemoveAtEndLeavesIt()
+        {
+            var Buffer = new ScopeStringBuffer("int  bar;");
+            var Int = new ScopeSpan(Buffer, 0, 3);
+            var Bar = new ScopeSpan(Buffer, 5, 8);
+
+            Buffer.Remove(3);
+            Assert.Equal("int", Int.GetText());
+            Buffer.Remove(4);
+            Assert.Equal(new[] { 4, 6 }, new[] { Bar.Start, Bar.End });
+            Assert.Equal("ar", Bar.GetText());
+        }
+
+        [Fact]
+        public void SettingTheTextOfATrackedSpansBufferKeepsOneNotification()
+        {
+            var Buffer = new ScopeStringBuffer("int main;");
+            var Span = new ScopeSpan(Buffer, 4, 8);
+
+            Span.SetStringBufferText("int main;");
+            Buffer.Remove(0);
+            Assert.Equal("main", Span.GetText());
+        }
+
         // Error list
 
         [Fact]

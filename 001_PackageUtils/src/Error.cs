@@ -51,6 +51,16 @@ namespace PackageUtils
 
             return false;
         }
+
+        /// <summary>
+        /// Agrees with Equals, so an equal error finds this one's task in ErrorHandler's lookup. The
+        /// span is left out: its Start and End follow edits while the error is a key.
+        /// </summary>
+        public override int GetHashCode()
+        {
+            return (Description == null ? 0 : Description.GetHashCode())
+                ^ (ModulePath == null ? 0 : ModulePath.GetHashCode()) ^ (int)ErrorType ^ (int)Category;
+        }
     }
     #endregion // Errors and Warnings
 }

@@ -86,8 +86,8 @@ namespace PackageUtils
         }
 
         /// <summary>
-        /// Does nothing for an error that is not shown. Throws if the lookup points at a task the
-        /// provider no longer holds, and by then the error has already left Errors.
+        /// Does nothing for an error that is not shown. A task the provider no longer holds, as
+        /// when the user deleted it from the error list, only loses its lookup.
         /// </summary>
         public static void RemoveError(Error Error)
         {
@@ -105,12 +105,10 @@ namespace PackageUtils
                 if (TaskLookup.TryGetValue(Error, out Task))
                 {
                     //Remove the error target from the list of errors (tasks for the error list provider)
-                    if (!_ErrorList.Tasks.Contains(Task))
+                    if (_ErrorList.Tasks.Contains(Task))
                     {
-                        throw new ArgumentException("Removed invalid task...");
+                        _ErrorList.Tasks.Remove(Task);
                     }
-
-                    _ErrorList.Tasks.Remove(Task);
 
                     //Now that the task has been removed, also remove the lookup.
                     TaskLookup.Remove(Error);

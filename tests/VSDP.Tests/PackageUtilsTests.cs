@@ -114,6 +114,32 @@ namespace VSDP.Tests
         }
 
         [Fact]
+        public void RemovingAnEqualErrorRemovesTheShownTask()
+        {
+            var Shown = new Error(null, Module, "FoundationEqual shown", ErrorType.Parsing);
+            PackageUtils.ErrorHandler.AddError(Shown);
+
+            PackageUtils.ErrorHandler.RemoveError(new Error(null, Module, Shown.Description, ErrorType.Parsing));
+            Assert.Empty(ErrorsWith(Shown.Description));
+            Assert.Empty(TasksWith(Shown.Description));
+        }
+
+        [Fact]
+        public void ClearingAnErrorWhoseTaskTheUserDeletedLetsItBeShownAgain()
+        {
+            var Deleted = new Error(null, Module, "FoundationDeleted", ErrorType.IntelliSense);
+            PackageUtils.ErrorHandler.AddError(Deleted);
+            // The user deletes the task in the error list, which takes it from the provider.
+            PackageUtils.ErrorHandler.ErrorList.Tasks.Remove(Assert.Single(TasksWith(Deleted.Description)));
+
+            PackageUtils.ErrorHandler.RemoveAll(e => e.Description == Deleted.Description);
+            Assert.Empty(ErrorsWith(Deleted.Description));
+            Assert.True(PackageUtils.ErrorHandler.AddError(new Error(null, Module, Deleted.Description, ErrorType.IntelliSense)));
+            Assert.Single(TasksWith(Deleted.Description));
+            PackageUtils.ErrorHandler.RemoveError(Deleted);
+        }
+
+        [Fact]
         public void RemoveAllAlsoDropsHiddenErrors()
         {
             var Hidden = new Error(null, Module, "FoundationRemoveAll hidden", ErrorType.IntelliSense);

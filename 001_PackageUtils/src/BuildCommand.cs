@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.IO;
 using System.Linq;
 
 using Microsoft.VisualStudio.Shell;
@@ -125,13 +126,16 @@ namespace PackageUtils
             var Process = new Process();
             Process.StartInfo = StartInfo;
             Process.Start();
-            // The process is waited on before either redirected stream is read. If it writes more
-            // than the pipe buffer holds, it blocks and this wait never returns.
+            // Both redirected streams are read while the process runs, so one that writes more
+            // than the pipe buffer holds is not left blocked while this waits for it.
+            var ErrorText = Process.StandardError.ReadToEndAsync();
+            var OutputText = Process.StandardOutput.ReadToEndAsync();
             Process.WaitForExit();
             String Output;
             // Each stderr line becomes its own build error in the error list. An identical line is
             // listed only once.
-            while ((Output = Process.StandardError.ReadLine()) != null)
+            var ErrorReader = new StringReader(ErrorText.Result);
+            while ((Output = ErrorReader.ReadLine()) != null)
             {
                 ErrorHandler.AddError(new Error(
                     Span: null,
@@ -141,7 +145,8 @@ namespace PackageUtils
                     Category: TaskErrorCategory.Error));
             }
 
-            while ((Output = Process.StandardOutput.ReadLine()) != null)
+            var OutputReader = new StringReader(OutputText.Result);
+            while ((Output = OutputReader.ReadLine()) != null)
             {
                 OutputWindow.Build.WriteLine(Name + " Output: " + Output);
             }

@@ -252,6 +252,17 @@ namespace VSDP.Tests
         }
 
         [Fact]
+        public void SystemCommandWithMoreOutputThanThePipeHoldsFinishes()
+        {
+            var Command = new BuildCommand { Name = "FoundationLong", Type = BuildCommandType.SystemCommand, Arguments = "seq 1 20000" };
+
+            var Run = System.Threading.Tasks.Task.Run(() => ConsoleOutput.Of(() => Command.Execute(new Dictionary<string, string>())));
+
+            Assert.True(Run.Wait(TimeSpan.FromMinutes(1)));
+            Assert.Contains("[Build] FoundationLong Output: 20000\n", Run.Result);
+        }
+
+        [Fact]
         public void LaunchProgramGetsTheVariables()
         {
             var Command = new BuildCommand { Name = "FoundationLaunch", Type = BuildCommandType.LaunchProgram, Arguments = "/usr/bin/env" };

@@ -146,12 +146,12 @@ namespace Calvenex.VSDP.EditorExtensions
                 {
                     // For each base name, every type declaration in every loaded module is
                     // checked; a case-insensitive match adds that module as an import
-                    // unless already listed under the type's nested name.
+                    // unless the module is already listed.
                     foreach (var Class in Module.GetStatements((IStatement c) => c.StatementType == StatementType.Type, true))
                     {
                         string NestedName = Class.GetNestedName();
                         if (String.Equals(NestedName, Base.Trim(), StringComparison.InvariantCultureIgnoreCase)
-                            && !StdImports.Any(c => String.Equals(c, NestedName, StringComparison.InvariantCultureIgnoreCase)))
+                            && !StdImports.Any(c => String.Equals(c, Module.GetName(), StringComparison.InvariantCultureIgnoreCase)))
                             StdImports.Add(Module.GetName());
                     }
                 }

@@ -88,7 +88,10 @@ namespace Calvenex.VSDP.EditorExtensions
 				switch (Reason)
 				{
 					case IndentReason.CloseScope:
-						--Level.Tabs;
+						// The first line's indent already stands out for its own closing brace, and
+						// no level goes below none.
+						if (i != StartLineNumber && Level.Tabs > 0)
+							--Level.Tabs;
 						break;
 
 					case IndentReason.CompleteStatement:
@@ -163,6 +166,10 @@ namespace Calvenex.VSDP.EditorExtensions
 
 			if (Last == ';')
 				return IndentReason.CompleteStatement;
+
+			// A comment line neither opens a scope nor leaves a statement unfinished.
+			if (LineText.StartsWith("//") || LineText.StartsWith("/*") || LineText.StartsWith("/+") || LineText.StartsWith("*") || LineText.StartsWith("+"))
+				return IndentReason.None;
 
 			if (Last == '{' || Last == ':')
 				return IndentReason.NewScope;

@@ -56,9 +56,13 @@ namespace Calvenex.VSDP.EditorExtensions
 
         protected override int HandleCommand(VSDPCommand Command, uint CommandOptions, IntPtr Input, IntPtr Output)
         {
-            // While automation runs, nothing is forwarded or indented and S_FALSE is returned.
+            // While automation runs, the command goes on to the next target and nothing is
+            // indented.
             if (VsShellUtilities.IsInAutomationFunction(Services))
-                return VSConstants.S_FALSE;
+            {
+                Guid Container = Command.CommandContainer;
+                return Next.Exec(ref Container, Command.CommandID, CommandOptions, Input, Output);
+            }
 
             // With no input variant (RETURN carries none) the command is treated as a newline, so
             // Enter re-indents the current line.

@@ -103,9 +103,9 @@ namespace Calvenex.VSDP.EditorExtensions
 					var NewEdit = View.TextBuffer.CreateEdit();
 
 					var ContainingLine = NewPos.Value.GetContainingLine().Extent.Span;
-					// Replaces the whole new line, including any auto-indent the editor added,
-					// with indent, prefix and one space.
-					NewEdit.Replace(new Span(ContainingLine.Start, ContainingLine.Length), Indent + DocChoice + ' ');
+					// Replaces the new line up to the caret, including any auto-indent the editor
+					// added, with indent, prefix and one space; text moved down after the caret stays.
+					NewEdit.Replace(new Span(ContainingLine.Start, NewPos.Value.Position - ContainingLine.Start), Indent + DocChoice + ' ');
 					NewEdit.Apply();
 				}
 

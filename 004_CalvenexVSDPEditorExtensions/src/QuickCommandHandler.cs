@@ -27,12 +27,14 @@ namespace Calvenex.VSDP.EditorExtensions
 
         /// <summary>
         /// Finds the project whose file list holds the active document; returns null when no
-        /// project contains it. Throws if no document is open, since ActiveDocument is then null.
+        /// project contains it or no document is open.
         /// </summary>
         private static ProjectNode GetProject()
         {
             var DTE = (DTE)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(DTE));
             var Document = DTE.ActiveDocument;
+            if (Document == null)
+                return null;
             var FullName = Path.GetFullPath(Document.FullName);
             foreach (var Project in DTE.Solution.EnumerateProjects())
             {

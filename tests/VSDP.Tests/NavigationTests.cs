@@ -6,6 +6,7 @@ using System.Runtime.Serialization;
 using Calvenex.VSDP.EditorExtensions;
 using Calvenex.VSDP.Parser;
 using Microsoft.VisualStudio.Text;
+using Microsoft.VisualStudio.Text.Editor;
 using VSDP.Common;
 using VsHost;
 using Xunit;
@@ -71,6 +72,25 @@ namespace VSDP.Tests
         }
 
         [Fact]
+        public void QuickCommandAddClass_WithNoDocumentOpen_AsksForOne()
+        {
+            var DTE = (HostDTE)Microsoft.VisualStudio.Shell.Package.GetGlobalService(typeof(EnvDTE.DTE));
+            var Active = typeof(HostDTE).GetProperty("HostActiveDocument");
+            var WasActive = Active.GetValue(DTE);
+            // No document window is open.
+            Active.SetValue(DTE, null);
+            try
+            {
+                var AddClass = QuickCommandHandler.GetCommand("AddClass");
+                Assert.Contains("Make sure a document is open", ConsoleOutput.Of(() => AddClass.Callback(AddClass, "")));
+            }
+            finally
+            {
+                Active.SetValue(DTE, WasActive);
+            }
+        }
+
+        [Fact]
         public void CodeOrganizer_ClosingBraceIndentsTheBlockByItsDepth()
         {
             var Text = Buffer("void f()\r\n{\r\nif (a)\r\n{\r\nint x =\r\n5;\r\n}\r\nint y;\r\n}\r\n");
@@ -79,6 +99,16 @@ namespace VSDP.Tests
             CodeOrganizer.IndentBlock(new SnapshotPoint(Text.CurrentSnapshot, Text.CurrentSnapshot.GetText().LastIndexOf('}')));
 
             Assert.Equal("void f()\r\n{\r\n\tif (a)\r\n\t{\r\n\t\tint x =\r\n\t\t\t5;\r\n\t}\r\n\tint y;\r\n}\r\n", Text.CurrentSnapshot.GetText());
+        }
+
+        [Fact]
+        public void CodeOrganizer_CommentLinesLeaveTheIndentOfTheLinesAfterThem()
+        {
+            var Text = Buffer("void f()\r\n{\r\n// note\r\n/**\r\n * Params:\r\n */\r\nint y;\r\n}\r\n");
+
+            CodeOrganizer.IndentBlock(new SnapshotPoint(Text.CurrentSnapshot, Text.CurrentSnapshot.GetText().LastIndexOf('}')));
+
+            Assert.Equal("void f()\r\n{\r\n\t// note\r\n\t/**\r\n\t* Params:\r\n\t*/\r\n\tint y;\r\n}\r\n", Text.CurrentSnapshot.GetText());
         }
 
         [Fact]
@@ -93,6 +123,12 @@ namespace VSDP.Tests
             };
             Assert.Equal("\tif (a) {\r\n\t\tint x;\r\n", Enter("\tif (a) {\r\nint x;\r\n"));
             Assert.Equal("\t{\r\n\t\t\r\n", Enter("\t{\r\n\r\n"));
+            Assert.Equal("}\r\nint x;\r\n", Enter("}\r\nint x;\r\n"));
+            Assert.Equal("\t}\r\n\tint x;\r\n", Enter("\t}\r\nint x;\r\n"));
+
+            // Lines closing what they open take no level away below none either.
+            var OneLiners = Buffer("void f() {\r\nif (a) { x(); }\r\nif (b) { y(); }\r\nz();\r\n}");
+            CodeOrganizer.IndentBlock(new SnapshotPoint(OneLiners.CurrentSnapshot, OneLiners.CurrentSnapshot.Length - 1));
 
             var Unmatched = Buffer("int y;\r\n}");
             CodeOrganizer.IndentBlock(new SnapshotPoint(Unmatched.CurrentSnapshot, Unmatched.CurrentSnapshot.Length - 1));
@@ -125,6 +161,43 @@ namespace VSDP.Tests
             Assert.Equal("\t" + Opener, Line);
             Assert.True((bool)Call("IsDocComment", Line.Trim()));
             Assert.Equal("add", ((IStatement)Call("GetNextStatement", Caret)).GetName());
+        }
+
+        /// <summary>The editor's own Enter, behind the filter: a line break at the caret.</summary>
+        private class EditorEnter : Microsoft.VisualStudio.OLE.Interop.IOleCommandTarget
+        {
+            private readonly ITextView View;
+
+            public EditorEnter(ITextView View)
+            {
+                this.View = View;
+            }
+
+            public int Exec(ref Guid Group, uint ID, uint Options, IntPtr Input, IntPtr Output)
+            {
+                View.TextBuffer.Insert(View.Caret.Position.BufferPosition, "\r\n");
+                return 0;
+            }
+
+            public int QueryStatus(ref Guid Group, uint Count, Microsoft.VisualStudio.OLE.Interop.OLECMD[] Commands, IntPtr Text)
+            {
+                return 0;
+            }
+        }
+
+        [Fact]
+        public void DocumentationFilter_EnterInADocCommentLine_ContinuesTheCommentWithTheTextAfterTheCaret()
+        {
+            var Document = Open("enter.d", "module enter;\n\t/// Adds two numbers.\nint add(int a, int b) { return a + b; }\n");
+            var Filter = (DocumentationFilter)FormatterServices.GetUninitializedObject(typeof(DocumentationFilter));
+            typeof(DocumentationFilter).GetField("View", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(Filter, Document.View);
+            Filter.Next = new EditorEnter(Document.View);
+            Document.View.Caret.MoveTo(new SnapshotPoint(Document.Buffer.CurrentSnapshot, Document.Buffer.CurrentSnapshot.GetText().IndexOf("two")));
+
+            Guid Std2K = Microsoft.VisualStudio.VSConstants.VSStd2K;
+            Filter.Exec(ref Std2K, (uint)Microsoft.VisualStudio.VSConstants.VSStd2KCmdID.RETURN, 0, IntPtr.Zero, IntPtr.Zero);
+
+            Assert.Equal("module enter;\n\t/// Adds \r\n\t/// two numbers.\nint add(int a, int b) { return a + b; }\n", Document.Buffer.CurrentSnapshot.GetText());
         }
 
         [Fact]

@@ -56,13 +56,16 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             try
             {
+                // The scope's end is followed through the inserts below; the scope's own span stops
+                // following the text once the parser reparses it.
+                var ScopeEnd = Buffer.CurrentSnapshot.CreateTrackingPoint(TypeImplementing.Scope.Span.End, PointTrackingMode.Positive);
                 foreach (var Method in MethodsToImport(TypeToImplement, TypeImplementing))
                 {
                     // Starts one character before the scope's end, which is taken to be the
                     // closing brace. It then walks back over whitespace so the new method goes
                     // right after the last real content.
                     var Point = new SnapshotPoint(Buffer.CurrentSnapshot,
-                        TypeImplementing.Scope.Span.End - 1);
+                        ScopeEnd.GetPosition(Buffer.CurrentSnapshot) - 1);
                     while (char.IsWhiteSpace(Point.GetChar()))
                         Point -= 1;
                     Point += 1;

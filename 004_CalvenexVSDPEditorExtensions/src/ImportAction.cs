@@ -94,9 +94,11 @@ namespace Calvenex.VSDP.EditorExtensions
             }
 
             var Point = Buffer.CurrentSnapshot.GetLineFromPosition(iStrategicModule);
-            // This throws when the module line is the last line in the buffer, because there is no
-            // next line.
-            Point = Point.Snapshot.GetLineFromLineNumber(Point.LineNumber + 1);
+            // The import goes at the start of the next line, or after a new line break when the
+            // module line is the last line in the buffer.
+            bool IsLastLine = Point.LineNumber == Point.Snapshot.LineCount - 1;
+            if (!IsLastLine)
+                Point = Point.Snapshot.GetLineFromLineNumber(Point.LineNumber + 1);
 
             string Insert;
 
@@ -113,7 +115,7 @@ namespace Calvenex.VSDP.EditorExtensions
                 throw new ArgumentException("Unknown import type.");
             }
 
-            Buffer.Insert(Point.Start, Insert + "\r\n");
+            Buffer.Insert(IsLastLine ? Point.End : Point.Start, IsLastLine ? "\r\n" + Insert : Insert + "\r\n");
         }
 
 

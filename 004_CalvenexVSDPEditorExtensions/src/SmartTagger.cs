@@ -137,14 +137,14 @@ namespace Calvenex.VSDP.EditorExtensions
         static IEnumerable<IStatement> GetStatements(Module Scope, SnapshotSpan Span)
         {
             var ScopeShadow = Scope;
-            // Statements inside the module span come first, then the statements of child scopes
+            // Statements inside the requested span come first, then the statements of child scopes
             // found by a deep search that intersect or lie within it.
-            var LS = ScopeShadow.GetStatements(c => ScopeShadow.Span.Contains(c.Span), true);
+            var LS = ScopeShadow.GetStatements(c => Span.Contains(c.Span.ToSnapshot(Span.Snapshot)), true);
             foreach (var item in LS)
             {
                 yield return item;
             }
-            var SS = ScopeShadow.GetScopes(c => ScopeShadow.Span.Intersects(c.Span.ToSnapshot(Span.Snapshot)) || ScopeShadow.Span.Contains(c.Span), ChildSearchStyle.All);
+            var SS = ScopeShadow.GetScopes(c => c.Span.Intersects(Span) || Span.Contains(c.Span.ToSnapshot(Span.Snapshot)), ChildSearchStyle.All);
             foreach (var item in SS)
             {
                 yield return item.ScopeStatement;
@@ -381,6 +381,8 @@ namespace Calvenex.VSDP.EditorExtensions
                 return;
             }
             this.View.LayoutChanged -= View_LayoutChanged;
+            this.View.Caret.PositionChanged -= Caret_PositionChanged;
+            this.Parser.ScopeReparsed -= this.Parser_ScopeReparsed;
             this.View = null;
             this.Parser = null;
             this.Provider = null;

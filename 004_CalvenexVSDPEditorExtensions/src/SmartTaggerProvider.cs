@@ -42,8 +42,8 @@ namespace Calvenex.VSDP.EditorExtensions
             if (buffer != textView.TextBuffer)
                 return null;
 
-            // One SmartTagger per buffer is cached; the cast yields null when T is not compatible.
-            return buffer.Properties.GetOrCreateSingletonProperty(() => new SmartTagger(this, buffer, textView) as ITagger<T>);
+            // One SmartTagger per view is cached; the cast yields null when T is not compatible.
+            return textView.Properties.GetOrCreateSingletonProperty(() => new SmartTagger(this, buffer, textView) as ITagger<T>);
         }
     }
 }

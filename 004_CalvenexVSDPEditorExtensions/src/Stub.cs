@@ -90,14 +90,13 @@ namespace Calvenex.VSDP.EditorExtensions
                     }
                     return Images[(int)ImageNames.Method + ValidModifierAddition];
                 case StatementType.Import:
-                    // SourceImport and DefinitionImport load only one image each, so any nonzero modifier
-                    // offset here points at a different entry or at a key that is absent and
-                    // throws.
+                    // SourceImport and DefinitionImport load only one image each, so no modifier
+                    // offset is added.
                     if (((ImportStatement)Statement).ImportType != ImportType.Selective)
                     {
-                        return Images[(int)ImageNames.SourceImport + ValidModifierAddition];
+                        return Images[(int)ImageNames.SourceImport];
                     }
-                    return Images[(int)ImageNames.DefinitionImport + ValidModifierAddition];
+                    return Images[(int)ImageNames.DefinitionImport];
             }
             return null;
         }
@@ -434,9 +433,9 @@ namespace Calvenex.VSDP.EditorExtensions
                 return null;
             }
             ITextStructureNavigator navigator = TextStructureNavigatorSelector.GetTextStructureNavigator(buffer);
-            // One HighlighterTagger per buffer is stored in its property bag, so later requests
-            // for the same buffer reuse the first tagger and its first view.
-            return buffer.Properties.GetOrCreateSingletonProperty(() => new HighlighterTagger(textView, buffer, TextSearchService, navigator)) as ITagger<T>;
+            // One HighlighterTagger per view is stored in its property bag, so later requests
+            // for the same view reuse it.
+            return textView.Properties.GetOrCreateSingletonProperty(() => new HighlighterTagger(textView, buffer, TextSearchService, navigator)) as ITagger<T>;
         }
     }
 
@@ -452,7 +451,7 @@ namespace Calvenex.VSDP.EditorExtensions
                 return null;
             }
 
-            return buffer.Properties.GetOrCreateSingletonProperty(() => new BraceMatcherTagger(textView, buffer)) as ITagger<T>;//just want a BraceMatcherTagger for every editor
+            return textView.Properties.GetOrCreateSingletonProperty(() => new BraceMatcherTagger(textView, buffer)) as ITagger<T>;//just want a BraceMatcherTagger for every editor
         }
     }
 }

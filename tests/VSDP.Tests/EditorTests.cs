@@ -125,6 +125,31 @@ namespace VSDP.Tests
         }
 
         [Fact]
+        public void ViewTaggers_InASecondViewOfTheBuffer_FollowThatViewsCaret()
+        {
+            var Document = Open("views.d", "module views;\nint count;\nint other = (count);\nMissing m;\nUnknown u;\n");
+            var Snapshot = Document.Buffer.CurrentSnapshot;
+            var Text = Snapshot.GetText();
+            var All = new NormalizedSnapshotSpanCollection(new SnapshotSpan(Snapshot, 0, Text.Length));
+            var Second = new EditorTextView(Document.Buffer);
+            Func<string, ITagger<ITag>> Tagger = Name => Editor.Container.GetExportedValues<IViewTaggerProvider>().Single(p => p.GetType().Name == Name).CreateTagger<ITag>(Second, Document.Buffer);
+            var Braces = Tagger("BraceMatcherProvider");
+            var Words = Tagger("HighlighterTaggerProvider");
+            var SmartTags = new SmartTaggerProvider();
+            SmartTags.CreateTagger<ActionTag>(Document.View, Document.Buffer);
+            var Smart = SmartTags.CreateTagger<ActionTag>(Second, Document.Buffer);
+            MoveCaret(Document, "Missing");
+
+            Second.Caret.MoveTo(new SnapshotPoint(Snapshot, Text.IndexOf("(count)")));
+            Assert.Equal(new[] { "(", ")" }, Braces.GetTags(All).Select(t => t.Span.GetText()).OrderBy(t => t));
+            Second.Caret.MoveTo(new SnapshotPoint(Snapshot, Text.IndexOf("other")));
+            Assert.Equal(new[] { "other" }, Words.GetTags(All).Select(t => t.Span.GetText()));
+            // The smart tag of an unknown name is the one under this view's caret.
+            Second.Caret.MoveTo(new SnapshotPoint(Snapshot, Text.IndexOf("Unknown")));
+            Assert.Equal(new[] { "Unknown" }, Smart.GetTags(All).Select(t => t.Span.GetText()));
+        }
+
+        [Fact]
         public void Parser_EditsReachTheModule_AndWaitForReparseReturnsAfterTheReparse()
         {
             var Document = Open("parse.d", "module parse;\nint first;\n");

@@ -88,6 +88,14 @@ namespace Calvenex.VSDP.EditorExtensions
         /// </summary>
         VSDPOptions.OptionWrapper<int> MaxHeight = VSDPOptions.CreateWrapper<int>("NavigationBarHeight", 250);
 
+        /// <summary>
+        /// The handlers the constructor subscribes, kept so that Dispose can remove them.
+        /// </summary>
+        EventHandler InitializedHandler;
+        Action<IScope> ScopeReparsedHandler;
+        EventHandler<CaretPositionChangedEventArgs> CaretHandler;
+        EventHandler<Microsoft.VisualStudio.Text.TextContentChangedEventArgs> BufferHandler;
+
         protected NavBarBase(IWpfTextView View)
         {
             this.View = View;
@@ -95,20 +103,18 @@ namespace Calvenex.VSDP.EditorExtensions
 
             //create a new control of type T
             Element = new T();
-            ((System.Windows.FrameworkElement)Element).Initialized += (o, e) => { Element.Dispatcher.BeginInvoke(
+            ((System.Windows.FrameworkElement)Element).Initialized += InitializedHandler = (o, e) => { Element.Dispatcher.BeginInvoke(
                 new EventHandler(Element_Initialized), o, e); };
 
             // Parser and buffer events can arrive off the UI thread, so each handler is queued on
             // the element's dispatcher instead of touching WPF objects directly.
-            Parser.ScopeReparsed += c => Element.Dispatcher.BeginInvoke(
+            Parser.ScopeReparsed += ScopeReparsedHandler = c => Element.Dispatcher.BeginInvoke(
                 new Action<IScope>(Parser_ScopeReparsed), c);
 
-            View.Caret.PositionChanged += (o, e) => Element.Dispatcher.BeginInvoke(
+            View.Caret.PositionChanged += CaretHandler = (o, e) => Element.Dispatcher.BeginInvoke(
                         new EventHandler<CaretPositionChangedEventArgs>(Caret_PositionChanged), o, e);
 
-            // This handler is attached through a lambda and never detached in Dispose, so the
-            // margin stays subscribed to buffer changes for the buffer's lifetime.
-            View.TextBuffer.Changed += (o, e) => Element.Dispatcher.BeginInvoke(new EventHandler<Microsoft.VisualStudio.Text.TextContentChangedEventArgs>(TextBuffer_Changed), o, e);
+            View.TextBuffer.Changed += BufferHandler = (o, e) => Element.Dispatcher.BeginInvoke(new EventHandler<Microsoft.VisualStudio.Text.TextContentChangedEventArgs>(TextBuffer_Changed), o, e);
         }
 
         void TextBuffer_Changed(object sender, Microsoft.VisualStudio.Text.TextContentChangedEventArgs e)
@@ -168,12 +174,11 @@ namespace Calvenex.VSDP.EditorExtensions
 
         public void Dispose()
         {
-            // These unsubscriptions pass method groups, but the constructor subscribed lambdas
-            // that wrap them. The removals don't match those delegates, so the original handlers
-            // stay attached.
-            Parser.ScopeReparsed -= Parser_ScopeReparsed;
-            View.Caret.PositionChanged -= Caret_PositionChanged;
-            Element.Initialized -= Element_Initialized;
+            // The very delegates the constructor subscribed are removed.
+            Parser.ScopeReparsed -= ScopeReparsedHandler;
+            View.Caret.PositionChanged -= CaretHandler;
+            View.TextBuffer.Changed -= BufferHandler;
+            Element.Initialized -= InitializedHandler;
         }
 
         void Parser_ScopeReparsed(IScope obj)

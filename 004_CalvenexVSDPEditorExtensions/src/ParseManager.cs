@@ -1,16 +1,18 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.CompilerServices;
 using Microsoft.VisualStudio.Text;
 using Calvenex.VSDP.Parser;
 
 namespace Calvenex.VSDP.EditorExtensions
 {
 	/// <summary>
-	/// Keeps one parser per text buffer so every feature on a buffer shares the same parse.
+	/// Keeps one parser per text buffer so every feature on a buffer shares the same parse; a
+	/// buffer no longer in use goes with its parser.
 	/// </summary>
 	public static class ParseManager
 	{
-		static Dictionary<ITextBuffer, Parser> Parsers = new Dictionary<ITextBuffer, Parser>();
+		static ConditionalWeakTable<ITextBuffer, Parser> Parsers = new ConditionalWeakTable<ITextBuffer, Parser>();
 		public static Parser GetParser(ITextBuffer Buffer)
 		{
       if (Buffer == null) throw new ArgumentNullException("Buffer");

@@ -49,10 +49,15 @@ namespace Calvenex.VSDP.EditorExtensions
 		}
 
 		/// <summary>
-		/// The hover handler stays subscribed after the controller is detached.
+		/// The hover handler is removed, and the view is given a new controller if it asks again.
 		/// </summary>
 		public void Detach(ITextView textView)
 		{
+			if (View == textView)
+			{
+				View.MouseHover -= View_MouseHover;
+				View.Properties.RemoveProperty(typeof(QuickInfoController));
+			}
 		}
 
 		public void DisconnectSubjectBuffer(ITextBuffer subjectBuffer)

@@ -113,6 +113,7 @@ namespace Calvenex.VSDP.EditorExtensions
                 string Content = Method.ToString();
 
                 Signature Sig = new Signature(Buffer, Content, ParentDescription, null, Session.TextView);
+                Session.Dismissed += (s, e) => Sig.Detach();
 
                 var ParaList = new List<ParameterInfo>();
 

@@ -344,6 +344,16 @@ namespace Calvenex.VSDP.EditorExtensions
             UpdateCurrentParam(View.Caret.Position.BufferPosition);
         }
 
+        /// <summary>
+        /// Stops following edits and caret moves, once the session showing the signature is
+        /// dismissed.
+        /// </summary>
+        public void Detach()
+        {
+            Buffer.Changed -= OnBufferChanged;
+            View.Caret.PositionChanged -= Caret_PositionChanged;
+        }
+
         public void OnBufferChanged(object sender, TextContentChangedEventArgs e)
         {
             UpdateCurrentParam(View.Caret.Position.BufferPosition);

@@ -170,6 +170,39 @@ namespace VSDP.Tests
             Assert.DoesNotContain("first", Names);
         }
 
+        /// <summary>A document's buffer given a parser, as opening it does; only the returned reference is kept.</summary>
+        private static WeakReference OpenedBuffer(string Name)
+        {
+            WeakReference Opened = null;
+            // On a thread of its own, so that nothing on this thread's stack still holds the buffer.
+            var Thread = new System.Threading.Thread(() =>
+            {
+                var Folder = Path.Combine(Path.GetTempPath(), "vsdp-editor-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(Folder);
+                var File = Path.Combine(Folder, Name);
+                System.IO.File.WriteAllText(File, "module closed;\nint x;\n");
+                var Buffer = Editor.Container.GetExportedValue<ITextBufferFactoryService>().CreateTextBuffer(System.IO.File.ReadAllText(File), Editor.GetContentType("VSDP"));
+                Buffer.Properties.AddProperty(typeof(ITextDocument), new EditorTextDocument(File, Buffer));
+                Assert.NotNull(ParseManager.GetParser(Buffer));
+                Opened = new WeakReference(Buffer);
+            });
+            Thread.Start();
+            Thread.Join();
+            return Opened;
+        }
+
+        [Fact]
+        public void ParseManager_KeepsNoClosedBufferAlive()
+        {
+            var Closed = OpenedBuffer("closed.d");
+            for (int i = 0; i < 3 && Closed.IsAlive; i++)
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+            Assert.False(Closed.IsAlive);
+        }
+
         [Fact]
         public void ParseManager_GivesNoParserForABufferWithoutDocument()
         {

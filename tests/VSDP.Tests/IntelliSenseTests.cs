@@ -137,7 +137,8 @@ void main()
         public void SignatureHelp_CurrentParameterFollowsTheCaretAcrossCommas()
         {
             var Document = Open();
-            var Signature = SignatureHelp(Document, "add(1, ").SelectedSignature;
+            var Session = SignatureHelp(Document, "add(1, ");
+            var Signature = Session.SelectedSignature;
             int Changed = 0;
             Signature.CurrentParameterChanged += (s, e) => Changed++;
             Assert.Equal("b", Signature.CurrentParameter.Name);
@@ -149,6 +150,13 @@ void main()
             // Commas of a nested call are not the outer call's.
             Document.Buffer.Insert(Source.IndexOf("add(1, ") + 4, "add(7, 8) + ");
             Assert.Equal("a", Signature.CurrentParameter.Name);
+
+            // A dismissed session's signature no longer follows the caret.
+            Session.Dismiss();
+            var Text = Document.Buffer.CurrentSnapshot.GetText();
+            Document.View.Caret.MoveTo(new SnapshotPoint(Document.Buffer.CurrentSnapshot, Text.IndexOf("1, 2)") + 3));
+            Assert.Equal("a", Signature.CurrentParameter.Name);
+            Assert.Equal(1, Changed);
         }
 
         [Fact]

@@ -125,6 +125,31 @@ namespace VSDP.Tests
         }
 
         [Fact]
+        public void ViewTaggers_InASecondViewOfTheBuffer_FollowThatViewsCaret()
+        {
+            var Document = Open("views.d", "module views;\nint count;\nint other = (count);\nMissing m;\nUnknown u;\n");
+            var Snapshot = Document.Buffer.CurrentSnapshot;
+            var Text = Snapshot.GetText();
+            var All = new NormalizedSnapshotSpanCollection(new SnapshotSpan(Snapshot, 0, Text.Length));
+            var Second = new EditorTextView(Document.Buffer);
+            Func<string, ITagger<ITag>> Tagger = Name => Editor.Container.GetExportedValues<IViewTaggerProvider>().Single(p => p.GetType().Name == Name).CreateTagger<ITag>(Second, Document.Buffer);
+            var Braces = Tagger("BraceMatcherProvider");
+            var Words = Tagger("HighlighterTaggerProvider");
+            var SmartTags = new SmartTaggerProvider();
+            SmartTags.CreateTagger<ActionTag>(Document.View, Document.Buffer);
+            var Smart = SmartTags.CreateTagger<ActionTag>(Second, Document.Buffer);
+            MoveCaret(Document, "Missing");
+
+            Second.Caret.MoveTo(new SnapshotPoint(Snapshot, Text.IndexOf("(count)")));
+            Assert.Equal(new[] { "(", ")" }, Braces.GetTags(All).Select(t => t.Span.GetText()).OrderBy(t => t));
+            Second.Caret.MoveTo(new SnapshotPoint(Snapshot, Text.IndexOf("other")));
+            Assert.Equal(new[] { "other" }, Words.GetTags(All).Select(t => t.Span.GetText()));
+            // The smart tag of an unknown name is the one under this view's caret.
+            Second.Caret.MoveTo(new SnapshotPoint(Snapshot, Text.IndexOf("Unknown")));
+            Assert.Equal(new[] { "Unknown" }, Smart.GetTags(All).Select(t => t.Span.GetText()));
+        }
+
+        [Fact]
         public void Parser_EditsReachTheModule_AndWaitForReparseReturnsAfterTheReparse()
         {
             var Document = Open("parse.d", "module parse;\nint first;\n");
@@ -143,6 +168,39 @@ namespace VSDP.Tests
             Assert.Contains("second", Names);
             Assert.Contains("added", Names);
             Assert.DoesNotContain("first", Names);
+        }
+
+        /// <summary>A document's buffer given a parser, as opening it does; only the returned reference is kept.</summary>
+        private static WeakReference OpenedBuffer(string Name)
+        {
+            WeakReference Opened = null;
+            // On a thread of its own, so that nothing on this thread's stack still holds the buffer.
+            var Thread = new System.Threading.Thread(() =>
+            {
+                var Folder = Path.Combine(Path.GetTempPath(), "vsdp-editor-" + Guid.NewGuid().ToString("N"));
+                Directory.CreateDirectory(Folder);
+                var File = Path.Combine(Folder, Name);
+                System.IO.File.WriteAllText(File, "module closed;\nint x;\n");
+                var Buffer = Editor.Container.GetExportedValue<ITextBufferFactoryService>().CreateTextBuffer(System.IO.File.ReadAllText(File), Editor.GetContentType("VSDP"));
+                Buffer.Properties.AddProperty(typeof(ITextDocument), new EditorTextDocument(File, Buffer));
+                Assert.NotNull(ParseManager.GetParser(Buffer));
+                Opened = new WeakReference(Buffer);
+            });
+            Thread.Start();
+            Thread.Join();
+            return Opened;
+        }
+
+        [Fact]
+        public void ParseManager_KeepsNoClosedBufferAlive()
+        {
+            var Closed = OpenedBuffer("closed.d");
+            for (int i = 0; i < 3 && Closed.IsAlive; i++)
+            {
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+            Assert.False(Closed.IsAlive);
         }
 
         [Fact]

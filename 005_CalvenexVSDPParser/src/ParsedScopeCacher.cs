@@ -76,7 +76,27 @@ namespace Calvenex.VSDP.Parser {
         /// <summary>
         /// BinaryFormatter used to serialize and deserialize data.
         /// </summary>
-        private static BinaryFormatter Serializer = new BinaryFormatter();
+        private static BinaryFormatter Serializer = new BinaryFormatter() { Binder = new CacheBinder() };
+
+        /// <summary>
+        /// Binds only the types the cache is written with: the parser's and PackageUtils' own types
+        /// and lists of them. Any other type in a cache file fails the deserialize, which then
+        /// regenerates the cache, so the file can make the formatter create no other object.
+        /// </summary>
+        private class CacheBinder : System.Runtime.Serialization.SerializationBinder {
+            public override Type BindToType(string AssemblyName, string TypeName) {
+                Type Type = Type.GetType(TypeName + ", " + AssemblyName);
+                if ( Type == null || !IsCachedType(Type) )
+                    throw new System.Runtime.Serialization.SerializationException("The parser cache holds a type it is not written with: '" + TypeName + "'.");
+                return Type;
+            }
+
+            private static bool IsCachedType(Type Type) {
+                if ( Type.IsGenericType && Type.GetGenericTypeDefinition() == typeof(List<>) )
+                    return IsCachedType(Type.GetGenericArguments()[0]);
+                return Type.Assembly == typeof(ParsedScopeCacher).Assembly || Type.Assembly == typeof(PackageUtils.Error).Assembly;
+            }
+        }
 
         /// <summary>
         /// Flag set to true while recovering from a failed deserialize.
@@ -165,6 +185,8 @@ namespace Calvenex.VSDP.Parser {
                                     string FullPath = System.IO.Path.GetFullPath(Path).ToLower().Trim();
                                     if ( AlreadyCachedFiles != null && AlreadyCachedFiles.TryGetValue(FullPath, out PrecachedFile File) ) {
                                         byte[] FileData = File.Data;
+                                        // The data moves to where it is written now, as files before it may have changed size.
+                                        File.FileInfo.Offset = CurrentOffset;
                                         CurrentOffset += (uint)FileData.Length;
                                         CachedFiles.Add(File.FileInfo);
                                         Writer.Write(FileData);

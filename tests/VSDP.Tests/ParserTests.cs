@@ -238,6 +238,9 @@ namespace VSDP.Tests
 			// The cache holds every module of the include paths and is read once per process, so each
 			// load runs in a host of its own, as a solution opened again in a new session would.
 			string Solution = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vsdp-cache-" + Guid.NewGuid().ToString("N"))).FullName;
+			string First = Path.Combine(Directory.CreateDirectory(Path.Combine(Solution, "first")).FullName, "first.d");
+			File.WriteAllText(First, "module first;\nint f(int v) { return v; }\n");
+			File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Solution, "second")).FullName, "second.d"), "module second;\nint g(int v) { return v; }\n");
 			try
 			{
 				string[] Written = CacheHost.Load(Solution);
@@ -251,6 +254,13 @@ namespace VSDP.Tests
 				Assert.Equal(WrittenAt, File.GetLastWriteTimeUtc(CacheFile));
 				// std.stdio is there once the scopes are loaded, and writeln resolves from it.
 				Assert.Equal(new[] { "True", PathManager.GetPathForImport("std.stdio") }, Read.Skip(1));
+
+				// A module that grew is cached again, and the ones after it still load from the cache.
+				File.AppendAllText(First, "int h(int v) { return v; }\n");
+				string[] Recached = CacheHost.Load(Solution);
+				Assert.Contains("Out-dated cached file", Recached[0]);
+				Assert.DoesNotContain("Unable to deserialize", Recached[0]);
+				Assert.Equal(Read.Skip(1), Recached.Skip(1));
 			}
 			finally
 			{
@@ -308,8 +318,11 @@ namespace VSDP.Tests
 					var Host = new VsHost.Host();
 					Host.Load(new Calvenex.VSDP.VSDPPackage());
 					Host.DTE.HostSolution.Create(Solution, "cache");
+					// The solution's own modules, in two folders, come after the library's.
+					PathManager.AppendIncludePath(Path.Combine(Solution, "first"));
+					PathManager.AppendIncludePath(Path.Combine(Solution, "second"));
 					FileScopeManager.LoadAllScopes();
-					Loaded = FileScopeManager.ScopeExists(PathManager.GetPathForImport("std.stdio"));
+					Loaded = FileScopeManager.ScopeExists(PathManager.GetPathForImport("std.stdio")) && FileScopeManager.ScopeExists(PathManager.GetPathForImport("second"));
 					File.WriteAllText(Path.Combine(Solution, "app.d"), "module app;\nimport std.stdio;\nvoid main() { }\n");
 					Module App = FileScopeManager.GetScope(Path.Combine(Solution, "app.d"), ParseStyle.Full);
 					Writeln = (IStatement)Evaluator.EvaluateQualifiedName("writeln", Find(App, "main").Scope);

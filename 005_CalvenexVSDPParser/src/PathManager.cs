@@ -80,12 +80,14 @@ namespace Calvenex.VSDP.Parser
 				{
 					DmdPath = System.IO.Path.GetFullPath(Folder) + "\\dmd.exe";
 					string Combined = DmdPath;
-					// Climbs parent folders until one has a "src" folder; this loop does not stop
-					// on its own if none does.
-					while (!Directory.Exists(Path.Combine(Combined, "src")))
+					// Climbs parent folders until one has a "src" folder; a folder with none up to
+					// the drive root is not the compiler's, and the search goes on along the path.
+					while (!Directory.Exists(Path.Combine(Combined, "src")) && Combined != Path.GetPathRoot(Combined))
 					{
 						Combined = Path.GetFullPath(Combined + "\\..\\");
 					}
+					if (!Directory.Exists(Path.Combine(Combined, "src")))
+						continue;
 
 					Combined = Path.Combine(Combined, "src");
 					SourcePath = Combined;

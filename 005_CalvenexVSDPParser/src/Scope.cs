@@ -163,9 +163,10 @@ namespace Calvenex.VSDP.Parser
         /// <param name="Statement">The statement to append.</param>
         public void AppendStatement(IStatement Statement)
         {
-            // The handlers run inside the lock, so a subscriber that blocks holds up other writers
-            // to this scope.
-            lock (this)
+            // Locks the root module, as the searches do, so no search of the file sees the list
+            // change. The handlers run inside the lock, so a subscriber that blocks holds up other
+            // writers to this file.
+            lock (Root)
             {
                 Statements.Add(Statement);
                 if (this.StatementAdded != null)
@@ -180,7 +181,7 @@ namespace Calvenex.VSDP.Parser
         /// <returns>A value indicating whether the given statement was found and removed.</returns>
         public bool RemoveStatement(IStatement Statement)
         {
-            lock (this)
+            lock (Root)
             {
                 bool result = Statements.Remove(Statement);
                 if (!result)
@@ -197,7 +198,7 @@ namespace Calvenex.VSDP.Parser
         /// <param name="Scope">The scope to add.</param>
         public void AppendScope(IScope Scope)
         {
-            lock (this)
+            lock (Root)
             {
                 ChildScopes.Add(Scope);
                 if (this.ScopeAdded != null)
@@ -212,7 +213,7 @@ namespace Calvenex.VSDP.Parser
         /// <returns>A value indicating if the given child scope was found and removed.</returns>
         public bool RemoveScope(IScope Scope)
         {
-            lock (this)
+            lock (Root)
             {
                 bool result = ChildScopes.Remove(Scope);
                 if (!result)
@@ -292,8 +293,8 @@ namespace Calvenex.VSDP.Parser
         /// <returns>An IEnumerable representing all the statements matching the given condition.</returns>
         public IEnumerable<IStatement> GetStatements(Func<IStatement, bool> Condition, bool IncludeChildren)
         {
-            // Locks the root module, so concurrent readers of any scope in one file are
-            // serialized. Appending statements locks only the single scope.
+            // Locks the root module, so concurrent readers and writers of any scope in one file
+            // are serialized.
             lock (Root)
             {
                 List<IStatement> Result = new List<IStatement>();

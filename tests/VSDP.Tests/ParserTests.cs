@@ -140,6 +140,31 @@ namespace VSDP.Tests
 		}
 
 		[Fact]
+		public void AStatementAppendedDuringASearchOfTheFileWaitsForIt()
+		{
+			Module Module = FileScopeManager.GetScope(Write("locks.d", "module locks;\nstruct Point { int x; int y; }\n"), ParseStyle.Identifiers);
+			IScope Point = Find(Module, "x").Scope;
+			IStatement Added = new ExpressionStatement(Point, TokenStreamSegment.Empty);
+			System.Threading.Thread Writer = null;
+
+			// Another thread appends to the struct while a search of the file is inside it.
+			var Found = Module.GetStatements(c =>
+			{
+				if (c.GetName() == "x" && Writer == null)
+				{
+					Writer = new System.Threading.Thread(() => Point.AppendStatement(Added));
+					Writer.Start();
+					Writer.Join(500);
+				}
+				return true;
+			}, true);
+			Writer.Join();
+
+			Assert.DoesNotContain(Added, Found);
+			Assert.Contains(Added, Point.GetStatements());
+		}
+
+		[Fact]
 		public void ReparseScopeGivesTheNewTreeAndClearsTheOldErrors()
 		{
 			string FilePath = Write("reparse.d", "module reparse;\nint f() { return (1;\n");
@@ -169,6 +194,29 @@ namespace VSDP.Tests
 			Assert.Contains(PackageManager.GetPackage("std").Symbols.GetAllSymbols(), c => c is Module && c.GetName() == "stdio");
 			// A module without a package is found at the root.
 			Assert.Same(Module, PackageManager.GetPackage("").Symbols.GetSymbol("imports"));
+		}
+
+		[Fact]
+		public void ACompilerFolderWithNoSourcesAboveItIsPassedOver()
+		{
+			// The compiler's programs without a "src" folder up to the root, ahead of the stand-in
+			// compiler on the path.
+			string Bare = Directory.CreateDirectory(Path.Combine(Folder, "bare", "bin")).FullName;
+			foreach (string Program in new[] { "dmd.exe", "make.exe", "shell.exe", "link.exe" })
+				File.WriteAllText(Path.Combine(Bare, Program), "");
+			string Was = Environment.GetEnvironmentVariable("Path");
+			Environment.SetEnvironmentVariable("Path", Bare + ";" + Was);
+			var Domain = AppDomain.CreateDomain("PathManager", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				Domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("SourcePath", PathManager.SourcePath));
+				Assert.Equal(PathManager.SourcePath, Domain.GetData("SourcePath"));
+			}
+			finally
+			{
+				AppDomain.Unload(Domain);
+				Environment.SetEnvironmentVariable("Path", Was);
+			}
 		}
 
 		[Fact]

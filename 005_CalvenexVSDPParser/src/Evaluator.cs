@@ -79,6 +79,11 @@ namespace Calvenex.VSDP.Parser
             finally
             {
                 EvaluateDepth.Value -= 1;
+                // As in EvaluateReference, the outermost call clears the checked types.
+                if (EvaluateDepth.Value == 0)
+                {
+                    CheckedTypes.Value.Clear();
+                }
             }
         }
 
@@ -151,7 +156,7 @@ namespace Calvenex.VSDP.Parser
                 {
                     return Result;
                 }
-                if (Current.ScopeStatement.StatementType == StatementType.Method)
+                if (Current.ScopeStatement != null && Current.ScopeStatement.StatementType == StatementType.Method)
                 {
                     foreach (var Param in ((MethodDeclarationStatement)Current.ScopeStatement).GetParametersInternal())
                     {

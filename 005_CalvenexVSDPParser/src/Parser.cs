@@ -71,6 +71,7 @@ namespace Calvenex.VSDP.Parser
             var Attributes = new StatementAttribute[Modifiers.Length];
             for (int i = 0; i < Modifiers.Length; i++)
                 Attributes[i] = new StatementAttribute(null, Modifiers[i]);
+            Property.Attributes = Attributes;
 
             ArrayType.AppendStatement(Property);
         }

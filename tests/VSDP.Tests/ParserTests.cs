@@ -232,6 +232,20 @@ namespace VSDP.Tests
 		}
 
 		[Fact]
+		public void EvaluateQualifiedNameFindsArrayPropertiesAndInheritedMembers()
+		{
+			Module Module = FileScopeManager.GetScope(Write("members.d",
+				"module members;\nclass Base { int m; }\nclass Derived : Base { void f() { int[] arr; } }\nalias Derived.m M;\n"), ParseStyle.Full);
+			IScope Body = Find(Module, "f").Scope;
+
+			// The built-in array properties have their attributes.
+			Assert.Equal(Modifier.Public | Modifier.Const | Modifier.Property, ((IStatement)Evaluator.EvaluateQualifiedName("arr.length", Body)).Modifiers);
+			// A root sought first, as completion does, leaves later lookups the base types.
+			Evaluator.GetRoot(Find(Module, "M"), Module);
+			Assert.Same(Find(Module, "m"), Evaluator.EvaluateQualifiedName("m", Body));
+		}
+
+		[Fact]
 		public void DocumentationAttachesToTheNextDeclaration()
 		{
 			Module Module = FileScopeManager.GetScope(Write("docs.d",

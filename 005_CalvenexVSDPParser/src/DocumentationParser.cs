@@ -166,7 +166,7 @@ namespace Calvenex.VSDP.Parser
                         // line inside a colon section stays part of it.
                         if (IsScopeColonStart || Type == OpenType.Value)
                         {
-                            var NewSpan = new ScopeSpan(DocSpan, DocSpan.Start + FirstNonWhiteSpace + ScopeStart + Offset, (DocSpan.Start + FirstNonWhiteSpace) + Location.Start - 1 + Offset);
+                            var NewSpan = new ScopeSpan(DocSpan, DocSpan.Start + FirstNonWhiteSpace + ScopeStart + Offset, (DocSpan.Start + FirstNonWhiteSpace) + Location.Start - 1);
                             CommentChildren.Add(NewSpan);
                             ScopeStart = Location.Start;
                             Type = IsScopeColonStart ? OpenType.Scope : OpenType.Value;
@@ -179,6 +179,8 @@ namespace Calvenex.VSDP.Parser
                 {
                     // Only lines outside any section form this node's text.
                     Text = Text + (KeepLineBreaks.Value ? "\r\n" : " ") + RemoveEscapes(Line).Trim();
+                    // A name line's text after the colon opened no section, so later lines keep their own positions.
+                    Offset = 0;
                     // append to docline
                 }
             }

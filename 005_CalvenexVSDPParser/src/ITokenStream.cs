@@ -140,7 +140,7 @@ namespace Calvenex.VSDP.Parser
 
 		public void SkipTokens(TokenType Type, int StepSize = 1)
 		{
-			while (this._Position > 0 && this._Position < this.Count)
+			while (this._Position >= 0 && this._Position < this.Count)
 			{
 				Token Tok = this[this._Position];
 

@@ -65,12 +65,13 @@ namespace Calvenex.VSDP.Parser
 					int end = Stream.Position;
 
 					// A backward search finds the end before the start, so the two are swapped to
-					// keep the length positive.
+					// keep the length positive; the segment then starts after the opener and takes
+					// the token before the closer.
 					if (direction < 0)
 					{
 						int temp = start;
-						start = end;
-						end = temp;
+						start = end + 1;
+						end = temp + 1;
 					}
 
 					Stream.Position += direction;

@@ -263,6 +263,19 @@ namespace VSDP.Tests
 		}
 
 		[Fact]
+		public void DocumentationSectionEntriesKeepTheirOwnText()
+		{
+			Documentation Doc = DocumentationParser.Parse("Adds.\nParams:a = the first\nb = the second\nReturns: the sum\nx = the note\n");
+
+			// An entry on the section's name line ends where the next entry starts.
+			Assert.Equal("a = the first", Doc.Children["Params"].Children["a"].Text.Trim());
+			Assert.Equal("the second", Doc.Children["Params"].Children["b"].Value);
+			// An entry below a name line with text of its own.
+			Assert.Equal("the sum", Doc.Children["Returns"].Value);
+			Assert.Equal("the note", Doc.Children["Returns"].Children["x"].Value);
+		}
+
+		[Fact]
 		public void ParseErrorsAreListedAndRaised()
 		{
 			string FilePath = Write("errors.d", "module errors;\nvoid f() {\n");
@@ -292,6 +305,22 @@ namespace VSDP.Tests
 			Assert.Equal(-1, ParseHelper.GetMatchingBrace("f(a, (b)) [", 10));
 			Assert.Equal("Foo", ParseHelper.GetRealName("const(Foo!(int))*"));
 			Assert.Equal("std.Bar", ParseHelper.GetRealName("std.Bar!int[]"));
+		}
+
+		[Fact]
+		public void TokenStreamHelpersSkipCommentsAndMatchBrackets()
+		{
+			var Tokens = Scanner.Scan("/* c */ f(a, (b));", Path.Combine(Folder, "match.d"));
+			var Stream = new TokenStreamSegment(Tokens, 0, Tokens.Count);
+
+			// A comment at the start of the segment is skipped too.
+			Stream.SkipComments();
+			Assert.Equal("f", Stream.Current().Value);
+			// From either bracket, Match gives the tokens between the two.
+			Stream.Position = 2;
+			Assert.Equal(new[] { "a", ",", "(", "b", ")" }, ParseHelper.Match(Stream, null).Select(c => c.Value));
+			Stream.Position = 8;
+			Assert.Equal(new[] { "a", ",", "(", "b", ")" }, ParseHelper.Match(Stream, null).Select(c => c.Value));
 		}
 
 		[Fact]

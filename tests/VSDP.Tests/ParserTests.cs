@@ -140,6 +140,31 @@ namespace VSDP.Tests
 		}
 
 		[Fact]
+		public void AStatementAppendedDuringASearchOfTheFileWaitsForIt()
+		{
+			Module Module = FileScopeManager.GetScope(Write("locks.d", "module locks;\nstruct Point { int x; int y; }\n"), ParseStyle.Identifiers);
+			IScope Point = Find(Module, "x").Scope;
+			IStatement Added = new ExpressionStatement(Point, TokenStreamSegment.Empty);
+			System.Threading.Thread Writer = null;
+
+			// Another thread appends to the struct while a search of the file is inside it.
+			var Found = Module.GetStatements(c =>
+			{
+				if (c.GetName() == "x" && Writer == null)
+				{
+					Writer = new System.Threading.Thread(() => Point.AppendStatement(Added));
+					Writer.Start();
+					Writer.Join(500);
+				}
+				return true;
+			}, true);
+			Writer.Join();
+
+			Assert.DoesNotContain(Added, Found);
+			Assert.Contains(Added, Point.GetStatements());
+		}
+
+		[Fact]
 		public void ReparseScopeGivesTheNewTreeAndClearsTheOldErrors()
 		{
 			string FilePath = Write("reparse.d", "module reparse;\nint f() { return (1;\n");
@@ -172,6 +197,29 @@ namespace VSDP.Tests
 		}
 
 		[Fact]
+		public void ACompilerFolderWithNoSourcesAboveItIsPassedOver()
+		{
+			// The compiler's programs without a "src" folder up to the root, ahead of the stand-in
+			// compiler on the path.
+			string Bare = Directory.CreateDirectory(Path.Combine(Folder, "bare", "bin")).FullName;
+			foreach (string Program in new[] { "dmd.exe", "make.exe", "shell.exe", "link.exe" })
+				File.WriteAllText(Path.Combine(Bare, Program), "");
+			string Was = Environment.GetEnvironmentVariable("Path");
+			Environment.SetEnvironmentVariable("Path", Bare + ";" + Was);
+			var Domain = AppDomain.CreateDomain("PathManager", null, AppDomain.CurrentDomain.SetupInformation);
+			try
+			{
+				Domain.DoCallBack(() => AppDomain.CurrentDomain.SetData("SourcePath", PathManager.SourcePath));
+				Assert.Equal(PathManager.SourcePath, Domain.GetData("SourcePath"));
+			}
+			finally
+			{
+				AppDomain.Unload(Domain);
+				Environment.SetEnvironmentVariable("Path", Was);
+			}
+		}
+
+		[Fact]
 		public void EvaluateQualifiedNameResolvesNames()
 		{
 			Module Module = FileScopeManager.GetScope(Write("names.d", "module names;\nimport std.stdio;\nstruct Foo { int x; }\nenum Color { Red }\nvoid f() { Foo foo; }\n"), ParseStyle.Full);
@@ -181,6 +229,20 @@ namespace VSDP.Tests
 			Assert.Same(Find(Module, "Red"), Evaluator.EvaluateQualifiedName("Color.Red", Body));
 			Assert.Equal("std.stdio", ((IStatement)Evaluator.EvaluateQualifiedName("writeln", Body)).Scope.Root.GetName());
 			Assert.IsType<UnknownSymbol>(Evaluator.EvaluateQualifiedName("nothing", Body));
+		}
+
+		[Fact]
+		public void EvaluateQualifiedNameFindsArrayPropertiesAndInheritedMembers()
+		{
+			Module Module = FileScopeManager.GetScope(Write("members.d",
+				"module members;\nclass Base { int m; }\nclass Derived : Base { void f() { int[] arr; } }\nalias Derived.m M;\n"), ParseStyle.Full);
+			IScope Body = Find(Module, "f").Scope;
+
+			// The built-in array properties have their attributes.
+			Assert.Equal(Modifier.Public | Modifier.Const | Modifier.Property, ((IStatement)Evaluator.EvaluateQualifiedName("arr.length", Body)).Modifiers);
+			// A root sought first, as completion does, leaves later lookups the base types.
+			Evaluator.GetRoot(Find(Module, "M"), Module);
+			Assert.Same(Find(Module, "m"), Evaluator.EvaluateQualifiedName("m", Body));
 		}
 
 		[Fact]
@@ -198,6 +260,19 @@ namespace VSDP.Tests
 			Assert.Equal(new[] { "a", "b" }, Add.Children["Params"].Children.Select(c => c.Name));
 			Assert.Contains("the sum", Add.Children["Returns"].FullText);
 			Assert.Contains("Adds.", DocumentationHelper.GetDescription(Find(Module, "add")));
+		}
+
+		[Fact]
+		public void DocumentationSectionEntriesKeepTheirOwnText()
+		{
+			Documentation Doc = DocumentationParser.Parse("Adds.\nParams:a = the first\nb = the second\nReturns: the sum\nx = the note\n");
+
+			// An entry on the section's name line ends where the next entry starts.
+			Assert.Equal("a = the first", Doc.Children["Params"].Children["a"].Text.Trim());
+			Assert.Equal("the second", Doc.Children["Params"].Children["b"].Value);
+			// An entry below a name line with text of its own.
+			Assert.Equal("the sum", Doc.Children["Returns"].Value);
+			Assert.Equal("the note", Doc.Children["Returns"].Children["x"].Value);
 		}
 
 		[Fact]
@@ -233,11 +308,30 @@ namespace VSDP.Tests
 		}
 
 		[Fact]
+		public void TokenStreamHelpersSkipCommentsAndMatchBrackets()
+		{
+			var Tokens = Scanner.Scan("/* c */ f(a, (b));", Path.Combine(Folder, "match.d"));
+			var Stream = new TokenStreamSegment(Tokens, 0, Tokens.Count);
+
+			// A comment at the start of the segment is skipped too.
+			Stream.SkipComments();
+			Assert.Equal("f", Stream.Current().Value);
+			// From either bracket, Match gives the tokens between the two.
+			Stream.Position = 2;
+			Assert.Equal(new[] { "a", ",", "(", "b", ")" }, ParseHelper.Match(Stream, null).Select(c => c.Value));
+			Stream.Position = 8;
+			Assert.Equal(new[] { "a", ",", "(", "b", ")" }, ParseHelper.Match(Stream, null).Select(c => c.Value));
+		}
+
+		[Fact]
 		public void LoadAllScopesWritesTheParseCacheAndLoadsModulesFromIt()
 		{
 			// The cache holds every module of the include paths and is read once per process, so each
 			// load runs in a host of its own, as a solution opened again in a new session would.
 			string Solution = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "vsdp-cache-" + Guid.NewGuid().ToString("N"))).FullName;
+			string First = Path.Combine(Directory.CreateDirectory(Path.Combine(Solution, "first")).FullName, "first.d");
+			File.WriteAllText(First, "module first;\nint f(int v) { return v; }\n");
+			File.WriteAllText(Path.Combine(Directory.CreateDirectory(Path.Combine(Solution, "second")).FullName, "second.d"), "module second;\nint g(int v) { return v; }\n");
 			try
 			{
 				string[] Written = CacheHost.Load(Solution);
@@ -251,6 +345,13 @@ namespace VSDP.Tests
 				Assert.Equal(WrittenAt, File.GetLastWriteTimeUtc(CacheFile));
 				// std.stdio is there once the scopes are loaded, and writeln resolves from it.
 				Assert.Equal(new[] { "True", PathManager.GetPathForImport("std.stdio") }, Read.Skip(1));
+
+				// A module that grew is cached again, and the ones after it still load from the cache.
+				File.AppendAllText(First, "int h(int v) { return v; }\n");
+				string[] Recached = CacheHost.Load(Solution);
+				Assert.Contains("Out-dated cached file", Recached[0]);
+				Assert.DoesNotContain("Unable to deserialize", Recached[0]);
+				Assert.Equal(Read.Skip(1), Recached.Skip(1));
 			}
 			finally
 			{
@@ -308,8 +409,11 @@ namespace VSDP.Tests
 					var Host = new VsHost.Host();
 					Host.Load(new Calvenex.VSDP.VSDPPackage());
 					Host.DTE.HostSolution.Create(Solution, "cache");
+					// The solution's own modules, in two folders, come after the library's.
+					PathManager.AppendIncludePath(Path.Combine(Solution, "first"));
+					PathManager.AppendIncludePath(Path.Combine(Solution, "second"));
 					FileScopeManager.LoadAllScopes();
-					Loaded = FileScopeManager.ScopeExists(PathManager.GetPathForImport("std.stdio"));
+					Loaded = FileScopeManager.ScopeExists(PathManager.GetPathForImport("std.stdio")) && FileScopeManager.ScopeExists(PathManager.GetPathForImport("second"));
 					File.WriteAllText(Path.Combine(Solution, "app.d"), "module app;\nimport std.stdio;\nvoid main() { }\n");
 					Module App = FileScopeManager.GetScope(Path.Combine(Solution, "app.d"), ParseStyle.Full);
 					Writeln = (IStatement)Evaluator.EvaluateQualifiedName("writeln", Find(App, "main").Scope);

@@ -179,8 +179,10 @@ namespace VSDP.Tests
             Filter.QueryStatus(ref Group, 1, new[] { Commands[1] }, IntPtr.Zero);
             Assert.Equal(2, Next.Reached.Count);
 
+            // The last filter of a chain says it does not support what it does not handle.
             Filter.Next = null;
-            Assert.Equal(unchecked((int)0x80040003), Filter.Exec(ref Group, (uint)VSConstants.VSStd97CmdID.AddClass, 0, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal((int)Constants.OLECMDERR_E_NOTSUPPORTED, Filter.Exec(ref Group, (uint)VSConstants.VSStd97CmdID.AddClass, 0, IntPtr.Zero, IntPtr.Zero));
+            Assert.Equal((int)Constants.OLECMDERR_E_NOTSUPPORTED, Filter.QueryStatus(ref Group, 1, new[] { Commands[1] }, IntPtr.Zero));
         }
 
         [Fact]
@@ -216,6 +218,17 @@ namespace VSDP.Tests
         public void FilterWithoutValidConstructorIsRefused()
         {
             Assert.Throws<ArgumentException>(() => DocumentListener.AddFilter<NoValidConstructorFilter>());
+        }
+
+        [Fact]
+        public void FlagHelpersWorkOnAnIntBasedFlagsEnum()
+        {
+            FilterTarget Targets = FilterTarget.Project | FilterTarget.FileNode;
+
+            Assert.True(Targets.ContainsFlag(FilterTarget.FileNode));
+            Assert.False(Targets.ContainsFlag(FilterTarget.Folder));
+            Assert.Equal(FilterTarget.Project, Targets.RemoveFlag(FilterTarget.FileNode));
+            Assert.Equal(new[] { FilterTarget.Project, FilterTarget.FileNode }, Targets.GetSetFlags<FilterTarget>().ToArray());
         }
 
         [Fact]

@@ -8,16 +8,15 @@ namespace System
 		static Dictionary<Type, int> CachedSizes = new Dictionary<Type, int>();
 		public static bool ContainsFlag(this Enum Enum, Enum Value)
 		{
-			// Casting the boxed enum to long only works when its underlying type is long. For
-			// int-based enums the unbox throws InvalidCastException.
-			var Num = (long)(object)Value;
+			// Convert reads an enum of any underlying type as long.
+			var Num = Convert.ToInt64(Value);
 			// A zero Value always counts as contained.
-			return ((long)(object)Enum & Num) == Num;
+			return (Convert.ToInt64(Enum) & Num) == Num;
 		}
 		public static T RemoveFlag<T>(this T Enum, T Value)
 			where T : struct,IConvertible, IFormattable, IComparable
 		{
-			return (T)(object)((long)(object)Enum & ~(long)(object)Value);
+			return (T)System.Enum.ToObject(typeof(T), Convert.ToInt64(Enum) & ~Convert.ToInt64(Value));
 		}
 		public static string ToReadableLowercaseString(this Enum Enum)
 		{
@@ -40,7 +39,7 @@ namespace System
 				CachedSizes.Add(Type, Size);
 			}
 			int ArraySize = 0;
-			var Num = (long)(object)Enum;
+			var Num = Convert.ToInt64(Enum);
 			//if the highest bit set is bit k, there are k + 1 bits to look through (bits 0 to k, inclusive).
 			int Length;
 			if (Num == 0)
@@ -53,7 +52,7 @@ namespace System
 				//if a power of two is passed in, log gives an integer,
 				//and only that one bit in the number is needed.
 				if (dlength != 0 && dlength == Math.Truncate(dlength))
-					return new ArraySegment<T>(new[] { (T)(object)(2L << (int)(dlength - 1)) }, 0, 1);
+					return new ArraySegment<T>(new[] { (T)System.Enum.ToObject(Type, 2L << (int)(dlength - 1)) }, 0, 1);
 
 				// For example, Num = 6 gives log about 2.58, so Length = 3 and the loop tests 2, 4
 				// and 8.
@@ -61,13 +60,13 @@ namespace System
 			}
 			var Buffer = new T[Size];
 			if ((Num & 1L) == 1L)
-				Buffer[ArraySize++] = (T)(object)1L;
+				Buffer[ArraySize++] = (T)System.Enum.ToObject(Type, 1L);
 			for (int i = 0; i < Length; i++)
 			{
 				// 2L << i starts at bit 1. Bit 0 is handled by the check above the loop.
 				long NewLong = 2L << i;
 				if ((Num & NewLong) == NewLong)
-					Buffer[ArraySize++] = (T)(object)NewLong;
+					Buffer[ArraySize++] = (T)System.Enum.ToObject(Type, NewLong);
 			}
 			return new ArraySegment<T>(Buffer, 0, ArraySize);
 		}

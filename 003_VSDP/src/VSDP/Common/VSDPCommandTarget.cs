@@ -33,7 +33,7 @@ namespace VSDP.Common
 				System.Guid pass = pguidCmdGroup;
 				return Next.Exec(ref pass, nCmdID, nCmdexecopt, pvaIn, pvaOut);
 			}
-			return unchecked((int)0x80040003);
+			return (int)Constants.OLECMDERR_E_NOTSUPPORTED;
 		}
 		public int QueryStatus(ref System.Guid pguidCmdGroup, uint cCmds, OLECMD[] prgCmds, System.IntPtr pCmdText)
 		{
@@ -57,7 +57,7 @@ namespace VSDP.Common
 				return VSConstants.S_OK;
 			if (Next != null)
 				return Next.QueryStatus(ref pguidCmdGroup, cCmds, prgCmds, pCmdText);
-			return unchecked((int)0x80040003);
+			return (int)Constants.OLECMDERR_E_NOTSUPPORTED;
 		}
 	}
 }

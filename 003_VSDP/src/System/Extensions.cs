@@ -59,9 +59,9 @@ namespace System
 				var AsReference = (OAReferenceItem)asRef.GetAutomationObject();
 				var Items = DTE.Solution.EnumerateProjects();
 				var FoundExtensionProject = Items.FirstOrDefault(p => p.FullName == AsReference.get_FileNames(1));
-				// Only project references that resolve to a loaded .vsdproj project are yielded.
-				// Other references are skipped however IncludeNonVSDP is set.
-				if (FoundExtensionProject == null || !FoundExtensionProject.FullName.EndsWith(".vsdproj"))
+				// Unless IncludeNonVSDP is set, only project references that resolve to a loaded
+				// .vsdproj project are yielded.
+				if (!IncludeNonVSDP && (FoundExtensionProject == null || !FoundExtensionProject.FullName.EndsWith(".vsdproj")))
 					continue;
 				yield return Ref;
 			}

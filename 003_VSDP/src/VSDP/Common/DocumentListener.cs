@@ -164,6 +164,8 @@ namespace VSDP.Common
 				// Create filter
 				IVSDPCommandTarget Target = (IVSDPCommandTarget)FilterConstructor.Invoke(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, ParameterValues, null);
 				CreatedFilters.AddLast(Target);
+				// The filter leaves the list when its view closes.
+				Adapters.GetWpfTextView(textViewAdapter).Closed += (sender, e) => CreatedFilters.Remove(Target);
 
 				// Link it properly
 				IOleCommandTarget NewNext;
@@ -337,8 +339,7 @@ namespace VSDP.Common
 		private static List<HierarchyNode> NodesToAdd = new List<HierarchyNode>();
 		private static List<SavedFilter> Filters = new List<SavedFilter>();
 		/// <summary>
-		/// Filters created here are never removed, so dispatch can reach targets whose view or node
-		/// is gone.
+		/// Filters created for a view are removed when it closes; those created for a node stay.
 		/// </summary>
 		private static LinkedList<IVSDPCommandTarget> CreatedFilters = new LinkedList<IVSDPCommandTarget>();
 		/// <summary>

@@ -213,6 +213,43 @@ namespace VSDP.Tests
             Assert.Empty(Directory.GetFiles(Path.GetDirectoryName(Exe)));
         }
 
+        /// <summary>Build on another thread: fails when the build has not ended within a minute,
+        /// instead of waiting for ever.</summary>
+        private async System.Threading.Tasks.Task<string> BuildEndingAsync(EnvDTE.vsBuildAction Action, string Configuration, bool Succeeds)
+        {
+            var Building = System.Threading.Tasks.Task.Run(() => Build(Action, Configuration, Succeeds));
+            Assert.Same(Building, await System.Threading.Tasks.Task.WhenAny(Building, System.Threading.Tasks.Task.Delay(TimeSpan.FromMinutes(1))));
+            return await Building;
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task Clean_OfAnOutputThatCannotBeDeleted_FailsTheClean()
+        {
+            var Project = NewProject("App", "void main() {}\n");
+            Build(EnvDTE.vsBuildAction.vsBuildActionBuild, "Debug");
+            string Exe = Output(Project, "Debug", "App.exe");
+            // Cannot be deleted, as a running program's file on Windows: immutable, even to root.
+            Process.Start("chattr", "+i \"" + Exe + "\"").WaitForExit();
+            try
+            {
+                Assert.Contains("An exception occurred when attempting to clean.", await BuildEndingAsync(EnvDTE.vsBuildAction.vsBuildActionClean, "Debug", false));
+            }
+            finally
+            {
+                Process.Start("chattr", "-i \"" + Exe + "\"").WaitForExit();
+            }
+        }
+
+        [Fact]
+        public async System.Threading.Tasks.Task SkipLibraryStage_WithoutABuildType_FailsTheBuildInsteadOfWaiting()
+        {
+            var Project = NewProject("App", "void main() {}\n");
+            Project.SetProjectProperty("SkipLibraryStage", "True");
+            Project.SetProjectProperty("BuildType", "");
+
+            Assert.Contains("Unable to start build.", await BuildEndingAsync(EnvDTE.vsBuildAction.vsBuildActionBuild, "Debug", false));
+        }
+
         [Fact]
         public void CompilerOptionGDC_BuildsWithGdc()
         {

@@ -33,7 +33,8 @@ namespace Calvenex.VSDP.Project {
 		/// <summary>
 		/// Shared by every project instance, holding the unique names of projects whose build is in
 		/// progress. Dependent builds poll it to wait for their prerequisites, so an entry must be
-		/// removed even when a build throws.
+		/// removed even when a build throws. Projects build on pool threads at once, so each use
+		/// locks it.
 		/// </summary>
 		static List<string> ProjectsBeingBuilt;
 
@@ -389,8 +390,10 @@ namespace Calvenex.VSDP.Project {
 					string reqdName = proj.UniqueName;
 					// The own name is excluded because this project adds itself to
 					// ProjectsBeingBuilt before it starts polling.
-					if(ProjectsBeingBuilt.Contains(reqdName) && reqdName != ProjectUniqueName){
-						return true;
+					lock(ProjectsBeingBuilt){
+						if(ProjectsBeingBuilt.Contains(reqdName) && reqdName != ProjectUniqueName){
+							return true;
+						}
 					}
 				}
 			}
@@ -460,7 +463,8 @@ namespace Calvenex.VSDP.Project {
 					VsShellUtilities.ShowMessageBox(ProjectNode.ServiceProvider, "Unable to start build. Encountered an error in getting a project property.", "Build Error",
 													OLEMSGICON.OLEMSGICON_CRITICAL, OLEMSGBUTTON.OLEMSGBUTTON_OK,
 													OLEMSGDEFBUTTON.OLEMSGDEFBUTTON_FIRST);
-					// Returns true so the build stops. No callback is made on this path.
+					// Returns true so the build stops, and the build ends as failed.
+					uiThreadCallback(MSBuildResult.Failed, "Unable to start build. Encountered an error in getting a project property.");
 					return true;
 				}
 			}
@@ -521,7 +525,8 @@ namespace Calvenex.VSDP.Project {
 				ProjectUniqueName = ((OAProject)GetAutomationObject()).UniqueName;
 				// Registered before the dependency wait so that projects depending on this one
 				// wait for it as well.
-				ProjectsBeingBuilt.Add(ProjectUniqueName);
+				lock(ProjectsBeingBuilt)
+					ProjectsBeingBuilt.Add(ProjectUniqueName);
 				try{
 					// Busy-waits in 10 ms steps until no required project is still listed as
 					// building. There is no timeout.
@@ -552,7 +557,8 @@ namespace Calvenex.VSDP.Project {
 				} finally {
 					// Always deregisters, including on early return and on exceptions, so
 					// dependents stop waiting.
-					ProjectsBeingBuilt.Remove(ProjectUniqueName);
+					lock(ProjectsBeingBuilt)
+						ProjectsBeingBuilt.Remove(ProjectUniqueName);
 				}
 			} catch (Exception exc) {
 				string stacktrace = "An exception occurred when attempting to build. The result of the build is unknown, but it is likely that it did not even start. Details: " + exc.Message;
@@ -577,37 +583,44 @@ namespace Calvenex.VSDP.Project {
 		}
 		private void RunClean(object Parameters) {
 			Action<MSBuildResult, string> uiThreadCallback = (Action<MSBuildResult, string>)Parameters;
-			string OutputFile = BuildEngine.GetOutputFile(this, null, null, null);
-			string ObjectDir = Path.GetDirectoryName(OutputFile);
-			string ImportDir = Path.GetFullPath(ObjectDir + "\\imports\\");
-			string DocsDir = Path.GetFullPath(ObjectDir + "\\docs\\");
-			if (Directory.Exists(ImportDir)) {
-				// Generated interface files (.di) and docs (.html) are removed from every
-				// subfolder of imports and docs.
-				foreach (string file in Directory.GetFiles(ImportDir, "*.di", SearchOption.AllDirectories)){
-					File.Delete(file);
+			try {
+				string OutputFile = BuildEngine.GetOutputFile(this, null, null, null);
+				string ObjectDir = Path.GetDirectoryName(OutputFile);
+				string ImportDir = Path.GetFullPath(ObjectDir + "\\imports\\");
+				string DocsDir = Path.GetFullPath(ObjectDir + "\\docs\\");
+				if (Directory.Exists(ImportDir)) {
+					// Generated interface files (.di) and docs (.html) are removed from every
+					// subfolder of imports and docs.
+					foreach (string file in Directory.GetFiles(ImportDir, "*.di", SearchOption.AllDirectories)){
+						File.Delete(file);
+					}
 				}
-			}
-			if (Directory.Exists(DocsDir)) {
-				foreach (string file in Directory.GetFiles(DocsDir, "*.html", SearchOption.AllDirectories)) {
-					File.Delete(file);
+				if (Directory.Exists(DocsDir)) {
+					foreach (string file in Directory.GetFiles(DocsDir, "*.html", SearchOption.AllDirectories)) {
+						File.Delete(file);
+					}
 				}
-			}
-			if(Directory.Exists(ObjectDir)) {
-				foreach (string file in Directory.GetFiles(ObjectDir, "*.obj", SearchOption.AllDirectories)) {
-					File.Delete(file);
+				if(Directory.Exists(ObjectDir)) {
+					foreach (string file in Directory.GetFiles(ObjectDir, "*.obj", SearchOption.AllDirectories)) {
+						File.Delete(file);
+					}
+					// Listing files (.lst) are deleted only at the top level, while .obj files are
+					// searched recursively.
+					foreach (string file in Directory.GetFiles(ObjectDir, "*.lst", SearchOption.TopDirectoryOnly)) {
+						File.Delete(file);
+					}
 				}
-				// Listing files (.lst) are deleted only at the top level, while .obj files are
-				// searched recursively.
-				foreach (string file in Directory.GetFiles(ObjectDir, "*.lst", SearchOption.TopDirectoryOnly)) {
-					File.Delete(file);
+				if (File.Exists(OutputFile)) {
+					File.Delete(OutputFile);
 				}
+				PackageUtils.OutputWindow.Build.WriteLine("--- Clean of '" + GetProjectName() + "' complete. ---");
+				uiThreadCallback(MSBuildResult.Successful, "Project clean completed.");
+			} catch (Exception exc) {
+				// A file that cannot be deleted, such as a locked output, ends the clean as failed.
+				string message = "An exception occurred when attempting to clean. Details: " + exc.Message;
+				PackageUtils.OutputWindow.Build.WriteLine(message);
+				uiThreadCallback(MSBuildResult.Failed, message);
 			}
-			if (File.Exists(OutputFile)) {
-				File.Delete(OutputFile);
-			}
-			PackageUtils.OutputWindow.Build.WriteLine("--- Clean of '" + GetProjectName() + "' complete. ---");
-			uiThreadCallback(MSBuildResult.Successful, "Project clean completed.");
 		}
 		#endregion
 	}

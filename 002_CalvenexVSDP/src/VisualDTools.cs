@@ -16,6 +16,8 @@ namespace Calvenex.VSDP
 {
   public static partial class VisualDTools
   {
+    private const string MSBuildNamespace = "http://schemas.microsoft.com/developer/msbuild/2003";
+
     /// <summary>
     /// Exports every VSDPProject in the solution to TargetPath\&lt;project name&gt;\; other project
     /// types are skipped. The success box appears even when no project was exported.
@@ -79,7 +81,7 @@ namespace Calvenex.VSDP
 
       //Create Header
       CreatedProject.AppendChild(CreatedProject.CreateXmlDeclaration("1.0", "utf-8", null));
-      var ProjElement = CreateElement(CreatedProject, CreatedProject, "Project", "xmlns", "http://schemas.microsoft.com/developer/msbuild/2003");
+      var ProjElement = CreateElement(CreatedProject, CreatedProject, "Project", "xmlns", MSBuildNamespace);
       CreateConfigGroups(CreatedProject, ProjElement);
 
       var CompileGroup = CreateElement(CreatedProject, ProjElement, "ItemGroup");
@@ -241,11 +243,12 @@ namespace Calvenex.VSDP
       return FileFull.StartsWith(BaseFull, StringComparison.OrdinalIgnoreCase);
     }
     /// <summary>
-    /// The attribute is added only when AttributeName is not blank.
+    /// The element is in the MSBuild namespace that the project element declares. The attribute is
+    /// added only when AttributeName is not blank.
     /// </summary>
     private static XmlElement CreateElement(XmlDocument Document, XmlNode Parent, string ElementName, string AttributeName = null, string AttributeValue = null)
     {
-      var Element = Parent.AppendChild(Document.CreateElement(ElementName));
+      var Element = Parent.AppendChild(Document.CreateElement(ElementName, MSBuildNamespace));
 
       if (!string.IsNullOrWhiteSpace(AttributeName))
       {
@@ -270,7 +273,7 @@ namespace Calvenex.VSDP
         XMLWriter.WriteStartElement("DProject");
 
         XMLWriter.WriteRaw("\r\n\t");
-        XMLWriter.WriteElementString("ProjectGuid", Project.ProjectGuid.ToString());
+        XMLWriter.WriteElementString("ProjectGuid", Project.GetProjectProperty("ProjectGuid", true) ?? "");
 
         XMLWriter.WriteRaw("\r\n\t");
         WriteConfig(Project, XMLWriter, "Debug");
@@ -348,16 +351,17 @@ namespace Calvenex.VSDP
 
         string FileName = Item.FileNames[1];
         // A rooted name is made relative by cutting SourceDir's length and any leading separators.
-        // For example, "C:\P\src\a.d" with SourceDir "C:\P" gives "src\a.d".
+        // For example, "C:\P\src\a.d" with SourceDir "C:\P" gives "src\a.d". A file outside
+        // SourceDir, such as a linked one, keeps its name only and is exported beside the project.
         if (Path.IsPathRooted(FileName))
         {
           FileName = System.IO.Path.GetFullPath(FileName);
-          FileName = FileName.Substring(SourceDir.Length);
+          FileName = IsInsideFolder(SourceDir, FileName) ? FileName.Substring(SourceDir.Length) : Path.GetFileName(FileName);
           while (FileName.StartsWith("/") || FileName.StartsWith("\\"))
             FileName = FileName.Substring(1);
         }
 
-        string SourceFile = Project.ProjectFolder + "\\" + FileName;
+        string SourceFile = Path.Combine(Project.ProjectFolder, Item.FileNames[1]);
         string TargetFile = System.IO.Path.GetFullPath(ProjectFolder + "\\" + FileName);
 
         var TargetFolder = System.IO.Path.GetDirectoryName(TargetFile);

@@ -81,6 +81,8 @@ namespace VSDP.Tests
             Assert.Equal(4, Line);
         }
 
+        private static readonly Guid ImportedGuid = new Guid("0B7D38C5-3A76-4B0C-9E5E-0C3B16D0A111");
+
         /// <summary>A DProject file beside a source folder: Release builds a library.</summary>
         private static string DProject(string Name)
         {
@@ -128,13 +130,30 @@ namespace VSDP.Tests
             VisualDTools.ExportProject(Project, Target);
 
             string Exported = Path.Combine(Target, "roundtrip.visualdproj");
-            Assert.Equal(Project.ProjectGuid, Guid.Parse(XDocument.Load(Exported).Root.Element("ProjectGuid").Value));
+            Assert.Equal(ImportedGuid, Guid.Parse(XDocument.Load(Exported).Root.Element("ProjectGuid").Value));
             Assert.True(File.Exists(Path.Combine(Target, "src", "app.d")));
             NewSolution("reimportsolution");
             VisualDTools.ImportProject(Exported);
             var Back = XDocument.Load(Fixture.Host.DTE.Solution.Projects.Cast<EnvDTE.Project>().Last().FullName);
-            Assert.Equal(Project.ProjectGuid, Guid.Parse(Back.Descendants(MSBuild + "ProjectGuid").Single().Value));
+            Assert.Equal(ImportedGuid, Guid.Parse(Back.Descendants(MSBuild + "ProjectGuid").Single().Value));
             Assert.Equal(new[] { "src\\app.d" }, Back.Descendants(MSBuild + "Compile").Select(c => ((string)c.Attribute("Include")).Replace('/', '\\')));
+        }
+
+        [Fact]
+        public void ExportCopiesALinkedFileFromOutsideTheProjectBesideIt()
+        {
+            NewSolution("linksolution");
+            VisualDTools.ImportProject(DProject("linked"));
+            var Project = (ProjectNode)((OAProject)Fixture.Host.DTE.Solution.Projects.Cast<EnvDTE.Project>().Last()).Project;
+            string Shared = Path.Combine(NewFolder("shared"), "lib.d");
+            File.WriteAllText(Shared, "module lib;\n");
+            Project.AddChild(Project.CreateFileNode(Shared));
+            string Target = NewFolder("linkexport");
+
+            VisualDTools.ExportProject(Project, Target);
+
+            Assert.Equal("module lib;\n", File.ReadAllText(Path.Combine(Target, "lib.d")));
+            Assert.Equal(new[] { "lib.d", "src\\app.d" }, XDocument.Load(Path.Combine(Target, "linked.visualdproj")).Root.Elements("File").Select(f => ((string)f.Attribute("path")).Replace('/', '\\')).OrderBy(n => n));
         }
 
         [Fact]

@@ -27,12 +27,13 @@ namespace Calvenex.VSDP
 		public static void EnsureDLLRegistered()
 		{
 			int Handle = LoadLibrary(DebuggerDLLName);
-			// If the DLL loads, it is taken as registered and nothing more is done; only the
-			// module handle is checked.
+			// A DLL that loads counts as registered only when COM knows the engine's class, the
+			// CLSID that EnsureRegistryKeyCreated names.
 			if (Handle > 0)
 			{
 				FreeLibrary(Handle);
-				return;
+				if (Registry.GetValue(@"HKEY_CLASSES_ROOT\CLSID\" + DebuggerGuid + @"\InprocServer32", null, null) != null)
+					return;
 			}
 
 			// Both this check and regsvr32 use a relative name, so they depend on the current

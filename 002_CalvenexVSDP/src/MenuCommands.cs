@@ -179,8 +179,10 @@ namespace Calvenex.VSDP
 				return;
 
 			EnvDTE.DTE dte = Package.GetGlobalService(typeof(SDTE)) as EnvDTE.DTE;
-			// Assumes a document is open; a null ActiveDocument throws here.
+			// With no document open there is no member to go to.
 			EnvDTE.Document doc = dte.ActiveDocument;
+			if (doc == null)
+				return;
 
 			string path = doc.FullName;
 

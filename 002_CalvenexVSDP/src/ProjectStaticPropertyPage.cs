@@ -211,9 +211,9 @@ namespace Calvenex.VSDP
 			//assign the properties to your variables
 			_AssemblyName = ProjectMgr.GetProjectProperty("AssemblyName", true);
 			
-			// A project without this property shows documentation generation as on, although the
-			// field default is false.
-			_GenerateDocumentation = GBP("GenerateDocumentation", true);
+			// A project without this property shows documentation generation as off, as the build
+			// reads it.
+			_GenerateDocumentation = GBP("GenerateDocumentation", false);
 			_SkipLibraryStage = GBP("SkipLibraryStage", false);
 
 			// Stored as one ';'-joined string, the same format ApplyChanges writes. An empty

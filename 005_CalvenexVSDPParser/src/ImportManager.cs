@@ -54,7 +54,8 @@ namespace Calvenex.VSDP.Parser
 			{
 				AppendImport(Import, Imports, NonSelectiveImports, Module, PublicOnly, ScannedModules);
 			}
-			// Any statement change in a scanned module drops the cached list of its root module.
+			// Any statement change in a scanned module drops every cached list, as the lists of the
+			// modules importing it hold it too.
 			Module.StatementAdded += Module_StatementAdded;
 			Module.StatementRemoved +=Module_StatementRemoved;
 		}
@@ -96,12 +97,12 @@ namespace Calvenex.VSDP.Parser
 
 		static void Module_StatementRemoved(IScope sender, IStatement Statement)
 		{
-			ImportList.Remove(sender.Root);
+			ImportList.Clear();
 		}
 
 		static void Module_StatementAdded(IScope sender, IStatement Statement)
 		{
-			ImportList.Remove(sender.Root);
+			ImportList.Clear();
 		}
 	}
 }

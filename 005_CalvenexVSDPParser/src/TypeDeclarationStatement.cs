@@ -131,12 +131,13 @@ namespace Calvenex.VSDP.Parser
 
         /// <summary>
         /// Returns true if this type equals Inheritor by name or is among its bases, comparing by
-        /// name. Each level is resolved in Inheritor's scope. The search stops when a base cannot
-        /// be resolved or the walk stops advancing.
+        /// name. Each type's bases are resolved in that type's scope, and every base is walked; a
+        /// base that cannot be resolved is passed over.
         /// </summary>
         public bool IsBaseOf(TypeDeclarationStatement Inheritor)
         {
             HashSet<TypeDeclarationStatement> Seen = new HashSet<TypeDeclarationStatement>();
+            Queue<TypeDeclarationStatement> Pending = new Queue<TypeDeclarationStatement>();
             TypeDeclarationStatement CurrentSubInheritor = Inheritor;
             string InheritedFromReference = (string)TypeName;
             if (InheritedFromReference == (string)Inheritor.TypeName)
@@ -145,7 +146,6 @@ namespace Calvenex.VSDP.Parser
             }
             while (CurrentSubInheritor != null && CurrentSubInheritor.BaseClasses != null)
             {
-                TypeDeclarationStatement Previous = CurrentSubInheritor;
                 foreach(string Referenced in CurrentSubInheritor.BaseClasses)
                 {
                     if (Referenced == InheritedFromReference)
@@ -154,7 +154,7 @@ namespace Calvenex.VSDP.Parser
                     }
                     else if (!String.IsNullOrWhiteSpace(Referenced))
                     {
-                        var Evaled = Evaluator.EvaluateReference(Referenced, Inheritor.Scope, null) as IStatement;
+                        var Evaled = Evaluator.EvaluateReference(Referenced, CurrentSubInheritor.Scope, null) as IStatement;
                         if (Evaled != null && Evaled.StatementType == StatementType.Type)
                         {
                             var EvaludateType = (TypeDeclarationStatement)Evaled;
@@ -165,24 +165,26 @@ namespace Calvenex.VSDP.Parser
                                 {
                                     return true;
                                 }
-                                // Moves to the last new resolved base in the list, so a level with
-                                // several bases continues from only one of them.
-                                CurrentSubInheritor = EvaludateType;
+                                // Each new resolved base with bases of its own is walked in
+                                // turn, so a level with several bases continues from all of them.
+                                if (EvaludateType.BaseClasses != null)
+                                    Pending.Enqueue(EvaludateType);
                             }
                         }
                         else
                         {
-                            // Next level not found.
-                            return false;
+                            // Next level not found; the remaining bases are still checked.
+                            continue;
                         }
                     }
                 }
-                // No new base was found at this level. Stopping here prevents looping over an
-                // already-seen chain.
-                if (CurrentSubInheritor == Previous)
+                // No new base is left to walk. Seen keeps an already-seen chain from being walked
+                // again.
+                if (Pending.Count == 0)
                 {
                     return false;
                 }
+                CurrentSubInheritor = Pending.Dequeue();
             }
             return false;
         }

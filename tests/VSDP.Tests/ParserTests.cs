@@ -24,6 +24,16 @@ namespace VSDP.Tests
 			return FilePath;
 		}
 
+		/// <summary>Writes a module into a folder of the include paths, where imports find it.</summary>
+		private static string WriteImported(string Name, string Text)
+		{
+			string Imported = Directory.CreateDirectory(Path.Combine(Folder, "imported")).FullName;
+			PathManager.AppendIncludePath(Imported);
+			string FilePath = Path.Combine(Imported, Name);
+			File.WriteAllText(FilePath, Text);
+			return FilePath;
+		}
+
 		private static string[] ParseErrors(string FilePath)
 		{
 			return ErrorHandler.GetErrors(ErrorType.Parsing, FilePath).Select(c => c.Description).ToArray();
@@ -172,6 +182,22 @@ namespace VSDP.Tests
 		}
 
 		[Fact]
+		public void ImportedModulesFollowAModuleTheyImportChanging()
+		{
+			// A module importing another is told of a public import added to it.
+			string LibPath = WriteImported("importedlib.d", "module importedlib;\nint a;\n");
+			WriteImported("importedmore.d", "module importedmore;\nint b;\n");
+			Module App = FileScopeManager.GetScope(Write("importing.d", "module importing;\nimport importedlib;\n"), ParseStyle.Identifiers);
+			Assert.Equal(new[] { "object", "importedlib" }, App.GetImportedModules().Select(c => c.GetName()));
+
+			Module Lib = FileScopeManager.GetScope(LibPath, ParseStyle.Identifiers);
+			Lib.Span.GetFullText().BulkInsert(Lib.Span.GetFullText().Length, "public import importedmore;\n");
+			FileScopeManager.ReparseScope(Lib, ParseStyle.Identifiers);
+
+			Assert.Equal(new[] { "object", "importedlib", "importedmore" }, App.GetImportedModules().Select(c => c.GetName()));
+		}
+
+		[Fact]
 		public void EvaluateQualifiedNameResolvesNames()
 		{
 			Module Module = FileScopeManager.GetScope(Write("names.d", "module names;\nimport std.stdio;\nstruct Foo { int x; }\nenum Color { Red }\nvoid f() { Foo foo; }\n"), ParseStyle.Full);
@@ -181,6 +207,26 @@ namespace VSDP.Tests
 			Assert.Same(Find(Module, "Red"), Evaluator.EvaluateQualifiedName("Color.Red", Body));
 			Assert.Equal("std.stdio", ((IStatement)Evaluator.EvaluateQualifiedName("writeln", Body)).Scope.Root.GetName());
 			Assert.IsType<UnknownSymbol>(Evaluator.EvaluateQualifiedName("nothing", Body));
+		}
+
+		[Fact]
+		public void IsBaseOfFollowsEveryBase()
+		{
+			// A base listed after one that cannot be resolved, an ancestor of an earlier base only, and
+			// a base's own base, resolved in that base's module, which imports what the inheritor's does not.
+			WriteImported("baselib.d", "module baselib;\nimport baseroot;\nclass Lib : LibBase { }\n");
+			string RootPath = WriteImported("baseroot.d", "module baseroot;\nclass LibRoot { }\nclass LibBase : LibRoot { }\n");
+			Module Module = FileScopeManager.GetScope(Write("inheritors.d",
+				"module inheritors;\nimport baselib;\n" +
+				"class Top { }\nclass Middle : Top { }\ninterface Right { }\n" +
+				"class PastUnknown : Nowhere, Right { }\nclass EarlierBase : Middle, Right { }\nclass FromLib : Lib { }\n"), ParseStyle.Identifiers);
+			Func<string, TypeDeclarationStatement> Type = Name => (TypeDeclarationStatement)Find(Module, Name);
+
+			Assert.True(Type("Right").IsBaseOf(Type("PastUnknown")));
+			Assert.True(Type("Top").IsBaseOf(Type("EarlierBase")));
+			Module Root = FileScopeManager.GetScope(RootPath, ParseStyle.Identifiers);
+			Assert.True(((TypeDeclarationStatement)Find(Root, "LibRoot")).IsBaseOf(Type("FromLib")));
+			Assert.False(Type("Right").IsBaseOf(Type("Middle")));
 		}
 
 		[Fact]

@@ -197,9 +197,9 @@ namespace Calvenex.VSDP.Parser
             // as ones listed earlier in DefaultDocs, are skipped by EnteredSections.
             if (SubDoc == "all")
             {
-                AppendDoc(Statement, ref Message, "Summary", EnteredSections, IncludeSectionHeaders, ExcludedSections);
+                AppendDoc(Statement, ref Message, "Summary", EnteredSections, IncludeSectionHeaders, ExcludedSections, ForReference);
                 foreach (Documentation subdoc in rootdoc.Children)
-                    AppendDoc(Statement, ref Message, subdoc.Name, EnteredSections, IncludeSectionHeaders, ExcludedSections);
+                    AppendDoc(Statement, ref Message, subdoc.Name, EnteredSections, IncludeSectionHeaders, ExcludedSections, ForReference);
             }
             if (SubDoc == "summary" && !String.IsNullOrWhiteSpace(rootdoc.Value))
             {

@@ -176,11 +176,13 @@ namespace Calvenex.VSDP.Parser {
                                             if ( Data.Length < Temp.Length )
                                                 Data = new byte[Temp.Length];
                                             FileDataSize = (UInt32)Temp.Position;
+                                        } catch ( Exception ) {
+                                            // FileDataSize stays unset, so the file is skipped below.
                                         } finally {
                                             Temp.Position = 0; // Reset Position
                                         }
                                         if ( FileDataSize == uint.MaxValue ) {
-                                            OutputWindow.Errors.WriteLine("Failed to serialize file at '" + Scope.FilePath + "'.");
+                                            OutputWindow.Errors.WriteLine("Failed to serialize file at '" + FullPath + "'.");
                                             continue;
                                         }
                                         Temp.Read(Data, 0, (int)FileDataSize);
@@ -233,7 +235,7 @@ namespace Calvenex.VSDP.Parser {
         /// </summary>
         private static byte[] CalculateHash(string FilePath) {
             MD5 MD5 = MD5.Create();
-            using ( FileStream File = new FileStream(FilePath, FileMode.Open) )
+            using ( FileStream File = new FileStream(FilePath, FileMode.Open, FileAccess.Read) )
                 return MD5.ComputeHash(File);
         }
 

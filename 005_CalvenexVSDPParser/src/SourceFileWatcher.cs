@@ -44,7 +44,17 @@ namespace Calvenex.VSDP.Parser
 			{
 				if (e.ChangeType == WatcherChangeTypes.Changed)
 				{
-					string text = File.ReadAllText(e.FullPath);
+					string text;
+					try
+					{
+						text = File.ReadAllText(e.FullPath);
+					}
+					catch (IOException)
+					{
+						// Still open for writing elsewhere, or gone: the module is read again on its
+						// next change.
+						return;
+					}
 
 					Module scope = FileScopeManager.GetScope(e.FullPath, ParseStyle.None);
 

@@ -116,13 +116,12 @@ namespace PackageUtils
         internal void NotifyCharacterRemoved(int Position)
         {
             // Only a removal before Start or End moves it: the character at Start is inside the
-            // span and the one at End is outside it. The > 0 guards keep positions from going
-            // negative.
-            if (_Start > Position && _Start > 0)
+            // span and the one at End is outside it, so neither goes below the removed position.
+            if (_Start > Position)
             {
                 _Start--;
             }
-            if (_End > Position && _End > 0)
+            if (_End > Position)
             {
                 _End--;
             }

@@ -174,7 +174,7 @@ namespace VSDP.Common
 		/// Entries are matched case-insensitively but shown in the case written here. "ALL -Params"
 		/// shows every section except Params.
 		/// </summary>
-		string[] _DefaultOptions = new string[]
+		string[] _DocumentationShown = new string[]
 		{
 			"Summary",
 			"Bugs",
@@ -192,16 +192,16 @@ namespace VSDP.Common
 		[Category("Documentation View")]
 		public string[] DocumentationShown
 		{
-			get { return _DefaultOptions; }
+			get { return _DocumentationShown; }
 			set
 			{
 				// No equality check here: assigning even the same array raises OptionChanged.
 				// Arrays compare by reference, so a value check could not tell edited contents
 				// apart.
-				var OldValue = _DefaultOptions;
-				_DefaultOptions = value;
+				var OldValue = _DocumentationShown;
+				_DocumentationShown = value;
 				if (OptionChanged != null)
-					OptionChanged("DocumentationShown",OldValue,_DefaultOptions);
+					OptionChanged("DocumentationShown",OldValue,_DocumentationShown);
 			}
 		}
 

@@ -17,6 +17,6 @@ namespace VSDP.Common
         /// Union of all four single-bit targets, so a new target needs its own bit and an update
         /// here.
         /// </summary>
-        All = 15
+        All = Project | Folder | FileTextView | FileNode
     }
 }

@@ -192,7 +192,7 @@ namespace PackageUtils
 
                 for (int c = 0; c < 2; c++)
                 {
-                    List<Error> Items = c == 0 ? Errors : HiddenErrors as List<Error>;
+                    List<Error> Items = c == 0 ? Errors : HiddenErrors;
 
                     for (int i = 0; i < Items.Count; i++)
                     {

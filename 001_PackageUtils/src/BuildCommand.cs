@@ -156,11 +156,9 @@ namespace PackageUtils
         {
             // cmd /c runs the text through the shell and exits when it finishes, so quoting and
             // operators in Arguments are read by cmd.
-            var StartInfo = GetStartInfo(FileName: "cmd",
+            ExecuteProcess(GetStartInfo(FileName: "cmd",
                 Arguments: "/c " + Arguments,
-                EnvironmentVariables: EnvironmentVariables);
-
-            ExecuteProcess(StartInfo);
+                EnvironmentVariables: EnvironmentVariables));
         }
     }
 }

@@ -92,12 +92,10 @@ namespace PackageUtils
         public static void RemoveError(Error Error)
         {
             ErrorTask Task;
-            bool Removed;
 
             lock (SyncLock)
             {
-                Removed = Errors.Remove(Error);
-                if (!Removed)
+                if (!Errors.Remove(Error))
                 {
                     return;
                 }

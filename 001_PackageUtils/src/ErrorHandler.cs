@@ -92,12 +92,10 @@ namespace PackageUtils
         public static void RemoveError(Error Error)
         {
             ErrorTask Task;
-            bool Removed;
 
             lock (SyncLock)
             {
-                Removed = Errors.Remove(Error);
-                if (!Removed)
+                if (!Errors.Remove(Error))
                 {
                     return;
                 }
@@ -192,7 +190,7 @@ namespace PackageUtils
 
                 for (int c = 0; c < 2; c++)
                 {
-                    List<Error> Items = c == 0 ? Errors : HiddenErrors as List<Error>;
+                    List<Error> Items = c == 0 ? Errors : HiddenErrors;
 
                     for (int i = 0; i < Items.Count; i++)
                     {

@@ -88,9 +88,9 @@ namespace Calvenex.VSDP
         // ignoring case is used. Returns null when neither matches.
         if (!Map.TryGetValue(SelectedMemberName, out Member))
         {
-          var SensitiveItem = Map.Keys.FirstOrDefault(c => c.Equals(SelectedMemberName, StringComparison.InvariantCultureIgnoreCase));
+          var CaseInsensitiveMatch = Map.Keys.FirstOrDefault(c => c.Equals(SelectedMemberName, StringComparison.InvariantCultureIgnoreCase));
 
-          if (SensitiveItem == null || !Map.TryGetValue(SensitiveItem, out Member))
+          if (CaseInsensitiveMatch == null || !Map.TryGetValue(CaseInsensitiveMatch, out Member))
             return null;
         }
         return Member;

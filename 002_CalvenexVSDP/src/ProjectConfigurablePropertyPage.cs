@@ -254,12 +254,12 @@ namespace Calvenex.VSDP
         /// </summary>
         private string[] CloneArray(string[] Input)
         {
-            string[] A = new string[Input.Length];
-            for(int i=0;i<A.Length;i++)
+            string[] Copy = new string[Input.Length];
+            for(int i=0;i<Copy.Length;i++)
             {
-                A[i]=Input[i];
+                Copy[i]=Input[i];
             }
-            return A;
+            return Copy;
         }
 
         private string[] ImportPathClone;

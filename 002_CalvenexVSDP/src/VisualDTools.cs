@@ -217,9 +217,9 @@ namespace Calvenex.VSDP
           if (!IsInsideFolder(ProjectDirectory, OutputPath))
             continue;
 
-          var FourFold = System.IO.Path.GetDirectoryName(OutputPath);
-          if (!Directory.Exists(FourFold))
-            Directory.CreateDirectory(FourFold);
+          var OutputFolder = System.IO.Path.GetDirectoryName(OutputPath);
+          if (!Directory.Exists(OutputFolder))
+            Directory.CreateDirectory(OutputFolder);
 
           if (ShowWarning && System.IO.File.Exists(OutputPath))
           {

@@ -561,10 +561,10 @@ namespace Calvenex.VSDP.Project {
 						ProjectsBeingBuilt.Remove(ProjectUniqueName);
 				}
 			} catch (Exception exc) {
-				string stacktrace = "An exception occurred when attempting to build. The result of the build is unknown, but it is likely that it did not even start. Details: " + exc.Message;
-				PackageUtils.OutputWindow.Build.WriteLine(stacktrace);
-				PackageUtils.OutputWindow.Errors.WriteLine("--- "+  stacktrace + " ---");
-				uiThreadCallback(MSBuildResult.Failed, stacktrace);
+				string message = "An exception occurred when attempting to build. The result of the build is unknown, but it is likely that it did not even start. Details: " + exc.Message;
+				PackageUtils.OutputWindow.Build.WriteLine(message);
+				PackageUtils.OutputWindow.Errors.WriteLine("--- "+  message + " ---");
+				uiThreadCallback(MSBuildResult.Failed, message);
 			}
 		}
 		/// <summary>

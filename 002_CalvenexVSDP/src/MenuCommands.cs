@@ -168,9 +168,7 @@ namespace Calvenex.VSDP
 			if (fileDialog.ShowDialog() != System.Windows.Forms.DialogResult.OK)
 				return;
 
-			string file = fileDialog.FileName;
-
-			VisualDTools.ImportProject(file);
+			VisualDTools.ImportProject(fileDialog.FileName);
 		}
 
 		internal static void GoToMember(object sender, EventArgs e)

@@ -88,8 +88,7 @@ namespace Calvenex.VSDP
 			if (punkDocDataExisting == IntPtr.Zero)
 			{
 				// Create a new IVsTextLines buffer.
-				Type ILines = typeof(IVsTextLines);
-				Guid LinesGuid = ILines.GUID;
+				Guid LinesGuid = typeof(IVsTextLines).GUID;
 				Guid TextBufferGuid = typeof(VsTextBufferClass).GUID;
 
 				//create the buffer

@@ -116,10 +116,7 @@ namespace Calvenex.VSDP
 
 		private string GetOutputFile()
 		{
-			var project = this.ProjectMgr;
-			string file = BuildEngine.GetOutputFile(project, null, this.ConfigName, null);
-
-			return file;
+			return BuildEngine.GetOutputFile(this.ProjectMgr, null, this.ConfigName, null);
 		}
 		#endregion
 	}

@@ -256,8 +256,7 @@ namespace Calvenex.VSDP
 
 				// These are added as Compiler errors, so the window filter in
 				// WindowEvents_WindowActivated never hides them.
-				Error E = new Error(Est, Message.File, Message.Message, ErrorType.Compiler, ErrorCategory);
-				ErrorHandler.AddError(E);
+				ErrorHandler.AddError(new Error(Est, Message.File, Message.Message, ErrorType.Compiler, ErrorCategory));
 			}
 			PackageUtils.OutputWindow.Build.Show();
 		}

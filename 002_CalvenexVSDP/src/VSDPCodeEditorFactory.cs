@@ -26,7 +26,7 @@ namespace Calvenex.VSDP
 
 		public int Close()
 		{
-			return 0;
+			return VSConstants.S_OK;
 		}
 
 		public int CreateEditorInstance(uint createEditorFlags, string documentMoniker, string physicalView, IVsHierarchy hierarchy, uint itemid, IntPtr docDataExisting, out IntPtr docView, out IntPtr docData, out string editorCaption, out Guid commandUIGuid, out int createDocumentWindowFlags)

@@ -84,10 +84,10 @@ namespace Calvenex.VSDP.Project {
 					uint pX = 0, pY = 0;
 					Guid g = Guid.Empty;
 					string pbstrCompPath = "";
-					// The extra 0x40 flag is passed as a raw value next to multi-select mode.
+					// The machine name is ignored, next to multi-select mode.
 					// ShowProjectInSolutionPage is switched off for the dialog and always restored
 					// in the finally block.
-					dlg.ComponentSelectorDlg2((uint)__VSCOMPSELFLAGS.VSCOMSEL_MultiSelectMode | 0x40u,
+					dlg.ComponentSelectorDlg2((uint)__VSCOMPSELFLAGS.VSCOMSEL_MultiSelectMode | (uint)__VSCOMPSELFLAGS.VSCOMSEL_IgnoreMachineName,
 												this,
 												0,
 												null,

@@ -26,7 +26,7 @@ namespace Calvenex.VSDP
 
 		public int Close()
 		{
-			return 0;
+			return VSConstants.S_OK;
 		}
 
 		public int CreateEditorInstance(uint createEditorFlags, string documentMoniker, string physicalView, IVsHierarchy hierarchy, uint itemid, IntPtr docDataExisting, out IntPtr docView, out IntPtr docData, out string editorCaption, out Guid commandUIGuid, out int createDocumentWindowFlags)
@@ -88,8 +88,7 @@ namespace Calvenex.VSDP
 			if (punkDocDataExisting == IntPtr.Zero)
 			{
 				// Create a new IVsTextLines buffer.
-				Type ILines = typeof(IVsTextLines);
-				Guid LinesGuid = ILines.GUID;
+				Guid LinesGuid = typeof(IVsTextLines).GUID;
 				Guid TextBufferGuid = typeof(VsTextBufferClass).GUID;
 
 				//create the buffer

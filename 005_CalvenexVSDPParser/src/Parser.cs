@@ -108,11 +108,11 @@ namespace Calvenex.VSDP.Parser
             AddMockPrimitiveStatement("uint", "A 32-bit unsigned integer, capable of storing numbers from " + uint.MinValue + " to " + uint.MaxValue + ".");
             AddMockPrimitiveStatement("auto", "Indicates a type that is not explicitly written, but can be figured out at compile time.", StatementType.Alias);
 
-            var o = FileScopeManager.ObjectModule;
-            var ArrayStruct = new TypeDeclarationStatement(ScopeSpan.FromText("Array"), ObjectDeclarationType.Struct, new ScopeSpan[] {}, null, o, TokenStreamSegment.Empty);
+            var ObjectModule = FileScopeManager.ObjectModule;
+            var ArrayStruct = new TypeDeclarationStatement(ScopeSpan.FromText("Array"), ObjectDeclarationType.Struct, new ScopeSpan[] {}, null, ObjectModule, TokenStreamSegment.Empty);
             // The Array struct gives array properties a scope to hang on. Its scope statement
             // points back to that scope, the same link that PushScope sets up for parsed types.
-            var ArrayScope = new Scope(ArrayStruct, o, TokenStreamSegment.Empty, false);
+            var ArrayScope = new Scope(ArrayStruct, ObjectModule, TokenStreamSegment.Empty, false);
             ((BasicStatement)ArrayScope.ScopeStatement).Scope = ArrayScope;
             
             // init
@@ -591,8 +591,8 @@ namespace Calvenex.VSDP.Parser
                 MethodParams = ParseParameters(Stream, Scope, false);
             else MethodParams = null;
 
-            Parameter[] TemplateParams;
-            TemplateParameters MethodParams2;
+            Parameter[] RuntimeParams;
+            TemplateParameters TemplateParams;
             if (MethodParams != null)
             {
                 Stream.SkipComments(1);
@@ -601,16 +601,16 @@ namespace Calvenex.VSDP.Parser
                     Constraint = ParseIf(Stream, Scope);
                 else Constraint = null;
 
-                TemplateParams = MethodParams.ToArray();
-                MethodParams2 = new TemplateParameters(Params.ToArray(), Constraint);
+                RuntimeParams = MethodParams.ToArray();
+                TemplateParams = new TemplateParameters(Params.ToArray(), Constraint);
             }
             else
             {
-                TemplateParams = Params.ToArray();
-                MethodParams2 = null;
+                RuntimeParams = Params.ToArray();
+                TemplateParams = null;
             }
 
-            var Method = new MethodDeclarationStatement(Identifier, ReturnType, Scope, TemplateParams, MethodParams2, Stream);
+            var Method = new MethodDeclarationStatement(Identifier, ReturnType, Scope, RuntimeParams, TemplateParams, Stream);
             return Method;
         }
 
@@ -1100,7 +1100,7 @@ namespace Calvenex.VSDP.Parser
                             if (ParentStatement == null)
                                 ParentStatement = new EmptyStatement(Scope, new TokenStreamSegment(Stream.Stream, Stream.Start + Stream.Position, 0));
                             TokenStreamSegment BlockScope = ParseHelper.Match(Stream, Scope);
-                            var wat = BlockScope.GetFullSpan();
+                            var BlockSpan = BlockScope.GetFullSpan();
 
                             // Get the block scope type.
                             bool IsBlockScope = Parser.IsBlockScope(ParentStatement, nextChar);
@@ -1161,13 +1161,13 @@ namespace Calvenex.VSDP.Parser
                     // Switch is designed to be evaluative, however. catch all other non-fragments
                     default:
                         #region Statement Fragment
-                        var Statement = GetStatementType(Stream, Scope);
-                        if (Statement != StatementType.None)
+                        var FragmentType = GetStatementType(Stream, Scope);
+                        if (FragmentType != StatementType.None)
                         {
                             var Fragment = ReadUntil(Stream, Scope, null, TokenType.EndOfFile, true);
-                            var _Tokens = ReadStatements(Scope, Statement, Fragment).ToArray();
-                            Statements.AddRange(_Tokens.Where(p => p != null));
-                            foreach (var x in _Tokens)
+                            var FragmentStatements = ReadStatements(Scope, FragmentType, Fragment).ToArray();
+                            Statements.AddRange(FragmentStatements.Where(p => p != null));
+                            foreach (var x in FragmentStatements)
                                 if (x != null)
                                     ApplyReferencesAndAttributes(x, Scope);
 
@@ -1448,14 +1448,14 @@ namespace Calvenex.VSDP.Parser
                                             string Value = Previous.Value;
                                             if (Value.Length == 1)
                                             {
-                                                char v1 = Value[0];
-                                                if (v1 != '*' && v1 != '&')
+                                                char PrevChar = Value[0];
+                                                if (PrevChar != '*' && PrevChar != '&')
                                                 {
-                                                    if (v1 == '=' || v1 == '}' || v1 == ':')
+                                                    if (PrevChar == '=' || PrevChar == '}' || PrevChar == ':')
                                                         break; // If we've hit the end of the current statement, it isn't a pointer or reference.
-                                                    if (ParseHelper.IsBrace(v1))
+                                                    if (ParseHelper.IsBrace(PrevChar))
                                                     {
-                                                        bool Open = ParseHelper.IsClosingBrace(v1).Value;
+                                                        bool Open = ParseHelper.IsClosingBrace(PrevChar).Value;
                                                         if(!Open)
                                                             break;
                                                         ParseHelper.Match(Stream, Scope);
@@ -1508,9 +1508,9 @@ namespace Calvenex.VSDP.Parser
                                 // delegate. Square brackets always attach as array suffixes.
                                 if (PostBrack.Value != "." && Sym != "[" && Before != null) // There's where the dot is
                                 {
-                                    string v2 = Before.Value;
-                                    if (Before.TokenType != TokenType.Symbol && !BasicIdentifiers.TypeModifiers.Contains(v2) &&
-                                        v2 != "function" && v2 != "typeof" && v2 != "delegate")
+                                    string BeforeValue = Before.Value;
+                                    if (Before.TokenType != TokenType.Symbol && !BasicIdentifiers.TypeModifiers.Contains(BeforeValue) &&
+                                        BeforeValue != "function" && BeforeValue != "typeof" && BeforeValue != "delegate")
                                     {
                                         // Go on our happy way
                                         Stream.Position = UPS;
@@ -1556,8 +1556,8 @@ namespace Calvenex.VSDP.Parser
             // read.
             if (Positio == Finish) Finish++;
             var Start = Stream[Positio];
-            var Current2 = Stream[Finish - 1];
-            Span = new ScopeSpan(Scope.Span, Start.Location.Start, Current2.Location.End);
+            var Last = Stream[Finish - 1];
+            Span = new ScopeSpan(Scope.Span, Start.Location.Start, Last.Location.End);
             if (Identifier.Length > 1)
             {
                 if (Identifier[Identifier.Length - 1] == '.' && !Identifier.EndsWith("..."))
@@ -1679,23 +1679,23 @@ namespace Calvenex.VSDP.Parser
             Stream.Position += 1;
             Stream.SkipComments(1);
             var Current2 = Stream.Current();
-            string Span = null;
+            string ParameterText = null;
             if (Current2.TokenTypeOrDefault() == TokenType.Symbol && Current2.Value == "(")
             {
-                var Span2 = ParseHelper.Match(Stream, Scope);
-                if (Span2.Equals(TokenStreamSegment.Empty))
+                var ParameterTokens = ParseHelper.Match(Stream, Scope);
+                if (ParameterTokens.Equals(TokenStreamSegment.Empty))
                 {
                    // Allow Overrides to null.
-                   Span = null;
+                   ParameterText = null;
                 }
                 else
                 {
-                    var Span3 = Span2.GetFullSpan();
-                    Span = Span3.GetText();
+                    var ParameterSpan = ParameterTokens.GetFullSpan();
+                    ParameterText = ParameterSpan.GetText();
                 }
             }
             var Modifier = ParseHelper.ParseModifier(Identifier);
-            return new StatementAttribute(Span, Modifier);
+            return new StatementAttribute(ParameterText, Modifier);
         }
 
         /// <summary>
@@ -1706,17 +1706,17 @@ namespace Calvenex.VSDP.Parser
         /// </summary>
         private static TokenStreamSegment ReadUntil(TokenStreamSegment Stream, IScope Scope, string Value, TokenType Type, bool SkipNested = true, bool IncludeEnd = true, bool AllowNotFound = false)
         {
-            int y = Stream.Position;
+            int StartPosition = Stream.Position;
             foreach (var Tok in Stream.ReadUntilEndStatement(false, Scope))
             {
                 if ((Tok.TokenType & Type) == 0 || (Value != null && !string.Equals(Tok.Value, Value, StringComparison.InvariantCulture)))
                 {
                     if (Tok.TokenType == TokenType.Symbol)
                     {
-                        string x = Tok.Value;
-                        if (x.Length == 1 && ParseHelper.IsBraceExcludingAttribute(x[0]))
+                        string Symbol = Tok.Value;
+                        if (Symbol.Length == 1 && ParseHelper.IsBraceExcludingAttribute(Symbol[0]))
                         {
-                            bool Open = ParseHelper.IsClosingBrace(x[0]).Value;
+                            bool Open = ParseHelper.IsClosingBrace(Symbol[0]).Value;
                             if (!Open)
                             {
                                 ParseHelper.Match(Stream, Scope);
@@ -1727,27 +1727,26 @@ namespace Calvenex.VSDP.Parser
                 }
                 else
                 {
-                    int z = Stream.Position;
+                    int MatchPosition = Stream.Position;
                     Stream.Position += 1;
 
                     // IncludeEnd decides whether the matched token is part of the result. The
                     // stream is always left after it.
-                    var x = new TokenStreamSegment(Stream.Stream, y + Stream.Start, z - y + (IncludeEnd ? 1 : 0));
-                    return x;
+                    return new TokenStreamSegment(Stream.Stream, StartPosition + Stream.Start, MatchPosition - StartPosition + (IncludeEnd ? 1 : 0));
                 }
             }
             if (Type == TokenType.EndOfFile && Value == null) // This will return the empty list properly.
             {
-                return new TokenStreamSegment(Stream.Stream, y + Stream.Start, Stream.Position - y);
+                return new TokenStreamSegment(Stream.Stream, StartPosition + Stream.Start, Stream.Position - StartPosition);
             }
-            var x2 = new TokenStreamSegment(Stream.Stream, y + Stream.Start, Stream.Count - y);
+            var Rest = new TokenStreamSegment(Stream.Stream, StartPosition + Stream.Start, Stream.Count - StartPosition);
             if (!AllowNotFound)
             {
-                NotifyError(x2.GetFullSpan(), Scope, "Attempted to find a token of type '" + Type + "' and value '" + Value + "', but found end of statement instead.");
+                NotifyError(Rest.GetFullSpan(), Scope, "Attempted to find a token of type '" + Type + "' and value '" + Value + "', but found end of statement instead.");
                 return TokenStreamSegment.Empty;
             }
 
-            return x2;
+            return Rest;
         }
         #endregion
 

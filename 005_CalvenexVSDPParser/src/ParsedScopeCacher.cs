@@ -209,13 +209,13 @@ namespace Calvenex.VSDP.Parser {
                                         }
                                         Temp.Read(Data, 0, (int)FileDataSize);
                                         Temp.Position = 0;
-                                        CachedFileInfo Temp2 = new CachedFileInfo() {
+                                        CachedFileInfo NewFileInfo = new CachedFileInfo() {
                                             FilePath = FullPath,
                                             Offset = CurrentOffset,
                                             SizeInBytes = FileDataSize
                                         };
                                         CurrentOffset += FileDataSize;
-                                        CachedFiles.Add(Temp2);
+                                        CachedFiles.Add(NewFileInfo);
                                         Writer.Write(Data, 0, (int)FileDataSize);
                                     }
                                 }
@@ -275,14 +275,14 @@ namespace Calvenex.VSDP.Parser {
         }
 
         private static void RecacheFiles(List<CachedFileInfo> UpToDateFiles, List<CachedFileInfo> FilesToRecache, UInt32 HeaderEnd) {
-            Dictionary<string, PrecachedFile> Temp = new Dictionary<string, PrecachedFile>();
+            Dictionary<string, PrecachedFile> PrecachedFiles = new Dictionary<string, PrecachedFile>();
             for ( int i = 0; i < UpToDateFiles.Count; i++ ) {
                 CachedFileInfo FileInfo = UpToDateFiles[i];
                 byte[] Data = ReadFileData(FileInfo.Offset, FileInfo.SizeInBytes);
                 string Path = System.IO.Path.GetFullPath(FileInfo.FilePath).ToLower().Trim();
-                Temp.Add(Path, new PrecachedFile() { Data = Data, FileInfo = FileInfo });
+                PrecachedFiles.Add(Path, new PrecachedFile() { Data = Data, FileInfo = FileInfo });
             }
-            GenerateCachedFileList(Temp);
+            GenerateCachedFileList(PrecachedFiles);
             FileHeader = ReadFileHeader();
         }
 
@@ -391,9 +391,9 @@ namespace Calvenex.VSDP.Parser {
                         OutputWindow.Errors.WriteLine("Unable to deserialize file from data. It is likely the file format changed. Recreating file cache.");
                         GenerateCachedFileList();
                         FileHeader = ReadFileHeader();
-                        Module Eek = GetFile(FilePath);
+                        Module RetriedModule = GetFile(FilePath);
                         DidDeserializeFail = false;
-                        return Eek;
+                        return RetriedModule;
                     }
                 }
                 return null;

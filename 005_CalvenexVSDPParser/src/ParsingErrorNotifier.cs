@@ -20,8 +20,8 @@ namespace Calvenex.VSDP.Parser
 				do
 				{
 					Prev = Next;
-					ParsingErrorDelegate Var = Prev + value;
-					Next = System.Threading.Interlocked.CompareExchange<ParsingErrorDelegate>(ref ParseErrorHandler, Var, Prev);
+					ParsingErrorDelegate Updated = Prev + value;
+					Next = System.Threading.Interlocked.CompareExchange<ParsingErrorDelegate>(ref ParseErrorHandler, Updated, Prev);
 				} while (Next != Prev);
 			}
 			remove
@@ -32,8 +32,8 @@ namespace Calvenex.VSDP.Parser
 				do
 				{
 					Prev = Next;
-					ParsingErrorDelegate Var = Prev - value;
-					Next = System.Threading.Interlocked.CompareExchange<ParsingErrorDelegate>(ref ParseErrorHandler, Var, Prev);
+					ParsingErrorDelegate Updated = Prev - value;
+					Next = System.Threading.Interlocked.CompareExchange<ParsingErrorDelegate>(ref ParseErrorHandler, Updated, Prev);
 				} while (Next != Prev);
 			}
 		}

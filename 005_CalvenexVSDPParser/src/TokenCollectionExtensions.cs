@@ -24,17 +24,17 @@ namespace Calvenex.VSDP.Parser
 					return PackageUtils.ScopeSpan.Empty;
 
 				// Merge and return absolute tokens.
-				int t1 = Segment.Start + Collection.Position - 1;
+				int PreviousIndex = Segment.Start + Collection.Position - 1;
 				// An empty segment gets a gap span that runs from the end of the token before it
 				// (or the start of the text) to just before the token it sits at, and is clamped
 				// when no such token exists.
-				int t2 = t1 + 1;
-				if (t2 >= Segment.Stream.Count)
-					t2--;
+				int NextIndex = PreviousIndex + 1;
+				if (NextIndex >= Segment.Stream.Count)
+					NextIndex--;
 
 				// Get Spans
-				int start = t1 < 0 ? 0 : Segment.Stream[t1].Location.End;
-				int last = Segment.Stream[t2].Location.Start - 1;
+				int start = PreviousIndex < 0 ? 0 : Segment.Stream[PreviousIndex].Location.End;
+				int last = Segment.Stream[NextIndex].Location.Start - 1;
 				// When tokens are adjacent, the span is forced to a non-negative length.
 				if (last < start)
 					last = start;

@@ -1756,7 +1756,7 @@ namespace Calvenex.VSDP.Parser
         /// its bits fall inside this mask. OverwritesExisting and ApplyReferencesAndAttributes test
         /// against it.
         /// </summary>
-        private const long ProtectionModifiers = 0x100001C00;
+        private const long ProtectionModifiers = (long)(Modifier.Private | Modifier.Protected | Modifier.Public | Modifier.Package);
 
         private static HashSet<string> UnusedVerisons = new HashSet<string>{
             "posix", "osx", "mac", "linux", "freebsd", "tango", "gnu", "gdc", "gnu_gdc", "__gnud__", "x64", 

@@ -158,7 +158,7 @@ namespace Calvenex.VSDP.Parser
             }
 
             if (ShowDeclared && st.Scope != null)
-                Result += "\r\n\r\nDeclared in '" + ((Module)st.Scope.Root).FilePath + "'.";
+                Result += "\r\n\r\nDeclared in '" + st.Scope.Root.FilePath + "'.";
             // Trim drops the leading line breaks when no title was written.
             return Result.Trim();
         }

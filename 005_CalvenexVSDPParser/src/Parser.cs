@@ -1690,8 +1690,7 @@ namespace Calvenex.VSDP.Parser
                 }
                 else
                 {
-                    var ParameterSpan = ParameterTokens.GetFullSpan();
-                    ParameterText = ParameterSpan.GetText();
+                    ParameterText = ParameterTokens.GetFullSpan().GetText();
                 }
             }
             var Modifier = ParseHelper.ParseModifier(Identifier);

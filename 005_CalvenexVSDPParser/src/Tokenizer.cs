@@ -132,8 +132,7 @@ namespace Calvenex.VSDP.Parser
             // The end-of-file token is an empty span at the end of the text, so a parser can
             // always read one token past the last real one.
             Tokens.Add(new Token(TokenType.EndOfFile, new PackageUtils.ScopeSpan(Span, Span.End, Span.End)));
-            TokenStream ToReturn = new TokenStream(Tokens);
-            return ToReturn;
+            return new TokenStream(Tokens);
         }
 
         /// <summary>

@@ -75,7 +75,7 @@ namespace Calvenex.VSDP.EditorExtensions
 					this.Session.Dismiss();
 				}
 					this.ShowCompletion();
-					return 0;
+					return VSConstants.S_OK;
 			}
 
 			if (this.Session!=null)
@@ -88,7 +88,7 @@ namespace Calvenex.VSDP.EditorExtensions
 						Session.Commit();
 					else
 						Session.Dismiss();
-					return 0;
+					return VSConstants.S_OK;
 				}
 			}
 			if (Command == VSConstants.VSStd2KCmdID.BACKSPACE || Command == VSConstants.VSStd2KCmdID.DELETE)

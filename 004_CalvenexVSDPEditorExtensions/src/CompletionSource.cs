@@ -150,7 +150,7 @@ namespace Calvenex.VSDP.EditorExtensions
                 int End;
 
                 // Make sure completion wasn't lazily activated
-                if (TokenIndex != -1 && ((int)TextSegment[TokenIndex].TokenType & 144) != 0)
+                if (TokenIndex != -1 && (TextSegment[TokenIndex].TokenType & (ParserTokenType.StringLiteral | ParserTokenType.Comment)) != 0)
                 {
                     // No completion provided inside/at junctions of a grouping or definition body, etc.
                     return;

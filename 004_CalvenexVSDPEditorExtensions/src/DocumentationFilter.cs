@@ -110,7 +110,7 @@ namespace Calvenex.VSDP.EditorExtensions
 				}
 
 				// Enter always reports success here, even when no prefix was inserted.
-				return 0;
+				return VSConstants.S_OK;
 			}
 
 			if (Command.AsStd2k() == VSConstants.VSStd2KCmdID.TYPECHAR)

@@ -140,8 +140,7 @@ namespace Calvenex.VSDP.EditorExtensions
 				}
 			}
   		Guid Container1 = Command.CommandContainer;
-			int Result1 = Next.Exec(ref Container1, Command.CommandID, CommandOptions, Input, Output);
-      return Result1;
+			return Next.Exec(ref Container1, Command.CommandID, CommandOptions, Input, Output);
 		}
 
 
@@ -162,7 +161,7 @@ namespace Calvenex.VSDP.EditorExtensions
         var CaretPosition=this.View.Caret.Position;
         // The caret is mapped to the first buffer that is not a projection, leaning to the
         // preceding character.
-        SnapshotPoint? Point=CaretPosition.Point.GetPoint(Buffer => !Buffer.ContentType.IsOfType("projection"), PositionAffinity.Predecessor)+0;
+        SnapshotPoint? Point=CaretPosition.Point.GetPoint(Buffer => !Buffer.ContentType.IsOfType("projection"), PositionAffinity.Predecessor);
         if (Point == null) return;
         var Position=Point.Value;
         // Skips past dots so the session starts after them; the final character is never stepped

@@ -44,7 +44,7 @@ namespace Calvenex.VSDP.EditorExtensions
 
 			// No name under the caret counts as handled, so the command goes no further.
 			if (Name == null)
-				return (int)VSConstants.S_OK;
+				return VSConstants.S_OK;
 
 			var Result = Evaluator.EvaluateQualifiedName(Name, Module.GetScopeAtPoint(CaretPos.Value.Position));
 

@@ -160,7 +160,7 @@ namespace Calvenex.VSDP.EditorExtensions
                 {
                     continue;
                 }
-                yield return (MethodDeclarationStatement)Method;
+                yield return Method;
             }
         }
 

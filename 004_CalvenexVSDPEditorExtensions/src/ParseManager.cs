@@ -38,8 +38,7 @@ namespace Calvenex.VSDP.EditorExtensions
 			{
 				if (!Buffer.Properties.ContainsProperty(typeof(ITextDocument)))
           return null;
-				var Parser = new Parser(Buffer);
-				return Parser;
+				return new Parser(Buffer);
 			}
 			catch
 			{

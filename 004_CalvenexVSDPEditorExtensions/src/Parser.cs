@@ -171,8 +171,7 @@ namespace Calvenex.VSDP.EditorExtensions
             // Spans not fully inside the module's span get no tags.
             if (!Scope.Span.Contains(Span))
                 return;
-            var expression = Scope.GetStatements(new Func<IStatement, bool>((c) => c.Span.Intersects(Span)), true);
-            foreach (var item in expression)
+            foreach (var item in Scope.GetStatements(new Func<IStatement, bool>((c) => c.Span.Intersects(Span)), true))
             {
                 AppendTo.Add(new TagSpan<ParsedTokenTag>(item.Span.ToSnapshot(Span.Snapshot), new ParsedTokenTag(item, null, true)));
             }
@@ -182,8 +181,7 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             if (!Scope.Span.Contains(span))
                 return;
-            var expression = Scope.GetScopes(new Func<IScope, bool>((c) => c.Span.Intersects(span)), ChildSearchStyle.All);
-            foreach (var item in expression)
+            foreach (var item in Scope.GetScopes(new Func<IScope, bool>((c) => c.Span.Intersects(span)), ChildSearchStyle.All))
             {
                 AppendTo.Add(new TagSpan<ParsedTokenTag>(item.Span.ToSnapshot(span.Snapshot), new ParsedTokenTag(item.ScopeStatement, item, false)));
             }

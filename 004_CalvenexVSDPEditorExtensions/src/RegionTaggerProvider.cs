@@ -19,8 +19,7 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             // One tagger per buffer, stored in the buffer's properties so repeated requests share
             // it.
-            Func<ITagger<T>> sc = () => new RegionTagger(buffer) as ITagger<T>;
-            return buffer.Properties.GetOrCreateSingletonProperty<ITagger<T>>(sc);
+            return buffer.Properties.GetOrCreateSingletonProperty<ITagger<T>>(() => new RegionTagger(buffer) as ITagger<T>);
         }
     }
 }

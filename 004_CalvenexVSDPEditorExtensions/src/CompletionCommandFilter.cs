@@ -139,8 +139,8 @@ namespace Calvenex.VSDP.EditorExtensions
 					}
 				}
 			}
-  		Guid Container1 = Command.CommandContainer;
-			return Next.Exec(ref Container1, Command.CommandID, CommandOptions, Input, Output);
+  		Guid Group = Command.CommandContainer;
+			return Next.Exec(ref Group, Command.CommandID, CommandOptions, Input, Output);
 		}
 
 

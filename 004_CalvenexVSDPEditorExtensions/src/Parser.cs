@@ -15,33 +15,33 @@ namespace Calvenex.VSDP.EditorExtensions
     /// </summary>
     public class Parser
     {
-        private Action<IScope> br;
+        private Action<IScope> ScopeReparsedHandler;
         public event Action<IScope> ScopeReparsed
         {
             // Lock-free subscribe: retries the combine until no other thread has swapped the
             // delegate in between.
             add
             {
-                var i = br;
-                Action<IScope> r;
+                var Current = ScopeReparsedHandler;
+                Action<IScope> Expected;
                 do
                 {
-                    r = i;
-                    var n = (Action<IScope>)Delegate.Combine(r, value);
-                    i = Interlocked.CompareExchange(ref br, n, r);
-                } while (i != r);
+                    Expected = Current;
+                    var Updated = (Action<IScope>)Delegate.Combine(Expected, value);
+                    Current = Interlocked.CompareExchange(ref ScopeReparsedHandler, Updated, Expected);
+                } while (Current != Expected);
             }
             // Same compare-and-swap loop as add, using Delegate.Remove.
             remove
             {
-                var i = br;
-                Action<IScope> r;
+                var Current = ScopeReparsedHandler;
+                Action<IScope> Expected;
                 do
                 {
-                    r = i;
-                    var n = (Action<IScope>)Delegate.Remove(r, value);
-                    i = Interlocked.CompareExchange(ref br, n, r);
-                } while (i != r);
+                    Expected = Current;
+                    var Updated = (Action<IScope>)Delegate.Remove(Expected, value);
+                    Current = Interlocked.CompareExchange(ref ScopeReparsedHandler, Updated, Expected);
+                } while (Current != Expected);
             }
         }
         private ITextBuffer Buffer;
@@ -155,8 +155,8 @@ namespace Calvenex.VSDP.EditorExtensions
                 lock (SyncLock)
                 {
                     FileScopeManager.ReparseScope(Module, ParseStyle.Identifiers);
-                    if (br != null)
-                        br(Scope);
+                    if (ScopeReparsedHandler != null)
+                        ScopeReparsedHandler(Scope);
                 }
             }
             finally

@@ -122,13 +122,13 @@ namespace Calvenex.VSDP.EditorExtensions
 
                 foreach (var Para in Method.GetParameters())
                 {
-                    var Text2 = DocumentationHelper.GetDescription(Para, false, false, false, null);
+                    var ParaDescription = DocumentationHelper.GetDescription(Para, false, false, false, null);
 
-                    var Para2 = new ParameterInfo(Text2, new Span(Locus, Para.ToString().Length), (string)Para.Name, Sig);
+                    var ParaInfo = new ParameterInfo(ParaDescription, new Span(Locus, Para.ToString().Length), (string)Para.Name, Sig);
 
                     Locus += Para.ToString().Length + 2;
 
-                    ParaList.Add(Para2);
+                    ParaList.Add(ParaInfo);
                 }
 
                 Sig.Parameters = new ReadOnlyCollection<IParameter>(ParaList.Cast<IParameter>().ToArray());

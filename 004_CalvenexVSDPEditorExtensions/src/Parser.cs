@@ -15,33 +15,33 @@ namespace Calvenex.VSDP.EditorExtensions
     /// </summary>
     public class Parser
     {
-        private Action<IScope> br;
+        private Action<IScope> ScopeReparsedHandler;
         public event Action<IScope> ScopeReparsed
         {
             // Lock-free subscribe: retries the combine until no other thread has swapped the
             // delegate in between.
             add
             {
-                var i = br;
-                Action<IScope> r;
+                var Current = ScopeReparsedHandler;
+                Action<IScope> Expected;
                 do
                 {
-                    r = i;
-                    var n = (Action<IScope>)Delegate.Combine(r, value);
-                    i = Interlocked.CompareExchange(ref br, n, r);
-                } while (i != r);
+                    Expected = Current;
+                    var Updated = (Action<IScope>)Delegate.Combine(Expected, value);
+                    Current = Interlocked.CompareExchange(ref ScopeReparsedHandler, Updated, Expected);
+                } while (Current != Expected);
             }
             // Same compare-and-swap loop as add, using Delegate.Remove.
             remove
             {
-                var i = br;
-                Action<IScope> r;
+                var Current = ScopeReparsedHandler;
+                Action<IScope> Expected;
                 do
                 {
-                    r = i;
-                    var n = (Action<IScope>)Delegate.Remove(r, value);
-                    i = Interlocked.CompareExchange(ref br, n, r);
-                } while (i != r);
+                    Expected = Current;
+                    var Updated = (Action<IScope>)Delegate.Remove(Expected, value);
+                    Current = Interlocked.CompareExchange(ref ScopeReparsedHandler, Updated, Expected);
+                } while (Current != Expected);
             }
         }
         private ITextBuffer Buffer;
@@ -155,8 +155,8 @@ namespace Calvenex.VSDP.EditorExtensions
                 lock (SyncLock)
                 {
                     FileScopeManager.ReparseScope(Module, ParseStyle.Identifiers);
-                    if (br != null)
-                        br(Scope);
+                    if (ScopeReparsedHandler != null)
+                        ScopeReparsedHandler(Scope);
                 }
             }
             finally
@@ -171,8 +171,7 @@ namespace Calvenex.VSDP.EditorExtensions
             // Spans not fully inside the module's span get no tags.
             if (!Scope.Span.Contains(Span))
                 return;
-            var expression = Scope.GetStatements(new Func<IStatement, bool>((c) => c.Span.Intersects(Span)), true);
-            foreach (var item in expression)
+            foreach (var item in Scope.GetStatements(new Func<IStatement, bool>((c) => c.Span.Intersects(Span)), true))
             {
                 AppendTo.Add(new TagSpan<ParsedTokenTag>(item.Span.ToSnapshot(Span.Snapshot), new ParsedTokenTag(item, null, true)));
             }
@@ -182,8 +181,7 @@ namespace Calvenex.VSDP.EditorExtensions
         {
             if (!Scope.Span.Contains(span))
                 return;
-            var expression = Scope.GetScopes(new Func<IScope, bool>((c) => c.Span.Intersects(span)), ChildSearchStyle.All);
-            foreach (var item in expression)
+            foreach (var item in Scope.GetScopes(new Func<IScope, bool>((c) => c.Span.Intersects(span)), ChildSearchStyle.All))
             {
                 AppendTo.Add(new TagSpan<ParsedTokenTag>(item.Span.ToSnapshot(span.Snapshot), new ParsedTokenTag(item.ScopeStatement, item, false)));
             }
